@@ -1,0 +1,375 @@
+using System;
+using System.Linq;
+using System.IO.Ports;
+using IOServers.Scaletools;
+using System.Windows.Forms;
+using IOServers ;
+using System.Threading;
+
+
+namespace WelveTo.Scaletools
+{
+    /// <summary>
+    /// Driver that speaks a binary request/response protocol; each request is a fixed 5-byte frame,
+    /// and replies are polled for up to 10 empty reads of 10 ms each.
+    /// </summary>
+    public class ScalesXbpi : ScalesInf
+    {
+        private configs _cfg;
+        private SerialPort sp = new SerialPort();
+
+        private scaleData _sd = new scaleData();
+
+        public ScalesXbpi(configs cfg)
+        {
+            _cfg = cfg;
+            sp.PortName = cfg.server;
+            sp.BaudRate = cfg.lists[0].BaudRate;
+            sp.DataBits = cfg.lists[0].DataBits;
+            sp.Parity = cfg.lists[0].Parity == "None" ? Parity.None : cfg.lists[0].Parity == "Even" ? Parity.Even : Parity.Odd;
+            sp.StopBits = cfg.lists[0].StopBits == 1 ? StopBits.One : cfg.lists[0].StopBits == 2 ? StopBits.Two : cfg.lists[0].StopBits == 0 ? StopBits.None : StopBits.OnePointFive;
+            sp.ReadTimeout = 100;
+            sp.WriteTimeout = 100;
+            sp.DtrEnable = true;
+            sp.RtsEnable = true;
+            
+            try
+            {
+                sp.Open();
+                _sd.isStable = true;
+                _sd.Increment = float.Parse(_cfg.lists[0].increament);
+                _sd.OVERLOAD = false;
+                _sd.UNDERLOAD = false;
+                _sd.unit = _cfg.lists[0].unit;
+            }
+            catch (Exception)
+            {
+
+            }
+        }
+        public bool DoScaleClearTare(int scalno, bool errorPromptFlag)
+        {
+            throw new NotSupportedException();
+        }
+
+        public bool DoScaleDisplayBlankSwitch(int scalno, bool blankDisplayFlag)
+        {
+            throw new NotSupportedException();
+        }
+
+        public bool DoScaleKeyboardTare(int scalno, string tare, bool errorPromptFlag)
+        {
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// Returns true if any reply chunk in the polling window starts with 0x03.
+        /// </summary>
+        public bool DoScalePushButtonTare(int scalno, bool errorPromptFlag)
+        {
+            bool ss = false;
+            if (!sp.IsOpen)
+            {
+                try
+                {
+                    sp.Open();
+                }
+                catch (Exception)
+                {
+                    
+                   
+                }
+            }
+            byte[] message = new byte[5];
+            message[0] = 0x04;
+            message[1] = 0x01;
+            message[2] = 0x09;
+            message[3] = 0x16;
+            message[4] = 0x24 ;
+            sp.Write(message, 0, 5);
+            int iCounter = 0;
+            int ReadLength = 0;
+            // The counter only advances on empty reads, so a device that keeps sending data keeps
+            // the loop running.
+            while (iCounter < 10)
+            {
+                try
+                {
+                    ReadLength = sp.BytesToRead;
+                    if (ReadLength == 0)
+                    {
+                        iCounter++;
+                        Thread.Sleep(10);
+                        continue;
+                    }
+
+                    byte[] mmm = new byte[ReadLength];
+
+                    for (int nLength = 0; nLength < ReadLength; nLength++)
+                    {
+                        int k = sp.ReadByte();
+                        byte j = (byte)k;
+                        mmm[nLength] = j;
+                    }
+                    if (mmm[0] == 0x03)
+                    {
+                        ss = true;
+                    }
+                }
+                catch (Exception ex)
+                {
+                   
+
+
+                }
+            }
+            return ss;
+        }
+
+        public bool DoScaleWeightStdCmd(int scalno, float weight)
+        {
+            throw new NotSupportedException();
+        }
+
+        public bool DoScaleZeroCmd(int scalno, bool errorPromptFlag)
+        {
+            throw new NotSupportedException();
+        }
+
+        public bool DoScaleZeroStdCmd(int scalno)
+        {
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// GetScaleAll queries net and tare one after the other, each taking at least about 100 ms,
+        /// then formats gross;tare;net like the other drivers. Each query leaves the old value in
+        /// place if no valid reply arrives.
+        /// </summary>
+        public string GetScaleAll(int scalno)
+        {
+
+            GetScaleDisplayNet(0);
+            GetScaleDisplayTare(0);
+            string ss = "";
+            ss = (_sd.net + _sd.tare).ToString() + ";" + _sd.tare.ToString() + ";" + _sd.net.ToString() + ";" + _sd.unit + ";1;0;0;" + _cfg.lists[0].increament + ";" + _cfg.lists[0].digital;
+
+            return ss;
+        }
+
+        public string[] GetScaleDisplayGNTUTSinfo(int scalno)
+        {
+            throw new NotSupportedException();
+        }
+
+        public string GetScaleDisplayGross(int scalno)
+        {
+            throw new NotSupportedException();
+        }
+
+        public string GetScaleDisplayNet(int scalno)
+        {
+            if (!sp.IsOpen)
+            {
+                try
+                {
+                    sp.Open();
+                }
+                catch (Exception)
+                {
+                    
+                    
+                }
+            }
+            byte[] message = new byte[5];
+            message[0] = 0x04;
+            message[1] = 0x01;
+            message[2] = 0x09;
+            message[3] = 0x1E;
+            message[4] = 0x2C;
+            sp.Write(message , 0, 5);
+            int iCounter = 0;
+            int ReadLength = 0;
+            while (iCounter < 10)
+            {
+                try
+                {
+                    ReadLength = sp.BytesToRead;
+                    if (ReadLength == 0)
+                    {
+                        iCounter++;
+                        Thread.Sleep(10);
+                        continue;
+                    } 
+                    
+                    byte[] mmm = new byte[ReadLength];
+                    byte[] kol = new byte[4];
+                    
+                    for (int nLength = 0; nLength < ReadLength; nLength++)
+                    {
+                        int k = sp.ReadByte();
+                        byte j = (byte)k;
+                        mmm[nLength] = j;
+                    }
+                    // Replies that do not start with 0x0B are skipped. A matching reply shorter
+                    // than 7 bytes throws on indexing, and the catch ignores it without advancing
+                    // the counter.
+                    if (mmm[0] != 0x0B)
+                    {
+                        iCounter++;
+                        Thread.Sleep(10);
+                        continue;
+                    }
+
+                    // Bytes 3..6 hold a big-endian float. They are reversed into the little-endian
+                    // order that BitConverter expects on Windows.
+                    kol[0] = mmm[3];
+                    kol[1] = mmm[4];
+                    kol[2] = mmm[5];
+                    kol[3] = mmm[6];
+                    Array.Reverse(kol);
+
+
+                    float l = BitConverter.ToSingle(kol, 0);
+
+                    // NaN readings are ignored so the last good net is kept. The value is rounded
+                    // to the configured number of digits, so a non-integer digital setting throws.
+                    if (l.ToString().ToLower()!="nan")
+                    {
+                        _sd.net = (float)Math.Round(l, int.Parse( _cfg.lists[0].digital));
+                    }
+
+                }
+                catch (Exception ex)
+                {
+                   
+
+                }
+            }
+           
+            return "";
+        }
+
+        public string GetScaleDisplayTare(int scalno)
+        {
+            if (!sp.IsOpen)
+            {
+                try
+                {
+                    sp.Open();
+                }
+                catch (Exception) 
+                {
+                  
+                }
+            }
+
+            byte[] message = new byte[5];
+            message[0] = 0x04;
+            message[1] = 0x01;
+            message[2] = 0x09;
+            message[3] = 0x22;
+            message[4] = 0x30;
+            sp.Write(message, 0, 5);
+            int iCounter = 0;
+            int ReadLength = 0;
+            while (iCounter < 10)
+            {
+                try
+                {
+                    ReadLength = sp.BytesToRead;
+                    if (ReadLength == 0)
+                    {
+                        iCounter++;
+                        Thread.Sleep(10);
+                        continue;
+                    }
+
+                    byte[] mmm = new byte[ReadLength];
+                    byte[] kol = new byte[4];
+
+                    for (int nLength = 0; nLength < ReadLength; nLength++)
+                    {
+                        int k = sp.ReadByte();
+                        byte j = (byte)k;
+                        mmm[nLength] = j;
+                    }
+                    if (mmm[0] != 0x0B)
+                    {
+                        iCounter++;
+                        Thread.Sleep(10);
+                        continue;
+                    }
+
+                    kol[0] = mmm[3];
+                    kol[1] = mmm[4];
+                    kol[2] = mmm[5];
+                    kol[3] = mmm[6];
+                    Array.Reverse(kol);
+
+
+                    float l = BitConverter.ToSingle(kol, 0);
+                    // Unlike net, tare is stored even when the reading is NaN.
+                    _sd.tare = (float)Math.Round(l, int.Parse(_cfg.lists[0].digital));
+
+                }
+                catch (Exception ex)
+                {
+
+
+                }
+            }
+           
+            return "";
+        }
+
+        public string GetScaleDisplayUint(int scalno)
+        {
+            throw new NotSupportedException();
+        }
+
+        public double GetScaleIncrement(int scalno)
+        {
+            throw new NotSupportedException();
+        }
+
+        public stdData GetScaleStd(int scale)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void init(configs cfg)
+        {
+        }
+
+        public bool IsScaleMotion(int scalno)
+        {
+            throw new NotSupportedException();
+        }
+
+        public bool IsScaleNetMode(int scalno)
+        {
+            throw new NotSupportedException();
+        }
+
+        public bool IsScaleOverCapacity(int scalno)
+        {
+            throw new NotSupportedException();
+        }
+
+        public bool IsScaleUnderZero(int scalno)
+        {
+            throw new NotSupportedException();
+        }
+
+        public bool SetScaleStd(int scaleNo, stdData stddata)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void setWarning(string led)
+        {
+            
+        }
+    }
+}
