@@ -1,4 +1,3 @@
-using WelveTo.servers;
 
 namespace IxteTix
 {

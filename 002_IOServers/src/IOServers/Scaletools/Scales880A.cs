@@ -1,4 +1,3 @@
-using TORTATRA.Scaletools;
 using IND880.Advance.APIClient;
 using IND880.Advance.APIClient.APIServiceReference;
 

@@ -1,4 +1,3 @@
-using TORTATRA.Scaletools;
 using System.IO.Ports;
 using System;
 

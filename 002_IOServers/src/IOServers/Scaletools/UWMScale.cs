@@ -4,31 +4,6 @@ using System.Threading;
 namespace IOServers.Scaletools
 {
     /// <summary>
-    /// Snapshot of one scale reading. The byte flags hold 0 or 1, and the strings keep the raw text
-    /// the scale sent rather than parsed numbers.
-    /// </summary>
-    public class UWM_Balance_Info
-    {
-        public byte b_connect;
-        public byte b_static;
-        public byte b_overcap;
-        public byte b_Nweight;
-        public byte b_coz;
-        public byte b_net;
-        public string s_gross_net = "0";
-        public string s_tare = "0";
-        public string s_zero;
-        public string s_unit;
-        public UWM_Balance_Info()
-        {
-            s_gross_net = "0";
-            s_tare = "0";
-            s_zero = "0";
-            s_unit = "";
-        }
-    }
-
-    /// <summary>
     /// Polls the scale from a background thread. Zero, tare and clear calls from other threads only
     /// raise flags, and that thread carries them out between polls.
     /// </summary>

@@ -1,7 +1,6 @@
 using IOServers;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using static IOServers.Scaletools.ScaleConfig;
 
 namespace IOServers.print
 {

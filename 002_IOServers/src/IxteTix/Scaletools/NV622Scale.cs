@@ -5,6 +5,7 @@ using System.IO.Ports;
 using System.Threading;
 using IOServers;
 using System.Collections.Generic;
+using System.Windows.Forms;
 
 namespace IxteTix.Scaletools
 {
