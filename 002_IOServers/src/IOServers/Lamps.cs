@@ -104,7 +104,7 @@ namespace IOServers
 
         /// <summary>
         /// Every call writes all the coils in a fixed order: blue, green, red, then green again
-        /// together with coil 0x13. The last write to green decides its final state.
+        /// together with coil 0x13, which leaves green on for "green" and "locker".
         /// </summary>
         public void setWarning(string led)
         {
@@ -146,7 +146,7 @@ namespace IOServers
             }
             else
             {
-                this.setLight(IOgreen, false);
+                if (led != "green") this.setLight(IOgreen, false);
                 this.setLight(0x13, false);
                 Thread.Sleep(10);
             }

@@ -816,7 +816,7 @@ namespace IxteTix
         //根据打印数据的命令，进行数据解析打印
         private string dealPrint(string cmd)
         {
-            string result = "ret; ok";
+            string result = "ret;ok";
             byte[] buff = Encoding.ASCII.GetBytes(result);
 
             try
@@ -849,7 +849,7 @@ namespace IxteTix
                 result = "ret;error";
             }
 
-            return "ret;error";
+            return result;
         }
 
         private void logs(string s)

@@ -415,7 +415,7 @@ namespace IOServers.Scaletools
         {
 
            GetScaleWeight(sd, scalno);
-           return sd.Increment;
+           return _Increment;
         }
 
         public string GetScaleAll(int scalno)

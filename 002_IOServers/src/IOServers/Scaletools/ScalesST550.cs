@@ -670,7 +670,7 @@ namespace IOServers.Scaletools
             }
             else
             {
-                setLight(18, false);
+                if (led != "green") setLight(18, false);
                 setLight(19, false);
                 System.Threading.Thread.Sleep(10);
             }

@@ -275,6 +275,11 @@ namespace IOServers.print
                             g_StoreDataArray.Remove((MaterialInventory)g_StoreDataArray[0]);
                             flag = true;
                         }
+                        if (g_StoreDataArrays.Count > 0)
+                        {
+                            ProcessPrintData_product((MaterialInventory)g_StoreDataArrays[0], g_PrintReplaceFlag);
+                            g_StoreDataArrays.Remove((MaterialInventory)g_StoreDataArrays[0]);
+                        }
                         if (g_FillingDataArrays.Count > 0)
                         {
                             ProcessPrintData((FillingInfo)g_FillingDataArrays[0], g_PrintReplaceFlag);
