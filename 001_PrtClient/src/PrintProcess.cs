@@ -10,6 +10,7 @@ using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
 using ZPLPrinter;
+using IOServers.print;
 
 
 namespace PrtClient

@@ -42,3 +42,11 @@ namespace IOServers
         }
     }
 }
+
+namespace MtClient.util
+{
+    /// <summary>
+    /// The same logger as IOServers.Log, under the name PrtClient calls it by.
+    /// </summary>
+    public class Log : IOServers.Log { }
+}

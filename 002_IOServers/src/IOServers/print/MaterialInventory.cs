@@ -96,6 +96,23 @@ namespace IOServers.print
         
         public string var_store;
         public string act_unit;//实发单位
+        public string B_CODE;
+        public string Tag_Weight;
+        public string ageing_begin_time;
+        public string ageing_end_time;
+        public string alias_name;
+        public string d_info1;
+        public string d_info2;
+        public string date_in;
+        public string dec_batch_weight;
+        public string id_manufacturer;
+        public string qty_plan;
+        public string var_batch_prod;
+        public string var_bill_no;
+        public string var_item_en;
+        public string var_item_sap;
+        public string var_manufacturer;
+        public string var_purchase_order;
         /// <summary>
         /// Copies all 32 info slots and then a fixed list of named fields. M_Serial, BatchCount,
         /// CountFlag, Check_Time, var_store and act_unit are not in that list. On the copy,
