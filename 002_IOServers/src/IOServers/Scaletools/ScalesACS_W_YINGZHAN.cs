@@ -208,5 +208,10 @@ namespace IOServers.Scaletools
         {
             return true;
         }
+
+        public void setWarning(string led)
+        {
+
+        }
     }
 }

@@ -168,5 +168,10 @@ namespace IOServers.Scaletools
         {
             return true;
         }
+
+        public void setWarning(string led)
+        {
+
+        }
     }
 }

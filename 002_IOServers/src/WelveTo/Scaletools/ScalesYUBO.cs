@@ -269,6 +269,26 @@ namespace WelveTo.Scaletools
             }
         }
 
+        public string[] GetScaleDisplayGNTUTSinfo(int scalno)
+        {
+            throw new NotSupportedException();
+        }
+
+        public string GetScaleDisplayGross(int scalno)
+        {
+            throw new NotSupportedException();
+        }
+
+        public string GetScaleDisplayNet(int scalno)
+        {
+            throw new NotSupportedException();
+        }
+
+        public string GetScaleDisplayTare(int scalno)
+        {
+            throw new NotSupportedException();
+        }
+
         public string GetScaleDisplayUint(int scalno)
         {
             return "kg";

@@ -168,6 +168,26 @@ namespace WelveTo.Scaletools
                 return all;
         }
 
+        public string[] GetScaleDisplayGNTUTSinfo(int scalno)
+        {
+            throw new NotSupportedException();
+        }
+
+        public string GetScaleDisplayGross(int scalno)
+        {
+            throw new NotSupportedException();
+        }
+
+        public string GetScaleDisplayNet(int scalno)
+        {
+            throw new NotSupportedException();
+        }
+
+        public string GetScaleDisplayTare(int scalno)
+        {
+            throw new NotSupportedException();
+        }
+
         public string GetScaleDisplayUint(int scalno)
         {
             return "kg";
