@@ -303,7 +303,7 @@ namespace IOServers.Scaletools
                 R7000_Timeout();
                 return false;
             }
-            if (SICS_res[0] == 'S' && SICS_res[2] == 'A')
+            if (SICS_res[0] == 'Z' && SICS_res[2] == 'A')
                 return true;
             
             return false;

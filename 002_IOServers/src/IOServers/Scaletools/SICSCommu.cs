@@ -435,7 +435,7 @@ namespace IOServers.Scaletools
                 return (false);
             }
 
-            if ((SICS_res[0] == 'S') && (SICS_res[2] == 'A')) return true;
+            if ((SICS_res[0] == 'Z') && (SICS_res[2] == 'A')) return true;
             return false;
         
         }

@@ -392,7 +392,7 @@ namespace IOServers.Scaletools
                 SICS_Timeout();
                 return false;
             }
-            if ((SICS_res[0] == 'S') && (SICS_res[2] == 'A'))
+            if ((SICS_res[0] == 'Z') && (SICS_res[2] == 'A'))
                 return true;
             return false;
         }
