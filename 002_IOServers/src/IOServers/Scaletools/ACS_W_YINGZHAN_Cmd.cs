@@ -262,7 +262,7 @@ namespace IOServers.Scaletools
                             int expectedLength = 5;
                             if (buffer[1] == 0x03)
                             {
-                                expectedLength = 5 + buffer[2] * 2;
+                                expectedLength = 5 + buffer[2];
                             }
                             else if (buffer[1] == 0x05)
                             {
