@@ -346,6 +346,8 @@ namespace IOServers.Scaletools
             // directly.
             _digital = int.Parse( _cfg.lists[scale].digital);
             sd.unit = _cfg.lists[scale].unit;
+            sd.Increment = float.Parse(_cfg.lists[scale].increament);
+            sd.Digitals = _digital;
 
             // With kg, the raw integer is divided by 1000 and then by 10 once for each digit.
             // Example: raw 1068780, kg, digital 0 gives 1068.78.
