@@ -349,9 +349,10 @@ namespace Devices
                         break;
                     }
                 case "ifs":
-                    // int32 high word first, in g (the driver divides kg by 1000, config digital 0).
-                    SetInt(116, (int)Math.Round(net * 1000));
-                    SetInt(118, (int)Math.Round(Tare * 1000));
+                    // int32 high word first, in 0.01 g: the driver divides kg by 1000 and then by 10
+                    // for each of the config's Digital, here Digital="2".
+                    SetInt(116, (int)Math.Round(net * 100000));
+                    SetInt(118, (int)Math.Round(Tare * 100000));
                     break;
                 case "hzyb620rtu":
                     SetInt(25, (int)Math.Round(net * 100000));
