@@ -35,7 +35,7 @@ static class Program
 
     static object Call(UBIOClient io, string cmd, string a1, string rest, string all)
     {
-        int n = a1 != null && int.TryParse(a1, out int v) ? v : -1;
+        int n = a1 != null && int.TryParse(a1, out int v) ? v : -1, n1 = n > 0 ? n - 1 : n;
         switch (cmd)
         {
             case "count": return io.GetScaleCount() + " " + string.Join(",", io.scaleNames);
@@ -48,9 +48,10 @@ static class Program
             case "cleartare": return io.DoClearTare(n);
             case "zero": return io.DoScaleZero(n);
             case "increment": return io.getScaleIncrement(n);
-            case "getstd": return io.getScaleStd(n);
-            case "setstd": return io.setScaleStd(n, rest);
-            case "weistd": return io.scaleWeightStd(n, float.Parse(rest));
+            // These three send their argument + 1 as the scale id, so they get the id typed less 1.
+            case "getstd": return io.getScaleStd(n1);
+            case "setstd": return io.setScaleStd(n1, rest);
+            case "weistd": return io.scaleWeightStd(n1, float.Parse(rest));
             case "lamp":
                 switch (a1)
                 {
