@@ -1,0 +1,190 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
+using IxteTix;
+using Newtonsoft.Json;
+using Xunit;
+using static Station;
+
+// One test a job, through IOServer.Instance / UBIOClient as a weighing client calls them.
+[Collection("station")]
+public class JobTests
+{
+    static double Num(string s) { return double.Parse(s, CultureInfo.InvariantCulture); }
+
+    [Fact]
+    public void CountAnswersTheConfiguredScaleNames()
+    {
+        Assert.StartsWith("ret;ok;28;test;sics;sics_ohaus;ormt;st550;", Msg("SCALE;1;counts;"));
+        var io = new UBIOClient("127.0.0.1", 0);
+        Assert.Equal(28, io.GetScaleCount());
+        Assert.Equal("belt", io.scaleNames[27]);
+    }
+
+    // Every config type that IOServer creates reads the load its stand-in holds (sbc cannot:
+    // Mono never raises SerialPort.DataReceived).
+    [Theory]
+    [InlineData("sics", "sics")] [InlineData("sics_ohaus", "sics_ohaus")] [InlineData("ormt", "ormt")]
+    [InlineData("st550", "st550")] [InlineData("st550s", "st550s")] [InlineData("yubo", "yubo")]
+    [InlineData("ohausrange", "ohausrange")] [InlineData("range7000", "range7000")] [InlineData("nv622", "nv622")]
+    [InlineData("ohauspr", "ohauspr")] [InlineData("tt11b", "tt11b")] [InlineData("yubo833", "yubo833")]
+    [InlineData("xbpi", "xbpi")] [InlineData("xk3101c1", "xk3101c1")] [InlineData("ind320l", "ind320l")]
+    [InlineData("jk09s", "jk09s")] [InlineData("uwm", "uwm")] [InlineData("khw30", "khw30")]
+    [InlineData("dh224", "dh224")] [InlineData("hzyb620rtu", "hzyb620rtu")] [InlineData("tbs6cwe", "tbs6cwe")]
+    [InlineData("ykxq", "ykxq")] [InlineData("sxtc", "sxtc")] [InlineData("ifs", "ifs")]
+    [InlineData("880a", "tcp19002")] [InlineData("belt", "tcp15502")]
+    public void ReadShowsTheStandInsWeight(string scale, string device)
+    {
+        foreach (double load in new[] { 21.5, 8.25 })
+        {
+            Tell(device, load.ToString(CultureInfo.InvariantCulture));
+            string gross = Until(() => All(No(scale))[2], g => Math.Abs(Num(g) - load) < 0.001);
+            Assert.Equal(load, Num(gross), 3);
+        }
+    }
+
+    [Fact]
+    public void TareMovesTheLoadIntoTheTareField()
+    {
+        Tell("sics", "12.5");
+        Until(() => All(No("sics"))[2], g => Num(g) == 12.5);
+        Assert.StartsWith("ret;ok|", Msg("SCALE;" + No("sics") + ";tare;"));
+        var f = Until(() => Msg("SCALE;" + No("sics") + ";all;"), r => Num(r.Split(';')[3]) == 12.5).Split(';');
+        Assert.Equal(new[] { 12.5, 12.5, 0 }, new[] { Num(f[2]), Num(f[3]), Num(f[4]) });
+        Msg("SCALE;" + No("sics") + ";cleartare;");
+    }
+
+    [Fact]
+    public void KeyboardTareSetsTheGivenTare()
+    {
+        Tell("st550", "10");
+        Assert.True(new UBIOClient("", 0).DoTareDigital(No("st550"), "2.5"));
+        var f = Until(() => Msg("SCALE;" + No("st550") + ";all;"), r => Num(r.Split(';')[3]) == 2.5).Split(';');
+        Assert.Equal(7.5, Num(f[4]));
+        Assert.Contains("presettare 2.50", Log("st550"));
+        Msg("SCALE;" + No("st550") + ";cleartare;");
+    }
+
+    [Fact]
+    public void ClearTareDropsTheTare()
+    {
+        int no = No("880a");
+        Tell("tcp19002", "6");
+        Msg("SCALE;" + no + ";tare;");
+        Until(() => All(no)[3], t => Num(t) == 6);
+        Assert.True(new UBIOClient("", 0).DoClearTare(no));
+        var f = Until(() => Msg("SCALE;" + no + ";all;"), r => Num(r.Split(';')[3]) == 0).Split(';');
+        Assert.Equal(new[] { 6.0, 0, 6 }, new[] { Num(f[2]), Num(f[3]), Num(f[4]) });
+    }
+
+    [Fact]
+    public void ZeroMakesThePresentLoadReadZero()
+    {
+        int no = No("ind320l");
+        Tell("ind320l", "4");
+        Until(() => All(no)[2], g => Num(g) == 4);
+        Assert.True(new UBIOClient("", 0).DoScaleZero(no));
+        Assert.Equal(0, Num(Until(() => All(no)[2], g => Num(g) == 0)));
+        Assert.Contains("zero 4.00", Log("ind320l"));
+        Tell("ind320l", "0");
+        Msg("SCALE;" + no + ";zero;"); // puts the zero point back
+    }
+
+    [Fact]
+    public void IncrementIsTheOneTheDeviceReports()
+    {
+        string[] r = Msg("SCALE;" + No("ind320l") + ";increment;").Split(';');
+        Assert.Equal("ok", r[1]);
+        Assert.Equal(0.01, Num(r[2].Split('|')[0]), 6);
+    }
+
+    [Fact]
+    public void CalibrationIsReadAndWritten()
+    {
+        var io = new UBIOClient("", 0);
+        int no = No("st550") - 1; // the client's calibration calls count scales from 0
+        Assert.True(io.setScaleStd(no, "{\"max\":60,\"unit\":\"g\",\"digital\":3}"));
+        var std = JsonConvert.DeserializeObject<IOServers.Scaletools.stdData>(io.getScaleStd(no));
+        Assert.Equal(60f, std.max);
+        Assert.Equal("g", std.unit);
+        Assert.True(io.scaleWeightStd(no, 10f));
+        Assert.Contains("write 26 = ", Log("st550"));
+        io.setScaleStd(no, "{\"max\":60,\"unit\":\"kg\",\"digital\":2}");
+    }
+
+    [Fact]
+    public void GreenLampLeavesOnlyTheGreenCoilOn()
+    {
+        Assert.True(new UBIOClient("", 0).setWarningGreen());
+        var last = Regex.Matches(Log("lamp"), @"coil (\d+) (on|off)").Cast<Match>()
+            .GroupBy(m => m.Groups[1].Value).ToDictionary(g => g.Key, g => g.Last().Groups[2].Value);
+        Assert.Equal("on", last["18"]);
+        Assert.Equal(new[] { "off", "off", "off" }, new[] { last["16"], last["17"], last["19"] });
+    }
+
+    static string Record(string code) =>
+        JsonConvert.SerializeObject(new { Material_Code = code, Material_Name = "Steel", Material_Batch = "B7",
+            Net_Weight = "12.3456", Tare_Weight = "-1.5", MUnit = "1", Scale_Code = "Scale3", Material_Serial = "S0001" });
+
+    [Fact]
+    public void PrintJobsPutLabelsOnThePrinter()
+    {
+        string output = JsonConvert.SerializeObject(new { template = "output", data = Record("M-OUT") });
+        Assert.Equal("ret;ok", new UBIOClient("", 0).DoPrint(output));
+        // Placeholders are filled from the record; weights take the digits of Scale3 (3) and the unit code.
+        Assert.Contains("^FDM-OUT Steel^FS", Until(() => Printed("printer"), p => p.Contains("M-OUT")));
+        Assert.Contains("^FD12.346 kg 1.500 kg^FS", Printed("printer"));
+        Assert.Equal("ret;ok", Msg("Print;" + JsonConvert.SerializeObject(new { template = "product", data = Record("M-PROD") })));
+        Assert.Contains("M-PROD", Until(() => Printed("printer"), p => p.Contains("M-PROD")));
+    }
+
+    [Fact]
+    public void PrintQueueOfPart1PutsALabelOnTheSerialPrinter()
+    {
+        PrtClient.PrintProcess.Init();
+        PrtClient.PrintProcess.printProcess.AddPrintData(JsonConvert.DeserializeObject<IOServers.print.MaterialInventory>(Record("P1-ONE")));
+        Assert.Contains("^FDP1-ONE Steel^FS", Until(() => Printed("prt1"), p => p.Contains("P1-ONE")));
+        Assert.Contains("^FD12.3456 1 1.5 1^FS", Printed("prt1"));
+    }
+
+    [Fact]
+    public void PlcTaskWritesItsLocation()
+    {
+        Tell("plc", "reg 1 0");
+        Assert.True(new UBIOClient("", 0).sendPlcData(new PlcDatas { flag_type = "1", location = "3", next_location = "4" }));
+        string log = Log("plc");
+        Assert.Matches(@"write 0 = 2\s+write 1 = 3\s+write 30 = 1\s+write 0 = 0\s*$", log);
+    }
+
+    [Fact]
+    public void BatteryAnswersTheStandInsLevel()
+    {
+        Tell("battery", "reg 0 42");
+        Assert.Equal("42", Until(() => new UBIOClient("", 0).getBattery(), b => b == "42"));
+    }
+
+    [Fact]
+    public void LinePositionLandsInRegister10()
+    {
+        Assert.Equal("ret;ok|Line;7;", Msg("Line;7"));
+        Assert.EndsWith("write 10 = 7\n", Log("tcp15520"));
+    }
+
+    [Fact]
+    public void TestScaleWindowIsTheScale()
+    {
+        var io = new UBIOClient("", 0);
+        io.showTest(true);
+        var frm = IOServer.Instance._frm_test;
+        Assert.True(frm.Visible);
+        frm.tb_net_1.Text = "3.5";
+        frm.tb_tare_1.Text = "0.5";
+        var f = All(1);
+        Assert.Equal(new[] { 4, 0.5, 3.5 }, new[] { Num(f[2]), Num(f[3]), Num(f[4]) });
+        Msg("SCALE;1;cleartare;");
+        Assert.Equal(0, Num(frm.tb_tare_1.Text));
+        io.showTest(false);
+        Assert.False(frm.Visible);
+    }
+}

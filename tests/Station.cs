@@ -1,0 +1,78 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using IxteTix;
+using Xunit;
+
+// Starts the device stand-ins for config.xml (stubs/devices) once for all tests; IOServer.Instance
+// then opens every device from the same config.xml in the working directory.
+public sealed class Station : IDisposable
+{
+    public const string Dir = "/tmp/iotest";
+    static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+
+    public Station()
+    {
+        // The print queues key their templates by file name less the ApplicationBase, which on
+        // Windows ends with a separator; the test domain that xunit makes under Mono has none.
+        var setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AppDomain.CurrentDomain);
+        setup.ApplicationBase = setup.ApplicationBase.TrimEnd('/') + "/";
+        Devices("start config.xml " + AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+        Names = Msg("SCALE;1;counts;").Split('|')[0].Split(';').Skip(3).ToArray();
+    }
+
+    public void Dispose() { Devices("stop"); }
+
+    static void Devices(string args)
+    {
+        var psi = new ProcessStartInfo("bash", Root + "/stubs/devices " + args) { UseShellExecute = false };
+        psi.EnvironmentVariables["IODEV_DIR"] = Dir;
+        using (var p = Process.Start(psi))
+        {
+            p.WaitForExit();
+            if (p.ExitCode != 0) throw new Exception("stubs/devices " + args + " failed");
+        }
+    }
+
+    public static string[] Names;
+
+    public static string Msg(string msg) { return IOServer.Instance.dealMsg(msg); }
+
+    // The scale id (allNo) of the scale named so in config.xml.
+    public static int No(string name) { return Array.IndexOf(Names, name) + 1; }
+
+    // A line on the stand-in's standard input: a load, or a command such as "reg 11 5".
+    public static void Tell(string device, string line)
+    {
+        using (var w = new StreamWriter(new FileStream(Dir + "/" + device + ".in", FileMode.Open, FileAccess.Write))) w.Write(line + "\n");
+    }
+
+    public static string Log(string device) { return Read(Dir + "/" + device + ".log"); }
+
+    public static string Printed(string printer) { return Read(Dir + "/" + printer + ".out"); }
+
+    static string Read(string path)
+    {
+        using (var f = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+        using (var r = new StreamReader(f)) return r.ReadToEnd();
+    }
+
+    // Polls until the condition holds on what get returns (the drivers poll their devices in the
+    // background), and returns the last value either way.
+    public static string Until(Func<string> get, Func<string, bool> ok, int ms = 8000)
+    {
+        string v = get();
+        for (var sw = Stopwatch.StartNew(); !ok(v) && sw.ElapsedMilliseconds < ms; v = get())
+            Thread.Sleep(100);
+        return v;
+    }
+
+    // The fields of "SCALE;<n>;all;": ret;ok;gross;tare;net;unit;stable;...
+    public static string[] All(int no) { return Msg("SCALE;" + no + ";all;").Split('|')[0].Split(';'); }
+}
+
+[CollectionDefinition("station")]
+public class StationCollection : ICollectionFixture<Station> { }
