@@ -14,7 +14,7 @@ namespace IOServers
     /// </summary>
     public class PlcUtils
     {
-        private modbus _mb = new modbus();
+        protected modbus _mb = new modbus();
         private byte slaveAddress = byte.Parse("1");
         private ushort startAddress = 0;
         /// <summary>
@@ -27,7 +27,15 @@ namespace IOServers
         private short[] values = new short[60];
         private string value_0 = "";
 
-        public PlcUtils()
+        public PlcUtils() : this("plc")
+        {
+        }
+
+        /// <summary>
+        /// Opens the port named by the first tag element of config.xml (server, baudrate,
+        /// databits, parity, stopbits).
+        /// </summary>
+        protected PlcUtils(string tag)
         {
             try
             {
@@ -43,7 +51,7 @@ namespace IOServers
                 string str3 = "0";
                 // Only the first plc entry is used. A missing child element throws and is logged,
                 // and the port stays closed.
-                foreach (XElement element2 in from ele in element.Elements("plc") select ele)
+                foreach (XElement element2 in from ele in element.Elements(tag) select ele)
                 {
                     name = element2.Element("server").Value;
                     baudRate = int.Parse(element2.Element("baudrate").Value);
