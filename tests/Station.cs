@@ -44,10 +44,14 @@ public sealed class Station : IDisposable
     // The scale id (allNo) of the scale named so in config.xml.
     public static int No(string name) { return Array.IndexOf(Names, name) + 1; }
 
-    // A line on the stand-in's standard input: a load, or a command such as "reg 11 5".
+    // A line on the stand-in's standard input: a load, or a command such as "reg 11 5". Returns
+    // once the stand-in has acknowledged it, so the next request already sees it.
     public static void Tell(string device, string line)
     {
+        int from = Log(device).Length;
         using (var w = new StreamWriter(new FileStream(Dir + "/" + device + ".in", FileMode.Open, FileAccess.Write))) w.Write(line + "\n");
+        if (!Until(() => Log(device).Substring(from), l => l.Contains("took " + line + "\n")).Contains("took " + line + "\n"))
+            throw new Exception(device + " did not take \"" + line + "\"");
     }
 
     public static string Log(string device) { return Read(Dir + "/" + device + ".log"); }
@@ -61,13 +65,19 @@ public sealed class Station : IDisposable
     }
 
     // Polls until the condition holds on what get returns (the drivers poll their devices in the
-    // background), and returns the last value either way.
+    // background), and returns the last value either way. A get or check that throws, as on a
+    // reply that failed ("ret;error|..."), counts as not yet until the time is up.
     public static string Until(Func<string> get, Func<string, bool> ok, int ms = 8000)
     {
-        string v = get();
-        for (var sw = Stopwatch.StartNew(); !ok(v) && sw.ElapsedMilliseconds < ms; v = get())
-            Thread.Sleep(100);
-        return v;
+        for (var sw = Stopwatch.StartNew(); ; Thread.Sleep(100))
+        {
+            try
+            {
+                string v = get();
+                if (ok(v) || sw.ElapsedMilliseconds >= ms) return v;
+            }
+            catch (Exception) when (sw.ElapsedMilliseconds < ms) { }
+        }
     }
 
     // The fields of "SCALE;<n>;all;": ret;ok;gross;tare;net;unit;stable;...

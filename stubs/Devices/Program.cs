@@ -1,7 +1,8 @@
 // Runs one device stand-in (a scale, lamp board, PLC, battery monitor or line controller that
 // does not exist here): `mono Devices.exe <kind> <link>`. link is a path (the device end of a
 // socat pty pair) or tcp:<port> (listens on 127.0.0.1). Each stdin line is a number (the new
-// load) or a device command; state changes are reported on stdout.
+// load) or a device command, acknowledged on stdout once it has taken effect ("took <line>");
+// state changes are reported there too.
 using System;
 using System.Globalization;
 using System.IO;
@@ -92,10 +93,15 @@ namespace Devices
                 {
                     device.SetLoad(load);
                     Console.WriteLine("load " + Device.Num(load));
-                    Console.Out.Flush();
                 }
                 else if (!device.Command(words))
+                {
                     Console.Error.WriteLine("unknown command: " + line);
+                    continue;
+                }
+                // Acknowledges the line once it has taken effect, for whoever waits on it.
+                Console.WriteLine("took " + line);
+                Console.Out.Flush();
             }
         }
     }
