@@ -45,6 +45,32 @@ public class JobTests
     }
 
     [Fact]
+    public void SelectedScaleIsTheOneGetDatasReads()
+    {
+        var io = new UBIOClient("", 0);
+        int count = io.GetScaleCount();
+        Tell("sics", "3.25");
+        Assert.True(io.DoScaleSelectCmd(No("sics") - 1));
+        Assert.Equal(No("sics"), io.DoScaleSelectNextCmd());
+        Assert.Equal(3.25, Num(Until(() => io.getDatas(-1).gross, g => Num(g) == 3.25)));
+        Assert.Equal(No("sics"), io.getDatas(-1).scaleno);
+        // Past the last scale the selection wraps to the first.
+        io.DoScaleSelectCmd(count);
+        Assert.Equal(1, io.DoScaleSelectNextCmd());
+        Assert.Equal(1, io.getDatas(-1).scaleno);
+    }
+
+    [Fact]
+    public void CountsAreTheBeltsCountRegister()
+    {
+        var io = new UBIOClient("", 0);
+        io.GetScaleCount();
+        Tell("tcp15502", "reg 127 42"); // the 28th register of the block read from 40101
+        Assert.Equal(42, io.getCounts(No("belt")));
+        Assert.Equal(-1, io.getCounts(No("sics"))); // its reply has no count field
+    }
+
+    [Fact]
     public void TareMovesTheLoadIntoTheTareField()
     {
         Tell("sics", "12.5");

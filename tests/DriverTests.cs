@@ -1,0 +1,79 @@
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using IOServers;
+using IOServers.Scaletools;
+using Xunit;
+using static Station;
+
+// The drivers that no config type opens, used as a caller would (new, init(configs), then their
+// calls), against the stand-ins that tests/config.xml lists as <standin>.
+[Collection("station")]
+public class DriverTests
+{
+    static configs Cfg(string server) =>
+        new configs { server = server, lists = new List<scales> { new scales { no = 1, increament = "0.01", digital = "2" } } };
+
+    // gross, tare and net of a GetScaleAll reply
+    static double[] Weights(string all) =>
+        all.Split(';').Take(3).Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+
+    // The driver polls net and tare apart, so a reading may mix two polls until it settles.
+    static void Reads(ScalesInf s, params double[] gtn) =>
+        Assert.Equal(gtn, Weights(Until(() => s.GetScaleAll(1), r => Weights(r).SequenceEqual(gtn))));
+
+    [Fact]
+    public void SicsTcpReadsTaresAndZeroes()
+    {
+        var s = new ScalesSicsTCP();
+        s.init(Cfg("127.0.0.1:18001"));
+        Tell("tcp18001", "5");
+        Reads(s, 5, 0, 5);
+        Assert.True(s.DoScalePushButtonTare(1, true));
+        Reads(s, 5, 5, 0);
+        s.DoScaleKeyboardTare(1, "2", true);
+        Reads(s, 5, 2, 3);
+        s.DoScaleClearTare(1, true);
+        Reads(s, 5, 0, 5);
+        s.DoScaleZeroCmd(1, true);
+        Reads(s, 0, 0, 0);
+        Assert.Matches(@"tare 5.00\s+presettare 2.00\s+cleartare\s+zero 5.00", Log("tcp18001"));
+    }
+
+    [Fact]
+    public void AcsReadsAndTares()
+    {
+        var s = new ScalesACS_W_YINGZHAN();
+        s.init(Cfg("127.0.0.1:15503"));
+        Tell("tcp15503", "250");
+        Assert.Equal(250, Weights(Until(() => s.GetScaleAll(1), r => Weights(r)[2] == 250))[2]);
+        Assert.True(s.DoScalePushButtonTare(1, true));
+        Assert.Equal(0, Weights(Until(() => s.GetScaleAll(1), r => Weights(r)[2] == 0))[2]);
+        Assert.Contains("tare 250.00", Log("tcp15503"));
+    }
+
+    [Fact]
+    public void TcpUtilsSendsEachCommandsText()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 19201);
+        listener.Start();
+        try
+        {
+            var t = new TcpUtils();
+            Assert.NotNull(t.Connect());
+            using (var peer = listener.AcceptTcpClient())
+            {
+                t.DoScaleZeroCmd(2);
+                t.DoScaleTareCmd(2, 1.5f);
+                t.DoScaleClearTareCmd(2);
+                t.DoScaleTareCmd(2);
+                t.newclient.Close();
+                Assert.Equal("2|02|T|1.52|C2|P", new StreamReader(peer.GetStream()).ReadToEnd());
+            }
+        }
+        finally { listener.Stop(); }
+    }
+}
