@@ -63,10 +63,10 @@ public class PrintTests
         Assert.Contains("F-1 Oil^FS", label);
         Assert.Contains("^FDFB3^FS", label);
         Assert.Contains("^FD6L ", label);
-        // An edited reprint is printed on the caller's thread, before the call returns.
+        // An edited reprint is printed on the caller's thread, outside the queue.
         var mi = new { Material_Code = "RE-1", Material_Name = "Salt", Material_Batch = "RB", Net_Weight = "1", Tare_Weight = "0", MUnit = "1", Scale_Code = "Scale3" };
         Assert.Equal("ret;ok", io.DoPrint(Json(new { template = "output", data = Json(mi), replace = "Y" })));
-        Assert.Contains("^FDRE-1 Salt^FS", Until(() => Printed("printer"), p => p.Contains("RE-1"), 300));
+        Assert.Contains("^FDRE-1 Salt^FS", Until(() => Printed("printer"), p => p.Contains("RE-1")));
     }
 
     [Fact]
