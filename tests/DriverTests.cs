@@ -49,9 +49,9 @@ public class DriverTests
         var s = new ScalesACS_W_YINGZHAN();
         s.init(Cfg("127.0.0.1:15503"));
         Tell("tcp15503", "250");
-        Assert.Equal(250, Weights(Until(() => s.GetScaleAll(1), r => Weights(r)[2] == 250))[2]);
+        Reads(s, 250, 0, 250);
         Assert.True(s.DoScalePushButtonTare(1, true));
-        Assert.Equal(0, Weights(Until(() => s.GetScaleAll(1), r => Weights(r)[2] == 0))[2]);
+        Reads(s, 250, 250, 0);
         Assert.Contains("tare 250.00", Log("tcp15503"));
     }
 

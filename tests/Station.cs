@@ -49,8 +49,9 @@ public sealed class Station : IDisposable
     public static void Tell(string device, string line)
     {
         int from = Log(device).Length;
+        string ack = "took " + line + "\n";
         using (var w = new StreamWriter(new FileStream(Dir + "/" + device + ".in", FileMode.Open, FileAccess.Write))) w.Write(line + "\n");
-        if (!Until(() => Log(device).Substring(from), l => l.Contains("took " + line + "\n")).Contains("took " + line + "\n"))
+        if (!Until(() => Log(device).Substring(from), l => l.Contains(ack)).Contains(ack))
             throw new Exception(device + " did not take \"" + line + "\"");
     }
 
