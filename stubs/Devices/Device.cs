@@ -18,14 +18,24 @@ namespace Devices
         public double Zero;
         // Put before every report line (e.g. "B " for channel B of a multi-channel terminal).
         public string Tag = "";
+        // The load is still moving, set by "motion 1|0" on stdin; shown by the text scales whose
+        // reply has a stability field (the Modbus ones take "reg" for theirs).
+        public bool Motion;
 
         public double Gross { get { lock (Sync) return Load - Zero; } }
         public double Net { get { lock (Sync) return Load - Zero - Tare; } }
 
         public virtual void SetLoad(double load) { lock (Sync) Load = load; }
 
-        // Any other stdin line, split on blanks (e.g. "reg 11 5", "coil 18 1"); false if not understood.
-        public virtual bool Command(string[] words) { return false; }
+        // Any other stdin line, split on blanks (e.g. "reg 11 5", "coil 18 1", "motion 1"); false if
+        // not understood.
+        public virtual bool Command(string[] words)
+        {
+            if (words.Length != 2 || words[0] != "motion" || (words[1] != "0" && words[1] != "1"))
+                return false;
+            lock (Sync) Motion = words[1] == "1";
+            return true;
+        }
 
         // Answers the driver on one link (a pty end or an accepted TCP connection) until it ends.
         public abstract void Serve(Stream link);

@@ -29,15 +29,15 @@ namespace Devices
                 case "uwm": case "sbc":
                     return new Polled("\x1bP", "\x1bT", null, "\x1bZ", d => $"{(d.Tare == 0 ? 'G' : 'N')}     {Sign(d.Net)} {Fit(d.Net, 8, ' ')} {d.Unit,-3}\r\n");
                 case "khw30":
-                    return new Polled("RN", "ST", null, "SZ", d => $"ST,{Mode(d)},{Sign(d.Net)}{Fit(d.Net, 7, '0')}{d.Unit,-3}\r\n");
+                    return new Polled("RN", "ST", null, "SZ", d => $"{State(d)},{Mode(d)},{Sign(d.Net)}{Fit(d.Net, 7, '0')}{d.Unit,-3}\r\n");
                 case "tbs6cwe":
-                    return new Polled("R", "T", null, "Z", d => $"ST,{Mode(d)},{Sign(d.Net)}{Fit(d.Net, 7, '0')}{d.Unit,-2}\r\n") { EachByte = true };
+                    return new Polled("R", "T", null, "Z", d => $"{State(d)},{Mode(d)},{Sign(d.Net)}{Fit(d.Net, 7, '0')}{d.Unit,-2}\r\n") { EachByte = true };
                 case "dh224":
-                    return new Polled("P", "T", null, "Z", d => $"ST{Sign(d.Net) + Fit(d.Net, 8, ' ').Trim(),9} {d.Unit}\r\n") { EachByte = true };
+                    return new Polled("P", "T", null, "Z", d => $"{State(d)}{Sign(d.Net) + Fit(d.Net, 8, ' ').Trim(),9} {d.Unit}\r\n") { EachByte = true };
                 case "sxtc":
                     return new Polled("R", "T", null, "Z", d => $"N    {Sign(d.Net)}{Fit(d.Net, 8, ' ')} {d.Unit,-2}\r\n") { EachByte = true };
                 case "tt11b":
-                    return new Polled("READ", "TARE", "CLEAR", "ZERO", d => $"ST,{Mode(d)},{Device.Num(d.Net)}\r\n") { Preset = "TMAC", AnswerAll = true };
+                    return new Polled("READ", "TARE", "CLEAR", "ZERO", d => $"{State(d)},{Mode(d)},{Device.Num(d.Net)}\r\n") { Preset = "TMAC", AnswerAll = true };
                 case "yubo833":
                     return new Polled("R", "T", null, "Z", d => $"wn{Sign(d.Net)}{Fit(d.Net, 6, '0')}{d.Unit,-2}\n") { AnswerAll = true };
                 case "ormt":
@@ -51,6 +51,9 @@ namespace Devices
         }
 
         static string Mode(Device d) { return d.Tare == 0 ? "GS" : "NT"; }
+
+        // ST stable, US while the load moves.
+        static string State(Device d) { return d.Motion ? "US" : "ST"; }
 
         static string Sign(double v) { return v < 0 ? "-" : "+"; }
 
@@ -111,8 +114,8 @@ namespace Devices
             return string.Concat(request.Select(c => c < ' ' || c > '~' ? "<" + ((int)c).ToString("X2") + ">" : c.ToString()));
         }
 
-        // MT-SICS: SI/SIU/S weight, T tare, TA query or preset tare, TAC clear, Z zero, ZA zero
-        // query; "ES" for anything else.
+        // MT-SICS: SI/SIU/S weight ("S D" while the load moves), T tare, TA query or preset tare,
+        // TAC clear, Z zero, ZA zero query; "ES" for anything else.
         class Sics : Device
         {
             public override void Serve(Stream link)
@@ -129,7 +132,7 @@ namespace Devices
                 switch (w[0])
                 {
                     case "S": case "SI": case "SIU":
-                        return "S S " + W(Net);
+                        return (Motion ? "S D " : "S S ") + W(Net);
                     case "T":
                         TareNow();
                         return "T S " + W(Tare);
