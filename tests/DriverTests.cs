@@ -32,6 +32,11 @@ public class DriverTests
         s.init(Cfg("127.0.0.1:18001"));
         Tell("tcp18001", "5");
         Reads(s, 5, 0, 5);
+        Assert.False(s.IsScaleMotion(1));
+        Tell("tcp18001", "motion 1");
+        Until(() => s.GetScaleAll(1), r => r.Split(';')[4] == "0");
+        Assert.True(s.IsScaleMotion(1));
+        Tell("tcp18001", "motion 0");
         Assert.True(s.DoScalePushButtonTare(1, true));
         Reads(s, 5, 5, 0);
         s.DoScaleKeyboardTare(1, "2", true);
@@ -50,6 +55,8 @@ public class DriverTests
         s.init(Cfg("127.0.0.1:15503"));
         Tell("tcp15503", "250");
         Reads(s, 250, 0, 250);
+        // The balance sends no stability flag, so its readings count as steady.
+        Assert.False(s.IsScaleMotion(1));
         Assert.True(s.DoScalePushButtonTare(1, true));
         Reads(s, 250, 250, 0);
         Assert.Contains("tare 250.00", Log("tcp15503"));

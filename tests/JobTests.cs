@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
+using IOServers;
 using IxteTix;
 using Newtonsoft.Json;
 using Xunit;
@@ -42,6 +43,27 @@ public class JobTests
             string gross = Until(() => All(No(scale))[2], g => Math.Abs(Num(g) - load) < 0.001);
             Assert.Equal(load, Num(gross), 3);
         }
+    }
+
+    // A scale is in motion only while its stand-in's load moves, as the stable field of "all"
+    // shows; the ones whose reply has no stability field read steady.
+    [Theory]
+    [InlineData("sics", true)] [InlineData("sics_ohaus", true)] [InlineData("range7000", true)]
+    [InlineData("jk09s", true)] [InlineData("khw30", true)] [InlineData("dh224", true)]
+    [InlineData("tbs6cwe", true)] [InlineData("ohausrange", false)] [InlineData("nv622", false)]
+    [InlineData("uwm", false)] [InlineData("sxtc", false)] [InlineData("tt11b", false)]
+    public void MotionIsReportedOnlyWhileTheLoadMoves(string scale, bool shown)
+    {
+        // Each scale of config.xml has its own <scales>, so its id is its terminal's group.
+        ScalesInf s = IOServer.Instance._terminals[No(scale) - 1];
+        Until(() => All(No(scale))[6], f => f == "1");
+        Assert.False(s.IsScaleMotion(1));
+        if (!shown)
+            return;
+        Tell(scale, "motion 1");
+        Assert.Equal("0", Until(() => All(No(scale))[6], f => f == "0"));
+        Assert.True(s.IsScaleMotion(1));
+        Tell(scale, "motion 0");
     }
 
     [Fact]

@@ -162,12 +162,12 @@ namespace IOServers.Scaletools
         }
 
         /// <summary>
-        /// Returns true when the stability flag is 1, meaning the reading is steady.
+        /// Returns true unless the stability flag is 1, meaning the reading is steady.
         /// </summary>
         public bool IsScaleMotion(int scalno)
         {
             this.ss_client.ACS_W_YINGZHAN_GetWeight(ref this.BalanceInfo);
-            return this.BalanceInfo.b_static == 1;
+            return this.BalanceInfo.b_static != 1;
         }
 
         public bool IsScaleNetMode(int scalno)

@@ -104,8 +104,8 @@ namespace IOServers.Scaletools
         {
             
             ss_client.SICS_GetWeight(ref BalanceInfo);
-            // The value is true when the polled b_static equals 1.
-            return BalanceInfo.b_static == 1;
+            // The value is true unless the polled b_static equals 1, the stable flag.
+            return BalanceInfo.b_static != 1;
         }
 
         public bool IsScaleNetMode(int scalno)

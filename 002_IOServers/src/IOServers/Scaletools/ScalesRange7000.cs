@@ -114,7 +114,7 @@ namespace IOServers.Scaletools
         public bool IsScaleMotion(int scalno)
         {
             ss_client.R7000_GetWeight(ref BalanceInfo);
-            return BalanceInfo.b_static == 1;
+            return BalanceInfo.b_static != 1;
         }
 
         public bool IsScaleNetMode(int scalno)

@@ -149,8 +149,8 @@ namespace IOServers.Scaletools
         public bool IsScaleMotion(int scalno)
         {
             ss_client.SICS_GetWeight(ref BalanceInfo);
-            // Returns true when b_static is 1, the same flag GetScaleAll writes as "1".
-            return BalanceInfo.b_static ==1?true:false;
+            // Returns true unless b_static is 1, the stable flag GetScaleAll writes as "1".
+            return BalanceInfo.b_static !=1?true:false;
         }
 
         public bool IsScaleNetMode(int scalno)

@@ -122,12 +122,12 @@ namespace IOServers.Scaletools
         }
 
         /// <summary>
-        /// True means the balance reports a stable reading.
+        /// True means the balance reports no stable reading.
         /// </summary>
         public bool IsScaleMotion(int scalno)
         {
             ss_client.SICS_GetWeight(ref BalanceInfo);
-            return BalanceInfo.b_static == 1;
+            return BalanceInfo.b_static != 1;
         }
 
         public bool IsScaleNetMode(int scalno)

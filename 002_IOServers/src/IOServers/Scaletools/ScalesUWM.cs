@@ -113,7 +113,7 @@ namespace IOServers.Scaletools
         {
             
             ss_client.UWM_GetWeight(ref BalanceInfo);
-            return BalanceInfo.b_static == 1;
+            return BalanceInfo.b_static != 1;
         }
 
         public bool IsScaleNetMode(int scalno)

@@ -220,7 +220,7 @@ namespace IxteTix.Scaletools
         public bool IsScaleMotion(int scalno)
         {
             ss_client.SXTC_GetWeight(ref BalanceInfo);
-            return BalanceInfo.b_static == 1;
+            return BalanceInfo.b_static != 1;
         }
         /// <summary>
         /// 获取天平是否是净重模式，此函数配合GetScaleDisplayGNTUTSinfo使用

@@ -129,7 +129,7 @@ namespace IxteTix.Scaletools
         public bool IsScaleMotion(int scalno)
         {
             int res = ss_client.TBS6CWE_GetWeight(ref BalanceInfo);
-            return BalanceInfo.b_static == 1;
+            return BalanceInfo.b_static != 1;
         }
 
         public bool IsScaleNetMode(int scalno)

@@ -306,7 +306,7 @@ namespace WelveTo.Scaletools
 
         public bool IsScaleMotion(int scalno)
         {
-            return true;
+            return false;
         }
 
         public bool IsScaleNetMode(int scalno)
