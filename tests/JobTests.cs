@@ -145,6 +145,10 @@ public class JobTests
         string[] r = Msg("SCALE;" + No("ind320l") + ";increment;").Split(';');
         Assert.Equal("ok", r[1]);
         Assert.Equal(0.01, Num(r[2].Split('|')[0]), 6);
+        // ykxq's device reports none: its increment and digits are the configured ones.
+        r = Msg("SCALE;" + No("ykxq") + ";increment;").Split(';');
+        Assert.Equal(0.01, Num(r[2].Split('|')[0]), 6);
+        Assert.Equal(new[] { "0.01", "2" }, All(No("ykxq")).Skip(9).Take(2));
     }
 
     [Fact]

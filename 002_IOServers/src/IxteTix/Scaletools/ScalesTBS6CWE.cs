@@ -288,7 +288,8 @@ namespace IxteTix.Scaletools
         /// <summary>
         /// This reads registers 0 to 29 in one function-3 request. Net is the float in registers 25
         /// and 26, tare the float in 22 and 23, and the scale counts as stable when register 13 is
-        /// nonzero. The unit comes from _cfg.lists[scale], so scale must be a valid index there.
+        /// nonzero. The unit, increment and digits come from _cfg.lists[scale], so scale must be a
+        /// valid index there.
         /// </summary>
         public void GetScaleWeight(scaleData sd, int scale)
         {
@@ -302,6 +303,8 @@ namespace IxteTix.Scaletools
             sd.net = convertFloat(values,25);
             sd.tare = convertFloat(values, 22);
             sd.unit = _cfg.lists[scale].unit;
+            sd.Increment = float.Parse(_cfg.lists[scale].increament);
+            sd.Digitals = float.Parse(_cfg.lists[scale].digital);
             sd.isStable = (values[13]==0?0:1)==1;
            
         }
