@@ -303,7 +303,12 @@ namespace IxteTix.Scaletools
                     catch
                     { }
                 }
-                getweight();
+                try
+                {
+                    getweight();
+                }
+                catch
+                { }
 
                 if (b_cmd_zero)
                 {

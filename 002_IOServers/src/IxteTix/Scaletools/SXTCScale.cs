@@ -320,7 +320,12 @@ namespace IxteTix.Scaletools
                     catch
                     { }
                 }
-                getweight();
+                try
+                {
+                    getweight();
+                }
+                catch
+                { }
                 if (b_cmd_zero)
                 {
                     // Because || short-circuits, CmdCount grows only on failure. The count is

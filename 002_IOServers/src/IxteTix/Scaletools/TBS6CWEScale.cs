@@ -317,7 +317,12 @@ namespace IxteTix.Scaletools
                     catch
                     { }
                 }
-                getweight();
+                try
+                {
+                    getweight();
+                }
+                catch
+                { }
                 if (b_cmd_zero)
                 {
                     if (func_zero() || ++CmdCount >= 3)
