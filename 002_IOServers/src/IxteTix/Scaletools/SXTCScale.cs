@@ -135,7 +135,7 @@ namespace IxteTix.Scaletools
                 if (flag == 1)
                 {
                     SXTC_res[pos++] = achar;
-                    if (achar == LF)
+                    if (achar == LF || pos >= BUFFER_SIZE)
                     {
                         break;
                     }

@@ -130,7 +130,7 @@ namespace IxteTix.Scaletools
                 if (flag == 1)
                 {
                     TBS6CWE_res[pos++] = achar;
-                    if (achar == LF)
+                    if (achar == LF || pos >= BUFFER_SIZE)
                     {
                         break;
                     }
