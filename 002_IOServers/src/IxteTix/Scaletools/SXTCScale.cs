@@ -174,14 +174,15 @@ namespace IxteTix.Scaletools
                 comm.DiscardInBuffer();
                 comm.Write("R");
             }
-            if (WaitCmdResponse(20) == 0)
+            int nLen = WaitCmdResponse(20);
+            if (nLen == 0)
             {
                 SXTC_Timeout();
                 return false;
             }
             if (SXTC_res[0] != 'G' && SXTC_res[0] != 'T' && SXTC_res[0] != 'N')
                 return false;
-            if (SXTC_res.Length < 19) return false;
+            if (nLen < 19) return false;
 
             format_balance();
             return true;

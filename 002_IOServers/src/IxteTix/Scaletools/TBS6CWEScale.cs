@@ -168,14 +168,15 @@ namespace IxteTix.Scaletools
                 comm.DiscardInBuffer();
                 comm.Write("R");
             }
-            if (WaitCmdResponse(20) == 0)
+            int nLen = WaitCmdResponse(20);
+            if (nLen == 0)
             {
                 TBS6CWE_Timeout();
                 return false;
             }
             if (TBS6CWE_res[0] != 'S' && TBS6CWE_res[0] != 'U')
                 return false;
-            if (TBS6CWE_res.Length < 16) return false;
+            if (nLen < 16) return false;
 
             format_balance();
             return true;
