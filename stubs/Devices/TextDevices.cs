@@ -35,7 +35,7 @@ namespace Devices
                 case "dh224":
                     return new Polled("P", "T", null, "Z", d => $"ST{Sign(d.Net) + Fit(d.Net, 8, ' ').Trim(),9} {d.Unit}\r\n") { EachByte = true };
                 case "sxtc":
-                    return new Polled("R", "T", null, "Z", d => $"N    {Sign(d.Net)}{Fit(d.Net, 8, ' ')} {d.Unit,-2}\r\n") { EachByte = true };
+                    return new Polled("R", "T", null, "Z", d => $"{(d.Tare == 0 ? 'G' : 'N')}    {Sign(d.Net)}{Fit(d.Net, 8, ' ')} {d.Unit,-2}\r\n") { EachByte = true };
                 case "tt11b":
                     return new Polled("READ", "TARE", "CLEAR", "ZERO", d => $"ST,{Mode(d)},{Device.Num(d.Net)}\r\n") { Preset = "TMAC", AnswerAll = true };
                 case "yubo833":

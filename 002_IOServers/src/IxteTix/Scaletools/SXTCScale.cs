@@ -201,7 +201,7 @@ namespace IxteTix.Scaletools
             {
                 Balance_Info.s_tare = strSign + strWeight;
             }
-            else if (strCmd == "N")
+            else if (strCmd == "N" || strCmd == "G")
             {
                 Balance_Info.s_gross_net = strSign + strWeight;
             }
