@@ -79,6 +79,26 @@ public class JobTests
         var f = Until(() => Msg("SCALE;" + No("sics") + ";all;"), r => Num(r.Split(';')[3]) == 12.5).Split(';');
         Assert.Equal(new[] { 12.5, 12.5, 0 }, new[] { Num(f[2]), Num(f[3]), Num(f[4]) });
         Msg("SCALE;" + No("sics") + ";cleartare;");
+        // A second tare, after more load, keeps the first: the whole load is then tare.
+        foreach (string s in new[] { "hzyb620rtu", "sxtc", "tbs6cwe", "nv622" })
+        {
+            int no = No(s);
+            foreach (string load in new[] { "5", "8" })
+            {
+                Tell(s, load);
+                Until(() => All(no)[2], g => Num(g) == Num(load));
+                int from = Log(s).Length; // the stand-in reports the tare (zero on hzyb620rtu) it took
+                Msg("SCALE;" + no + ";tare;");
+                Until(() => Log(s).Substring(from), l => l.Contains(" " + load + ".00"));
+            }
+            f = Until(() => Msg("SCALE;" + no + ";all;"), r => Num(r.Split(';')[3]) == 8).Split(';');
+            Assert.Equal(new[] { s, "8", "8", "0" }, new[] { s, Num(f[2]).ToString(), Num(f[3]).ToString(), Num(f[4]).ToString() });
+            Tell(s, "0");
+            int at = Log(s).Length;
+            Msg("SCALE;" + no + ";zero;");
+            Until(() => Log(s).Substring(at), l => l.Contains("zero 0.00"));
+            Msg("SCALE;" + no + ";cleartare;");
+        }
     }
 
     [Fact]

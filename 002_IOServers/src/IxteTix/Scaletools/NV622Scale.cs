@@ -193,16 +193,17 @@ namespace IxteTix.Scaletools
         }
 
         /// <summary>
-        /// Sends "T" and stores the last polled reading as tare, then sets net to "0". No reply
-        /// from the scale is awaited. Returns false if the port is closed or the write throws.
-        /// Failures are logged only when the tare_log setting is "Y".
+        /// Sends "T" and stores the last polled reading, plus any tare already held, as tare, then
+        /// sets net to "0". No reply from the scale is awaited. Returns false if the port is
+        /// closed, or the sum or the write throws. Failures are logged only when the tare_log
+        /// setting is "Y".
         /// </summary>
         bool func_tare()
         {
             string tare_log = ConfigurationManager.AppSettings["tare_log"] == null ? "" : ConfigurationManager.AppSettings["tare_log"].ToString();
             try
             {
-                string OldGrossNet = Balance_Info.s_gross_net;
+                string OldGrossNet = Balance_Info.s_tare == "0" ? Balance_Info.s_gross_net : (double.Parse(Balance_Info.s_tare) + double.Parse(Balance_Info.s_gross_net)).ToString();
                 if (comm.IsOpen) comm.Write("T\r\n"); else return false;
 
                 NV622_MUTEX_Lock();

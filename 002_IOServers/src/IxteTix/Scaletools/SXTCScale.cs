@@ -227,7 +227,8 @@ namespace IxteTix.Scaletools
             try
             {
 
-                string net = Balance_Info.s_gross_net;
+                // A tare already held stays in it: the balance tares its whole load.
+                string net = Balance_Info.s_tare == "0" ? Balance_Info.s_gross_net : (double.Parse(Balance_Info.s_tare) + double.Parse(Balance_Info.s_gross_net)).ToString();
                 if (comm.IsOpen)
                     comm.Write("T");
                 else

@@ -73,10 +73,10 @@ namespace IxteTix.Scaletools
         /// <returns></returns>
         public bool DoScalePushButtonTare(int scalno, bool errorPromptFlag)
         {
-            // The last net read becomes the tare, then the device is zeroed. Example: net 1.25000
-            // becomes tare 1.25, net reads about 0, and gross stays 1.25. curNet is only as recent
-            // as the last GetScaleWeight call.
-            curTare = curNet;
+            // The last net read is added to the tare, then the device is zeroed. Example: net
+            // 1.25000 becomes tare 1.25, net reads about 0, and gross stays 1.25. curNet is only as
+            // recent as the last GetScaleWeight call.
+            curTare += curNet;
             mb.DoZero(slaveAddress);
             return true;
         }
