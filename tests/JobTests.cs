@@ -44,6 +44,18 @@ public class JobTests
         }
     }
 
+    // A load below zero reads negative, with the under-zero flag set.
+    [Fact]
+    public void ReadShowsALoadBelowZeroAsNegative()
+    {
+        foreach (string s in new[] { "tbs6cwe", "sxtc" })
+        {
+            Tell(s, "-3");
+            var f = Until(() => Msg("SCALE;" + No(s) + ";all;"), r => Num(r.Split(';')[2]) == -3).Split(';');
+            Assert.Equal(new[] { s, "-3", "-3", "1" }, new[] { s, Num(f[2]).ToString(), Num(f[4]).ToString(), f[8] });
+        }
+    }
+
     [Fact]
     public void SelectedScaleIsTheOneGetDatasReads()
     {

@@ -207,7 +207,7 @@ namespace IxteTix.Scaletools
             }
             Balance_Info.b_connect = 1;
             Balance_Info.b_static = 1;
-            Balance_Info.b_Nweight = 0;
+            Balance_Info.b_Nweight = Balance_Info.s_gross_net.StartsWith("-") ? (byte)1 : (byte)0;
             Balance_Info.b_overcap = 0;
             Balance_Info.b_coz = 0;
             Balance_Info.s_unit = strUnit;

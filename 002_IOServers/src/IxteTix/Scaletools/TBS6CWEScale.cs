@@ -197,11 +197,11 @@ namespace IxteTix.Scaletools
 
             TBS6CWE_MUTEX_Lock();
             Balance_Info.b_connect = 1;
-            // Each reply overwrites the net with the untrimmed seven characters. double.Parse
-            // accepts the surrounding spaces by default.
-            Balance_Info.s_gross_net = strWeight;
+            // Each reply overwrites the net with the untrimmed seven characters, or with '-' and
+            // the trimmed ones when negative. double.Parse accepts the surrounding spaces by default.
+            Balance_Info.s_gross_net = strSign == "-" ? strSign + strWeight.Trim() : strWeight;
             Balance_Info.b_static = val;
-            Balance_Info.b_Nweight = 0;
+            Balance_Info.b_Nweight = strSign == "-" ? (byte)1 : (byte)0;
             Balance_Info.b_overcap = 0;
             Balance_Info.b_coz = 0;
             Balance_Info.s_unit = strUnit.Trim();
