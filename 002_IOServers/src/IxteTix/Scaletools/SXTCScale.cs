@@ -135,7 +135,7 @@ namespace IxteTix.Scaletools
                 if (flag == 1)
                 {
                     SXTC_res[pos++] = achar;
-                    if (achar == LF)
+                    if (achar == LF || pos >= BUFFER_SIZE)
                     {
                         break;
                     }
@@ -174,14 +174,15 @@ namespace IxteTix.Scaletools
                 comm.DiscardInBuffer();
                 comm.Write("R");
             }
-            if (WaitCmdResponse(20) == 0)
+            int nLen = WaitCmdResponse(20);
+            if (nLen == 0)
             {
                 SXTC_Timeout();
                 return false;
             }
             if (SXTC_res[0] != 'G' && SXTC_res[0] != 'T' && SXTC_res[0] != 'N')
                 return false;
-            if (SXTC_res.Length < 19) return false;
+            if (nLen < 19) return false;
 
             format_balance();
             return true;
@@ -200,13 +201,13 @@ namespace IxteTix.Scaletools
             {
                 Balance_Info.s_tare = strSign + strWeight;
             }
-            else if (strCmd == "N")
+            else if (strCmd == "N" || strCmd == "G")
             {
                 Balance_Info.s_gross_net = strSign + strWeight;
             }
             Balance_Info.b_connect = 1;
             Balance_Info.b_static = 1;
-            Balance_Info.b_Nweight = 0;
+            Balance_Info.b_Nweight = Balance_Info.s_gross_net.StartsWith("-") ? (byte)1 : (byte)0;
             Balance_Info.b_overcap = 0;
             Balance_Info.b_coz = 0;
             Balance_Info.s_unit = strUnit;
@@ -226,7 +227,8 @@ namespace IxteTix.Scaletools
             try
             {
 
-                string net = Balance_Info.s_gross_net;
+                // A tare already held stays in it: the balance tares its whole load.
+                string net = Balance_Info.s_tare == "0" ? Balance_Info.s_gross_net : (double.Parse(Balance_Info.s_tare) + double.Parse(Balance_Info.s_gross_net)).ToString();
                 if (comm.IsOpen)
                     comm.Write("T");
                 else
@@ -320,7 +322,12 @@ namespace IxteTix.Scaletools
                     catch
                     { }
                 }
-                getweight();
+                try
+                {
+                    getweight();
+                }
+                catch
+                { }
                 if (b_cmd_zero)
                 {
                     // Because || short-circuits, CmdCount grows only on failure. The count is

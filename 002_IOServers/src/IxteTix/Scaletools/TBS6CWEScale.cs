@@ -130,7 +130,7 @@ namespace IxteTix.Scaletools
                 if (flag == 1)
                 {
                     TBS6CWE_res[pos++] = achar;
-                    if (achar == LF)
+                    if (achar == LF || pos >= BUFFER_SIZE)
                     {
                         break;
                     }
@@ -168,14 +168,15 @@ namespace IxteTix.Scaletools
                 comm.DiscardInBuffer();
                 comm.Write("R");
             }
-            if (WaitCmdResponse(20) == 0)
+            int nLen = WaitCmdResponse(20);
+            if (nLen == 0)
             {
                 TBS6CWE_Timeout();
                 return false;
             }
             if (TBS6CWE_res[0] != 'S' && TBS6CWE_res[0] != 'U')
                 return false;
-            if (TBS6CWE_res.Length < 16) return false;
+            if (nLen < 16) return false;
 
             format_balance();
             return true;
@@ -196,11 +197,11 @@ namespace IxteTix.Scaletools
 
             TBS6CWE_MUTEX_Lock();
             Balance_Info.b_connect = 1;
-            // Each reply overwrites the net with the untrimmed seven characters. double.Parse
-            // accepts the surrounding spaces by default.
-            Balance_Info.s_gross_net = strWeight;
+            // Each reply overwrites the net with the untrimmed seven characters, or with '-' and
+            // the trimmed ones when negative. double.Parse accepts the surrounding spaces by default.
+            Balance_Info.s_gross_net = strSign == "-" ? strSign + strWeight.Trim() : strWeight;
             Balance_Info.b_static = val;
-            Balance_Info.b_Nweight = 0;
+            Balance_Info.b_Nweight = strSign == "-" ? (byte)1 : (byte)0;
             Balance_Info.b_overcap = 0;
             Balance_Info.b_coz = 0;
             Balance_Info.s_unit = strUnit.Trim();
@@ -220,7 +221,8 @@ namespace IxteTix.Scaletools
             try
             {
 
-                string net = Balance_Info.s_gross_net;
+                // A tare already held stays in it: the balance tares its whole load.
+                string net = Balance_Info.s_tare == "0" ? Balance_Info.s_gross_net : (double.Parse(Balance_Info.s_tare) + double.Parse(Balance_Info.s_gross_net)).ToString();
                 if (comm.IsOpen)
                     comm.Write("T");
                 else
@@ -317,7 +319,12 @@ namespace IxteTix.Scaletools
                     catch
                     { }
                 }
-                getweight();
+                try
+                {
+                    getweight();
+                }
+                catch
+                { }
                 if (b_cmd_zero)
                 {
                     if (func_zero() || ++CmdCount >= 3)
