@@ -1,11 +1,12 @@
 using System.Linq;
 using System.Text.RegularExpressions;
+using IxteTix;
 using Newtonsoft.Json;
 using Xunit;
 using static Station;
 
 // The rules the jobs rest on: framing and CRC, the PLC handshake and slots, the reply format,
-// the label placeholders and part 1's serial ranges.
+// the label placeholders and part 1's serial ranges, the client's busy flag.
 [Collection("station")]
 public class RuleTests
 {
@@ -68,6 +69,32 @@ public class RuleTests
         // A command the driver refuses, or one missing its argument, answers the error result.
         Assert.Equal("ret;error|SCALE;" + No("xbpi") + ";zero;;", Msg("SCALE;" + No("xbpi") + ";zero;"));
         Assert.Equal("ret;error|SCALE;2;taredigital;", Msg("SCALE;2;taredigital"));
+    }
+
+    [Fact]
+    public void ClientCallsLeaveTheBusyFlagToTheRequestHoldingIt()
+    {
+        var io = new UBIOClient("", 0);
+        io.GetScaleCount();
+        Tell("plc", "reg 1 0");
+        Tell("plc", "reg 0 1"); // the PLC is busy, so the task holds the flag until it is free
+        var task = new System.Threading.Thread(() => io.sendPlcData(new PlcDatas { flag_type = "1", location = "3", next_location = "4" }));
+        task.Start();
+        try
+        {
+            Until(() => io.DoScaleSelectNextCmd().ToString(), r => r == "-1");
+            io.DoScaleSelectCmd(1); // waits its 2 s, then selects without the flag
+            Assert.Equal(-1, io.DoScaleSelectNextCmd());
+            Assert.Equal(-1, io.getCounts(1));
+            Assert.Equal(-1, io.DoScaleSelectNextCmd());
+            io.getBattery();
+            Assert.Equal(-1, io.DoScaleSelectNextCmd());
+        }
+        finally
+        {
+            Tell("plc", "reg 0 0");
+            task.Join();
+        }
     }
 
     [Fact]

@@ -54,7 +54,7 @@ namespace IxteTix
             int cnt = 0;
            
             // Waits up to about 40 × 50 ms = 2 s, then falls through and sets the scale
-            // regardless.
+            // regardless, leaving the flag to the request that holds it.
             while (Interlocked.Exchange(ref enter_timer_flag_io, 1) != 0)
             {
                 Thread.Sleep(50);
@@ -67,7 +67,7 @@ namespace IxteTix
 
             _currentscale = scale;
            
-			Interlocked.Exchange(ref enter_timer_flag_io, 0);
+			if (cnt <= 40) Interlocked.Exchange(ref enter_timer_flag_io, 0);
 			
             return true;
         }
@@ -293,6 +293,15 @@ namespace IxteTix
         {
             string result = "0";
             string resp = "";
+            int cnt = 0;
+
+            while (Interlocked.Exchange(ref enter_timer_flag_io, 1) != 0)
+            {
+                Thread.Sleep(50);
+                cnt++;
+                if (cnt > 40) return result; //2s?
+            }
+
             try
             {
                 String req = "Battery;";
@@ -338,7 +347,6 @@ namespace IxteTix
                 cnt++;
                 if (cnt > 40)
                 {
-                    Interlocked.Exchange(ref enter_timer_flag_io, 0);
                     return -1;
                 }
             }
