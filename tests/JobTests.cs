@@ -79,6 +79,12 @@ public class JobTests
         var f = Until(() => Msg("SCALE;" + No("sics") + ";all;"), r => Num(r.Split(';')[3]) == 12.5).Split(';');
         Assert.Equal(new[] { 12.5, 12.5, 0 }, new[] { Num(f[2]), Num(f[3]), Num(f[4]) });
         Msg("SCALE;" + No("sics") + ";cleartare;");
+        // -1 tares the selected scale, also before the client has asked for the scale count.
+        var io = new UBIOClient("", 0);
+        io.DoScaleSelectCmd(No("sics"));
+        Assert.True(io.DoTare(-1));
+        Assert.Equal(12.5, Num(Until(() => All(No("sics"))[3], t => Num(t) == 12.5)));
+        Msg("SCALE;" + No("sics") + ";cleartare;");
     }
 
     [Fact]
@@ -136,7 +142,13 @@ public class JobTests
         Assert.Equal("g", std.unit);
         Assert.True(io.scaleWeightStd(no, 10f));
         Assert.Contains("write 26 = ", Log("st550"));
-        io.setScaleStd(no, "{\"max\":60,\"unit\":\"kg\",\"digital\":2}");
+        // -1 is the selected scale.
+        io.DoScaleSelectCmd(No("st550"));
+        int from = Log("st550").Length;
+        Assert.True(io.scaleWeightStd(-1, 10f));
+        Assert.Contains("write 26 = ", Log("st550").Substring(from));
+        Assert.True(io.setScaleStd(-1, "{\"max\":60,\"unit\":\"kg\",\"digital\":2}"));
+        Assert.Equal("kg", JsonConvert.DeserializeObject<IOServers.Scaletools.stdData>(io.getScaleStd(no)).unit);
     }
 
     [Fact]

@@ -100,30 +100,30 @@ namespace IxteTix
         public bool DoClearTare(int scaleno)
         {
             if(scaleno==-1)
-                scaleno = _currentscale > scaleNames.Count() ? 1 : _currentscale;
+                scaleno = _currentscale > scaleNames?.Count() ? 1 : _currentscale;
             return sendRequest("SCALE;" + scaleno.ToString() + ";cleartare;");
         }
 
         public bool DoScaleZero(int scaleno)
         {
             if (scaleno == -1)
-                scaleno = _currentscale > scaleNames.Count() ? 1 : _currentscale;
+                scaleno = _currentscale > scaleNames?.Count() ? 1 : _currentscale;
             return sendRequest("SCALE;" + scaleno.ToString() + ";zero;");
         }
 
         public bool scaleWeightStd(int scaleno, float weight)
         {
             if (scaleno == -1)
-                scaleno = _currentscale;
+                scaleno = _currentscale - 1;
             // The scale number is sent as scaleno + 1, while DoTare, DoScaleZero and the others
-            // send it unchanged.
+            // send it unchanged; so -1, the current scale, becomes its number less 1.
             return sendRequest("SCALE;" + (scaleno + 1).ToString() + ";setweistd;" + weight.ToString());
         }
 
         public bool setScaleStd(int scaleno, string std)
         {
             if (scaleno == -1)
-                scaleno = _currentscale > scaleNames.Count() ? 1 : _currentscale;
+                scaleno = (_currentscale > scaleNames?.Count() ? 1 : _currentscale) - 1;
 
             return sendRequest("SCALE;" + (scaleno + 1).ToString() + ";setstd;" + std);
         }
@@ -131,14 +131,14 @@ namespace IxteTix
         public bool DoTareDigital(int scaleno, string tare)
         {
             if (scaleno == -1)
-                scaleno = _currentscale > scaleNames.Count() ? 1 : _currentscale;
+                scaleno = _currentscale > scaleNames?.Count() ? 1 : _currentscale;
             return sendRequest("SCALE;" + scaleno.ToString() + ";taredigital;" + tare + ";");
         }
 
         public bool DoTare(int scaleno)
         {
             if (scaleno == -1)
-                scaleno = _currentscale > scaleNames.Count() ? 1 : _currentscale;
+                scaleno = _currentscale > scaleNames?.Count() ? 1 : _currentscale;
 
             Logs.WriteLog("去皮IO:", DateTime.Now.ToString());
             return sendRequest("SCALE;" + scaleno.ToString() + ";tare;");
@@ -193,10 +193,9 @@ namespace IxteTix
         public scaleDatas getDatas(int? scaleno)
         {
             // Null or -1 selects the current scale, falling back to 1 when it exceeds the known
-            // count. scaleNames must already be filled by getScaleCount, because Count() throws on
-            // null.
+            // count. Before getScaleCount has filled scaleNames the current scale is used as it is.
             if (scaleno == null || scaleno == -1)//当前
-                scaleno = _currentscale > scaleNames.Count() ? 1 : _currentscale;
+                scaleno = _currentscale > scaleNames?.Count() ? 1 : _currentscale;
             
 
             string resp = "";
@@ -335,7 +334,7 @@ namespace IxteTix
         public int getCounts(int? scaleno)
         {
             if (scaleno == null || scaleno == -1)//当前
-                scaleno = _currentscale > scaleNames.Count() ? 1 : _currentscale;
+                scaleno = _currentscale > scaleNames?.Count() ? 1 : _currentscale;
 
 
             string resp = "";
