@@ -438,9 +438,9 @@ namespace IxteTix
                 var datas = resp.Split('|');
                 var vals = datas[0].Split(';');
                 
-                // Success means "ok" appears anywhere in the raw response, not only in the status
-                // field.
-                if (resp.Contains("ok"))
+                // Success means the status field is "ok"; an error reply may still hold "ok" in
+                // the echoed request, as "ret;error|Lamp;locker;;" does.
+                if (vals.Length > 1 && vals[1] == "ok")
                 {
 					return true;
                 }
