@@ -207,6 +207,10 @@ public class JobTests
     {
         Assert.Equal("ret;ok|Line;7;", Msg("Line;7"));
         Assert.EndsWith("write 10 = 7\n", Log("tcp15520"));
+        // A position that is no number fails alone; the next one is still written.
+        Assert.Throws<FormatException>(() => Msg("Line;x"));
+        Msg("Line;8");
+        Assert.EndsWith("write 10 = 8\n", Log("tcp15520"));
     }
 
     [Fact]

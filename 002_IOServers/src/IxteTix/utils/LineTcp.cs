@@ -53,8 +53,15 @@ namespace IxteTix.utils
             {
                 return "";
             }
-            int sstate = mt1.Modbus_Write_Single_Holding_Register(1, 10, Int32.Parse(pos));
-            System.Threading.Interlocked.Exchange(ref _lock, 0);
+            int sstate;
+            try
+            {
+                sstate = mt1.Modbus_Write_Single_Holding_Register(1, 10, Int32.Parse(pos));
+            }
+            finally
+            {
+                System.Threading.Interlocked.Exchange(ref _lock, 0);
+            }
             return sstate.ToString();
         }
     }
