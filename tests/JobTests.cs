@@ -193,6 +193,9 @@ public class JobTests
         Assert.True(new UBIOClient("", 0).sendPlcData(new PlcDatas { flag_type = "1", location = "3", next_location = "4" }));
         string log = Log("plc");
         Assert.Matches(@"write 0 = 2\s+write 1 = 3\s+write 30 = 1\s+write 0 = 0\s*$", log);
+        // A task that fails after the handshake is claimed releases it and answers false.
+        Assert.False(new IOServers.PlcUtils().sendMsg(new IOServers.PlcData { flag_type = "1", location = "x", next_location = "4" }));
+        Assert.Matches(@"write 0 = 2\s+write 0 = 0\s*$", Log("plc"));
     }
 
     [Fact]

@@ -283,6 +283,7 @@ namespace IOServers
                 string str = JsonConvert.SerializeObject(p);
                 Log.WriteLog("sendMsg", exception.Message + "||" + str);
                 flag2 = false;
+                return flag2;
             }
             finally
             {
@@ -292,8 +293,8 @@ namespace IOServers
                     // claimed it.
                     this._mb.SendFc16(1, 0, 1, new short[1]);
                 }
-                // flag2 is set here after any catch. So apart from the timeout above, sendMsg
-                // returns true, including after an exception or when all eight slots are full.
+                // The catch has already returned false, so apart from the timeout above, sendMsg
+                // returns true here, also when all eight slots are full.
                 flag2 = true;
             }
             return flag2;
