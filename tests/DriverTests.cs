@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using IOServers;
 using IOServers.Scaletools;
 using Xunit;
@@ -73,6 +74,20 @@ public class DriverTests
                 t.newclient.Close();
                 Assert.Equal("2|02|T|1.52|C2|P", new StreamReader(peer.GetStream()).ReadToEnd());
             }
+            // The receive loop ends when the server closes the connection, or is not there.
+            var closed = new TcpUtils();
+            closed.Connect();
+            listener.AcceptTcpClient().Close();
+            listener.Stop();
+            var down = new TcpUtils();
+            Assert.Null(down.Connect());
+            foreach (var u in new[] { closed, down })
+            {
+                var receiver = new Thread(u.msg) { IsBackground = true };
+                receiver.Start();
+                Assert.True(receiver.Join(5000));
+            }
+            closed.newclient.Close();
         }
         finally { listener.Stop(); }
     }

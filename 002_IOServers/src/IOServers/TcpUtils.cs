@@ -43,8 +43,8 @@ namespace IOServers
         public void msg()
         {
             string str = "";
-            // Never returns, so it needs its own thread. Every receive error, including the 3 s
-            // timeout, is swallowed and the loop goes on.
+            // Runs until the connection is closed or lost, so it needs its own thread. The 3 s
+            // receive timeout is swallowed and the loop goes on.
             while (true)
             {
                 try
@@ -52,10 +52,12 @@ namespace IOServers
                     byte[] sendbytes = new byte[4096];
                     this.newclient.Blocking = true;
                     int rs = this.newclient.Receive(sendbytes);
+                    if (rs == 0) break;
                     str = Encoding.UTF8.GetString(sendbytes, 0, rs);
                 }
                 catch
                 {
+                    if (!this.newclient.Connected) break;
                 }
             }
         }
