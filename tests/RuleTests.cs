@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 using IxteTix;
 using Newtonsoft.Json;
@@ -6,7 +7,8 @@ using Xunit;
 using static Station;
 
 // The rules the jobs rest on: framing and CRC, the PLC handshake and slots, the reply format,
-// the label placeholders and part 1's serial ranges, the client's busy flag.
+// the label placeholders and part 1's serial ranges, the client's busy flag, register text and
+// unit factors.
 [Collection("station")]
 public class RuleTests
 {
@@ -95,6 +97,21 @@ public class RuleTests
             Tell("plc", "reg 0 0");
             task.Join();
         }
+    }
+
+    [Fact]
+    public void RegisterTextKeepsEveryByteAndDropsThePadding()
+    {
+        // An odd byte count (in GB2312 as in UTF-8) is padded with a space.
+        short[] words = IOServers.utils.convert.stringToShort("称重A", out _);
+        Assert.Equal(Encoding.Default.GetBytes("称重A "), words.SelectMany(w => System.BitConverter.GetBytes(w)).ToArray());
+        Assert.Equal("ABC", IOServers.utils.convert.ushort2string(new[] { 0x4142, 0x4300 }));
+    }
+
+    [Fact]
+    public void UnitFactorsBetweenAttachAndWeighUnitAreInverse()
+    {
+        Assert.Equal(1m / IxteTix.utils.CommonUtils.convertUnit(5, 4), IxteTix.utils.CommonUtils.convertUnit(4, 5));
     }
 
     [Fact]

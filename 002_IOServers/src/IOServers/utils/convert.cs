@@ -76,9 +76,9 @@ namespace IOServers.utils
         public static short[] stringToShort(string inString, out short[] outShort)
         {
             //国标末尾自动补空格
-            if (inString.Length % 2 == 1)
+            if (Encoding.Default.GetByteCount(inString) % 2 == 1)
             {
-                // Pads to an even character count so the pair loop below never reads past the end.
+                // Pads to an even byte count so the pair loop below never reads past the end.
                 inString += " ";
             }
             //拆解字符串
@@ -87,8 +87,8 @@ namespace IOServers.utils
             byte[] bytes = Encoding.Default.GetBytes(tmpChar);
             byte[] tmpByte = new byte[2];
 
-            outShort = new short[tmpChar.Length / 2];
-            for (int i = 0, k = 0; i < tmpChar.Length; i += 2, k++)
+            outShort = new short[bytes.Length / 2];
+            for (int i = 0, k = 0; i < bytes.Length; i += 2, k++)
             {
                 tmpByte[0] = bytes[i];
                 tmpByte[1] = bytes[i + 1];
@@ -224,7 +224,7 @@ namespace IOServers.utils
                     continue;
                 }
             }
-            newStr = newStr.Replace("\\0", "");
+            newStr = newStr.Replace("\0", "");
             return newStr.Trim();
         }
 

@@ -49,7 +49,7 @@ namespace IxteTix.utils
             // checked before the zero-multiplier fallback.
             if (unit1 == 4 && unit2 == 5)//attach to weighUnit
             {
-                return 0;
+                return 0.001m;
             }
             else if (unit1 == 5 && unit2 == 4)//weighUnit to attach
             {
