@@ -113,6 +113,12 @@ public class JobTests
         var f = Until(() => Msg("SCALE;" + No("sics") + ";all;"), r => Num(r.Split(';')[3]) == 12.5).Split(';');
         Assert.Equal(new[] { 12.5, 12.5, 0 }, new[] { Num(f[2]), Num(f[3]), Num(f[4]) });
         Msg("SCALE;" + No("sics") + ";cleartare;");
+        // -1 tares the selected scale, also before the client has asked for the scale count.
+        var io = new UBIOClient("", 0);
+        io.DoScaleSelectCmd(No("sics"));
+        Assert.True(io.DoTare(-1));
+        Assert.Equal(12.5, Num(Until(() => All(No("sics"))[3], t => Num(t) == 12.5)));
+        Msg("SCALE;" + No("sics") + ";cleartare;");
         // A second tare, after more load, keeps the first: the whole load is then tare.
         foreach (string s in new[] { "hzyb620rtu", "sxtc", "tbs6cwe", "nv622" })
         {
@@ -194,7 +200,13 @@ public class JobTests
         Assert.Equal("g", std.unit);
         Assert.True(io.scaleWeightStd(no, 10f));
         Assert.Contains("write 26 = ", Log("st550"));
-        io.setScaleStd(no, "{\"max\":60,\"unit\":\"kg\",\"digital\":2}");
+        // -1 is the selected scale.
+        io.DoScaleSelectCmd(No("st550"));
+        int from = Log("st550").Length;
+        Assert.True(io.scaleWeightStd(-1, 10f));
+        Assert.Contains("write 26 = ", Log("st550").Substring(from));
+        Assert.True(io.setScaleStd(-1, "{\"max\":60,\"unit\":\"kg\",\"digital\":2}"));
+        Assert.Equal("kg", JsonConvert.DeserializeObject<IOServers.Scaletools.stdData>(io.getScaleStd(no)).unit);
     }
 
     [Fact]
@@ -239,6 +251,9 @@ public class JobTests
         Assert.True(new UBIOClient("", 0).sendPlcData(new PlcDatas { flag_type = "1", location = "3", next_location = "4" }));
         string log = Log("plc");
         Assert.Matches(@"write 0 = 2\s+write 1 = 3\s+write 30 = 1\s+write 0 = 0\s*$", log);
+        // A task that fails after the handshake is claimed releases it and answers false.
+        Assert.False(new IOServers.PlcUtils().sendMsg(new IOServers.PlcData { flag_type = "1", location = "x", next_location = "4" }));
+        Assert.Matches(@"write 0 = 2\s+write 0 = 0\s*$", Log("plc"));
     }
 
     [Fact]
@@ -253,6 +268,10 @@ public class JobTests
     {
         Assert.Equal("ret;ok|Line;7;", Msg("Line;7"));
         Assert.EndsWith("write 10 = 7\n", Log("tcp15520"));
+        // A position that is no number fails alone; the next one is still written.
+        Assert.Throws<FormatException>(() => Msg("Line;x"));
+        Msg("Line;8");
+        Assert.EndsWith("write 10 = 8\n", Log("tcp15520"));
     }
 
     [Fact]

@@ -54,7 +54,7 @@ namespace IxteTix
             int cnt = 0;
            
             // Waits up to about 40 × 50 ms = 2 s, then falls through and sets the scale
-            // regardless.
+            // regardless, leaving the flag to the request that holds it.
             while (Interlocked.Exchange(ref enter_timer_flag_io, 1) != 0)
             {
                 Thread.Sleep(50);
@@ -67,7 +67,7 @@ namespace IxteTix
 
             _currentscale = scale;
            
-			Interlocked.Exchange(ref enter_timer_flag_io, 0);
+			if (cnt <= 40) Interlocked.Exchange(ref enter_timer_flag_io, 0);
 			
             return true;
         }
@@ -100,30 +100,30 @@ namespace IxteTix
         public bool DoClearTare(int scaleno)
         {
             if(scaleno==-1)
-                scaleno = _currentscale > scaleNames.Count() ? 1 : _currentscale;
+                scaleno = _currentscale > scaleNames?.Count() ? 1 : _currentscale;
             return sendRequest("SCALE;" + scaleno.ToString() + ";cleartare;");
         }
 
         public bool DoScaleZero(int scaleno)
         {
             if (scaleno == -1)
-                scaleno = _currentscale > scaleNames.Count() ? 1 : _currentscale;
+                scaleno = _currentscale > scaleNames?.Count() ? 1 : _currentscale;
             return sendRequest("SCALE;" + scaleno.ToString() + ";zero;");
         }
 
         public bool scaleWeightStd(int scaleno, float weight)
         {
             if (scaleno == -1)
-                scaleno = _currentscale;
+                scaleno = _currentscale - 1;
             // The scale number is sent as scaleno + 1, while DoTare, DoScaleZero and the others
-            // send it unchanged.
+            // send it unchanged; so -1, the current scale, becomes its number less 1.
             return sendRequest("SCALE;" + (scaleno + 1).ToString() + ";setweistd;" + weight.ToString());
         }
 
         public bool setScaleStd(int scaleno, string std)
         {
             if (scaleno == -1)
-                scaleno = _currentscale > scaleNames.Count() ? 1 : _currentscale;
+                scaleno = (_currentscale > scaleNames?.Count() ? 1 : _currentscale) - 1;
 
             return sendRequest("SCALE;" + (scaleno + 1).ToString() + ";setstd;" + std);
         }
@@ -131,14 +131,14 @@ namespace IxteTix
         public bool DoTareDigital(int scaleno, string tare)
         {
             if (scaleno == -1)
-                scaleno = _currentscale > scaleNames.Count() ? 1 : _currentscale;
+                scaleno = _currentscale > scaleNames?.Count() ? 1 : _currentscale;
             return sendRequest("SCALE;" + scaleno.ToString() + ";taredigital;" + tare + ";");
         }
 
         public bool DoTare(int scaleno)
         {
             if (scaleno == -1)
-                scaleno = _currentscale > scaleNames.Count() ? 1 : _currentscale;
+                scaleno = _currentscale > scaleNames?.Count() ? 1 : _currentscale;
 
             Logs.WriteLog("去皮IO:", DateTime.Now.ToString());
             return sendRequest("SCALE;" + scaleno.ToString() + ";tare;");
@@ -193,10 +193,9 @@ namespace IxteTix
         public scaleDatas getDatas(int? scaleno)
         {
             // Null or -1 selects the current scale, falling back to 1 when it exceeds the known
-            // count. scaleNames must already be filled by getScaleCount, because Count() throws on
-            // null.
+            // count. Before getScaleCount has filled scaleNames the current scale is used as it is.
             if (scaleno == null || scaleno == -1)//当前
-                scaleno = _currentscale > scaleNames.Count() ? 1 : _currentscale;
+                scaleno = _currentscale > scaleNames?.Count() ? 1 : _currentscale;
             
 
             string resp = "";
@@ -293,6 +292,15 @@ namespace IxteTix
         {
             string result = "0";
             string resp = "";
+            int cnt = 0;
+
+            while (Interlocked.Exchange(ref enter_timer_flag_io, 1) != 0)
+            {
+                Thread.Sleep(50);
+                cnt++;
+                if (cnt > 40) return result; //2s?
+            }
+
             try
             {
                 String req = "Battery;";
@@ -326,7 +334,7 @@ namespace IxteTix
         public int getCounts(int? scaleno)
         {
             if (scaleno == null || scaleno == -1)//当前
-                scaleno = _currentscale > scaleNames.Count() ? 1 : _currentscale;
+                scaleno = _currentscale > scaleNames?.Count() ? 1 : _currentscale;
 
 
             string resp = "";
@@ -338,7 +346,6 @@ namespace IxteTix
                 cnt++;
                 if (cnt > 40)
                 {
-                    Interlocked.Exchange(ref enter_timer_flag_io, 0);
                     return -1;
                 }
             }
@@ -431,9 +438,9 @@ namespace IxteTix
                 var datas = resp.Split('|');
                 var vals = datas[0].Split(';');
                 
-                // Success means "ok" appears anywhere in the raw response, not only in the status
-                // field.
-                if (resp.Contains("ok"))
+                // Success means the status field is "ok"; an error reply may still hold "ok" in
+                // the echoed request, as "ret;error|Lamp;locker;;" does.
+                if (vals.Length > 1 && vals[1] == "ok")
                 {
 					return true;
                 }
