@@ -181,11 +181,9 @@ namespace IOServers.Scaletools
 
                 if (state == 1)
                 {
-                    // A line longer than 128 characters without an LF throws
-                    // IndexOutOfRangeException.
                     DH224_res[i++] = c;
 
-                    if (c == LF)
+                    if (c == LF || i >= BUFFER_SIZE)
                         break;
                 }
             }

@@ -131,7 +131,7 @@ namespace IOServers.Scaletools
                 if (bstart == 1)
                 {
                     SICS_res[n++] = tmp;
-                    if (tmp == '=')
+                    if (tmp == '=' || n >= BUFFER_SIZE)
                     {
                         break;
                     }

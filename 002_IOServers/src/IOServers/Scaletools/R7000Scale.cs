@@ -155,7 +155,7 @@ namespace IOServers.Scaletools
                     {
                         SICS_res[RXBuffCnt++] = inchar;
                         //若为LF，返回长度
-                        if (inchar == LF)
+                        if (inchar == LF || RXBuffCnt >= BUFFER_SIZE)
                         {
                             break;
                         }

@@ -167,8 +167,8 @@ namespace IOServers.Scaletools
         /// Timeout counts 10 ms idle polls, so 20 is about 200 ms with no byte waiting, and ticks
         /// are not reset when bytes arrive. Characters before StartChar are discarded, then
         /// everything through LF is copied into SICS_res. Returns the copied length, or 0 on
-        /// timeout even if part of a line was copied. A reply line must fit in BUFFER_SIZE
-        /// characters.
+        /// timeout even if part of a line was copied. A reply line longer than BUFFER_SIZE
+        /// characters is cut there.
         /// </summary>
         private int WaitCmdResponse(int Timeout, char StartChar)
         {
@@ -195,7 +195,7 @@ namespace IOServers.Scaletools
                         if (flag == 1)
                         {
                             SICS_res[len++] = size;
-                            if (size == '\n')
+                            if (size == '\n' || len >= BUFFER_SIZE)
                             {
                                 break;
                             }
@@ -208,7 +208,7 @@ namespace IOServers.Scaletools
                         if (flag == 1)
                         {
                             SICS_res[len++] = size;
-                            if (size == '\n')
+                            if (size == '\n' || len >= BUFFER_SIZE)
                             {
                                 break;
                             }

@@ -172,7 +172,7 @@ namespace IOServers.Scaletools
                 if (bstart == 1)
                 {
                     SICS_res[n++] = tmp;
-                    if (tmp == LF)
+                    if (tmp == LF || n >= BUFFER_SIZE)
                     {
                         break;
                     }
