@@ -402,8 +402,23 @@ namespace IOServers.Scaletools
                     {
                     }
                 }
-                //获取当前重量
-                getweight();
+                try
+                {
+                    //获取当前重量
+                    getweight();
+                }
+                catch (Exception ex)
+                {
+                    // The port is closed, so the next pass reopens it.
+                    Log.WriteLog("DH224ThreadProc错误", ex);
+                    try
+                    {
+                        comm.Close();
+                    }
+                    catch
+                    {
+                    }
+                }
 
                 #region 下发指令
                 // A failed command is retried on later cycles until CmdCount reaches 3. The

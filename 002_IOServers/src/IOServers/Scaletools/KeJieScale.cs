@@ -196,7 +196,22 @@ namespace IOServers.Scaletools
                     {
                     }
                 }
-                getweight();
+                try
+                {
+                    getweight();
+                }
+                catch (Exception ex)
+                {
+                    // The port is closed, so the next pass reopens it.
+                    Log.WriteLog("KeJieThreadProc错误", ex);
+                    try
+                    {
+                        comm.Close();
+                    }
+                    catch
+                    {
+                    }
+                }
                 System.Threading.Thread.Sleep(20);
             }
         }

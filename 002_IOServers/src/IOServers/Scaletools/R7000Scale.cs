@@ -457,31 +457,46 @@ namespace IOServers.Scaletools
                     }
                     catch { }
                 }
-                //读取串口数据信息并重新封装 重要的结构体数据
-                getweight();//实时读取秤数据是否有信号传输
+                try
+                {
+                    //读取串口数据信息并重新封装 重要的结构体数据
+                    getweight();//实时读取秤数据是否有信号传输
 
-                //数据控制
-                if (b_cmd_zero)
-                {
-                    // ++CmdCount runs only when the command fails, because || short-circuits. The
-                    // count is shared: if zero fails twice (CmdCount 2), a pending tare that then
-                    // fails once reaches 3 and is dropped too.
-                    if (func_zero() == true || ++CmdCount >= 3)
-                        b_cmd_zero = false;
+                    //数据控制
+                    if (b_cmd_zero)
+                    {
+                        // ++CmdCount runs only when the command fails, because || short-circuits. The
+                        // count is shared: if zero fails twice (CmdCount 2), a pending tare that then
+                        // fails once reaches 3 and is dropped too.
+                        if (func_zero() == true || ++CmdCount >= 3)
+                            b_cmd_zero = false;
+                    }
+                    if (b_cmd_tare)
+                    {
+                        if (func_tare() == true || ++CmdCount >= 3)
+                            b_cmd_tare = false;
+                    }
+                    if (b_cmd_clear)
+                    {
+                        if (func_clear() == true || ++CmdCount >= 3)
+                            b_cmd_clear = false;
+                    }
+                    if (b_cmd_digital)
+                    {
+                        b_cmd_digital = false;
+                    }
                 }
-                if (b_cmd_tare)
+                catch (Exception ex)
                 {
-                    if (func_tare() == true || ++CmdCount >= 3)
-                        b_cmd_tare = false;
-                }
-                if (b_cmd_clear)
-                {
-                    if (func_clear() == true || ++CmdCount >= 3)
-                        b_cmd_clear = false;
-                }
-                if (b_cmd_digital)
-                {
-                    b_cmd_digital = false;
+                    // The port is closed, so the next pass reopens it.
+                    Log.WriteLog("R7000ThreadProc错误", ex);
+                    try
+                    {
+                        comm.Close();
+                    }
+                    catch
+                    {
+                    }
                 }
 
 

@@ -828,108 +828,123 @@ namespace IOServers.Scaletools
                     catch
                     {}
                 }
-                getweight();
-
-                if (b_cmd_Start == true)
+                try
                 {
-                    if (!func_start())
-                    {
-                        CmdCount++;
-                        if (CmdCount >= 3) b_cmd_Start = false;
-                    }
-                    else b_cmd_Start = false;
-                }
+                    getweight();
 
-                if (b_cmd_Stop == true)
-                {
-                    if (!func_stop())
+                    if (b_cmd_Start == true)
                     {
-                        CmdCount++;
-                        if (CmdCount >= 3) b_cmd_Stop = false;
-                    }
-                    else b_cmd_Stop = false;
-                }
-
-                if (b_cmd_zero == true)
-                {
-                    if (!func_zero())
-                    {
-                        CmdCount++;
-                        if (CmdCount >= 3)
+                        if (!func_start())
                         {
-                            // Read back even after giving up, so s_zero shows what the balance
-                            // holds.
+                            CmdCount++;
+                            if (CmdCount >= 3) b_cmd_Start = false;
+                        }
+                        else b_cmd_Start = false;
+                    }
+
+                    if (b_cmd_Stop == true)
+                    {
+                        if (!func_stop())
+                        {
+                            CmdCount++;
+                            if (CmdCount >= 3) b_cmd_Stop = false;
+                        }
+                        else b_cmd_Stop = false;
+                    }
+
+                    if (b_cmd_zero == true)
+                    {
+                        if (!func_zero())
+                        {
+                            CmdCount++;
+                            if (CmdCount >= 3)
+                            {
+                                // Read back even after giving up, so s_zero shows what the balance
+                                // holds.
+                                func_GetZero();
+                                b_cmd_zero = false;
+                            }
+                        }
+                        else
+                        {
                             func_GetZero();
                             b_cmd_zero = false;
                         }
                     }
-                    else
-                    {
-                        func_GetZero();
-                        b_cmd_zero = false;
-                    }
-                }
               
-                if (b_cmd_tare == true)
-                {
-                    if (!func_tare())
+                    if (b_cmd_tare == true)
                     {
-                        CmdCount++;
-                        if (CmdCount >= 3) b_cmd_tare = false;
+                        if (!func_tare())
+                        {
+                            CmdCount++;
+                            if (CmdCount >= 3) b_cmd_tare = false;
+                        }
+                        else b_cmd_tare = false;
                     }
-                    else b_cmd_tare = false;
+
+
+                    if (b_cmd_clear == true)
+                    {
+                        if (!func_clear())
+                        {
+                            CmdCount++;
+                            if (CmdCount >= 3) b_cmd_clear = false;
+                        }
+                        else b_cmd_clear = false;
+                    }
+
+
+                    if (b_cmd_reset == true)
+                    {
+                        if (!func_reset())
+                        {
+                            CmdCount++;
+                            if (CmdCount >= 3) b_cmd_reset = false;
+                        }
+                        else b_cmd_reset = false;
+                    }
+
+                    if (b_cmd_unit == true)
+                    {
+                        if (!func_unit(SetUnit))
+                        {
+                            CmdCount++;
+                            if (CmdCount >= 3) b_cmd_unit = false;
+                        }
+                        else b_cmd_unit = false;
+                    }
+
+                    if (b_cmd_set == true)
+                    {
+                        if (!func_set())
+                        {
+                            CmdCount++;
+                            if (CmdCount >= 3) b_cmd_set = false;
+                        }
+                        else b_cmd_set = false;
+                    }
+
+                    if (b_cmd_digital == true)
+                    {
+                        if (!func_digital())
+                        {
+                            CmdCount++;
+                            if (CmdCount >= 3) b_cmd_digital = false;
+                        }
+                        else b_cmd_digital = false;
+                    }
                 }
-
-
-                if (b_cmd_clear == true)
+                catch (Exception ex)
                 {
-                    if (!func_clear())
+                    // The port is closed, so the next pass reopens it.
+                    Log.WriteLog("SICSThreadProc错误", ex);
+                    try
                     {
-                        CmdCount++;
-                        if (CmdCount >= 3) b_cmd_clear = false;
+                        comm.Close();
                     }
-                    else b_cmd_clear = false;
-                }
-
-
-                if (b_cmd_reset == true)
-                {
-                    if (!func_reset())
+                    catch
                     {
-                        CmdCount++;
-                        if (CmdCount >= 3) b_cmd_reset = false;
                     }
-                    else b_cmd_reset = false;
-                }
-
-                if (b_cmd_unit == true)
-                {
-                    if (!func_unit(SetUnit))
-                    {
-                        CmdCount++;
-                        if (CmdCount >= 3) b_cmd_unit = false;
-                    }
-                    else b_cmd_unit = false;
-                }
-
-                if (b_cmd_set == true)
-                {
-                    if (!func_set())
-                    {
-                        CmdCount++;
-                        if (CmdCount >= 3) b_cmd_set = false;
-                    }
-                    else b_cmd_set = false;
-                }
-
-                if (b_cmd_digital == true)
-                {
-                    if (!func_digital())
-                    {
-                        CmdCount++;
-                        if (CmdCount >= 3) b_cmd_digital = false;
-                    }
-                    else b_cmd_digital = false;
                 }
 
                 Thread.Sleep(20);

@@ -718,58 +718,73 @@ namespace IOServers.Scaletools
                     {
                     }
                 }
-                // The weight is read before any command on each pass, and commands run in this
-                // fixed order.
-                getweight();
-                if (b_cmd_Start)
+                try
                 {
-                    if (func_start() || (++CmdCount >= 3))
-                        b_cmd_Start = false;
-                }
-                if (b_cmd_Stop)
-                {
-                    if (func_stop() || (++CmdCount >= 3))
-                        b_cmd_Stop = false;
-                }
-                if (b_cmd_zero)
-                {
-                    // func_GetZero runs after zeroing succeeds and also after the third failed
-                    // attempt.
-                    if (func_zero() || (++CmdCount >= 3))
+                    // The weight is read before any command on each pass, and commands run in this
+                    // fixed order.
+                    getweight();
+                    if (b_cmd_Start)
                     {
-                        func_GetZero();
-                        b_cmd_zero = false;
+                        if (func_start() || (++CmdCount >= 3))
+                            b_cmd_Start = false;
+                    }
+                    if (b_cmd_Stop)
+                    {
+                        if (func_stop() || (++CmdCount >= 3))
+                            b_cmd_Stop = false;
+                    }
+                    if (b_cmd_zero)
+                    {
+                        // func_GetZero runs after zeroing succeeds and also after the third failed
+                        // attempt.
+                        if (func_zero() || (++CmdCount >= 3))
+                        {
+                            func_GetZero();
+                            b_cmd_zero = false;
+                        }
+                    }
+                    if (b_cmd_tare)
+                    {
+                        if (func_tare() || (++CmdCount >= 3))
+                            b_cmd_tare = false;
+                    }
+                    if (b_cmd_clear)
+                    {
+                        if (func_clear() || (++CmdCount >= 3))
+                            b_cmd_clear = false;
+                    }
+                    if (b_cmd_reset)
+                    {
+                        if (func_reset() || (++CmdCount >= 3))
+                            b_cmd_reset = false;
+                    }
+                    if (b_cmd_unit)
+                    {
+                        if (func_unit(SetUnit) || (++CmdCount >= 3))
+                            b_cmd_unit = false;
+                    }
+                    if (b_cmd_set)
+                    {
+                        if (func_set() || (++CmdCount >= 3))
+                            b_cmd_set = false;
+                    }
+                    if (b_cmd_digital)
+                    {
+                        if (func_digital() || (++CmdCount >= 3))
+                            b_cmd_digital = false;
                     }
                 }
-                if (b_cmd_tare)
+                catch (Exception ex)
                 {
-                    if (func_tare() || (++CmdCount >= 3))
-                        b_cmd_tare = false;
-                }
-                if (b_cmd_clear)
-                {
-                    if (func_clear() || (++CmdCount >= 3))
-                        b_cmd_clear = false;
-                }
-                if (b_cmd_reset)
-                {
-                    if (func_reset() || (++CmdCount >= 3))
-                        b_cmd_reset = false;
-                }
-                if (b_cmd_unit)
-                {
-                    if (func_unit(SetUnit) || (++CmdCount >= 3))
-                        b_cmd_unit = false;
-                }
-                if (b_cmd_set)
-                {
-                    if (func_set() || (++CmdCount >= 3))
-                        b_cmd_set = false;
-                }
-                if (b_cmd_digital)
-                {
-                    if (func_digital() || (++CmdCount >= 3))
-                        b_cmd_digital = false;
+                    // The port is closed, so the next pass reopens it.
+                    Log.WriteLog("SICSThreadProc错误", ex);
+                    try
+                    {
+                        comm.Close();
+                    }
+                    catch
+                    {
+                    }
                 }
                 System.Threading.Thread.Sleep(20);
             }

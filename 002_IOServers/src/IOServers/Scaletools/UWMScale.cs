@@ -369,33 +369,48 @@ namespace IOServers.Scaletools
 
                     }
                 }
-                //读取称重值
-                getweight();
-                //判断调零命令
-                if (b_cmd_zero)
+                try
                 {
-                    // CmdCount is shared by all three requests and reset by each public call. A
-                    // request is dropped once it succeeds or the count reaches 3. The request
-                    // functions return false only when the port is closed.
-                    if (this.func_zero() || ++CmdCount >= 3)
-                        b_cmd_zero = false;
+                    //读取称重值
+                    getweight();
+                    //判断调零命令
+                    if (b_cmd_zero)
+                    {
+                        // CmdCount is shared by all three requests and reset by each public call. A
+                        // request is dropped once it succeeds or the count reaches 3. The request
+                        // functions return false only when the port is closed.
+                        if (this.func_zero() || ++CmdCount >= 3)
+                            b_cmd_zero = false;
+                    }
+                    //判断去皮命令
+                    if (b_cmd_tare)
+                    {
+                        if (this.func_tare() || ++CmdCount >= 3)
+                            b_cmd_tare = false;
+                    }
+                    //判断清皮重
+                    if (b_cmd_clear)
+                    {
+                        if (this.func_clear() || ++CmdCount >= 3)
+                            b_cmd_clear = false;
+                    }
+                    //判断设皮重
+                    if (b_cmd_digital)
+                    {
+                        b_cmd_digital = false;
+                    }
                 }
-                //判断去皮命令
-                if (b_cmd_tare)
+                catch (Exception ex)
                 {
-                    if (this.func_tare() || ++CmdCount >= 3)
-                        b_cmd_tare = false;
-                }
-                //判断清皮重
-                if (b_cmd_clear)
-                {
-                    if (this.func_clear() || ++CmdCount >= 3)
-                        b_cmd_clear = false;
-                }
-                //判断设皮重
-                if (b_cmd_digital)
-                {
-                    b_cmd_digital = false;
+                    // The port is closed, so the next pass reopens it.
+                    Log.WriteLog("UWMThreadProc错误", ex);
+                    try
+                    {
+                        comm.Close();
+                    }
+                    catch
+                    {
+                    }
                 }
                 //睡眠20毫秒
                 Thread.Sleep(20);
