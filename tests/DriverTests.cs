@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using IOServers;
 using IOServers.Scaletools;
 using Xunit;
@@ -41,6 +42,19 @@ public class DriverTests
         s.DoScaleZeroCmd(1, true);
         Reads(s, 0, 0, 0);
         Assert.Matches(@"tare 5.00\s+presettare 2.00\s+cleartare\s+zero 5.00", Log("tcp18001"));
+    }
+
+    [Fact]
+    public void SicsTcpClearTareReturnsWhileTheScaleIsAway()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 19202);
+        listener.Start();
+        var s = new ScalesSicsTCP();
+        s.init(Cfg("127.0.0.1:19202"));
+        // The scale goes away and cannot be reached again: the clear is given up after three tries.
+        listener.AcceptTcpClient().Close();
+        listener.Stop();
+        Assert.True(Task.Run(() => s.DoScaleClearTare(1, true)).Wait(20000));
     }
 
     [Fact]

@@ -828,6 +828,10 @@ namespace IOServers.Scaletools
                     if (stream == null || !tcpClient.Connected)
                     {
                         SICS_TCPReconnect();
+                        // A pass without a connection is a failed try of a pending clear, for
+                        // which SICS_ClearTare waits.
+                        if (b_cmd_clear && ++CmdCount >= 3)
+                            b_cmd_clear = false;
                         Thread.Sleep(1000);
                         continue;
                     }
