@@ -456,9 +456,10 @@ namespace IOServers.Scaletools
                     return false;
                 }
 
+                string tare = (double.Parse(Balance_Info.s_tare) + double.Parse(weight)).ToString();
                 SICS_MUTEX_Lock();
                 Balance_Info.s_gross_net = "0";
-                Balance_Info.s_tare = (double.Parse(Balance_Info.s_tare) + double.Parse(weight)).ToString();
+                Balance_Info.s_tare = tare;
                 Balance_Info.b_connect = 1;
                 Balance_Info.b_static = 1;
                 Balance_Info.b_overcap = 0;
