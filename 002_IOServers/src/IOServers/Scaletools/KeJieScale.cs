@@ -88,7 +88,7 @@ namespace IOServers.Scaletools
         }
         private int SICS_MUTEX_Lock()
         {
-            while (Interlocked.Exchange(ref enter_timer_flag, 1) == 0)
+            while (Interlocked.Exchange(ref enter_timer_flag, 1) != 0)
                 System.Threading.Thread.Sleep(5);
             return 0;
         }

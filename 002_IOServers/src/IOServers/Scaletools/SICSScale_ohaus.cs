@@ -130,7 +130,7 @@ namespace IOServers.Scaletools
         }
         private int SICS_MUTEX_Lock()
         {
-            while (Interlocked.Exchange(ref enter_timer_flag, 1) == 0)
+            while (Interlocked.Exchange(ref enter_timer_flag, 1) != 0)
                 System.Threading.Thread.Sleep(5);
             return 0;
         }
@@ -554,12 +554,13 @@ namespace IOServers.Scaletools
                 // The reply to T is not waited for. Tare and gross are updated locally instead.
                 if (comm.IsOpen)
                     comm.Write("T" + "\r\n");
+                string tare = (double.Parse(Balance_Info.s_tare) + double.Parse(one)).ToString();
                 SICS_MUTEX_Lock();
                 Balance_Info.s_gross_net = "0";
                 // Adds the previous gross to the tare. For example, tare "0" and gross "12.5" give
                 // tare "12.5" and gross "0". Parsing uses the current culture. A parse failure
                 // returns false, and the worker's retry writes T again.
-                Balance_Info.s_tare = (double.Parse(Balance_Info.s_tare) + double.Parse(one)).ToString();
+                Balance_Info.s_tare = tare;
                 Balance_Info.b_connect = 1;
                 Balance_Info.b_static = 1;
                 Balance_Info.b_overcap = 0;
