@@ -338,8 +338,9 @@ namespace IOServers.Scaletools
         }
 
         /// <summary>
-        /// Works like getweight, but any 'S' reply sets StartFlag, after which getweight stops
-        /// sending SI. Waits up to 50 idle polls, about 500 ms.
+        /// Works like getweight, but sends SIR, so the balance repeats its weight, and any 'S'
+        /// reply sets StartFlag, after which getweight stops sending SI. Waits up to 50 idle
+        /// polls, about 500 ms.
         /// </summary>
         private bool func_start()
         {
@@ -350,7 +351,7 @@ namespace IOServers.Scaletools
 
             Array.Clear(SICS_res, 0, SICS_res.Length);
 
-            if(comm.IsOpen) comm.Write("SI\r\n");
+            if(comm.IsOpen) comm.Write("SIR\r\n");
             if (WaitCmdResponse(50, 'S') == 0)
             {
 

@@ -308,15 +308,15 @@ namespace IOServers.Scaletools
         //启动
         private bool func_start()
         {
-            // Sends SI once and waits up to about 500 ms. After any reply starting with 'S',
-            // getweight stops sending SI.
+            // Sends SIR, so the balance repeats its weight, and waits up to about 500 ms. After any
+            // reply starting with 'S', getweight stops sending SI.
             int i = 0;
             int offset = 0;//距离s开始偏移
             int num = 0;
 
             Array.Clear(SICS_res, 0, SICS_res.Length);
             if (comm.IsOpen)
-                comm.Write("SI" + "\r\n");
+                comm.Write("SIR" + "\r\n");
             //等待应答
             if (WaitCmdResponse(50, 'S') == 0)
             {
