@@ -238,7 +238,7 @@ namespace IOServers.Scaletools
                 return false;
             }
 
-            if (DH224_res.Length < 13)
+            if (i < 13)
             {
                 return false;
             }
