@@ -234,7 +234,15 @@ namespace IOServers.Scaletools
              */
             if (DH224_res[0] != 'S' && DH224_res[0] != 'U')
             {
-                // Frames starting with 'O' are rejected here.
+                // A frame starting with 'O' reports overload. Only the flags change, and the last
+                // weight stays.
+                if (DH224_res[0] == 'O')
+                {
+                    DH224_MUTEX_Lock();
+                    Balance_Info.b_connect = 1;
+                    Balance_Info.b_overcap = 1;
+                    DH224_MUTEX_Unlock();
+                }
                 return false;
             }
 
