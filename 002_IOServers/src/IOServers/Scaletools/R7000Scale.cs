@@ -169,15 +169,16 @@ namespace IOServers.Scaletools
         /// </summary>
         private string GetGrossOrNet(ref int len, ref int offset, ref int n)
         {
-            // Skips leading spaces, then copies up to the next space. For "S S     12.34 g\r\n"
-            // with offset 3 it returns "12.34" and leaves offset on the space before the unit. n
-            // is the buffer length, not the reply length, and len is only counted.
+            // Skips leading spaces, then copies up to the next space or CR. For
+            // "S S     12.34 g\r\n" with offset 3 it returns "12.34" and leaves offset on the space
+            // before the unit. n is the buffer length, not the reply length, and len is only
+            // counted.
             string res = "";
             while (SICS_res[offset] == ' ')
             {
                 offset++;
             }
-            while (SICS_res[offset] != ' ' && (offset < n - 2))
+            while (SICS_res[offset] != ' ' && SICS_res[offset] != CR && (offset < n - 2))
             {
                 res += SICS_res[offset];
                 len++;

@@ -221,7 +221,7 @@ namespace IOServers.Scaletools
         }
 
         /// <summary>
-        /// Skips leading spaces, then copies up to the next space and leaves offset on that space.
+        /// Skips leading spaces, then copies up to the next space or CR and leaves offset there.
         /// Example: "S S     12.34 g\r\n" from offset 3 returns "12.34", with len 5 and offset 13.
         /// </summary>
         private string GetGrossOrNet(ref int len, ref int offset, ref int n)
@@ -233,7 +233,7 @@ namespace IOServers.Scaletools
                 offset++;
             }
 
-            while (SICS_res[offset] != ' ' && offset < (n - 2))
+            while (SICS_res[offset] != ' ' && SICS_res[offset] != CR && offset < (n - 2))
             {
                 str = str + SICS_res[offset];
                 len++;

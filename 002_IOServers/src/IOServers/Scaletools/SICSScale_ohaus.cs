@@ -182,9 +182,9 @@ namespace IOServers.Scaletools
         }
 
         /// <summary>
-        /// Skips spaces from offset, then copies up to the next space or to n - 2. It leaves offset
-        /// on the space that ends the value. With "S S     12.34 g\r\n" and offset 3 it returns
-        /// "12.34".
+        /// Skips spaces from offset, then copies up to the next space, CR or n - 2. It leaves
+        /// offset on the space or CR that ends the value. With "S S     12.34 g\r\n" and offset 3
+        /// it returns "12.34".
         /// </summary>
         private string GetGrossOrNet(ref int len, ref int offset, ref int n)
         {
@@ -193,7 +193,7 @@ namespace IOServers.Scaletools
             {
                 offset++;
             }
-            while ((SICS_res[offset] != ' ') && (offset < n - 2))
+            while ((SICS_res[offset] != ' ') && (SICS_res[offset] != CR) && (offset < n - 2))
             {
                 rev += (SICS_res[offset].ToString());
                 len++;
