@@ -181,11 +181,9 @@ namespace IOServers.Scaletools
 
                 if (state == 1)
                 {
-                    // A line longer than 128 characters without an LF throws
-                    // IndexOutOfRangeException.
                     DH224_res[i++] = c;
 
-                    if (c == LF)
+                    if (c == LF || i >= BUFFER_SIZE)
                         break;
                 }
             }
@@ -236,11 +234,19 @@ namespace IOServers.Scaletools
              */
             if (DH224_res[0] != 'S' && DH224_res[0] != 'U')
             {
-                // Frames starting with 'O' are rejected here.
+                // A frame starting with 'O' reports overload. Only the flags change, and the last
+                // weight stays.
+                if (DH224_res[0] == 'O')
+                {
+                    DH224_MUTEX_Lock();
+                    Balance_Info.b_connect = 1;
+                    Balance_Info.b_overcap = 1;
+                    DH224_MUTEX_Unlock();
+                }
                 return false;
             }
 
-            if (DH224_res.Length < 13)
+            if (i < 13)
             {
                 return false;
             }
@@ -404,8 +410,23 @@ namespace IOServers.Scaletools
                     {
                     }
                 }
-                //获取当前重量
-                getweight();
+                try
+                {
+                    //获取当前重量
+                    getweight();
+                }
+                catch (Exception ex)
+                {
+                    // The port is closed, so the next pass reopens it.
+                    Log.WriteLog("DH224ThreadProc错误", ex);
+                    try
+                    {
+                        comm.Close();
+                    }
+                    catch
+                    {
+                    }
+                }
 
                 #region 下发指令
                 // A failed command is retried on later cycles until CmdCount reaches 3. The

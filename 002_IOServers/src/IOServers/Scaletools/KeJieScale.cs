@@ -88,7 +88,7 @@ namespace IOServers.Scaletools
         }
         private int SICS_MUTEX_Lock()
         {
-            while (Interlocked.Exchange(ref enter_timer_flag, 1) == 0)
+            while (Interlocked.Exchange(ref enter_timer_flag, 1) != 0)
                 System.Threading.Thread.Sleep(5);
             return 0;
         }
@@ -131,7 +131,7 @@ namespace IOServers.Scaletools
                 if (bstart == 1)
                 {
                     SICS_res[n++] = tmp;
-                    if (tmp == '=')
+                    if (tmp == '=' || n >= BUFFER_SIZE)
                     {
                         break;
                     }
@@ -196,7 +196,22 @@ namespace IOServers.Scaletools
                     {
                     }
                 }
-                getweight();
+                try
+                {
+                    getweight();
+                }
+                catch (Exception ex)
+                {
+                    // The port is closed, so the next pass reopens it.
+                    Log.WriteLog("KeJieThreadProc错误", ex);
+                    try
+                    {
+                        comm.Close();
+                    }
+                    catch
+                    {
+                    }
+                }
                 System.Threading.Thread.Sleep(20);
             }
         }

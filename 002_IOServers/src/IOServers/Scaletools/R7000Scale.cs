@@ -155,7 +155,7 @@ namespace IOServers.Scaletools
                     {
                         SICS_res[RXBuffCnt++] = inchar;
                         //若为LF，返回长度
-                        if (inchar == LF)
+                        if (inchar == LF || RXBuffCnt >= BUFFER_SIZE)
                         {
                             break;
                         }
@@ -169,15 +169,16 @@ namespace IOServers.Scaletools
         /// </summary>
         private string GetGrossOrNet(ref int len, ref int offset, ref int n)
         {
-            // Skips leading spaces, then copies up to the next space. For "S S     12.34 g\r\n"
-            // with offset 3 it returns "12.34" and leaves offset on the space before the unit. n
-            // is the buffer length, not the reply length, and len is only counted.
+            // Skips leading spaces, then copies up to the next space or CR. For
+            // "S S     12.34 g\r\n" with offset 3 it returns "12.34" and leaves offset on the space
+            // before the unit. n is the buffer length, not the reply length, and len is only
+            // counted.
             string res = "";
             while (SICS_res[offset] == ' ')
             {
                 offset++;
             }
-            while (SICS_res[offset] != ' ' && (offset < n - 2))
+            while (SICS_res[offset] != ' ' && SICS_res[offset] != CR && (offset < n - 2))
             {
                 res += SICS_res[offset];
                 len++;
@@ -457,31 +458,46 @@ namespace IOServers.Scaletools
                     }
                     catch { }
                 }
-                //读取串口数据信息并重新封装 重要的结构体数据
-                getweight();//实时读取秤数据是否有信号传输
+                try
+                {
+                    //读取串口数据信息并重新封装 重要的结构体数据
+                    getweight();//实时读取秤数据是否有信号传输
 
-                //数据控制
-                if (b_cmd_zero)
-                {
-                    // ++CmdCount runs only when the command fails, because || short-circuits. The
-                    // count is shared: if zero fails twice (CmdCount 2), a pending tare that then
-                    // fails once reaches 3 and is dropped too.
-                    if (func_zero() == true || ++CmdCount >= 3)
-                        b_cmd_zero = false;
+                    //数据控制
+                    if (b_cmd_zero)
+                    {
+                        // ++CmdCount runs only when the command fails, because || short-circuits. The
+                        // count is shared: if zero fails twice (CmdCount 2), a pending tare that then
+                        // fails once reaches 3 and is dropped too.
+                        if (func_zero() == true || ++CmdCount >= 3)
+                            b_cmd_zero = false;
+                    }
+                    if (b_cmd_tare)
+                    {
+                        if (func_tare() == true || ++CmdCount >= 3)
+                            b_cmd_tare = false;
+                    }
+                    if (b_cmd_clear)
+                    {
+                        if (func_clear() == true || ++CmdCount >= 3)
+                            b_cmd_clear = false;
+                    }
+                    if (b_cmd_digital)
+                    {
+                        b_cmd_digital = false;
+                    }
                 }
-                if (b_cmd_tare)
+                catch (Exception ex)
                 {
-                    if (func_tare() == true || ++CmdCount >= 3)
-                        b_cmd_tare = false;
-                }
-                if (b_cmd_clear)
-                {
-                    if (func_clear() == true || ++CmdCount >= 3)
-                        b_cmd_clear = false;
-                }
-                if (b_cmd_digital)
-                {
-                    b_cmd_digital = false;
+                    // The port is closed, so the next pass reopens it.
+                    Log.WriteLog("R7000ThreadProc错误", ex);
+                    try
+                    {
+                        comm.Close();
+                    }
+                    catch
+                    {
+                    }
                 }
 
 

@@ -167,8 +167,8 @@ namespace IOServers.Scaletools
         /// Timeout counts 10 ms idle polls, so 20 is about 200 ms with no byte waiting, and ticks
         /// are not reset when bytes arrive. Characters before StartChar are discarded, then
         /// everything through LF is copied into SICS_res. Returns the copied length, or 0 on
-        /// timeout even if part of a line was copied. A reply line must fit in BUFFER_SIZE
-        /// characters.
+        /// timeout even if part of a line was copied. A reply line longer than BUFFER_SIZE
+        /// characters is cut there.
         /// </summary>
         private int WaitCmdResponse(int Timeout, char StartChar)
         {
@@ -195,7 +195,7 @@ namespace IOServers.Scaletools
                         if (flag == 1)
                         {
                             SICS_res[len++] = size;
-                            if (size == '\n')
+                            if (size == '\n' || len >= BUFFER_SIZE)
                             {
                                 break;
                             }
@@ -208,7 +208,7 @@ namespace IOServers.Scaletools
                         if (flag == 1)
                         {
                             SICS_res[len++] = size;
-                            if (size == '\n')
+                            if (size == '\n' || len >= BUFFER_SIZE)
                             {
                                 break;
                             }
@@ -221,7 +221,7 @@ namespace IOServers.Scaletools
         }
 
         /// <summary>
-        /// Skips leading spaces, then copies up to the next space and leaves offset on that space.
+        /// Skips leading spaces, then copies up to the next space or CR and leaves offset there.
         /// Example: "S S     12.34 g\r\n" from offset 3 returns "12.34", with len 5 and offset 13.
         /// </summary>
         private string GetGrossOrNet(ref int len, ref int offset, ref int n)
@@ -233,7 +233,7 @@ namespace IOServers.Scaletools
                 offset++;
             }
 
-            while (SICS_res[offset] != ' ' && offset < (n - 2))
+            while (SICS_res[offset] != ' ' && SICS_res[offset] != CR && offset < (n - 2))
             {
                 str = str + SICS_res[offset];
                 len++;
@@ -338,8 +338,9 @@ namespace IOServers.Scaletools
         }
 
         /// <summary>
-        /// Works like getweight, but any 'S' reply sets StartFlag, after which getweight stops
-        /// sending SI. Waits up to 50 idle polls, about 500 ms.
+        /// Works like getweight, but sends SIR, so the balance repeats its weight, and any 'S'
+        /// reply sets StartFlag, after which getweight stops sending SI. Waits up to 50 idle
+        /// polls, about 500 ms.
         /// </summary>
         private bool func_start()
         {
@@ -350,7 +351,7 @@ namespace IOServers.Scaletools
 
             Array.Clear(SICS_res, 0, SICS_res.Length);
 
-            if(comm.IsOpen) comm.Write("SI\r\n");
+            if(comm.IsOpen) comm.Write("SIR\r\n");
             if (WaitCmdResponse(50, 'S') == 0)
             {
 
@@ -828,108 +829,123 @@ namespace IOServers.Scaletools
                     catch
                     {}
                 }
-                getweight();
-
-                if (b_cmd_Start == true)
+                try
                 {
-                    if (!func_start())
-                    {
-                        CmdCount++;
-                        if (CmdCount >= 3) b_cmd_Start = false;
-                    }
-                    else b_cmd_Start = false;
-                }
+                    getweight();
 
-                if (b_cmd_Stop == true)
-                {
-                    if (!func_stop())
+                    if (b_cmd_Start == true)
                     {
-                        CmdCount++;
-                        if (CmdCount >= 3) b_cmd_Stop = false;
-                    }
-                    else b_cmd_Stop = false;
-                }
-
-                if (b_cmd_zero == true)
-                {
-                    if (!func_zero())
-                    {
-                        CmdCount++;
-                        if (CmdCount >= 3)
+                        if (!func_start())
                         {
-                            // Read back even after giving up, so s_zero shows what the balance
-                            // holds.
+                            CmdCount++;
+                            if (CmdCount >= 3) b_cmd_Start = false;
+                        }
+                        else b_cmd_Start = false;
+                    }
+
+                    if (b_cmd_Stop == true)
+                    {
+                        if (!func_stop())
+                        {
+                            CmdCount++;
+                            if (CmdCount >= 3) b_cmd_Stop = false;
+                        }
+                        else b_cmd_Stop = false;
+                    }
+
+                    if (b_cmd_zero == true)
+                    {
+                        if (!func_zero())
+                        {
+                            CmdCount++;
+                            if (CmdCount >= 3)
+                            {
+                                // Read back even after giving up, so s_zero shows what the balance
+                                // holds.
+                                func_GetZero();
+                                b_cmd_zero = false;
+                            }
+                        }
+                        else
+                        {
                             func_GetZero();
                             b_cmd_zero = false;
                         }
                     }
-                    else
-                    {
-                        func_GetZero();
-                        b_cmd_zero = false;
-                    }
-                }
               
-                if (b_cmd_tare == true)
-                {
-                    if (!func_tare())
+                    if (b_cmd_tare == true)
                     {
-                        CmdCount++;
-                        if (CmdCount >= 3) b_cmd_tare = false;
+                        if (!func_tare())
+                        {
+                            CmdCount++;
+                            if (CmdCount >= 3) b_cmd_tare = false;
+                        }
+                        else b_cmd_tare = false;
                     }
-                    else b_cmd_tare = false;
+
+
+                    if (b_cmd_clear == true)
+                    {
+                        if (!func_clear())
+                        {
+                            CmdCount++;
+                            if (CmdCount >= 3) b_cmd_clear = false;
+                        }
+                        else b_cmd_clear = false;
+                    }
+
+
+                    if (b_cmd_reset == true)
+                    {
+                        if (!func_reset())
+                        {
+                            CmdCount++;
+                            if (CmdCount >= 3) b_cmd_reset = false;
+                        }
+                        else b_cmd_reset = false;
+                    }
+
+                    if (b_cmd_unit == true)
+                    {
+                        if (!func_unit(SetUnit))
+                        {
+                            CmdCount++;
+                            if (CmdCount >= 3) b_cmd_unit = false;
+                        }
+                        else b_cmd_unit = false;
+                    }
+
+                    if (b_cmd_set == true)
+                    {
+                        if (!func_set())
+                        {
+                            CmdCount++;
+                            if (CmdCount >= 3) b_cmd_set = false;
+                        }
+                        else b_cmd_set = false;
+                    }
+
+                    if (b_cmd_digital == true)
+                    {
+                        if (!func_digital())
+                        {
+                            CmdCount++;
+                            if (CmdCount >= 3) b_cmd_digital = false;
+                        }
+                        else b_cmd_digital = false;
+                    }
                 }
-
-
-                if (b_cmd_clear == true)
+                catch (Exception ex)
                 {
-                    if (!func_clear())
+                    // The port is closed, so the next pass reopens it.
+                    Log.WriteLog("SICSThreadProc错误", ex);
+                    try
                     {
-                        CmdCount++;
-                        if (CmdCount >= 3) b_cmd_clear = false;
+                        comm.Close();
                     }
-                    else b_cmd_clear = false;
-                }
-
-
-                if (b_cmd_reset == true)
-                {
-                    if (!func_reset())
+                    catch
                     {
-                        CmdCount++;
-                        if (CmdCount >= 3) b_cmd_reset = false;
                     }
-                    else b_cmd_reset = false;
-                }
-
-                if (b_cmd_unit == true)
-                {
-                    if (!func_unit(SetUnit))
-                    {
-                        CmdCount++;
-                        if (CmdCount >= 3) b_cmd_unit = false;
-                    }
-                    else b_cmd_unit = false;
-                }
-
-                if (b_cmd_set == true)
-                {
-                    if (!func_set())
-                    {
-                        CmdCount++;
-                        if (CmdCount >= 3) b_cmd_set = false;
-                    }
-                    else b_cmd_set = false;
-                }
-
-                if (b_cmd_digital == true)
-                {
-                    if (!func_digital())
-                    {
-                        CmdCount++;
-                        if (CmdCount >= 3) b_cmd_digital = false;
-                    }
-                    else b_cmd_digital = false;
                 }
 
                 Thread.Sleep(20);

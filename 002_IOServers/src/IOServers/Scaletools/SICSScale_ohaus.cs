@@ -130,7 +130,7 @@ namespace IOServers.Scaletools
         }
         private int SICS_MUTEX_Lock()
         {
-            while (Interlocked.Exchange(ref enter_timer_flag, 1) == 0)
+            while (Interlocked.Exchange(ref enter_timer_flag, 1) != 0)
                 System.Threading.Thread.Sleep(5);
             return 0;
         }
@@ -172,7 +172,7 @@ namespace IOServers.Scaletools
                 if (bstart == 1)
                 {
                     SICS_res[n++] = tmp;
-                    if (tmp == LF)
+                    if (tmp == LF || n >= BUFFER_SIZE)
                     {
                         break;
                     }
@@ -182,9 +182,9 @@ namespace IOServers.Scaletools
         }
 
         /// <summary>
-        /// Skips spaces from offset, then copies up to the next space or to n - 2. It leaves offset
-        /// on the space that ends the value. With "S S     12.34 g\r\n" and offset 3 it returns
-        /// "12.34".
+        /// Skips spaces from offset, then copies up to the next space, CR or n - 2. It leaves
+        /// offset on the space or CR that ends the value. With "S S     12.34 g\r\n" and offset 3
+        /// it returns "12.34".
         /// </summary>
         private string GetGrossOrNet(ref int len, ref int offset, ref int n)
         {
@@ -193,7 +193,7 @@ namespace IOServers.Scaletools
             {
                 offset++;
             }
-            while ((SICS_res[offset] != ' ') && (offset < n - 2))
+            while ((SICS_res[offset] != ' ') && (SICS_res[offset] != CR) && (offset < n - 2))
             {
                 rev += (SICS_res[offset].ToString());
                 len++;
@@ -308,15 +308,15 @@ namespace IOServers.Scaletools
         //启动
         private bool func_start()
         {
-            // Sends SI once and waits up to about 500 ms. After any reply starting with 'S',
-            // getweight stops sending SI.
+            // Sends SIR, so the balance repeats its weight, and waits up to about 500 ms. After any
+            // reply starting with 'S', getweight stops sending SI.
             int i = 0;
             int offset = 0;//距离s开始偏移
             int num = 0;
 
             Array.Clear(SICS_res, 0, SICS_res.Length);
             if (comm.IsOpen)
-                comm.Write("SI" + "\r\n");
+                comm.Write("SIR" + "\r\n");
             //等待应答
             if (WaitCmdResponse(50, 'S') == 0)
             {
@@ -554,12 +554,13 @@ namespace IOServers.Scaletools
                 // The reply to T is not waited for. Tare and gross are updated locally instead.
                 if (comm.IsOpen)
                     comm.Write("T" + "\r\n");
+                string tare = (double.Parse(Balance_Info.s_tare) + double.Parse(one)).ToString();
                 SICS_MUTEX_Lock();
                 Balance_Info.s_gross_net = "0";
                 // Adds the previous gross to the tare. For example, tare "0" and gross "12.5" give
                 // tare "12.5" and gross "0". Parsing uses the current culture. A parse failure
                 // returns false, and the worker's retry writes T again.
-                Balance_Info.s_tare = (double.Parse(Balance_Info.s_tare) + double.Parse(one)).ToString();
+                Balance_Info.s_tare = tare;
                 Balance_Info.b_connect = 1;
                 Balance_Info.b_static = 1;
                 Balance_Info.b_overcap = 0;
@@ -718,58 +719,73 @@ namespace IOServers.Scaletools
                     {
                     }
                 }
-                // The weight is read before any command on each pass, and commands run in this
-                // fixed order.
-                getweight();
-                if (b_cmd_Start)
+                try
                 {
-                    if (func_start() || (++CmdCount >= 3))
-                        b_cmd_Start = false;
-                }
-                if (b_cmd_Stop)
-                {
-                    if (func_stop() || (++CmdCount >= 3))
-                        b_cmd_Stop = false;
-                }
-                if (b_cmd_zero)
-                {
-                    // func_GetZero runs after zeroing succeeds and also after the third failed
-                    // attempt.
-                    if (func_zero() || (++CmdCount >= 3))
+                    // The weight is read before any command on each pass, and commands run in this
+                    // fixed order.
+                    getweight();
+                    if (b_cmd_Start)
                     {
-                        func_GetZero();
-                        b_cmd_zero = false;
+                        if (func_start() || (++CmdCount >= 3))
+                            b_cmd_Start = false;
+                    }
+                    if (b_cmd_Stop)
+                    {
+                        if (func_stop() || (++CmdCount >= 3))
+                            b_cmd_Stop = false;
+                    }
+                    if (b_cmd_zero)
+                    {
+                        // func_GetZero runs after zeroing succeeds and also after the third failed
+                        // attempt.
+                        if (func_zero() || (++CmdCount >= 3))
+                        {
+                            func_GetZero();
+                            b_cmd_zero = false;
+                        }
+                    }
+                    if (b_cmd_tare)
+                    {
+                        if (func_tare() || (++CmdCount >= 3))
+                            b_cmd_tare = false;
+                    }
+                    if (b_cmd_clear)
+                    {
+                        if (func_clear() || (++CmdCount >= 3))
+                            b_cmd_clear = false;
+                    }
+                    if (b_cmd_reset)
+                    {
+                        if (func_reset() || (++CmdCount >= 3))
+                            b_cmd_reset = false;
+                    }
+                    if (b_cmd_unit)
+                    {
+                        if (func_unit(SetUnit) || (++CmdCount >= 3))
+                            b_cmd_unit = false;
+                    }
+                    if (b_cmd_set)
+                    {
+                        if (func_set() || (++CmdCount >= 3))
+                            b_cmd_set = false;
+                    }
+                    if (b_cmd_digital)
+                    {
+                        if (func_digital() || (++CmdCount >= 3))
+                            b_cmd_digital = false;
                     }
                 }
-                if (b_cmd_tare)
+                catch (Exception ex)
                 {
-                    if (func_tare() || (++CmdCount >= 3))
-                        b_cmd_tare = false;
-                }
-                if (b_cmd_clear)
-                {
-                    if (func_clear() || (++CmdCount >= 3))
-                        b_cmd_clear = false;
-                }
-                if (b_cmd_reset)
-                {
-                    if (func_reset() || (++CmdCount >= 3))
-                        b_cmd_reset = false;
-                }
-                if (b_cmd_unit)
-                {
-                    if (func_unit(SetUnit) || (++CmdCount >= 3))
-                        b_cmd_unit = false;
-                }
-                if (b_cmd_set)
-                {
-                    if (func_set() || (++CmdCount >= 3))
-                        b_cmd_set = false;
-                }
-                if (b_cmd_digital)
-                {
-                    if (func_digital() || (++CmdCount >= 3))
-                        b_cmd_digital = false;
+                    // The port is closed, so the next pass reopens it.
+                    Log.WriteLog("SICSThreadProc错误", ex);
+                    try
+                    {
+                        comm.Close();
+                    }
+                    catch
+                    {
+                    }
                 }
                 System.Threading.Thread.Sleep(20);
             }
