@@ -79,6 +79,13 @@ public class JobTests
         var f = Until(() => Msg("SCALE;" + No("sics") + ";all;"), r => Num(r.Split(';')[3]) == 12.5).Split(';');
         Assert.Equal(new[] { 12.5, 12.5, 0 }, new[] { Num(f[2]), Num(f[3]), Num(f[4]) });
         Msg("SCALE;" + No("sics") + ";cleartare;");
+        // The belt keeps its tare itself.
+        Tell("tcp15502", "7");
+        Until(() => All(No("belt"))[2], g => Num(g) == 7);
+        Msg("SCALE;" + No("belt") + ";tare;");
+        f = Until(() => Msg("SCALE;" + No("belt") + ";all;"), r => Num(r.Split(';')[3]) == 7).Split(';');
+        Assert.Equal(new[] { 7.0, 7, 0 }, new[] { Num(f[2]), Num(f[3]), Num(f[4]) });
+        Msg("SCALE;" + No("belt") + ";cleartare;");
     }
 
     [Fact]
@@ -101,6 +108,12 @@ public class JobTests
         Until(() => All(no)[3], t => Num(t) == 6);
         Assert.True(new UBIOClient("", 0).DoClearTare(no));
         var f = Until(() => Msg("SCALE;" + no + ";all;"), r => Num(r.Split(';')[3]) == 0).Split(';');
+        Assert.Equal(new[] { 6.0, 0, 6 }, new[] { Num(f[2]), Num(f[3]), Num(f[4]) });
+        int belt = No("belt");
+        Tell("tcp15502", "6");
+        new UBIOClient("", 0).DoTareDigital(belt, "2");
+        Assert.True(new UBIOClient("", 0).DoClearTare(belt));
+        f = Until(() => Msg("SCALE;" + belt + ";all;"), r => Num(r.Split(';')[3]) == 0).Split(';');
         Assert.Equal(new[] { 6.0, 0, 6 }, new[] { Num(f[2]), Num(f[3]), Num(f[4]) });
     }
 

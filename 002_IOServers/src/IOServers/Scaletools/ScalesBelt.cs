@@ -5,7 +5,7 @@ namespace IOServers.Scaletools
 {
     /// <summary>
     /// Reads a belt scale over Modbus TCP. The tare lives only in _tare and is never written to the
-    /// device. Zero and clear-tare do nothing and report success.
+    /// device. Zero does nothing and reports success.
     /// </summary>
     public class ScalesBelt : ScalesInf
     {
@@ -47,13 +47,15 @@ namespace IOServers.Scaletools
 
         public bool DoScaleClearTare(int scaleNo ,bool b)
         {
+            _tare = 0;
             return true;
         }
 
         public bool DoScalePushButtonTare(int scaleNo ,bool b)
         {
-            // The push-button tare resets the stored tare to 0, so it behaves like clearing it.
-            _tare = 0;
+            // The push-button tare stores the present gross as the tare.
+            GetScaleWeight(sd, scaleNo);
+            _tare = sd.net + sd.tare;
             return true;
         }
 
