@@ -86,6 +86,15 @@ public class JobTests
         f = Until(() => Msg("SCALE;" + No("belt") + ";all;"), r => Num(r.Split(';')[3]) == 7).Split(';');
         Assert.Equal(new[] { 7.0, 7, 0 }, new[] { Num(f[2]), Num(f[3]), Num(f[4]) });
         Msg("SCALE;" + No("belt") + ";cleartare;");
+        // So does the yubo833, whose replies carry only the net.
+        int y = No("yubo833");
+        Tell("yubo833", "3.5");
+        Until(() => All(y)[2], g => Num(g) == 3.5);
+        Msg("SCALE;" + y + ";tare;");
+        f = Until(() => Msg("SCALE;" + y + ";all;"), r => Num(r.Split(';')[3]) == 3.5).Split(';');
+        Assert.Equal(new[] { 3.5, 3.5, 0 }, new[] { Num(f[2]), Num(f[3]), Num(f[4]) });
+        Tell("yubo833", "0");
+        Msg("SCALE;" + y + ";zero;"); // drops the tare and puts the zero point back
     }
 
     [Fact]

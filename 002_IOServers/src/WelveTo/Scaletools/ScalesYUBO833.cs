@@ -101,10 +101,8 @@ namespace WelveTo.Scaletools
                     _sd.tare = 0.0f;
                     sp.WriteLine(cmd);
                     break;
-                // Every read command, R included, resets the local tare, so after a read gross
-                // equals net.
+                // A read command, R included, leaves the local tare as it is.
                 default:
-                    _sd.tare = 0.0f;
                     sp.WriteLine(cmd);
                     break;
             }
