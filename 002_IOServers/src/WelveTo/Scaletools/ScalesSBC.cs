@@ -45,9 +45,8 @@ namespace WelveTo.Scaletools
             // sendMsg later retries the open.
             try
             {
-                sp.Open();
-                // The handler is attached only after a successful Open, so if the open fails here
-                // no data is ever received, even when sendMsg reopens the port later.
+                // The handler and the settings are in place before the open, so a port that fails
+                // to open here still reads once sendMsg has opened it.
                 sp.DataReceived += new SerialDataReceivedEventHandler(Sp_DataReceived);
                 _sd.isStable = true;
                 // Increment is parsed from config text; an empty or non-numeric value throws and
@@ -56,6 +55,7 @@ namespace WelveTo.Scaletools
                 _sd.OVERLOAD = false;
                 _sd.UNDERLOAD = false;
                 _sd.unit = _cfg.lists[0].unit;
+                sp.Open();
 
 
             }
@@ -179,10 +179,9 @@ namespace WelveTo.Scaletools
                     sp.Write(message, 0, 4);
                     break;
                 // Any other command, including the empty string from GetScaleAll, sends 'P' and
-                // resets the local tare to 0.
+                // leaves the local tare as it is.
                 default:
                     message[1] = (byte)'P';
-                _sd.tare = 0;
                     sp.Write(message, 0, 4);
                 break;
             }
@@ -227,8 +226,7 @@ namespace WelveTo.Scaletools
 
         /// <summary>
         /// Fields are gross;tare;net;unit;1;0;0;increment;digits, where gross = net + tare; for
-        /// example net 2.5 and tare 0.5 give "3;0.5;2.5;kg;1;0;0;...". The sendMsg("") call resets
-        /// tare to 0 before the line is built.
+        /// example net 2.5 and tare 0.5 give "3;0.5;2.5;kg;1;0;0;...".
         /// </summary>
         public string GetScaleAll(int scalno)
         {
