@@ -55,6 +55,23 @@ public class DriverTests
         Assert.Contains("tare 250.00", Log("tcp15503"));
     }
 
+    // tests/config.xml opens the ifs with its first channel only; a second channel on the same
+    // terminal is zeroed at its own register, and the first keeps its load.
+    [Fact]
+    public void IfsZeroesOnlyTheChannelAsked()
+    {
+        var s = new ScalesIFS();
+        var cfg = Cfg(Dir + "/ifs");
+        cfg.lists[0].no = 0;
+        cfg.lists.Add(new scales { no = 1, increament = "0.01", digital = "2" });
+        s.init(cfg);
+        Tell("ifs", "4");
+        int from = Log("ifs").Length;
+        s.DoScaleZeroCmd(1, true);
+        Assert.Equal("write 25 = -256\n", Log("ifs").Substring(from));
+        Assert.Equal(4, double.Parse(All(No("ifs"))[2], CultureInfo.InvariantCulture));
+    }
+
     [Fact]
     public void TcpUtilsSendsEachCommandsText()
     {

@@ -159,6 +159,13 @@ public class JobTests
         Assert.True(io.scaleWeightStd(no, 10f));
         Assert.Contains("write 26 = ", Log("st550"));
         io.setScaleStd(no, "{\"max\":60,\"unit\":\"kg\",\"digital\":2}");
+        // The ifs reads its calibration registers from one block from address 0.
+        no = No("ifs") - 1;
+        Tell("ifs", "reg 16 2"); // unit g
+        Assert.True(io.setScaleStd(no, "{\"max\":30,\"digital\":3}"));
+        std = JsonConvert.DeserializeObject<IOServers.Scaletools.stdData>(io.getScaleStd(no));
+        Assert.Equal(new object[] { 30f, 3, "g" }, new object[] { std.max, std.digital, std.unit });
+        Tell("ifs", "reg 16 0");
     }
 
     [Fact]

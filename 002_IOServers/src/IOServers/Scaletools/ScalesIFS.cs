@@ -30,7 +30,7 @@ namespace IOServers.Scaletools
         /// </summary>
         private byte slaveAddress = byte.Parse("1");
         private ushort startAddress = 0;
-        private ushort numberOfPoints = 6;
+        private ushort numberOfPoints = 103;
 
         private scaleData sd = new scaleData();
         private configs _cfg;
@@ -117,11 +117,14 @@ namespace IOServers.Scaletools
         /// <returns></returns>
         public bool DoScaleZeroCmd(int scaleNo, bool b)
         {
-            ushort data = 98;
+            ushort data = (ushort)_scalePos[scaleNo].zero;
 
-            // Writes one register at address 98 with the first half of float2short(65535). The
-            // channel number is ignored.
-            mb.SendFc16(slaveAddress, data, 1, float2short(65535));
+            // Writes one register at the channel's zero offset with the first half of
+            // float2short(65535). Channel 3 has no zero register, so nothing is sent for it.
+            if (_scalePos[scaleNo].num != 3)
+            {
+                mb.SendFc16(slaveAddress, data, 1, float2short(65535));
+            }
             return true;
         }
 
@@ -282,10 +285,10 @@ namespace IOServers.Scaletools
             }
 
             stdData stdD = new stdData();
-            short[] shorts1 = new short[60];
+            short[] shorts1 = new short[numberOfPoints];
 
-            // Reads numberOfPoints (6) words from address 0 into a 60-word buffer. The max and
-            // Increment offsets for channels 1 and 2 (10, 12, 102, 15) lie beyond those six words.
+            // Reads numberOfPoints (103) words from address 0, so the max, Increment and unit
+            // offsets of channels 1 and 2 (10, 12, 102, 15, 16, 17) lie inside the block.
             mb.SendFc3(slaveAddress, startAddress, numberOfPoints, ref shorts1);
             stdD.max = convertFloat(shorts1, (ushort)_scalePos[scale].max);
 
@@ -548,9 +551,8 @@ namespace IOServers.Scaletools
             string message="";
             GetScaleWeight(sd, scalno);
 
-            // Gross, tare, net, unit and stable come from the register read. The over-capacity and
-            // negative fields are always 0. Increment and Digitals are never set by
-            // GetScaleWeight.
+            // Gross, tare, net and stable come from the register reads; unit, Increment and Digitals
+            // are the configured ones. The over-capacity and negative fields are always 0.
             message = (sd.net + sd.tare) + ";" + sd.tare + ";" + (sd.net) + ";" + sd.unit + ";" + (sd.isStable ? "1" : "0") + ";0;0;" + sd.Increment.ToString() + ";"+sd.Digitals.ToString();
             //1078.890;10.110;1068.780;kg;1;0;0;0.020;3
             return message;
