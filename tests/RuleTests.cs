@@ -16,6 +16,13 @@ public class RuleTests
         Tell("battery", "corrupt");
         Assert.Equal("ret;error|Battery;;", Msg("Battery;"));
         Assert.StartsWith("ret;ok;", Msg("Battery;"));
+        // So does it fail a scale's weight read, rather than read 0.
+        foreach (string scale in new[] { "ifs", "ind320l" })
+        {
+            Tell(scale, "corrupt");
+            Assert.StartsWith("ret;error|", Msg("SCALE;" + No(scale) + ";all;"));
+            Assert.StartsWith("ret;ok;", Msg("SCALE;" + No(scale) + ";all;"));
+        }
         // TCP: a reply with another transaction id fails the belt read.
         Tell("tcp15502", "corrupt");
         Assert.StartsWith("ret;error|", Msg("SCALE;" + No("belt") + ";all;"));

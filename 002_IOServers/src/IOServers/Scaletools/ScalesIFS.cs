@@ -335,7 +335,10 @@ namespace IOServers.Scaletools
             ushort startAddress = 114;
             ushort numberOfPoints =6;
             short[] shorts =new short[6];
-            mb.SendFc3(slaveAddress, startAddress, numberOfPoints, ref shorts);
+            if (!mb.SendFc3(slaveAddress, startAddress, numberOfPoints, ref shorts))
+            {
+                throw new InvalidOperationException("weight not read");
+            }
             if (sd == null)
             {
                 // This new object only replaces the local parameter; the caller never receives it.

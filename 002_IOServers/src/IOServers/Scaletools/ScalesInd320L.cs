@@ -318,7 +318,10 @@ namespace IOServers.Scaletools
             short[] shorts = new short[60];
 
 
-            mb.SendFc3(slaveAddress, startAddress, numberOfPoints, ref shorts);
+            if (!mb.SendFc3(slaveAddress, startAddress, numberOfPoints, ref shorts))
+            {
+                throw new InvalidOperationException("weight not read");
+            }
 
             if (sd == null)
             {
