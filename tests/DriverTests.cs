@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using IOServers;
 using IOServers.Scaletools;
+using WelveTo.Scaletools;
 using Xunit;
 using static Station;
 
@@ -70,6 +71,19 @@ public class DriverTests
         s.DoScaleZeroCmd(1, true);
         Assert.Equal("write 25 = -256\n", Log("ifs").Substring(from));
         Assert.Equal(4, double.Parse(All(No("ifs"))[2], CultureInfo.InvariantCulture));
+    }
+
+    // The YUBO terminal serves four channels, A to D, numbered from 1; a config may start at 2.
+    [Fact]
+    public void YuboServesEachConfiguredChannel()
+    {
+        var four = new configs { server = Dir + "/yubo", lists = Enumerable.Range(1, 4).Select(n => new scales { no = n, increament = "0.01", digital = "2" }).ToList() };
+        Tell("yubo", "load 4 2.5");
+        Assert.Equal(new[] { 2.5, 0, 2.5 }, Weights(new ScalesYUBO(four).GetScaleAll(4)));
+        Tell("yubo", "load 4 0");
+        var from2 = new configs { server = Dir + "/yubo", lists = new List<scales> {
+            new scales { no = 2, increament = "0.02", digital = "2" }, new scales { no = 3, increament = "0.05", digital = "2" } } };
+        Assert.Equal(0.02, new ScalesYUBO(from2).GetScaleIncrement(2));
     }
 
     [Fact]

@@ -22,10 +22,10 @@ namespace WelveTo.Scaletools
         private const char LF = '\n';
         private const int BUFFER_SIZE = 128;
         /// <summary>
-        /// The slot index is the scale number minus one, so only scale numbers 1 to 3 have a slot
-        /// here.
+        /// The slot index is the scale number minus one, so scale numbers 1 to 4 (channels A to D)
+        /// have a slot here.
         /// </summary>
-        private scaleData[] _sd = new scaleData[3];
+        private scaleData[] _sd = new scaleData[4];
         private char[] SICS_cmd = new char[BUFFER_SIZE];
         private byte[] SICS_res = new byte[BUFFER_SIZE];
         private byte[] message = new byte[6];
@@ -296,7 +296,7 @@ namespace WelveTo.Scaletools
 
         public double GetScaleIncrement(int scalno)
         {
-            return double.Parse(_cfg.lists[scalno-1].increament);
+            return double.Parse(_cfg.lists.First(m => m.no == scalno).increament);
         }
 
         public void init(configs cfg)
