@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -84,6 +85,30 @@ public class DriverTests
         var from2 = new configs { server = Dir + "/yubo", lists = new List<scales> {
             new scales { no = 2, increament = "0.02", digital = "2" }, new scales { no = 3, increament = "0.05", digital = "2" } } };
         Assert.Equal(0.02, new ScalesYUBO(from2).GetScaleIncrement(2));
+    }
+
+    // A serial port that is missing when the driver starts is opened by its first weight query.
+    [Fact]
+    public void PortsMissingAtStartAreOpenedLater()
+    {
+        foreach (string device in new[] { "yubo", "xbpi" })
+        {
+            string late = Dir + "/" + device + "-late";
+            File.Delete(late);
+            var cfg = Cfg(late);
+            cfg.lists[0].unit = "kg";
+            cfg.lists[0].BaudRate = 9600;
+            cfg.lists[0].DataBits = 8;
+            cfg.lists[0].Parity = "None";
+            cfg.lists[0].StopBits = 1;
+            ScalesInf s = device == "yubo" ? (ScalesInf)new ScalesYUBO(cfg) : new ScalesXbpi(cfg);
+            Process.Start("ln", "-s " + Dir + "/" + device + " " + late).WaitForExit();
+            Tell(device, "1.5");
+            string all = s.GetScaleAll(1);
+            File.Delete(late);
+            Assert.Equal(new[] { 1.5, 0, 1.5 }, Weights(all));
+            Assert.Equal("kg", all.Split(';')[3]);
+        }
     }
 
     [Fact]

@@ -35,12 +35,14 @@ namespace WelveTo.Scaletools
             
             try
             {
-                sp.Open();
+                // The port is opened last, so a port that fails to open here still reports the
+                // unit once a weight query has opened it.
                 _sd.isStable = true;
                 _sd.Increment = float.Parse(_cfg.lists[0].increament);
                 _sd.OVERLOAD = false;
                 _sd.UNDERLOAD = false;
                 _sd.unit = _cfg.lists[0].unit;
+                sp.Open();
             }
             catch (Exception)
             {

@@ -44,11 +44,10 @@ namespace WelveTo.Scaletools
             this.sp.RtsEnable = true;
             try
             {
-                sp.Open();                
                 // When the first configured entry is numbered 1, entries fill the slots from 0.
-                // Otherwise slot 0 stays a bare placeholder and entry k goes to slot k+1. Any
-                // failure, from the port or a parse, is logged and leaves the remaining slots
-                // null.
+                // Otherwise slot 0 stays a bare placeholder and entry k goes to slot k+1. A parse
+                // failure is logged and leaves the remaining slots null. The port is opened last,
+                // so a port that fails to open is logged and opened again by sendMsg.
                 if (_cfg.lists[0].no == 1)
                 {
                     for (int i = 0; i < _cfg.lists.Count; i++) {
@@ -72,6 +71,7 @@ namespace WelveTo.Scaletools
                         _sd[i].UNDERLOAD = false;
                     }
                 }
+                sp.Open();
             }
             catch (Exception e)
             {
@@ -218,8 +218,12 @@ namespace WelveTo.Scaletools
         public string GetScaleAll(int scalno)
         {
             string all = "";
-            // Stale bytes are cleared first so that getW parses replies to these two requests.
-            sp.DiscardInBuffer();
+            // Stale bytes are cleared first so that getW parses replies to these two requests. A
+            // port that is not open yet is opened by sendMsg.
+            if (sp.IsOpen)
+            {
+                sp.DiscardInBuffer();
+            }
             // R returns the net weight and R1 the tare. Gross is rebuilt below as net plus tare.
             sendMsg("R", scalno);
             getW(scalno);
