@@ -29,6 +29,25 @@ public class RuleTests
         Assert.StartsWith("ret;ok;", Until(() => Msg("SCALE;" + No("belt") + ";all;"), r => r.StartsWith("ret;ok;")));
     }
 
+    // A reply that reaches the driver in two parts is read whole; a scale that stops answering
+    // fails the read, rather than answering its last weight again.
+    [Fact]
+    public void SerialRepliesAreReadWholeAndSilenceFailsTheRead()
+    {
+        int no = No("xbpi");
+        Tell("xbpi", "split on");
+        Tell("xbpi", "6.5");
+        Assert.Equal("6.5", Until(() => All(no)[4], n => n == "6.5"));
+        Tell("xbpi", "split off");
+        foreach (string scale in new[] { "xbpi", "yubo" })
+        {
+            Until(() => All(No(scale))[1], r => r == "ok");
+            Tell(scale, "mute on");
+            Assert.StartsWith("ret;error|", Msg("SCALE;" + No(scale) + ";all;"));
+            Tell(scale, "mute off");
+        }
+    }
+
     static string LogAfter(string device, System.Action act)
     {
         int from = Log(device).Length;

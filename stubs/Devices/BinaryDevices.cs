@@ -1,9 +1,12 @@
 // Stand-ins for the serial scales with binary frames: the YUBO four-channel terminal (ScalesYUBO)
 // and the Sartorius xBPI balance (ScalesXbpi). Frames are laid out where those drivers read them.
+// "mute on|off" makes either stop (or again start) taking and answering requests, as a device
+// that is switched off or unplugged.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 
 namespace Devices
 {
@@ -14,6 +17,7 @@ namespace Devices
     class Yubo : Device
     {
         readonly Device[] channels;
+        bool mute;
 
         public Yubo()
         {
@@ -31,6 +35,11 @@ namespace Devices
         {
             int ch;
             double w;
+            if (words.Length == 2 && words[0] == "mute" && (words[1] == "on" || words[1] == "off"))
+            {
+                lock (Sync) mute = words[1] == "on";
+                return true;
+            }
             if (words.Length != 3 || words[0] != "load" || !int.TryParse(words[1], out ch) || ch < 1 || ch > 4 || !TextDevices.TryNum(words[2], out w))
                 return false;
             channels[ch - 1].SetLoad(w);
@@ -62,6 +71,9 @@ namespace Devices
                 frame.Add((byte)b);
                 if (b != 0x03)
                     continue;
+                lock (Sync)
+                    if (mute)
+                        continue;
                 if (frame[0] != 0x02 || frame.Count != 6 || frame[1] < 'A' || frame[1] > 'D' || !Check(frame.Skip(1).Take(2)).SequenceEqual(frame.Skip(3).Take(2)))
                 {
                     Console.Error.WriteLine("bad frame " + BitConverter.ToString(frame.ToArray()));
@@ -93,8 +105,26 @@ namespace Devices
     // Requests <n> <n bytes>, the last byte the sum of the others: 04 01 09 1E 2C net,
     // 04 01 09 22 30 tare, 04 01 09 16 24 tare command. A value is answered
     // 0B <address> <command> <big-endian float>, the tare command 03 <address> <command> <sum>.
+    // "split on|off": a value reply goes out in two parts 20 ms apart, as a serial line may
+    // deliver it.
     class Xbpi : Device
     {
+        bool mute, split;
+
+        public override bool Command(string[] words)
+        {
+            if (words.Length != 2 || (words[0] != "mute" && words[0] != "split") || (words[1] != "on" && words[1] != "off"))
+                return false;
+            lock (Sync)
+            {
+                if (words[0] == "mute")
+                    mute = words[1] == "on";
+                else
+                    split = words[1] == "on";
+            }
+            return true;
+        }
+
         public override void Serve(Stream link)
         {
             int n;
@@ -109,6 +139,9 @@ namespace Devices
                         return;
                     req[i] = (byte)b;
                 }
+                lock (Sync)
+                    if (mute)
+                        continue;
                 if (n < 3 || (byte)req.Take(n).Sum(x => x) != req[n])
                 {
                     Console.Error.WriteLine("bad request " + BitConverter.ToString(req));
@@ -132,7 +165,15 @@ namespace Devices
                     Console.Error.WriteLine("unknown request " + BitConverter.ToString(req));
                     continue;
                 }
-                link.Write(reply, 0, reply.Length);
+                bool apart;
+                lock (Sync) apart = split && reply[0] == 0x0B;
+                if (apart)
+                {
+                    link.Write(reply, 0, 3);
+                    link.Flush();
+                    Thread.Sleep(20);
+                }
+                link.Write(reply, apart ? 3 : 0, reply.Length - (apart ? 3 : 0));
                 link.Flush();
             }
         }

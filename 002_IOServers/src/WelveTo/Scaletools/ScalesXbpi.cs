@@ -11,7 +11,8 @@ namespace WelveTo.Scaletools
 {
     /// <summary>
     /// Driver that speaks a binary request/response protocol; each request is a fixed 5-byte frame,
-    /// and replies are polled for up to 10 empty reads of 10 ms each.
+    /// and replies are polled for up to 10 empty reads of 10 ms each (for a weight, reads that find
+    /// fewer than its 7 bytes).
     /// </summary>
     public class ScalesXbpi : ScalesInf
     {
@@ -145,8 +146,8 @@ namespace WelveTo.Scaletools
 
         /// <summary>
         /// GetScaleAll queries net and tare one after the other, each taking at least about 100 ms,
-        /// then formats gross;tare;net like the other drivers. Each query leaves the old value in
-        /// place if no valid reply arrives.
+        /// then formats gross;tare;net like the other drivers. A query that gets no valid reply
+        /// throws.
         /// </summary>
         public string GetScaleAll(int scalno)
         {
@@ -192,12 +193,13 @@ namespace WelveTo.Scaletools
             sp.Write(message , 0, 5);
             int iCounter = 0;
             int ReadLength = 0;
+            bool read = false;
             while (iCounter < 10)
             {
                 try
                 {
                     ReadLength = sp.BytesToRead;
-                    if (ReadLength == 0)
+                    if (ReadLength < 7)
                     {
                         iCounter++;
                         Thread.Sleep(10);
@@ -213,9 +215,8 @@ namespace WelveTo.Scaletools
                         byte j = (byte)k;
                         mmm[nLength] = j;
                     }
-                    // Replies that do not start with 0x0B are skipped. A matching reply shorter
-                    // than 7 bytes throws on indexing, and the catch ignores it without advancing
-                    // the counter.
+                    // A reply is read once its 7 bytes are in. Replies that do not start with 0x0B
+                    // are skipped.
                     if (mmm[0] != 0x0B)
                     {
                         iCounter++;
@@ -240,6 +241,7 @@ namespace WelveTo.Scaletools
                     {
                         _sd.net = (float)Math.Round(l, int.Parse( _cfg.lists[0].digital));
                     }
+                    read = true;
 
                 }
                 catch (Exception ex)
@@ -247,6 +249,10 @@ namespace WelveTo.Scaletools
                    
 
                 }
+            }
+            if (!read)
+            {
+                throw new TimeoutException("no net weight read");
             }
            
             return "";
@@ -275,12 +281,13 @@ namespace WelveTo.Scaletools
             sp.Write(message, 0, 5);
             int iCounter = 0;
             int ReadLength = 0;
+            bool read = false;
             while (iCounter < 10)
             {
                 try
                 {
                     ReadLength = sp.BytesToRead;
-                    if (ReadLength == 0)
+                    if (ReadLength < 7)
                     {
                         iCounter++;
                         Thread.Sleep(10);
@@ -313,6 +320,7 @@ namespace WelveTo.Scaletools
                     float l = BitConverter.ToSingle(kol, 0);
                     // Unlike net, tare is stored even when the reading is NaN.
                     _sd.tare = (float)Math.Round(l, int.Parse(_cfg.lists[0].digital));
+                    read = true;
 
                 }
                 catch (Exception ex)
@@ -320,6 +328,10 @@ namespace WelveTo.Scaletools
 
 
                 }
+            }
+            if (!read)
+            {
+                throw new TimeoutException("no tare read");
             }
            
             return "";

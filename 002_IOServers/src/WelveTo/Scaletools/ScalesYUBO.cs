@@ -241,12 +241,15 @@ namespace WelveTo.Scaletools
         }
         /// <summary>
         /// Bytes 3 to 12 of the last frame are read as ASCII text. The code at byte 2 decides the
-        /// target: 0x63 goes to net and 0x64 to tare. After a timeout the buffer still holds the
-        /// earlier frame.
+        /// target: 0x63 goes to net and 0x64 to tare. A timeout throws, rather than reading the
+        /// earlier frame that the buffer still holds.
         /// </summary>
         private void getW(int scalno)
         {
-            WaitCmdResponse(50, 'w');
+            if (WaitCmdResponse(50, 'w') == 0)
+            {
+                throw new TimeoutException("no reply from scale " + scalno);
+            }
             byte[] bva = new byte[10];
             for (int i=3;i<13;i++)
             {
