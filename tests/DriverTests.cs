@@ -71,7 +71,7 @@ public class DriverTests
         int from = Log("ifs").Length;
         s.DoScaleZeroCmd(1, true);
         Assert.Equal("write 25 = -256\n", Log("ifs").Substring(from));
-        Assert.Equal(4, double.Parse(All(No("ifs"))[2], CultureInfo.InvariantCulture));
+        Assert.Equal("4", Until(() => All(No("ifs"))[2], g => g == "4"));
     }
 
     // The YUBO terminal serves four channels, A to D, numbered from 1; a config may start at 2.

@@ -165,6 +165,7 @@ public class JobTests
         Assert.True(io.setScaleStd(no, "{\"max\":30,\"digital\":3}"));
         std = JsonConvert.DeserializeObject<IOServers.Scaletools.stdData>(io.getScaleStd(no));
         Assert.Equal(new object[] { 30f, 3, "g" }, new object[] { std.max, std.digital, std.unit });
+        io.setScaleStd(no, "{\"max\":0,\"digital\":0}");
         Tell("ifs", "reg 16 0");
     }
 

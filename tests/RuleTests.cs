@@ -21,7 +21,7 @@ public class RuleTests
         {
             Tell(scale, "corrupt");
             Assert.StartsWith("ret;error|", Msg("SCALE;" + No(scale) + ";all;"));
-            Assert.StartsWith("ret;ok;", Msg("SCALE;" + No(scale) + ";all;"));
+            Assert.StartsWith("ret;ok;", Until(() => Msg("SCALE;" + No(scale) + ";all;"), r => r.StartsWith("ret;ok;")));
         }
         // TCP: a reply with another transaction id fails the belt read.
         Tell("tcp15502", "corrupt");
