@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -8,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using IOServers;
 using IOServers.Scaletools;
+using WelveTo.Scaletools;
 using Xunit;
 using static Station;
 
@@ -75,6 +77,60 @@ public class DriverTests
         Assert.True(s.DoScalePushButtonTare(1, true));
         Reads(s, 250, 250, 0);
         Assert.Contains("tare 250.00", Log("tcp15503"));
+    }
+
+    // tests/config.xml opens the ifs with its first channel only; a second channel on the same
+    // terminal is zeroed at its own register, and the first keeps its load.
+    [Fact]
+    public void IfsZeroesOnlyTheChannelAsked()
+    {
+        var s = new ScalesIFS();
+        var cfg = Cfg(Dir + "/ifs");
+        cfg.lists[0].no = 0;
+        cfg.lists.Add(new scales { no = 1, increament = "0.01", digital = "2" });
+        s.init(cfg);
+        Tell("ifs", "4");
+        int from = Log("ifs").Length;
+        s.DoScaleZeroCmd(1, true);
+        Assert.Equal("write 25 = -256\n", Log("ifs").Substring(from));
+        Assert.Equal("4", Until(() => All(No("ifs"))[2], g => g == "4"));
+    }
+
+    // The YUBO terminal serves four channels, A to D, numbered from 1; a config may start at 2.
+    [Fact]
+    public void YuboServesEachConfiguredChannel()
+    {
+        var four = new configs { server = Dir + "/yubo", lists = Enumerable.Range(1, 4).Select(n => new scales { no = n, increament = "0.01", digital = "2" }).ToList() };
+        Tell("yubo", "load 4 2.5");
+        Assert.Equal(new[] { 2.5, 0, 2.5 }, Weights(new ScalesYUBO(four).GetScaleAll(4)));
+        Tell("yubo", "load 4 0");
+        var from2 = new configs { server = Dir + "/yubo", lists = new List<scales> {
+            new scales { no = 2, increament = "0.02", digital = "2" }, new scales { no = 3, increament = "0.05", digital = "2" } } };
+        Assert.Equal(0.02, new ScalesYUBO(from2).GetScaleIncrement(2));
+    }
+
+    // A serial port that is missing when the driver starts is opened by its first weight query.
+    [Fact]
+    public void PortsMissingAtStartAreOpenedLater()
+    {
+        foreach (string device in new[] { "yubo", "xbpi" })
+        {
+            string late = Dir + "/" + device + "-late";
+            File.Delete(late);
+            var cfg = Cfg(late);
+            cfg.lists[0].unit = "kg";
+            cfg.lists[0].BaudRate = 9600;
+            cfg.lists[0].DataBits = 8;
+            cfg.lists[0].Parity = "None";
+            cfg.lists[0].StopBits = 1;
+            ScalesInf s = device == "yubo" ? (ScalesInf)new ScalesYUBO(cfg) : new ScalesXbpi(cfg);
+            Process.Start("ln", "-s " + Dir + "/" + device + " " + late).WaitForExit();
+            Tell(device, "1.5");
+            string all = s.GetScaleAll(1);
+            File.Delete(late);
+            Assert.Equal(new[] { 1.5, 0, 1.5 }, Weights(all));
+            Assert.Equal("kg", all.Split(';')[3]);
+        }
     }
 
     [Fact]

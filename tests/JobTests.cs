@@ -139,6 +139,22 @@ public class JobTests
             Until(() => Log(s).Substring(at), l => l.Contains("zero 0.00"));
             Msg("SCALE;" + no + ";cleartare;");
         }
+        // The belt keeps its tare itself.
+        Tell("tcp15502", "7");
+        Until(() => All(No("belt"))[2], g => Num(g) == 7);
+        Msg("SCALE;" + No("belt") + ";tare;");
+        f = Until(() => Msg("SCALE;" + No("belt") + ";all;"), r => Num(r.Split(';')[3]) == 7).Split(';');
+        Assert.Equal(new[] { 7.0, 7, 0 }, new[] { Num(f[2]), Num(f[3]), Num(f[4]) });
+        Msg("SCALE;" + No("belt") + ";cleartare;");
+        // So does the yubo833, whose replies carry only the net.
+        int y = No("yubo833");
+        Tell("yubo833", "3.5");
+        Until(() => All(y)[2], g => Num(g) == 3.5);
+        Msg("SCALE;" + y + ";tare;");
+        f = Until(() => Msg("SCALE;" + y + ";all;"), r => Num(r.Split(';')[3]) == 3.5).Split(';');
+        Assert.Equal(new[] { 3.5, 3.5, 0 }, new[] { Num(f[2]), Num(f[3]), Num(f[4]) });
+        Tell("yubo833", "0");
+        Msg("SCALE;" + y + ";zero;"); // drops the tare and puts the zero point back
     }
 
     [Fact]
@@ -161,6 +177,12 @@ public class JobTests
         Until(() => All(no)[3], t => Num(t) == 6);
         Assert.True(new UBIOClient("", 0).DoClearTare(no));
         var f = Until(() => Msg("SCALE;" + no + ";all;"), r => Num(r.Split(';')[3]) == 0).Split(';');
+        Assert.Equal(new[] { 6.0, 0, 6 }, new[] { Num(f[2]), Num(f[3]), Num(f[4]) });
+        int belt = No("belt");
+        Tell("tcp15502", "6");
+        new UBIOClient("", 0).DoTareDigital(belt, "2");
+        Assert.True(new UBIOClient("", 0).DoClearTare(belt));
+        f = Until(() => Msg("SCALE;" + belt + ";all;"), r => Num(r.Split(';')[3]) == 0).Split(';');
         Assert.Equal(new[] { 6.0, 0, 6 }, new[] { Num(f[2]), Num(f[3]), Num(f[4]) });
     }
 
@@ -207,6 +229,14 @@ public class JobTests
         Assert.Contains("write 26 = ", Log("st550").Substring(from));
         Assert.True(io.setScaleStd(-1, "{\"max\":60,\"unit\":\"kg\",\"digital\":2}"));
         Assert.Equal("kg", JsonConvert.DeserializeObject<IOServers.Scaletools.stdData>(io.getScaleStd(no)).unit);
+        // The ifs reads its calibration registers from one block from address 0.
+        no = No("ifs") - 1;
+        Tell("ifs", "reg 16 2"); // unit g
+        Assert.True(io.setScaleStd(no, "{\"max\":30,\"digital\":3}"));
+        std = JsonConvert.DeserializeObject<IOServers.Scaletools.stdData>(io.getScaleStd(no));
+        Assert.Equal(new object[] { 30f, 3, "g" }, new object[] { std.max, std.digital, std.unit });
+        io.setScaleStd(no, "{\"max\":0,\"digital\":0}");
+        Tell("ifs", "reg 16 0");
     }
 
     [Fact]

@@ -19,10 +19,36 @@ public class RuleTests
         Tell("battery", "corrupt");
         Assert.Equal("ret;error|Battery;;", Msg("Battery;"));
         Assert.StartsWith("ret;ok;", Msg("Battery;"));
+        // So does it fail a scale's weight read, rather than read 0.
+        foreach (string scale in new[] { "ifs", "ind320l" })
+        {
+            Tell(scale, "corrupt");
+            Assert.StartsWith("ret;error|", Msg("SCALE;" + No(scale) + ";all;"));
+            Assert.StartsWith("ret;ok;", Until(() => Msg("SCALE;" + No(scale) + ";all;"), r => r.StartsWith("ret;ok;")));
+        }
         // TCP: a reply with another transaction id fails the belt read.
         Tell("tcp15502", "corrupt");
         Assert.StartsWith("ret;error|", Msg("SCALE;" + No("belt") + ";all;"));
         Assert.StartsWith("ret;ok;", Until(() => Msg("SCALE;" + No("belt") + ";all;"), r => r.StartsWith("ret;ok;")));
+    }
+
+    // A reply that reaches the driver in two parts is read whole; a scale that stops answering
+    // fails the read, rather than answering its last weight again.
+    [Fact]
+    public void SerialRepliesAreReadWholeAndSilenceFailsTheRead()
+    {
+        int no = No("xbpi");
+        Tell("xbpi", "split on");
+        Tell("xbpi", "6.5");
+        Assert.Equal("6.5", Until(() => All(no)[4], n => n == "6.5"));
+        Tell("xbpi", "split off");
+        foreach (string scale in new[] { "xbpi", "yubo" })
+        {
+            Until(() => All(No(scale))[1], r => r == "ok");
+            Tell(scale, "mute on");
+            Assert.StartsWith("ret;error|", Msg("SCALE;" + No(scale) + ";all;"));
+            Tell(scale, "mute off");
+        }
     }
 
     static string LogAfter(string device, System.Action act)

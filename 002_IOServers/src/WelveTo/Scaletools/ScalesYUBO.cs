@@ -22,10 +22,10 @@ namespace WelveTo.Scaletools
         private const char LF = '\n';
         private const int BUFFER_SIZE = 128;
         /// <summary>
-        /// The slot index is the scale number minus one, so only scale numbers 1 to 3 have a slot
-        /// here.
+        /// The slot index is the scale number minus one, so scale numbers 1 to 4 (channels A to D)
+        /// have a slot here.
         /// </summary>
-        private scaleData[] _sd = new scaleData[3];
+        private scaleData[] _sd = new scaleData[4];
         private char[] SICS_cmd = new char[BUFFER_SIZE];
         private byte[] SICS_res = new byte[BUFFER_SIZE];
         private byte[] message = new byte[6];
@@ -44,11 +44,10 @@ namespace WelveTo.Scaletools
             this.sp.RtsEnable = true;
             try
             {
-                sp.Open();                
                 // When the first configured entry is numbered 1, entries fill the slots from 0.
-                // Otherwise slot 0 stays a bare placeholder and entry k goes to slot k+1. Any
-                // failure, from the port or a parse, is logged and leaves the remaining slots
-                // null.
+                // Otherwise slot 0 stays a bare placeholder and entry k goes to slot k+1. A parse
+                // failure is logged and leaves the remaining slots null. The port is opened last,
+                // so a port that fails to open is logged and opened again by sendMsg.
                 if (_cfg.lists[0].no == 1)
                 {
                     for (int i = 0; i < _cfg.lists.Count; i++) {
@@ -72,6 +71,7 @@ namespace WelveTo.Scaletools
                         _sd[i].UNDERLOAD = false;
                     }
                 }
+                sp.Open();
             }
             catch (Exception e)
             {
@@ -218,8 +218,12 @@ namespace WelveTo.Scaletools
         public string GetScaleAll(int scalno)
         {
             string all = "";
-            // Stale bytes are cleared first so that getW parses replies to these two requests.
-            sp.DiscardInBuffer();
+            // Stale bytes are cleared first so that getW parses replies to these two requests. A
+            // port that is not open yet is opened by sendMsg.
+            if (sp.IsOpen)
+            {
+                sp.DiscardInBuffer();
+            }
             // R returns the net weight and R1 the tare. Gross is rebuilt below as net plus tare.
             sendMsg("R", scalno);
             getW(scalno);
@@ -237,12 +241,15 @@ namespace WelveTo.Scaletools
         }
         /// <summary>
         /// Bytes 3 to 12 of the last frame are read as ASCII text. The code at byte 2 decides the
-        /// target: 0x63 goes to net and 0x64 to tare. After a timeout the buffer still holds the
-        /// earlier frame.
+        /// target: 0x63 goes to net and 0x64 to tare. A timeout throws, rather than reading the
+        /// earlier frame that the buffer still holds.
         /// </summary>
         private void getW(int scalno)
         {
-            WaitCmdResponse(50, 'w');
+            if (WaitCmdResponse(50, 'w') == 0)
+            {
+                throw new TimeoutException("no reply from scale " + scalno);
+            }
             byte[] bva = new byte[10];
             for (int i=3;i<13;i++)
             {
@@ -296,7 +303,7 @@ namespace WelveTo.Scaletools
 
         public double GetScaleIncrement(int scalno)
         {
-            return double.Parse(_cfg.lists[scalno-1].increament);
+            return double.Parse(_cfg.lists.First(m => m.no == scalno).increament);
         }
 
         public void init(configs cfg)
