@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Xunit;
 using static Station;
@@ -87,5 +88,12 @@ public class RuleTests
         PrtClient.PrintProcess.printProcess.AddPrintData(mi);
         string p = Until(() => Printed("prt1"), s => Regex.Matches(s, "RNG Iron").Count == 3);
         Assert.Equal(3, Regex.Matches(p, "RNG Iron").Count);
+        // A range whose start is shorter than four digits goes back to the caller as an error, and
+        // the queue still takes the next job.
+        mi.Material_Serial = "X1,2";
+        Assert.ThrowsAny<System.Exception>(() => PrtClient.PrintProcess.printProcess.AddPrintData(mi));
+        var next = new IOServers.print.MaterialInventory { Material_Code = "RNG-NEXT", Material_Name = "Iron", Net_Weight = "1", Tare_Weight = "0", Material_Serial = "S1" };
+        Assert.True(Task.Run(() => PrtClient.PrintProcess.printProcess.AddPrintData(next)).Wait(5000));
+        Assert.Contains("RNG-NEXT", Until(() => Printed("prt1"), s => s.Contains("RNG-NEXT")));
     }
 }

@@ -471,54 +471,60 @@ namespace PrtClient
             // the length of a whole print job.
             while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
                 Thread.Sleep(5);
-            // A serial of the form "<first>,<count>" queues count labels. The last four characters
-            // of first, with NUL characters dropped, are the starting number. Each label gets that
-            // number plus i, padded with zeros to four digits. Example: "ABC0007,3" queues
-            // ABC0007, ABC0008 and ABC0009. A count of 0 or less queues nothing, and any text
-            // after a second comma is ignored.
-            if (MI.Material_Serial.IndexOf(",") >= 0)
+            try
             {
-                string[] serials = MI.Material_Serial.Split(',');
-                // first must have at least four characters, its last four (less NULs) must parse
-                // as an int, and count must parse as an int. Otherwise the exception goes back to
-                // the caller.
-                string head = serials[0].Substring(0, serials[0].Length - 4);
-                String s = serials[0].Substring(serials[0].Length - 4, 4);
-                String tempstr = "";
-                foreach (char c in s)
+                // A serial of the form "<first>,<count>" queues count labels. The last four characters
+                // of first, with NUL characters dropped, are the starting number. Each label gets that
+                // number plus i, padded with zeros to four digits. Example: "ABC0007,3" queues
+                // ABC0007, ABC0008 and ABC0009. A count of 0 or less queues nothing, and any text
+                // after a second comma is ignored.
+                if (MI.Material_Serial.IndexOf(",") >= 0)
                 {
-                    if (c != '\0')
+                    string[] serials = MI.Material_Serial.Split(',');
+                    // first must have at least four characters, its last four (less NULs) must parse
+                    // as an int, and count must parse as an int. Otherwise the exception goes back to
+                    // the caller.
+                    string head = serials[0].Substring(0, serials[0].Length - 4);
+                    String s = serials[0].Substring(serials[0].Length - 4, 4);
+                    String tempstr = "";
+                    foreach (char c in s)
                     {
-                        tempstr += c.ToString();
+                        if (c != '\0')
+                        {
+                            tempstr += c.ToString();
+                        }
+                    }
+
+                    int seri = int.Parse(tempstr);
+                    String aIn_data_str = Newtonsoft.Json.JsonConvert.SerializeObject(MI);
+                    for (int i = 0; i < int.Parse(serials[1]); i++)
+                    {
+                        MaterialInventory MIS = new MaterialInventory();
+                        // Each copy is a JSON round trip of the original record. The queued records
+                        // are therefore separate objects, and changing one, for example by stripping a
+                        // weight sign, does not touch the others.
+                        MIS = Newtonsoft.Json.JsonConvert.DeserializeObject<MaterialInventory>(aIn_data_str);
+                        // PadLeft never shortens, so 9999 + 1 prints as 10000, five digits.
+                        MIS.Material_Serial = head + (seri + i).ToString().PadLeft(4, '0');
+                        g_StoreDataArray_Row.Add(MIS);
                     }
                 }
-
-                int seri = int.Parse(tempstr);
-                String aIn_data_str = Newtonsoft.Json.JsonConvert.SerializeObject(MI);
-                for (int i = 0; i < int.Parse(serials[1]); i++)
+                else
                 {
-                    MaterialInventory MIS = new MaterialInventory();
-                    // Each copy is a JSON round trip of the original record. The queued records
-                    // are therefore separate objects, and changing one, for example by stripping a
-                    // weight sign, does not touch the others.
-                    MIS = Newtonsoft.Json.JsonConvert.DeserializeObject<MaterialInventory>(aIn_data_str);
-                    // PadLeft never shortens, so 9999 + 1 prints as 10000, five digits.
-                    MIS.Material_Serial = head + (seri + i).ToString().PadLeft(4, '0');
-                    g_StoreDataArray_Row.Add(MIS);
+                    g_StoreDataArray_Row.Add(MI);
+                }
+                // The reprint flag is set after queuing and is read by the worker at print time; it is
+                // not stored with the job.
+                g_PrintReplaceFlag = false;
+                if (MI.T_MARK == "T_MARK")//重复打印的
+                {
+                    g_PrintReplaceFlag = true;
                 }
             }
-            else
+            finally
             {
-                g_StoreDataArray_Row.Add(MI);
+                Interlocked.Exchange(ref enter_timer_flag, 0);
             }
-            // The reprint flag is set after queuing and is read by the worker at print time; it is
-            // not stored with the job.
-            g_PrintReplaceFlag = false;
-            if (MI.T_MARK == "T_MARK")//重复打印的
-            {
-                g_PrintReplaceFlag = true;
-            }
-            Interlocked.Exchange(ref enter_timer_flag, 0);
         }
 
         public void AddPrintData_semi(MaterialInventory MI)
