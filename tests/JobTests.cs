@@ -1,6 +1,8 @@
 using System;
 using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 using IxteTix;
 using Newtonsoft.Json;
@@ -153,6 +155,18 @@ public class JobTests
         JsonConvert.SerializeObject(new { Material_Code = code, Material_Name = "Steel", Material_Batch = "B7",
             Net_Weight = "12.3456", Tare_Weight = "-1.5", MUnit = "1", Scale_Code = "Scale3", Material_Serial = "S0001" });
 
+    // The mark line (T_MARK) of the last label for code, as the printer got it (GB2312).
+    static string Mark(string printer, string code)
+    {
+        using (var r = new StreamReader(new FileStream(Dir + "/" + printer + ".out", FileMode.Open, FileAccess.Read, FileShare.ReadWrite), Encoding.GetEncoding("GB2312")))
+        {
+            string p = r.ReadToEnd();
+            return Regex.Match(p.Substring(p.LastIndexOf(code)), @"\^FO20,140\^FD(.*)\^FS").Groups[1].Value;
+        }
+    }
+
+    static string Reprint(string code) => Record(code).Replace("}", ",\"T_MARK\":\"T_MARK\"}");
+
     [Fact]
     public void PrintJobsPutLabelsOnThePrinter()
     {
@@ -172,6 +186,11 @@ public class JobTests
         PrtClient.PrintProcess.printProcess.AddPrintData(JsonConvert.DeserializeObject<IOServers.print.MaterialInventory>(Record("P1-ONE")));
         Assert.Contains("^FDP1-ONE Steel^FS", Until(() => Printed("prt1"), p => p.Contains("P1-ONE")));
         Assert.Contains("^FD12.3456 1 1.5 1^FS", Printed("prt1"));
+        // A reprint and a plain job queued together print each with its own mark.
+        PrtClient.PrintProcess.printProcess.AddPrintData(JsonConvert.DeserializeObject<IOServers.print.MaterialInventory>(Reprint("P1-RE")));
+        PrtClient.PrintProcess.printProcess.AddPrintData(JsonConvert.DeserializeObject<IOServers.print.MaterialInventory>(Record("P1-NO")));
+        Until(() => Printed("prt1"), p => p.Contains("P1-NO"));
+        Assert.Equal(new[] { "补打", " " }, new[] { Mark("prt1", "P1-RE"), Mark("prt1", "P1-NO") });
     }
 
     [Fact]

@@ -65,7 +65,6 @@ namespace PrtClient
         private ArrayList g_LabelDataArray_Pack_Total = new ArrayList { };//出库总打印数据
         private ArrayList g_equipDataArray = new ArrayList { };
         private List<String> g_print_str = new List<String> { }; //打印数据
-        private Boolean g_PrintReplaceFlag = false;
         /// <summary>
         /// 0 means free and 1 means held; it guards every job list below.
         /// </summary>
@@ -145,27 +144,25 @@ namespace PrtClient
                         // One job of every kind goes out before the second job of any kind.
                         if (g_StoreDataArray_Row.Count > 0)//物料打印
                         {
-                            // g_PrintReplaceFlag is a single flag for all four queues. It holds
-                            // the value left by the most recent AddPrintData call when this job is
-                            // printed, not the T_MARK of this job.
-                            ProcessPrintData(g_StoreDataArray_Row[0], g_PrintReplaceFlag);//重打标记
+                            // Each job carries its own reprint mark: a T_MARK of "T_MARK".
+                            ProcessPrintData(g_StoreDataArray_Row[0], g_StoreDataArray_Row[0].T_MARK == "T_MARK");//重打标记
                             // The Process methods catch their own errors, so a job that fails to
                             // print is still removed here and is not retried.
                             g_StoreDataArray_Row.Remove(g_StoreDataArray_Row[0]);
                         }
                         if (g_StoreDataArray_Semi.Count > 0)//半成品打印
                         {
-                            ProcessPrintData_semi(g_StoreDataArray_Semi[0], g_PrintReplaceFlag);//重打标记
+                            ProcessPrintData_semi(g_StoreDataArray_Semi[0], g_StoreDataArray_Semi[0].T_MARK == "T_MARK");//重打标记
                             g_StoreDataArray_Semi.Remove(g_StoreDataArray_Semi[0]);
                         }
                         if (g_StoreDataArray_Prod.Count > 0)//产品打印
                         {
-                            ProcessPrintData_product(g_StoreDataArray_Prod[0], g_PrintReplaceFlag);//重打标记
+                            ProcessPrintData_product(g_StoreDataArray_Prod[0], g_StoreDataArray_Prod[0].T_MARK == "T_MARK");//重打标记
                             g_StoreDataArray_Prod.Remove(g_StoreDataArray_Prod[0]);
                         }
                         if (g_StoreDataArray_Secret.Count > 0)//保密标签打印
                         {
-                            ProcessPrintData_secret(g_StoreDataArray_Secret[0], g_PrintReplaceFlag);//重打标记
+                            ProcessPrintData_secret(g_StoreDataArray_Secret[0], g_StoreDataArray_Secret[0].T_MARK == "T_MARK");//重打标记
                             g_StoreDataArray_Secret.Remove(g_StoreDataArray_Secret[0]);
                         }
                         if (g_LabelDataArray_Pack_Total.Count > 0)
@@ -513,13 +510,6 @@ namespace PrtClient
                 {
                     g_StoreDataArray_Row.Add(MI);
                 }
-                // The reprint flag is set after queuing and is read by the worker at print time; it is
-                // not stored with the job.
-                g_PrintReplaceFlag = false;
-                if (MI.T_MARK == "T_MARK")//重复打印的
-                {
-                    g_PrintReplaceFlag = true;
-                }
             }
             finally
             {
@@ -532,11 +522,6 @@ namespace PrtClient
             while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
                 Thread.Sleep(5);
             g_StoreDataArray_Semi.Add(MI);
-            g_PrintReplaceFlag = false;
-            if (MI.T_MARK == "T_MARK")//重复打印的
-            {
-                g_PrintReplaceFlag = true;
-            }
             Interlocked.Exchange(ref enter_timer_flag, 0);
         }
         public void AddPrintData_product(MaterialInventory MI)
@@ -544,11 +529,6 @@ namespace PrtClient
             while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
                 Thread.Sleep(5);
             g_StoreDataArray_Prod.Add(MI);
-            g_PrintReplaceFlag = false;
-            if (MI.T_MARK == "T_MARK")//重复打印的
-            {
-                g_PrintReplaceFlag = true;
-            }
             Interlocked.Exchange(ref enter_timer_flag, 0);
         }
         public void AddPrintData_secret(MaterialInventory MI)
@@ -556,11 +536,6 @@ namespace PrtClient
             while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
                 Thread.Sleep(5);
             g_StoreDataArray_Secret.Add(MI);
-            g_PrintReplaceFlag = false;
-            if (MI.T_MARK == "T_MARK")//重复打印的
-            {
-                g_PrintReplaceFlag = true;
-            }
             Interlocked.Exchange(ref enter_timer_flag, 0);
         }
 
