@@ -177,6 +177,15 @@ public class JobTests
         Assert.Contains("^FD12.346 kg 1.500 kg^FS", Printed("printer"));
         Assert.Equal("ret;ok", Msg("Print;" + JsonConvert.SerializeObject(new { template = "product", data = Record("M-PROD") })));
         Assert.Contains("M-PROD", Until(() => Printed("printer"), p => p.Contains("M-PROD")));
+        // A reprint and an off-package record queued together print each with its own mark.
+        Assert.Equal("ret;ok", Msg("Print;" + JsonConvert.SerializeObject(new { template = "output", data = Reprint("M-RE") })));
+        Assert.Equal("ret;ok", Msg("Print;" + JsonConvert.SerializeObject(new { template = "output", data = Record("M-OFF"), offPack = "Y" })));
+        Until(() => Printed("printer"), p => p.Contains("M-OFF"));
+        Assert.Equal(new[] { "补打", "脱包" }, new[] { Mark("printer", "M-RE"), Mark("printer", "M-OFF") });
+        // A record that cannot be printed (no tare) does not hold up the records behind it.
+        Assert.Equal("ret;ok", Msg("Print;" + JsonConvert.SerializeObject(new { template = "output", data = Record("M-BAD").Replace("-1.5", "") })));
+        Assert.Equal("ret;ok", Msg("Print;" + JsonConvert.SerializeObject(new { template = "output", data = Record("M-NEXT") })));
+        Assert.Contains("M-NEXT", Until(() => Printed("printer"), p => p.Contains("M-NEXT")));
     }
 
     [Fact]

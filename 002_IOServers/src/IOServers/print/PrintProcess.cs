@@ -59,7 +59,6 @@ namespace IOServers.print
         string template = "";//打印模板
         int g_WeightBatchPosition = -1;
         bool g_PrintReplaceFlag = false;
-        bool g_PrintOffPackageFlag = false;
         /// <summary>
         /// A value of 0 means free and 1 means held. This flag guards the queues and the batch
         /// fields shared between the Add methods and PrintThread.
@@ -253,8 +252,8 @@ namespace IOServers.print
                     // enter_timer_flag acts as the lock for every queue and for the batch fields.
                     // The AddPrintData methods spin until they can set it. If it is already held,
                     // this pass skips all queues and only sleeps. Each pass takes at most one item
-                    // from each queue. An item is removed only after it prints without throwing,
-                    // so a failing head item stays in place and is tried again on the next pass.
+                    // from each queue. An item is taken off its queue before it prints, so an item
+                    // that throws is dropped and does not hold up the items behind it.
                     if (Interlocked.Exchange(ref enter_timer_flag, 1) == 0)
                     {
                         if ((g_WeightBatchPosition >= 0) && (g_WeightBatchArray.Count > g_WeightBatchPosition))
@@ -265,25 +264,30 @@ namespace IOServers.print
                         if (g_WeightDataArray.Count > 0)
                         {
                             // Single weighings print one per pass, 400 ms apart at the least.
-                            ProcessPrintData(new ArrayList { g_WeightDataArray[0] }, false);
+                            ArrayList weight = new ArrayList { g_WeightDataArray[0] };
                             g_WeightDataArray.Remove(g_WeightDataArray[0]);
+                            ProcessPrintData(weight, false);
                         }
 
                         if (g_StoreDataArray.Count > 0)
                         {
-                            ProcessPrintData((MaterialInventory)g_StoreDataArray[0], g_PrintReplaceFlag, g_PrintOffPackageFlag);
-                            g_StoreDataArray.Remove((MaterialInventory)g_StoreDataArray[0]);
+                            // Each record is queued with its own reprint and off-package marks.
+                            Tuple<MaterialInventory, bool, bool> store = (Tuple<MaterialInventory, bool, bool>)g_StoreDataArray[0];
+                            g_StoreDataArray.Remove(store);
+                            ProcessPrintData(store.Item1, store.Item2, store.Item3);
                             flag = true;
                         }
                         if (g_StoreDataArrays.Count > 0)
                         {
-                            ProcessPrintData_product((MaterialInventory)g_StoreDataArrays[0], g_PrintReplaceFlag);
-                            g_StoreDataArrays.Remove((MaterialInventory)g_StoreDataArrays[0]);
+                            MaterialInventory product = (MaterialInventory)g_StoreDataArrays[0];
+                            g_StoreDataArrays.Remove(product);
+                            ProcessPrintData_product(product, product.T_MARK == "T_MARK");
                         }
                         if (g_FillingDataArrays.Count > 0)
                         {
-                            ProcessPrintData((FillingInfo)g_FillingDataArrays[0], g_PrintReplaceFlag);
-                            g_FillingDataArrays.Remove((FillingInfo)g_FillingDataArrays[0]);
+                            FillingInfo filling = (FillingInfo)g_FillingDataArrays[0];
+                            g_FillingDataArrays.Remove(filling);
+                            ProcessPrintData(filling, false);
                         }
 
                         if (g_PackDataArray.Count > 0)
@@ -294,8 +298,9 @@ namespace IOServers.print
 
                         if (g_EM5820DataArrays.Count > 0)
                         {
-                            ProcessPrintData((AVSInfo)g_EM5820DataArrays[0], g_PrintReplaceFlag);
-                            g_EM5820DataArrays.Remove((AVSInfo)g_EM5820DataArrays[0]);
+                            AVSInfo receipt = (AVSInfo)g_EM5820DataArrays[0];
+                            g_EM5820DataArrays.Remove(receipt);
+                            ProcessPrintData(receipt, false);
                         }
                         if (g_BoxDataArray.Count > 0)
                         {
@@ -312,8 +317,9 @@ namespace IOServers.print
                 }
                 catch
                 {
-                    // An exception lands here before the sleep. The flag is released and the loop
-                    // starts again at once, with the failed item still at the head of its queue.
+                    // An exception lands here before the sleep. The flag is released, a batch that
+                    // threw is dropped, and the loop starts again at once.
+                    g_WeightBatchPosition = -1;
                     Interlocked.Exchange(ref enter_timer_flag, 0);
                 }
             }
@@ -2163,13 +2169,10 @@ namespace IOServers.print
             // as long as one full pass of label building and sending.
             while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
                 Thread.Sleep(5);
+            // Records queued through this overload, including the MaterialInventoryState path,
+            // print with the reprint marks.
             foreach (MaterialInventory mi in MIs)
-                g_StoreDataArray.Add(mi);
-            // g_PrintReplaceFlag is one shared value, read when the thread prints an item rather
-            // than stored with the item. Records queued through this overload, including the
-            // MaterialInventoryState path, print with the reprint marks. If a later Add call
-            // changes the flag before the item is printed, that later value applies.
-            g_PrintReplaceFlag = true;
+                g_StoreDataArray.Add(Tuple.Create(mi, true, false));
             Interlocked.Exchange(ref enter_timer_flag, 0);
         }
 
@@ -2177,15 +2180,9 @@ namespace IOServers.print
         {
             while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
                 Thread.Sleep(5);
-            g_StoreDataArray.Add(MI);
-            g_PrintReplaceFlag = false;
-            g_PrintOffPackageFlag = offPack;
             // Besides the replace argument of addPrint, a record whose T_MARK property equals
             // "T_MARK" also turns on the reprint marks.
-            if (MI.T_MARK == "T_MARK")
-            {
-                g_PrintReplaceFlag = true;
-            }
+            g_StoreDataArray.Add(Tuple.Create(MI, MI.T_MARK == "T_MARK", offPack));
             Interlocked.Exchange(ref enter_timer_flag, 0);
         }
 
@@ -2194,11 +2191,6 @@ namespace IOServers.print
             while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
                 Thread.Sleep(5);
             g_StoreDataArrays.Add(MI);
-            g_PrintReplaceFlag = false;
-            if (MI.T_MARK == "T_MARK")
-            {
-                g_PrintReplaceFlag = true;
-            }
             Interlocked.Exchange(ref enter_timer_flag, 0);
         }
 
@@ -2207,7 +2199,6 @@ namespace IOServers.print
             while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
                 Thread.Sleep(5);
             g_FillingDataArrays.Add(fi);
-            g_PrintReplaceFlag = false;
             Interlocked.Exchange(ref enter_timer_flag, 0);
         }
 
@@ -2216,7 +2207,6 @@ namespace IOServers.print
             while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
                 Thread.Sleep(5);
             g_EM5820DataArrays.Add(info);
-            g_PrintReplaceFlag = false;
             Interlocked.Exchange(ref enter_timer_flag, 0);
         }
 
@@ -2297,8 +2287,7 @@ namespace IOServers.print
 
         public void WaitPrintEmpty()
         {
-            // This returns only after the thread has finished a batch without throwing. While the
-            // batch keeps failing, it waits indefinitely.
+            // This returns once the thread has printed the batch, or dropped it because it threw.
             while (g_WeightBatchPosition >= 0)
                 Thread.Sleep(100);
         }
