@@ -58,6 +58,10 @@ public class PrintTests
         Assert.Equal("ret;ok", io.DoPrint(Json(new { template = "weights", data = "[" + Weighing("W-A") + "," + Weighing("W-B") + "]", pos = 1 })));
         Assert.Contains("^FDW-B Sugar^FS", Until(() => Printed("printer"), p => p.Contains("W-B")));
         Assert.DoesNotContain("W-A", Printed("printer"));
+        // One sent with an earlier position is queued, and that entry prints.
+        Assert.Equal("ret;ok", io.DoPrint(Json(new { template = "weights", data = "[" + Weighing("W-C") + "," + Weighing("W-D") + "]", pos = 0 })));
+        Assert.Contains("^FDW-C Sugar^FS", Until(() => Printed("printer"), p => p.Contains("W-C")));
+        Assert.DoesNotContain("W-D", Printed("printer"));
         Assert.Equal("ret;ok", io.DoPrint(Json(new { template = "filling", data = Json(new { id_product = "F-1", var_product = "Oil", var_batch = "FB3", dec_qty = "6", id_unit = "L" }) })));
         label = Label(Until(() => Printed("printer"), p => p.Contains("F-1")), "F-1");
         Assert.Contains("F-1 Oil^FS", label);

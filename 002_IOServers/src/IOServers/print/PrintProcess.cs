@@ -113,14 +113,14 @@ namespace IOServers.print
                 list.AddRange(info);
                 // When the position is the last index, the list prints at once on the calling
                 // thread, bypassing the queue. Otherwise it replaces the pending batch, which the
-                // thread later prints at its last entry.
+                // thread later prints at that position.
                 if (msg.pos.ToString() == (info.Count - 1).ToString())
                 {
                     this.ProcessPrintData(list, msg.pos, ((msg.replace != null && msg.replace == "Y") ? true : false));
                 }
                 else
                 {
-                    AddPrintData(list, (msg.replace != null && msg.replace == "Y"));
+                    AddPrintData(list, (msg.replace != null && msg.replace == "Y"), msg.pos);
                 }
 
             }
@@ -2256,14 +2256,15 @@ namespace IOServers.print
             AddPrintData(mis);
         }
 
-        public void AddPrintData(ArrayList list, bool replace)
+        public void AddPrintData(ArrayList list, bool replace, int position = int.MaxValue)
         {
             while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
                 Thread.Sleep(5);
             // Only one batch is held. A new call replaces any batch not yet printed, and the
-            // thread prints only the entry at its last index.
+            // thread prints only the entry at the given position, or at its last index when the
+            // position is left out or lies past the end.
             g_WeightBatchArray = list;
-            g_WeightBatchPosition = list.Count - 1;
+            g_WeightBatchPosition = Math.Min(position, list.Count - 1);
             g_PrintReplaceFlag = replace;
             Interlocked.Exchange(ref enter_timer_flag, 0);
         }
