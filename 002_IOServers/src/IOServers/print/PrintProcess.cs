@@ -93,8 +93,18 @@ namespace IOServers.print
                 if (msg.replace == "Y")
                 {
                     // An edited reprint prints immediately on the calling thread. It is not queued
-                    // and does not touch the shared replace flag.
-                    ProcessPrintData(info, true, (msg.offPack == "Y"));
+                    // and does not touch the shared replace flag. It holds enter_timer_flag like a
+                    // print pass, because both load and read the shared templates.
+                    while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
+                        Thread.Sleep(5);
+                    try
+                    {
+                        ProcessPrintData(info, true, (msg.offPack == "Y"));
+                    }
+                    finally
+                    {
+                        Interlocked.Exchange(ref enter_timer_flag, 0);
+                    }
                     return;
                 }
                 //正常打印
@@ -116,7 +126,16 @@ namespace IOServers.print
                 // thread later prints at that position.
                 if (msg.pos.ToString() == (info.Count - 1).ToString())
                 {
-                    this.ProcessPrintData(list, msg.pos, ((msg.replace != null && msg.replace == "Y") ? true : false));
+                    while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
+                        Thread.Sleep(5);
+                    try
+                    {
+                        this.ProcessPrintData(list, msg.pos, ((msg.replace != null && msg.replace == "Y") ? true : false));
+                    }
+                    finally
+                    {
+                        Interlocked.Exchange(ref enter_timer_flag, 0);
+                    }
                 }
                 else
                 {
