@@ -71,6 +71,21 @@ public class PrintTests
         var mi = new { Material_Code = "RE-1", Material_Name = "Salt", Material_Batch = "RB", Net_Weight = "1", Tare_Weight = "0", MUnit = "1", Scale_Code = "Scale3" };
         Assert.Equal("ret;ok", io.DoPrint(Json(new { template = "output", data = Json(mi), replace = "Y" })));
         Assert.Contains("^FDRE-1 Salt^FS", Until(() => Printed("printer"), p => p.Contains("RE-1")));
+        // Bucket labels (g_PrintLabel 4) go out in chunks of print_single_max entries (2 in
+        // tests/App.config), each chunk once and with its own net total and smallest tare.
+        InitCommonVars.g_PrintLabel = "4";
+        try
+        {
+            string Bucket(string net, string tare) => Json(new { material_code = "BKT", material_name = "Sugar", material_weight = net,
+                material_tare = tare, used_scale = "Scale3", unit = "1" });
+            Assert.Equal("ret;ok", io.DoPrint(Json(new { template = "weights", data = "[" + Bucket("1", "0.1") + "," + Bucket("2", "0.2") + "," + Bucket("4", "0.4") + "]", pos = 2 })));
+            string p = Until(() => Printed("printer"), s => s.Contains("4.000 kg"));
+            p = p.Substring(p.IndexOf("BKT"));
+            Assert.Equal(2, p.Split(new[] { "BKT Sugar" }, StringSplitOptions.None).Length - 1);
+            Assert.Contains("^FD3.000 kg 0.100 kg^FS", p);
+            Assert.Contains("^FD4.000 kg 0.400 kg^FS", p);
+        }
+        finally { InitCommonVars.g_PrintLabel = "1"; }
     }
 
     [Fact]

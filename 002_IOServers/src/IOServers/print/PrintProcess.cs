@@ -1395,8 +1395,8 @@ namespace IOServers.print
             {
                 WeightInfo wi = (WeightInfo)list[position];
 
-                // These three totals are declared outside the chunk loop. Each later chunk's
-                // w_data, w_tare and p_data therefore include the entries of the earlier chunks.
+                // These three totals are declared outside the chunk loop and set back at the start
+                // of each chunk, so w_data, w_tare and p_data count that chunk's entries only.
                 float sum = 0;
                 float min = float.MaxValue;
                 float gross = 0;
@@ -1420,6 +1420,9 @@ namespace IOServers.print
 
                 for (int count = 0; count < listarr.Count; count++)
                 {
+                    sum = 0;
+                    min = float.MaxValue;
+                    gross = 0;
                     ArrayList biArray = new ArrayList();
                     foreach (WeightInfo wiArray in listarr[count])
                     {
@@ -1767,6 +1770,7 @@ namespace IOServers.print
                     // The backup file is overwritten for each chunk, so after the loop it holds
                     // only the last chunk.
                     SaveBakPrintFile(sb.ToString());
+                    sb = new StringBuilder();
                 }
                 // Bucket labels are sent and saved per chunk above. Returning here keeps the
                 // common send below from printing the last chunk again.
