@@ -144,5 +144,21 @@ public class PrintTests
         Assert.Equal("ret;ok", io.DoPrint(Json(new { template = "EM5820", data = Json(avs) })));
         Assert.Contains("INT-8\n", Until(() => File.Exists(Dir + "/spooler.out") ? Printed("spooler") : "", s => s.Contains("INT-8")));
         Assert.DoesNotContain("INT-8", Printed("receipt"));
+        // One printer that takes both receipts and labels prints each, whichever came first.
+        var both = new PrintProcess(new IOServers.prtcfg { server = Dir + "/receipt", template = "output,EM5820" });
+        try
+        {
+            avs.flag_internal = false;
+            avs.var_order = "BOTH-1";
+            both.addPrint(new PrtModel { template = "EM5820", data = Json(avs) });
+            Until(() => Printed("receipt"), s => s.Contains("BOTH-1"));
+            both.addPrint(new PrtModel { template = "output", data = Json(new { Material_Code = "BOTH-2", Material_Name = "Salt", Net_Weight = "1", Tare_Weight = "0", MUnit = "1" }) });
+            Until(() => Printed("receipt"), s => s.Contains("BOTH-2"));
+            avs.var_order = "BOTH-3";
+            both.addPrint(new PrtModel { template = "EM5820", data = Json(avs) });
+            Assert.Contains("BOTH-3", Until(() => Printed("receipt"), s => s.Contains("BOTH-3")));
+            Assert.Contains("^FDBOTH-2 Salt^FS", Printed("receipt"));
+        }
+        finally { both.Dispose(); }
     }
 }

@@ -1869,10 +1869,9 @@ namespace IOServers.print
         }
         int LoadEM5820File(string FileType)
         {
-            // This loads only when the dictionary is empty. If .prn templates are already loaded,
-            // "EM5820.TXT" is not a key, and the method returns 0 without ever reading the text
-            // file.
-            if (PrintTemplateDic.Count == 0)
+            // This loads when the dictionary does not hold the receipt template, for example
+            // after .prn templates were loaded in its place.
+            if (!PrintTemplateDic.ContainsKey(FileType.ToUpper()))
                 LoadEM5820();
             string filename = FileType.ToUpper();
             if (PrintTemplateDic.ContainsKey(filename))
@@ -1884,10 +1883,9 @@ namespace IOServers.print
 
         int LoadPrintFile(string FileType)
         {
-            // This shares PrintTemplateDic with LoadEM5820 and reloads only when the dictionary is
-            // empty. If EM5820.txt was loaded first, the .prn templates stay absent and every
-            // lookup below fails until the dictionary is cleared. The reverse also holds.
-            if (PrintTemplateDic.Count == 0)
+            // This shares PrintTemplateDic with LoadEM5820, which clears it, so the .prn
+            // templates are loaded again when the dictionary is empty or holds EM5820.txt.
+            if (PrintTemplateDic.Count == 0 || PrintTemplateDic.ContainsKey("EM5820.TXT"))
                 LoadPrintFile();
             string filename = FileType.ToUpper();
             // Lookup order: the name itself (".PRN" is added if missing), then the default file
