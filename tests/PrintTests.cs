@@ -142,8 +142,12 @@ public class PrintTests
         avs.flag_internal = true;
         avs.var_order = "INT-8";
         Assert.Equal("ret;ok", io.DoPrint(Json(new { template = "EM5820", data = Json(avs) })));
-        Assert.Contains("INT-8\n", Until(() => File.Exists(Dir + "/spooler.out") ? Printed("spooler") : "", s => s.Contains("INT-8")));
+        string ticket = Until(() => File.Exists(Dir + "/spooler.out") ? Printed("spooler") : "", s => s.Contains("INT-8"));
+        Assert.Contains("INT-8\n", ticket);
         Assert.DoesNotContain("INT-8", Printed("receipt"));
+        // Its barcode is Code 128 (GS k 73) with the count of its data, which starts with the code
+        // set {B.
+        Assert.Contains("\x1dkI\x07{BINT-8\n", ticket);
         // One printer that takes both receipts and labels prints each, whichever came first.
         var both = new PrintProcess(new IOServers.prtcfg { server = Dir + "/receipt", template = "output,EM5820" });
         try

@@ -2087,11 +2087,12 @@ namespace IOServers.print
 	};
             mtmp.AddRange(cmdBarcode);
 
-            // The count byte is the character count of str. It matches the bytes that follow only
-            // when str is single-byte in GB2312 and under 256 characters long. The cast wraps
-            // above 255, so 300 characters give 44. The newline appended to str is not counted.
-            mtmp.Add((byte)str.Length);
-            buffer = System.Text.Encoding.GetEncoding("GB2312").GetBytes(str + "\n");
+            // The data starts with the code-set selector "{B" (Code 128 set B), and the count byte
+            // is its character count, selector included. It matches the bytes that follow only
+            // when str is single-byte in GB2312 and under 254 characters long. The cast wraps
+            // above 255, so 300 characters give 46. The newline appended to str is not counted.
+            mtmp.Add((byte)(str.Length + 2));
+            buffer = System.Text.Encoding.GetEncoding("GB2312").GetBytes("{B" + str + "\n");
             mtmp.AddRange(buffer);
             mtmp.AddRange(lf);
             buffer = System.Text.Encoding.GetEncoding("GB2312").GetBytes("\n示例商贸\n\n");
