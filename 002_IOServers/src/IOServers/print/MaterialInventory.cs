@@ -114,9 +114,7 @@ namespace IOServers.print
         public string var_manufacturer;
         public string var_purchase_order;
         /// <summary>
-        /// Copies all 32 info slots and then a fixed list of named fields. M_Serial, BatchCount,
-        /// CountFlag, Check_Time, var_store and act_unit are not in that list. On the copy,
-        /// CountFlag keeps the constructor's "0" and the other five stay null.
+        /// Copies all 32 info slots and then every named field.
         /// </summary>
         public MaterialInventory Clone()
         {
@@ -147,6 +145,29 @@ namespace IOServers.print
             material.dateRecheck = this.dateRecheck;
             material.var_bill = this.var_bill;
             material.date_bill = this.date_bill;
+            material.M_Serial = this.M_Serial;
+            material.BatchCount = this.BatchCount;
+            material.CountFlag = this.CountFlag;
+            material.Check_Time = this.Check_Time;
+            material.var_store = this.var_store;
+            material.act_unit = this.act_unit;
+            material.B_CODE = this.B_CODE;
+            material.Tag_Weight = this.Tag_Weight;
+            material.ageing_begin_time = this.ageing_begin_time;
+            material.ageing_end_time = this.ageing_end_time;
+            material.alias_name = this.alias_name;
+            material.d_info1 = this.d_info1;
+            material.d_info2 = this.d_info2;
+            material.date_in = this.date_in;
+            material.dec_batch_weight = this.dec_batch_weight;
+            material.id_manufacturer = this.id_manufacturer;
+            material.qty_plan = this.qty_plan;
+            material.var_batch_prod = this.var_batch_prod;
+            material.var_bill_no = this.var_bill_no;
+            material.var_item_en = this.var_item_en;
+            material.var_item_sap = this.var_item_sap;
+            material.var_manufacturer = this.var_manufacturer;
+            material.var_purchase_order = this.var_purchase_order;
             return material;
         }
     }
