@@ -58,6 +58,10 @@ public class PrintTests
         Assert.Equal("ret;ok", io.DoPrint(Json(new { template = "weights", data = "[" + Weighing("W-A") + "," + Weighing("W-B") + "]", pos = 1 })));
         Assert.Contains("^FDW-B Sugar^FS", Until(() => Printed("printer"), p => p.Contains("W-B")));
         Assert.DoesNotContain("W-A", Printed("printer"));
+        // One sent with an earlier position is queued, and that entry prints.
+        Assert.Equal("ret;ok", io.DoPrint(Json(new { template = "weights", data = "[" + Weighing("W-C") + "," + Weighing("W-D") + "]", pos = 0 })));
+        Assert.Contains("^FDW-C Sugar^FS", Until(() => Printed("printer"), p => p.Contains("W-C")));
+        Assert.DoesNotContain("W-D", Printed("printer"));
         Assert.Equal("ret;ok", io.DoPrint(Json(new { template = "filling", data = Json(new { id_product = "F-1", var_product = "Oil", var_batch = "FB3", dec_qty = "6", id_unit = "L" }) })));
         label = Label(Until(() => Printed("printer"), p => p.Contains("F-1")), "F-1");
         Assert.Contains("F-1 Oil^FS", label);
@@ -67,6 +71,21 @@ public class PrintTests
         var mi = new { Material_Code = "RE-1", Material_Name = "Salt", Material_Batch = "RB", Net_Weight = "1", Tare_Weight = "0", MUnit = "1", Scale_Code = "Scale3" };
         Assert.Equal("ret;ok", io.DoPrint(Json(new { template = "output", data = Json(mi), replace = "Y" })));
         Assert.Contains("^FDRE-1 Salt^FS", Until(() => Printed("printer"), p => p.Contains("RE-1")));
+        // Bucket labels (g_PrintLabel 4) go out in chunks of print_single_max entries (2 in
+        // tests/App.config), each chunk once and with its own net total and smallest tare.
+        InitCommonVars.g_PrintLabel = "4";
+        try
+        {
+            string Bucket(string net, string tare) => Json(new { material_code = "BKT", material_name = "Sugar", material_weight = net,
+                material_tare = tare, used_scale = "Scale3", unit = "1" });
+            Assert.Equal("ret;ok", io.DoPrint(Json(new { template = "weights", data = "[" + Bucket("1", "0.1") + "," + Bucket("2", "0.2") + "," + Bucket("4", "0.4") + "]", pos = 2 })));
+            string p = Until(() => Printed("printer"), s => s.Contains("4.000 kg"));
+            p = p.Substring(p.IndexOf("BKT"));
+            Assert.Equal(2, p.Split(new[] { "BKT Sugar" }, StringSplitOptions.None).Length - 1);
+            Assert.Contains("^FD3.000 kg 0.100 kg^FS", p);
+            Assert.Contains("^FD4.000 kg 0.400 kg^FS", p);
+        }
+        finally { InitCommonVars.g_PrintLabel = "1"; }
     }
 
     [Fact]
@@ -123,7 +142,27 @@ public class PrintTests
         avs.flag_internal = true;
         avs.var_order = "INT-8";
         Assert.Equal("ret;ok", io.DoPrint(Json(new { template = "EM5820", data = Json(avs) })));
-        Assert.Contains("INT-8\n", Until(() => File.Exists(Dir + "/spooler.out") ? Printed("spooler") : "", s => s.Contains("INT-8")));
+        string ticket = Until(() => File.Exists(Dir + "/spooler.out") ? Printed("spooler") : "", s => s.Contains("INT-8"));
+        Assert.Contains("INT-8\n", ticket);
         Assert.DoesNotContain("INT-8", Printed("receipt"));
+        // Its barcode is Code 128 (GS k 73) with the count of its data, which starts with the code
+        // set {B.
+        Assert.Contains("\x1dkI\x07{BINT-8\n", ticket);
+        // One printer that takes both receipts and labels prints each, whichever came first.
+        var both = new PrintProcess(new IOServers.prtcfg { server = Dir + "/receipt", template = "output,EM5820" });
+        try
+        {
+            avs.flag_internal = false;
+            avs.var_order = "BOTH-1";
+            both.addPrint(new PrtModel { template = "EM5820", data = Json(avs) });
+            Until(() => Printed("receipt"), s => s.Contains("BOTH-1"));
+            both.addPrint(new PrtModel { template = "output", data = Json(new { Material_Code = "BOTH-2", Material_Name = "Salt", Net_Weight = "1", Tare_Weight = "0", MUnit = "1" }) });
+            Until(() => Printed("receipt"), s => s.Contains("BOTH-2"));
+            avs.var_order = "BOTH-3";
+            both.addPrint(new PrtModel { template = "EM5820", data = Json(avs) });
+            Assert.Contains("BOTH-3", Until(() => Printed("receipt"), s => s.Contains("BOTH-3")));
+            Assert.Contains("^FDBOTH-2 Salt^FS", Printed("receipt"));
+        }
+        finally { both.Dispose(); }
     }
 }

@@ -65,7 +65,6 @@ namespace PrtClient
         private ArrayList g_LabelDataArray_Pack_Total = new ArrayList { };//出库总打印数据
         private ArrayList g_equipDataArray = new ArrayList { };
         private List<String> g_print_str = new List<String> { }; //打印数据
-        private Boolean g_PrintReplaceFlag = false;
         /// <summary>
         /// 0 means free and 1 means held; it guards every job list below.
         /// </summary>
@@ -145,27 +144,25 @@ namespace PrtClient
                         // One job of every kind goes out before the second job of any kind.
                         if (g_StoreDataArray_Row.Count > 0)//物料打印
                         {
-                            // g_PrintReplaceFlag is a single flag for all four queues. It holds
-                            // the value left by the most recent AddPrintData call when this job is
-                            // printed, not the T_MARK of this job.
-                            ProcessPrintData(g_StoreDataArray_Row[0], g_PrintReplaceFlag);//重打标记
+                            // Each job carries its own reprint mark: a T_MARK of "T_MARK".
+                            ProcessPrintData(g_StoreDataArray_Row[0], g_StoreDataArray_Row[0].T_MARK == "T_MARK");//重打标记
                             // The Process methods catch their own errors, so a job that fails to
                             // print is still removed here and is not retried.
                             g_StoreDataArray_Row.Remove(g_StoreDataArray_Row[0]);
                         }
                         if (g_StoreDataArray_Semi.Count > 0)//半成品打印
                         {
-                            ProcessPrintData_semi(g_StoreDataArray_Semi[0], g_PrintReplaceFlag);//重打标记
+                            ProcessPrintData_semi(g_StoreDataArray_Semi[0], g_StoreDataArray_Semi[0].T_MARK == "T_MARK");//重打标记
                             g_StoreDataArray_Semi.Remove(g_StoreDataArray_Semi[0]);
                         }
                         if (g_StoreDataArray_Prod.Count > 0)//产品打印
                         {
-                            ProcessPrintData_product(g_StoreDataArray_Prod[0], g_PrintReplaceFlag);//重打标记
+                            ProcessPrintData_product(g_StoreDataArray_Prod[0], g_StoreDataArray_Prod[0].T_MARK == "T_MARK");//重打标记
                             g_StoreDataArray_Prod.Remove(g_StoreDataArray_Prod[0]);
                         }
                         if (g_StoreDataArray_Secret.Count > 0)//保密标签打印
                         {
-                            ProcessPrintData_secret(g_StoreDataArray_Secret[0], g_PrintReplaceFlag);//重打标记
+                            ProcessPrintData_secret(g_StoreDataArray_Secret[0], g_StoreDataArray_Secret[0].T_MARK == "T_MARK");//重打标记
                             g_StoreDataArray_Secret.Remove(g_StoreDataArray_Secret[0]);
                         }
                         if (g_LabelDataArray_Pack_Total.Count > 0)
@@ -471,54 +468,53 @@ namespace PrtClient
             // the length of a whole print job.
             while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
                 Thread.Sleep(5);
-            // A serial of the form "<first>,<count>" queues count labels. The last four characters
-            // of first, with NUL characters dropped, are the starting number. Each label gets that
-            // number plus i, padded with zeros to four digits. Example: "ABC0007,3" queues
-            // ABC0007, ABC0008 and ABC0009. A count of 0 or less queues nothing, and any text
-            // after a second comma is ignored.
-            if (MI.Material_Serial.IndexOf(",") >= 0)
+            try
             {
-                string[] serials = MI.Material_Serial.Split(',');
-                // first must have at least four characters, its last four (less NULs) must parse
-                // as an int, and count must parse as an int. Otherwise the exception goes back to
-                // the caller.
-                string head = serials[0].Substring(0, serials[0].Length - 4);
-                String s = serials[0].Substring(serials[0].Length - 4, 4);
-                String tempstr = "";
-                foreach (char c in s)
+                // A serial of the form "<first>,<count>" queues count labels. The last four characters
+                // of first, with NUL characters dropped, are the starting number. Each label gets that
+                // number plus i, padded with zeros to four digits. Example: "ABC0007,3" queues
+                // ABC0007, ABC0008 and ABC0009. A count of 0 or less queues nothing, and any text
+                // after a second comma is ignored.
+                if (MI.Material_Serial.IndexOf(",") >= 0)
                 {
-                    if (c != '\0')
+                    string[] serials = MI.Material_Serial.Split(',');
+                    // first must have at least four characters, its last four (less NULs) must parse
+                    // as an int, and count must parse as an int. Otherwise the exception goes back to
+                    // the caller.
+                    string head = serials[0].Substring(0, serials[0].Length - 4);
+                    String s = serials[0].Substring(serials[0].Length - 4, 4);
+                    String tempstr = "";
+                    foreach (char c in s)
                     {
-                        tempstr += c.ToString();
+                        if (c != '\0')
+                        {
+                            tempstr += c.ToString();
+                        }
+                    }
+
+                    int seri = int.Parse(tempstr);
+                    String aIn_data_str = Newtonsoft.Json.JsonConvert.SerializeObject(MI);
+                    for (int i = 0; i < int.Parse(serials[1]); i++)
+                    {
+                        MaterialInventory MIS = new MaterialInventory();
+                        // Each copy is a JSON round trip of the original record. The queued records
+                        // are therefore separate objects, and changing one, for example by stripping a
+                        // weight sign, does not touch the others.
+                        MIS = Newtonsoft.Json.JsonConvert.DeserializeObject<MaterialInventory>(aIn_data_str);
+                        // PadLeft never shortens, so 9999 + 1 prints as 10000, five digits.
+                        MIS.Material_Serial = head + (seri + i).ToString().PadLeft(4, '0');
+                        g_StoreDataArray_Row.Add(MIS);
                     }
                 }
-
-                int seri = int.Parse(tempstr);
-                String aIn_data_str = Newtonsoft.Json.JsonConvert.SerializeObject(MI);
-                for (int i = 0; i < int.Parse(serials[1]); i++)
+                else
                 {
-                    MaterialInventory MIS = new MaterialInventory();
-                    // Each copy is a JSON round trip of the original record. The queued records
-                    // are therefore separate objects, and changing one, for example by stripping a
-                    // weight sign, does not touch the others.
-                    MIS = Newtonsoft.Json.JsonConvert.DeserializeObject<MaterialInventory>(aIn_data_str);
-                    // PadLeft never shortens, so 9999 + 1 prints as 10000, five digits.
-                    MIS.Material_Serial = head + (seri + i).ToString().PadLeft(4, '0');
-                    g_StoreDataArray_Row.Add(MIS);
+                    g_StoreDataArray_Row.Add(MI);
                 }
             }
-            else
+            finally
             {
-                g_StoreDataArray_Row.Add(MI);
+                Interlocked.Exchange(ref enter_timer_flag, 0);
             }
-            // The reprint flag is set after queuing and is read by the worker at print time; it is
-            // not stored with the job.
-            g_PrintReplaceFlag = false;
-            if (MI.T_MARK == "T_MARK")//重复打印的
-            {
-                g_PrintReplaceFlag = true;
-            }
-            Interlocked.Exchange(ref enter_timer_flag, 0);
         }
 
         public void AddPrintData_semi(MaterialInventory MI)
@@ -526,11 +522,6 @@ namespace PrtClient
             while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
                 Thread.Sleep(5);
             g_StoreDataArray_Semi.Add(MI);
-            g_PrintReplaceFlag = false;
-            if (MI.T_MARK == "T_MARK")//重复打印的
-            {
-                g_PrintReplaceFlag = true;
-            }
             Interlocked.Exchange(ref enter_timer_flag, 0);
         }
         public void AddPrintData_product(MaterialInventory MI)
@@ -538,11 +529,6 @@ namespace PrtClient
             while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
                 Thread.Sleep(5);
             g_StoreDataArray_Prod.Add(MI);
-            g_PrintReplaceFlag = false;
-            if (MI.T_MARK == "T_MARK")//重复打印的
-            {
-                g_PrintReplaceFlag = true;
-            }
             Interlocked.Exchange(ref enter_timer_flag, 0);
         }
         public void AddPrintData_secret(MaterialInventory MI)
@@ -550,11 +536,6 @@ namespace PrtClient
             while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
                 Thread.Sleep(5);
             g_StoreDataArray_Secret.Add(MI);
-            g_PrintReplaceFlag = false;
-            if (MI.T_MARK == "T_MARK")//重复打印的
-            {
-                g_PrintReplaceFlag = true;
-            }
             Interlocked.Exchange(ref enter_timer_flag, 0);
         }
 

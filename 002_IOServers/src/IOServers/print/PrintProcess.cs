@@ -59,7 +59,6 @@ namespace IOServers.print
         string template = "";//打印模板
         int g_WeightBatchPosition = -1;
         bool g_PrintReplaceFlag = false;
-        bool g_PrintOffPackageFlag = false;
         /// <summary>
         /// A value of 0 means free and 1 means held. This flag guards the queues and the batch
         /// fields shared between the Add methods and PrintThread.
@@ -94,8 +93,18 @@ namespace IOServers.print
                 if (msg.replace == "Y")
                 {
                     // An edited reprint prints immediately on the calling thread. It is not queued
-                    // and does not touch the shared replace flag.
-                    ProcessPrintData(info, true, (msg.offPack == "Y"));
+                    // and does not touch the shared replace flag. It holds enter_timer_flag like a
+                    // print pass, because both load and read the shared templates.
+                    while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
+                        Thread.Sleep(5);
+                    try
+                    {
+                        ProcessPrintData(info, true, (msg.offPack == "Y"));
+                    }
+                    finally
+                    {
+                        Interlocked.Exchange(ref enter_timer_flag, 0);
+                    }
                     return;
                 }
                 //正常打印
@@ -114,14 +123,23 @@ namespace IOServers.print
                 list.AddRange(info);
                 // When the position is the last index, the list prints at once on the calling
                 // thread, bypassing the queue. Otherwise it replaces the pending batch, which the
-                // thread later prints at its last entry.
+                // thread later prints at that position.
                 if (msg.pos.ToString() == (info.Count - 1).ToString())
                 {
-                    this.ProcessPrintData(list, msg.pos, ((msg.replace != null && msg.replace == "Y") ? true : false));
+                    while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
+                        Thread.Sleep(5);
+                    try
+                    {
+                        this.ProcessPrintData(list, msg.pos, ((msg.replace != null && msg.replace == "Y") ? true : false));
+                    }
+                    finally
+                    {
+                        Interlocked.Exchange(ref enter_timer_flag, 0);
+                    }
                 }
                 else
                 {
-                    AddPrintData(list, (msg.replace != null && msg.replace == "Y"));
+                    AddPrintData(list, (msg.replace != null && msg.replace == "Y"), msg.pos);
                 }
 
             }
@@ -253,8 +271,8 @@ namespace IOServers.print
                     // enter_timer_flag acts as the lock for every queue and for the batch fields.
                     // The AddPrintData methods spin until they can set it. If it is already held,
                     // this pass skips all queues and only sleeps. Each pass takes at most one item
-                    // from each queue. An item is removed only after it prints without throwing,
-                    // so a failing head item stays in place and is tried again on the next pass.
+                    // from each queue. An item is taken off its queue before it prints, so an item
+                    // that throws is dropped and does not hold up the items behind it.
                     if (Interlocked.Exchange(ref enter_timer_flag, 1) == 0)
                     {
                         if ((g_WeightBatchPosition >= 0) && (g_WeightBatchArray.Count > g_WeightBatchPosition))
@@ -265,25 +283,30 @@ namespace IOServers.print
                         if (g_WeightDataArray.Count > 0)
                         {
                             // Single weighings print one per pass, 400 ms apart at the least.
-                            ProcessPrintData(new ArrayList { g_WeightDataArray[0] }, false);
+                            ArrayList weight = new ArrayList { g_WeightDataArray[0] };
                             g_WeightDataArray.Remove(g_WeightDataArray[0]);
+                            ProcessPrintData(weight, false);
                         }
 
                         if (g_StoreDataArray.Count > 0)
                         {
-                            ProcessPrintData((MaterialInventory)g_StoreDataArray[0], g_PrintReplaceFlag, g_PrintOffPackageFlag);
-                            g_StoreDataArray.Remove((MaterialInventory)g_StoreDataArray[0]);
+                            // Each record is queued with its own reprint and off-package marks.
+                            Tuple<MaterialInventory, bool, bool> store = (Tuple<MaterialInventory, bool, bool>)g_StoreDataArray[0];
+                            g_StoreDataArray.Remove(store);
+                            ProcessPrintData(store.Item1, store.Item2, store.Item3);
                             flag = true;
                         }
                         if (g_StoreDataArrays.Count > 0)
                         {
-                            ProcessPrintData_product((MaterialInventory)g_StoreDataArrays[0], g_PrintReplaceFlag);
-                            g_StoreDataArrays.Remove((MaterialInventory)g_StoreDataArrays[0]);
+                            MaterialInventory product = (MaterialInventory)g_StoreDataArrays[0];
+                            g_StoreDataArrays.Remove(product);
+                            ProcessPrintData_product(product, product.T_MARK == "T_MARK");
                         }
                         if (g_FillingDataArrays.Count > 0)
                         {
-                            ProcessPrintData((FillingInfo)g_FillingDataArrays[0], g_PrintReplaceFlag);
-                            g_FillingDataArrays.Remove((FillingInfo)g_FillingDataArrays[0]);
+                            FillingInfo filling = (FillingInfo)g_FillingDataArrays[0];
+                            g_FillingDataArrays.Remove(filling);
+                            ProcessPrintData(filling, false);
                         }
 
                         if (g_PackDataArray.Count > 0)
@@ -294,8 +317,9 @@ namespace IOServers.print
 
                         if (g_EM5820DataArrays.Count > 0)
                         {
-                            ProcessPrintData((AVSInfo)g_EM5820DataArrays[0], g_PrintReplaceFlag);
-                            g_EM5820DataArrays.Remove((AVSInfo)g_EM5820DataArrays[0]);
+                            AVSInfo receipt = (AVSInfo)g_EM5820DataArrays[0];
+                            g_EM5820DataArrays.Remove(receipt);
+                            ProcessPrintData(receipt, false);
                         }
                         if (g_BoxDataArray.Count > 0)
                         {
@@ -312,8 +336,9 @@ namespace IOServers.print
                 }
                 catch
                 {
-                    // An exception lands here before the sleep. The flag is released and the loop
-                    // starts again at once, with the failed item still at the head of its queue.
+                    // An exception lands here before the sleep. The flag is released, a batch that
+                    // threw is dropped, and the loop starts again at once.
+                    g_WeightBatchPosition = -1;
                     Interlocked.Exchange(ref enter_timer_flag, 0);
                 }
             }
@@ -1370,8 +1395,8 @@ namespace IOServers.print
             {
                 WeightInfo wi = (WeightInfo)list[position];
 
-                // These three totals are declared outside the chunk loop. Each later chunk's
-                // w_data, w_tare and p_data therefore include the entries of the earlier chunks.
+                // These three totals are declared outside the chunk loop and set back at the start
+                // of each chunk, so w_data, w_tare and p_data count that chunk's entries only.
                 float sum = 0;
                 float min = float.MaxValue;
                 float gross = 0;
@@ -1395,6 +1420,9 @@ namespace IOServers.print
 
                 for (int count = 0; count < listarr.Count; count++)
                 {
+                    sum = 0;
+                    min = float.MaxValue;
+                    gross = 0;
                     ArrayList biArray = new ArrayList();
                     foreach (WeightInfo wiArray in listarr[count])
                     {
@@ -1742,6 +1770,7 @@ namespace IOServers.print
                     // The backup file is overwritten for each chunk, so after the loop it holds
                     // only the last chunk.
                     SaveBakPrintFile(sb.ToString());
+                    sb = new StringBuilder();
                 }
                 // Bucket labels are sent and saved per chunk above. Returning here keeps the
                 // common send below from printing the last chunk again.
@@ -1840,10 +1869,9 @@ namespace IOServers.print
         }
         int LoadEM5820File(string FileType)
         {
-            // This loads only when the dictionary is empty. If .prn templates are already loaded,
-            // "EM5820.TXT" is not a key, and the method returns 0 without ever reading the text
-            // file.
-            if (PrintTemplateDic.Count == 0)
+            // This loads when the dictionary does not hold the receipt template, for example
+            // after .prn templates were loaded in its place.
+            if (!PrintTemplateDic.ContainsKey(FileType.ToUpper()))
                 LoadEM5820();
             string filename = FileType.ToUpper();
             if (PrintTemplateDic.ContainsKey(filename))
@@ -1855,10 +1883,9 @@ namespace IOServers.print
 
         int LoadPrintFile(string FileType)
         {
-            // This shares PrintTemplateDic with LoadEM5820 and reloads only when the dictionary is
-            // empty. If EM5820.txt was loaded first, the .prn templates stay absent and every
-            // lookup below fails until the dictionary is cleared. The reverse also holds.
-            if (PrintTemplateDic.Count == 0)
+            // This shares PrintTemplateDic with LoadEM5820, which clears it, so the .prn
+            // templates are loaded again when the dictionary is empty or holds EM5820.txt.
+            if (PrintTemplateDic.Count == 0 || PrintTemplateDic.ContainsKey("EM5820.TXT"))
                 LoadPrintFile();
             string filename = FileType.ToUpper();
             // Lookup order: the name itself (".PRN" is added if missing), then the default file
@@ -2060,11 +2087,12 @@ namespace IOServers.print
 	};
             mtmp.AddRange(cmdBarcode);
 
-            // The count byte is the character count of str. It matches the bytes that follow only
-            // when str is single-byte in GB2312 and under 256 characters long. The cast wraps
-            // above 255, so 300 characters give 44. The newline appended to str is not counted.
-            mtmp.Add((byte)str.Length);
-            buffer = System.Text.Encoding.GetEncoding("GB2312").GetBytes(str + "\n");
+            // The data starts with the code-set selector "{B" (Code 128 set B), and the count byte
+            // is its character count, selector included. It matches the bytes that follow only
+            // when str is single-byte in GB2312 and under 254 characters long. The cast wraps
+            // above 255, so 300 characters give 46. The newline appended to str is not counted.
+            mtmp.Add((byte)(str.Length + 2));
+            buffer = System.Text.Encoding.GetEncoding("GB2312").GetBytes("{B" + str + "\n");
             mtmp.AddRange(buffer);
             mtmp.AddRange(lf);
             buffer = System.Text.Encoding.GetEncoding("GB2312").GetBytes("\n示例商贸\n\n");
@@ -2163,13 +2191,10 @@ namespace IOServers.print
             // as long as one full pass of label building and sending.
             while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
                 Thread.Sleep(5);
+            // Records queued through this overload, including the MaterialInventoryState path,
+            // print with the reprint marks.
             foreach (MaterialInventory mi in MIs)
-                g_StoreDataArray.Add(mi);
-            // g_PrintReplaceFlag is one shared value, read when the thread prints an item rather
-            // than stored with the item. Records queued through this overload, including the
-            // MaterialInventoryState path, print with the reprint marks. If a later Add call
-            // changes the flag before the item is printed, that later value applies.
-            g_PrintReplaceFlag = true;
+                g_StoreDataArray.Add(Tuple.Create(mi, true, false));
             Interlocked.Exchange(ref enter_timer_flag, 0);
         }
 
@@ -2177,15 +2202,9 @@ namespace IOServers.print
         {
             while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
                 Thread.Sleep(5);
-            g_StoreDataArray.Add(MI);
-            g_PrintReplaceFlag = false;
-            g_PrintOffPackageFlag = offPack;
             // Besides the replace argument of addPrint, a record whose T_MARK property equals
             // "T_MARK" also turns on the reprint marks.
-            if (MI.T_MARK == "T_MARK")
-            {
-                g_PrintReplaceFlag = true;
-            }
+            g_StoreDataArray.Add(Tuple.Create(MI, MI.T_MARK == "T_MARK", offPack));
             Interlocked.Exchange(ref enter_timer_flag, 0);
         }
 
@@ -2194,11 +2213,6 @@ namespace IOServers.print
             while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
                 Thread.Sleep(5);
             g_StoreDataArrays.Add(MI);
-            g_PrintReplaceFlag = false;
-            if (MI.T_MARK == "T_MARK")
-            {
-                g_PrintReplaceFlag = true;
-            }
             Interlocked.Exchange(ref enter_timer_flag, 0);
         }
 
@@ -2207,7 +2221,6 @@ namespace IOServers.print
             while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
                 Thread.Sleep(5);
             g_FillingDataArrays.Add(fi);
-            g_PrintReplaceFlag = false;
             Interlocked.Exchange(ref enter_timer_flag, 0);
         }
 
@@ -2216,7 +2229,6 @@ namespace IOServers.print
             while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
                 Thread.Sleep(5);
             g_EM5820DataArrays.Add(info);
-            g_PrintReplaceFlag = false;
             Interlocked.Exchange(ref enter_timer_flag, 0);
         }
 
@@ -2266,14 +2278,15 @@ namespace IOServers.print
             AddPrintData(mis);
         }
 
-        public void AddPrintData(ArrayList list, bool replace)
+        public void AddPrintData(ArrayList list, bool replace, int position = int.MaxValue)
         {
             while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
                 Thread.Sleep(5);
             // Only one batch is held. A new call replaces any batch not yet printed, and the
-            // thread prints only the entry at its last index.
+            // thread prints only the entry at the given position, or at its last index when the
+            // position is left out or lies past the end.
             g_WeightBatchArray = list;
-            g_WeightBatchPosition = list.Count - 1;
+            g_WeightBatchPosition = Math.Min(position, list.Count - 1);
             g_PrintReplaceFlag = replace;
             Interlocked.Exchange(ref enter_timer_flag, 0);
         }
@@ -2297,8 +2310,7 @@ namespace IOServers.print
 
         public void WaitPrintEmpty()
         {
-            // This returns only after the thread has finished a batch without throwing. While the
-            // batch keeps failing, it waits indefinitely.
+            // This returns once the thread has printed the batch, or dropped it because it threw.
             while (g_WeightBatchPosition >= 0)
                 Thread.Sleep(100);
         }
