@@ -309,8 +309,8 @@ public class JobTests
         Assert.True(new UBIOClient("", 0).sendPlcData(new PlcDatas { flag_type = "1", location = "3", next_location = "4" }));
         string log = Log("plc");
         Assert.Matches(@"write 0 = 2\s+write 1 = 3\s+write 30 = 1\s+write 0 = 0\s*$", log);
-        // A task that fails after the handshake is claimed releases it and answers false.
-        Assert.False(new IOServers.PlcUtils().sendMsg(new IOServers.PlcData { flag_type = "1", location = "x", next_location = "4" }));
+        // A task that fails after the handshake is claimed releases it and answers the error.
+        Assert.StartsWith("ret;error|", Msg("Plc;1;x;4"));
         Assert.Matches(@"write 0 = 2\s+write 0 = 0\s*$", Log("plc"));
     }
 
@@ -324,12 +324,15 @@ public class JobTests
     [Fact]
     public void LinePositionLandsInRegister10()
     {
-        Assert.Equal("ret;ok|Line;7;", Msg("Line;7"));
+        Assert.Equal("ret;ok|Line;7;", new UBIOClient("", 0).sendPosition2Line("7"));
         Assert.EndsWith("write 10 = 7\n", Log("tcp15520"));
         // A position that is no number fails alone; the next one is still written.
         Assert.Throws<FormatException>(() => Msg("Line;x"));
         Msg("Line;8");
         Assert.EndsWith("write 10 = 8\n", Log("tcp15520"));
+        // A write the controller did not echo answers the error.
+        Tell("tcp15520", "corrupt");
+        Assert.Equal("ret;error|Line;9;", Msg("Line;9"));
     }
 
     [Fact]

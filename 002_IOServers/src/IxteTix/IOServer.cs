@@ -661,6 +661,7 @@ namespace IxteTix
             string[] allData = cmd.Split(';');
 
             string result = "";
+            bool sent = true;
 
             if (_plc == null)
             {
@@ -690,7 +691,7 @@ namespace IxteTix
                     {
                         data.next_location = "type2";
                     }
-                    _plc.sendMsg(data);
+                    sent = _plc.sendMsg(data);
                     if (data.flag_type == "2") { firstIsNa = false;lastIsNa = false; }
 
                 }
@@ -710,7 +711,7 @@ namespace IxteTix
                         data.location = "type1";
                         if (!lastIsNa)
                         {
-                            _plc.sendMsg(data);
+                            sent = _plc.sendMsg(data);
                         }      
                         lastIsNa = true;
                     }
@@ -723,7 +724,8 @@ namespace IxteTix
                }
                
 
-                result = "ret;ok";
+                // A task the PLC did not take (busy past the wait, or a failed write) is an error.
+                result = sent ? "ret;ok" : "ret;error";
             }
             catch (Exception ex)
             {
@@ -751,8 +753,8 @@ namespace IxteTix
 
             // Needs at least one field after "Line;"; there is no try, so a short command throws
             // to the caller.
-            lineTcp.setLinePosData(allData[1]);
-            result = "ret;ok";
+            // The position counts as written only when the line controller echoed the write.
+            result = lineTcp.setLinePosData(allData[1]) == "1" ? "ret;ok" : "ret;error";
 
             return result + "|" + cmd + ";";
         }

@@ -323,7 +323,7 @@ namespace IxteTix
         {
             string result = "";
             String req = "Line;" + position;
-            IOServer.Instance.dealMsg(req);
+            result = IOServer.Instance.dealMsg(req);
             return result;
         }
 
