@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -258,11 +257,8 @@ public class JobTests
     // The mark line (T_MARK) of the last label for code, as the printer got it (GB2312).
     static string Mark(string printer, string code)
     {
-        using (var r = new StreamReader(new FileStream(Dir + "/" + printer + ".out", FileMode.Open, FileAccess.Read, FileShare.ReadWrite), Encoding.GetEncoding("GB2312")))
-        {
-            string p = r.ReadToEnd();
-            return Regex.Match(p.Substring(p.LastIndexOf(code)), @"\^FO20,140\^FD(.*)\^FS").Groups[1].Value;
-        }
+        string p = Printed(printer, Encoding.GetEncoding("GB2312"));
+        return Regex.Match(p.Substring(p.LastIndexOf(code)), @"\^FO20,140\^FD(.*)\^FS").Groups[1].Value;
     }
 
     static string Reprint(string code) => Record(code).Replace("}", ",\"T_MARK\":\"T_MARK\"}");

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using IxteTix;
 using Xunit;
@@ -57,12 +58,13 @@ public sealed class Station : IDisposable
 
     public static string Log(string device) { return Read(Dir + "/" + device + ".log"); }
 
-    public static string Printed(string printer) { return Read(Dir + "/" + printer + ".out"); }
+    // What a printer got, read as UTF-8 unless another encoding (e.g. the labels' GB2312) is given.
+    public static string Printed(string printer, Encoding encoding = null) { return Read(Dir + "/" + printer + ".out", encoding); }
 
-    static string Read(string path)
+    static string Read(string path, Encoding encoding = null)
     {
         using (var f = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-        using (var r = new StreamReader(f)) return r.ReadToEnd();
+        using (var r = new StreamReader(f, encoding ?? Encoding.UTF8)) return r.ReadToEnd();
     }
 
     // Polls until the condition holds on what get returns (the drivers poll their devices in the
