@@ -97,10 +97,11 @@ public class DriverTests
     }
 
     // The YUBO terminal serves four channels, A to D, numbered from 1; a config may start at 2.
+    // A blank increment on one channel spoils none of the others.
     [Fact]
     public void YuboServesEachConfiguredChannel()
     {
-        var four = new configs { server = Dir + "/yubo", lists = Enumerable.Range(1, 4).Select(n => new scales { no = n, increament = "0.01", digital = "2" }).ToList() };
+        var four = new configs { server = Dir + "/yubo", lists = Enumerable.Range(1, 4).Select(n => new scales { no = n, increament = n == 1 ? "" : "0.01", digital = "2" }).ToList() };
         Tell("yubo", "load 4 2.5");
         Assert.Equal(new[] { 2.5, 0, 2.5 }, Weights(new ScalesYUBO(four).GetScaleAll(4)));
         Tell("yubo", "load 4 0");
@@ -109,21 +110,24 @@ public class DriverTests
         Assert.Equal(0.02, new ScalesYUBO(from2).GetScaleIncrement(2));
     }
 
-    // A serial port that is missing when the driver starts is opened by its first weight query.
+    // A serial port that is missing when the driver starts is opened by its first weight query;
+    // until then a query fails with the open's own error. A blank increment keeps the unit.
     [Fact]
     public void PortsMissingAtStartAreOpenedLater()
     {
-        foreach (string device in new[] { "yubo", "xbpi" })
+        foreach (string device in new[] { "yubo", "xbpi", "tt11b", "yubo833" })
         {
             string late = Dir + "/" + device + "-late";
             File.Delete(late);
             var cfg = Cfg(late);
             cfg.lists[0].unit = "kg";
+            cfg.lists[0].increament = "";
             cfg.lists[0].BaudRate = 9600;
             cfg.lists[0].DataBits = 8;
             cfg.lists[0].Parity = "None";
             cfg.lists[0].StopBits = 1;
-            ScalesInf s = device == "yubo" ? (ScalesInf)new ScalesYUBO(cfg) : new ScalesXbpi(cfg);
+            ScalesInf s = device == "yubo" ? new ScalesYUBO(cfg) : device == "xbpi" ? new ScalesXbpi(cfg) : device == "tt11b" ? new ScalesTT11B(cfg) : (ScalesInf)new ScalesYUBO833(cfg);
+            Assert.Throws<IOException>(() => s.GetScaleAll(1));
             Process.Start("ln", "-s " + Dir + "/" + device + " " + late).WaitForExit();
             Tell(device, "1.5");
             string all = s.GetScaleAll(1);

@@ -49,9 +49,8 @@ namespace WelveTo.Scaletools
                 // to open here still reads once sendMsg has opened it.
                 sp.DataReceived += new SerialDataReceivedEventHandler(Sp_DataReceived);
                 _sd.isStable = true;
-                // Increment is parsed from config text; an empty or non-numeric value throws and
-                // aborts the rest of the setup silently.
-                _sd.Increment = float.Parse(_cfg.lists[0].increament);
+                // Increment is parsed from config text; an empty or non-numeric value leaves it 0.
+                float.TryParse(_cfg.lists[0].increament, out _sd.Increment);
                 _sd.OVERLOAD = false;
                 _sd.UNDERLOAD = false;
                 _sd.unit = _cfg.lists[0].unit;
@@ -145,14 +144,7 @@ namespace WelveTo.Scaletools
         {
             if (!sp.IsOpen)
             {
-                try
-                {
-                    sp.Open();
-                 }
-                catch (Exception)
-                {
-
-                  }
+                sp.Open();
             }
                 
             

@@ -47,7 +47,6 @@ namespace WelveTo.Scaletools
             sp.RtsEnable = true;
             try
             {
-                sp.Open() ;
                 Log.WriteLog("ss",_cfg.lists[0].no.ToString());
                 if (_cfg.lists[0].no == 1)
                 {
@@ -55,8 +54,8 @@ namespace WelveTo.Scaletools
                     {
                         _sd[i] = new scaleData();
                         _sd[i].isStable = true;
-                        _sd[i].Increment = float.Parse(_cfg.lists[i].increament);
-                        _sd[i].Digitals = float.Parse(_cfg.lists[i].digital);
+                        float.TryParse(_cfg.lists[i].increament, out _sd[i].Increment);
+                        float.TryParse(_cfg.lists[i].digital, out _sd[i].Digitals);
                         _sd[i].OVERLOAD = false;
                         _sd[i].UNDERLOAD = false;
                         _sd[i].unit = _cfg.lists[i].unit;
@@ -70,14 +69,16 @@ namespace WelveTo.Scaletools
                     {
                         _sd[i] = new scaleData();
                         _sd[i].isStable = true;
-                        _sd[i].Increment = float.Parse(_cfg.lists[i - 1].increament);
-                        _sd[i].Digitals = float.Parse(_cfg.lists[i - 1].digital);
+                        float.TryParse(_cfg.lists[i - 1].increament, out _sd[i].Increment);
+                        float.TryParse(_cfg.lists[i - 1].digital, out _sd[i].Digitals);
                         _sd[i].OVERLOAD = false;
                         _sd[i].UNDERLOAD = false;
                         _sd[i].unit = _cfg.lists[i-1].unit;
                         _sd[i].loc = _cfg.lists[i-1].loc;
                     }
                 }
+                // The port is opened last, so a port that fails to open here is opened by sendMsg.
+                sp.Open() ;
 
 
             }
@@ -146,14 +147,7 @@ namespace WelveTo.Scaletools
        {
            if (!sp.IsOpen)
            {
-               try
-               {
-                   sp.Open();
-               }
-               catch (Exception)
-               {
-                
-               }
+               sp.Open();
            }           
 
             // message and cmdx are filled but never written; only the WriteLine below reaches the
@@ -246,8 +240,11 @@ namespace WelveTo.Scaletools
         {
             string ss = "";
             // Stale input is discarded so that the wait after READ only parses the reply to this
-            // request.
-            sp.DiscardInBuffer();
+            // request. A port that is not open yet is opened by sendMsg.
+            if (sp.IsOpen)
+            {
+                sp.DiscardInBuffer();
+            }
             sendMsg("READ",scalno);
             getW(scalno);
             _sd[scalno - 1].isStable = true;

@@ -39,7 +39,7 @@ namespace WelveTo.Scaletools
                 // The port is opened last, so a port that fails to open here still reports the
                 // unit once a weight query has opened it.
                 _sd.isStable = true;
-                _sd.Increment = float.Parse(_cfg.lists[0].increament);
+                float.TryParse(_cfg.lists[0].increament, out _sd.Increment);
                 _sd.OVERLOAD = false;
                 _sd.UNDERLOAD = false;
                 _sd.unit = _cfg.lists[0].unit;
@@ -73,15 +73,7 @@ namespace WelveTo.Scaletools
             bool ss = false;
             if (!sp.IsOpen)
             {
-                try
-                {
-                    sp.Open();
-                }
-                catch (Exception)
-                {
-                    
-                   
-                }
+                sp.Open();
             }
             byte[] message = new byte[5];
             message[0] = 0x04;
@@ -174,15 +166,7 @@ namespace WelveTo.Scaletools
         {
             if (!sp.IsOpen)
             {
-                try
-                {
-                    sp.Open();
-                }
-                catch (Exception)
-                {
-                    
-                    
-                }
+                sp.Open();
             }
             byte[] message = new byte[5];
             message[0] = 0x04;
@@ -262,14 +246,7 @@ namespace WelveTo.Scaletools
         {
             if (!sp.IsOpen)
             {
-                try
-                {
-                    sp.Open();
-                }
-                catch (Exception) 
-                {
-                  
-                }
+                sp.Open();
             }
 
             byte[] message = new byte[5];

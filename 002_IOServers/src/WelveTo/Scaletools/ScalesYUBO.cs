@@ -45,16 +45,16 @@ namespace WelveTo.Scaletools
             try
             {
                 // When the first configured entry is numbered 1, entries fill the slots from 0.
-                // Otherwise slot 0 stays a bare placeholder and entry k goes to slot k+1. A parse
-                // failure is logged and leaves the remaining slots null. The port is opened last,
-                // so a port that fails to open is logged and opened again by sendMsg.
+                // Otherwise slot 0 stays a bare placeholder and entry k goes to slot k+1. A value
+                // that fails to parse leaves that slot's increment or digits at 0. The port is
+                // opened last, so a port that fails to open is logged and opened again by sendMsg.
                 if (_cfg.lists[0].no == 1)
                 {
                     for (int i = 0; i < _cfg.lists.Count; i++) {
                         _sd[i] = new scaleData();
                         _sd[i].isStable = true;
-                        _sd[i].Increment = float.Parse(_cfg.lists[i].increament);
-                        _sd[i].Digitals = float.Parse(_cfg.lists[i].digital);
+                        float.TryParse(_cfg.lists[i].increament, out _sd[i].Increment);
+                        float.TryParse(_cfg.lists[i].digital, out _sd[i].Digitals);
                         _sd[i].OVERLOAD = false;
                         _sd[i].UNDERLOAD = false;
                     }
@@ -65,8 +65,8 @@ namespace WelveTo.Scaletools
                     for (int i = 1; i < _cfg.lists.Count + 1; i++) {
                         _sd[i] = new scaleData();
                         _sd[i].isStable = true;
-                        _sd[i].Increment = float.Parse(_cfg.lists[i-1].increament);
-                        _sd[i].Digitals = float.Parse(_cfg.lists[i-1].digital);
+                        float.TryParse(_cfg.lists[i-1].increament, out _sd[i].Increment);
+                        float.TryParse(_cfg.lists[i-1].digital, out _sd[i].Digitals);
                         _sd[i].OVERLOAD = false;
                         _sd[i].UNDERLOAD = false;
                     }
@@ -123,12 +123,7 @@ namespace WelveTo.Scaletools
         {
             if (!sp.IsOpen)
             {
-                try
-                {
-                    sp.Open();
-                }
-                catch (Exception)
-                { }
+                sp.Open();
             }
             // Frame layout is STX, channel byte, command byte, two check bytes, ETX: six bytes in
             // all.

@@ -82,12 +82,7 @@ namespace WelveTo.Scaletools
         {
             if (!sp.IsOpen)
             {
-                try
-                {
-                    sp.Open();
-                }
-                catch (Exception)
-                { }
+                sp.Open();
             }
             switch (cmd)
             { 
@@ -144,7 +139,11 @@ namespace WelveTo.Scaletools
         public string GetScaleAll(int scalno)
         {
             string all = "";
-            sp.DiscardInBuffer();
+            // A port that is not open yet is opened by sendMsg.
+            if (sp.IsOpen)
+            {
+                sp.DiscardInBuffer();
+            }
             sendMsg("R", scalno);
             string net_v= WaitCmdResponse(50, 'w');
             // Replies shorter than 5 characters count as no reading and yield "".
