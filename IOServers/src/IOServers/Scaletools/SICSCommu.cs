@@ -187,15 +187,15 @@ namespace IOServers.Scaletools
                 }
                 else
                 {
-                    char size = (char)comm.ReadChar();
+                    char ch = (char)comm.ReadChar();
                     // With "renravel" the tare reply starts with 'O' ("O A") instead of 'T'.
                     if (cur_pro == "renravel" && StartChar == 'T')
                     {
-                        if (flag == 0 && size == 'O') flag = 1;
+                        if (flag == 0 && ch == 'O') flag = 1;
                         if (flag == 1)
                         {
-                            SICS_res[len++] = size;
-                            if (size == '\n' || len >= BUFFER_SIZE)
+                            SICS_res[len++] = ch;
+                            if (ch == LF || len >= BUFFER_SIZE)
                             {
                                 break;
                             }
@@ -204,11 +204,11 @@ namespace IOServers.Scaletools
                     }
                     else
                     {
-                        if (flag == 0 && size == StartChar) flag = 1;
+                        if (flag == 0 && ch == StartChar) flag = 1;
                         if (flag == 1)
                         {
-                            SICS_res[len++] = size;
-                            if (size == '\n' || len >= BUFFER_SIZE)
+                            SICS_res[len++] = ch;
+                            if (ch == LF || len >= BUFFER_SIZE)
                             {
                                 break;
                             }
@@ -617,7 +617,7 @@ namespace IOServers.Scaletools
 
                 // Captured before T is sent: the "renravel" reply "O A" carries no weight, so this
                 // last polled value becomes the tare.
-                string grossummiword = Balance_Info.s_gross_net;
+                string grossBeforeTare = Balance_Info.s_gross_net;
                 if(comm.IsOpen) comm.Write("T\r\n");
                 if (WaitCmdResponse(500, 'T') == 0)
                 {
@@ -630,7 +630,7 @@ namespace IOServers.Scaletools
                     if (SICS_res[0] == 'O')//响应O A 去皮成功
                     {
                         SICS_MUTEX_Lock();
-                        Balance_Info.s_tare = grossummiword;
+                        Balance_Info.s_tare = grossBeforeTare;
                         Balance_Info.s_gross_net = "0";
                         Balance_Info.b_connect = 1;
                         Balance_Info.b_static = 1;

@@ -545,16 +545,16 @@ namespace IOServers.Scaletools
         private bool func_tare()
         {
             // Failures are logged only when the tare_log setting is "Y".
-            string loge = ConfigurationManager.AppSettings["tare_log"] == null ? "" : ConfigurationManager.AppSettings["tare_log"].ToString();
+            string tare_log = ConfigurationManager.AppSettings["tare_log"] == null ? "" : ConfigurationManager.AppSettings["tare_log"].ToString();
             try
             {
                 Array.Clear(SICS_res, 0, SICS_res.Length);
                 // Read before the lock is taken, from the last polled value.
-                string one = Balance_Info.s_gross_net;
+                string grossBeforeTare = Balance_Info.s_gross_net;
                 // The reply to T is not waited for. Tare and gross are updated locally instead.
                 if (comm.IsOpen)
                     comm.Write("T" + "\r\n");
-                string tare = (double.Parse(Balance_Info.s_tare) + double.Parse(one)).ToString();
+                string tare = (double.Parse(Balance_Info.s_tare) + double.Parse(grossBeforeTare)).ToString();
                 SICS_MUTEX_Lock();
                 Balance_Info.s_gross_net = "0";
                 // Adds the previous gross to the tare. For example, tare "0" and gross "12.5" give
@@ -571,7 +571,7 @@ namespace IOServers.Scaletools
             }
             catch (Exception exp)
             {
-                if (loge == "Y")
+                if (tare_log == "Y")
                 {
                     IxteTix.Logs.WriteLog("ohaus去皮失败:", exp);
                 }
@@ -837,8 +837,8 @@ namespace IOServers.Scaletools
             CmdCount = 0;
             b_cmd_tare = true;
             //ohaus TL-8A秤自动去皮会有不成功情况       故在此处理
-            string loge = ConfigurationManager.AppSettings["tare_log"] == null ? "" : ConfigurationManager.AppSettings["tare_log"].ToString();
-            if (loge == "Y")
+            string tare_log = ConfigurationManager.AppSettings["tare_log"] == null ? "" : ConfigurationManager.AppSettings["tare_log"].ToString();
+            if (tare_log == "Y")
             {
                 IxteTix.Logs.WriteLog("当前去皮状态:", b_cmd_tare.ToString());
                 IxteTix.Logs.WriteLog("当前去皮次数:", CmdCount.ToString());

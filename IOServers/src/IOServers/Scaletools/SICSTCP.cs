@@ -9,8 +9,8 @@ namespace IOServers.Scaletools
 {
     public class SICSTCP
     {
-        private char[] SICS_cmd = new char[128];
-        private char[] SICS_res = new char[128];
+        private char[] SICS_cmd = new char[BUFFER_SIZE];
+        private char[] SICS_res = new char[BUFFER_SIZE];
 
         private t_Balance_Info Balance_Info = new t_Balance_Info();
         private bool StartFlag = false;
@@ -219,22 +219,22 @@ namespace IOServers.Scaletools
                                 // output ahead of the expected reply is skipped. Chars past the
                                 // 128-char buffer are discarded but still scanned for LF. Bytes
                                 // after the LF in the same read are lost.
-                                char ncrc_count = (char)buffer[i];
+                                char ch = (char)buffer[i];
                                 // For the "ousilan" setting, replies to T commands are framed from
                                 // the first 'O' instead of from 'T'.
                                 if (cur_pro == "ousilan" && StartChar == 'T')
                                 {
-                                    if (flag == 0 && ncrc_count == 'O')
+                                    if (flag == 0 && ch == 'O')
                                         flag = 1;
 
                                     if (flag == 1)
                                     {
                                         if (n < SICS_res.Length)
                                         {
-                                            SICS_res[n++] = ncrc_count;
+                                            SICS_res[n++] = ch;
                                         }
 
-                                        if (ncrc_count == LF)
+                                        if (ch == LF)
                                         {
                                             return n;
                                         }
@@ -242,17 +242,17 @@ namespace IOServers.Scaletools
                                 }
                                 else
                                 {
-                                    if (flag == 0 && ncrc_count == StartChar)
+                                    if (flag == 0 && ch == StartChar)
                                         flag = 1;
 
                                     if (flag == 1)
                                     {
                                         if (n < SICS_res.Length)
                                         {
-                                            SICS_res[n++] = ncrc_count;
+                                            SICS_res[n++] = ch;
                                         }
 
-                                        if (ncrc_count == LF)
+                                        if (ch == LF)
                                         {
                                             return n;
                                         }
@@ -371,9 +371,9 @@ namespace IOServers.Scaletools
         /// </summary>
         private bool func_start()
         {
-            int i = 0;
-            int j = 0;
-            int TMP2 = 0;
+            int n = 0;
+            int len = 0;
+            int offset = 0;
 
             if (!SendCommand("SI\r\n", 50, 'S'))
             {
@@ -391,11 +391,11 @@ namespace IOServers.Scaletools
                         Balance_Info.b_static = 1;
                         Balance_Info.b_Nweight = 0;
                         Balance_Info.b_overcap = 0;
-                        j = 0; TMP2 = 3; i = SICS_res.Length;
-                        Balance_Info.s_gross_net = GetGrossOrNet(ref j, ref TMP2, ref i);
-                        j = 0;
-                        TMP2++;
-                        Balance_Info.s_unit = GetUnit(ref j, ref TMP2, ref i);
+                        len = 0; offset = 3; n = SICS_res.Length;
+                        Balance_Info.s_gross_net = GetGrossOrNet(ref len, ref offset, ref n);
+                        len = 0;
+                        offset++;
+                        Balance_Info.s_unit = GetUnit(ref len, ref offset, ref n);
                         SICS_MUTEX_Unlock();
                         break;
                     case 'D': //  Dynamic
@@ -404,11 +404,11 @@ namespace IOServers.Scaletools
                         Balance_Info.b_static = 0;
                         Balance_Info.b_Nweight = 0;
                         Balance_Info.b_overcap = 0;
-                        j = 0; TMP2 = 3; i = SICS_res.Length;
-                        Balance_Info.s_gross_net = GetGrossOrNet(ref j, ref TMP2, ref i);
-                        j = 0;
-                        TMP2++;
-                        Balance_Info.s_unit = GetUnit(ref j, ref TMP2, ref i);
+                        len = 0; offset = 3; n = SICS_res.Length;
+                        Balance_Info.s_gross_net = GetGrossOrNet(ref len, ref offset, ref n);
+                        len = 0;
+                        offset++;
+                        Balance_Info.s_unit = GetUnit(ref len, ref offset, ref n);
                         SICS_MUTEX_Unlock();
                         break;
                     case 'I': // Instable
@@ -440,9 +440,6 @@ namespace IOServers.Scaletools
         /// </summary>
         private bool func_tare()
         {
-            int i = 0;
-            int j = 0;
-            int TMP2 = 0;
             string tare_log = ConfigurationManager.AppSettings["tare_log"] == null ? "" : ConfigurationManager.AppSettings["tare_log"].ToString();
             try
             {
@@ -530,9 +527,9 @@ namespace IOServers.Scaletools
         /// </summary>
         private bool func_GetZero()
         {
-            int i = 0;
-            int j = 0;
-            int TMP2 = 0;
+            int n = 0;
+            int len = 0;
+            int offset = 0;
 
             if (!SendCommand("ZA\r\n", 20, 'Z'))
             {
@@ -541,8 +538,8 @@ namespace IOServers.Scaletools
             else if (SICS_res[0] == 'Z' && SICS_res[1] == 'A' && SICS_res[3] == 'A')
             {
                 SICS_MUTEX_Lock();
-                j = 0; TMP2 = 4; i = SICS_res.Length;
-                Balance_Info.s_zero = GetGrossOrNet(ref j, ref TMP2, ref i);
+                len = 0; offset = 4; n = SICS_res.Length;
+                Balance_Info.s_zero = GetGrossOrNet(ref len, ref offset, ref n);
                 SICS_MUTEX_Unlock();
                 return true;
             }
@@ -551,9 +548,9 @@ namespace IOServers.Scaletools
 
         private bool func_stop()
         {
-            int i = 0;
-            int j = 0;
-            int TMP2 = 0;
+            int n = 0;
+            int len = 0;
+            int offset = 0;
 
             if (!SendCommand("SIU\r\n", 10, 'S'))
             {
@@ -571,11 +568,11 @@ namespace IOServers.Scaletools
                         Balance_Info.b_static = 1;
                         Balance_Info.b_Nweight = 0;
                         Balance_Info.b_overcap = 0;
-                        j = 0; TMP2 = 3; i = SICS_res.Length;
-                        Balance_Info.s_gross_net = GetGrossOrNet(ref j, ref TMP2, ref i);
-                        j = 0;
-                        TMP2++;
-                        Balance_Info.s_unit = GetUnit(ref j, ref TMP2, ref i);
+                        len = 0; offset = 3; n = SICS_res.Length;
+                        Balance_Info.s_gross_net = GetGrossOrNet(ref len, ref offset, ref n);
+                        len = 0;
+                        offset++;
+                        Balance_Info.s_unit = GetUnit(ref len, ref offset, ref n);
                         SICS_MUTEX_Unlock();
                         break;
                     case 'D': // Dynamic
@@ -584,11 +581,11 @@ namespace IOServers.Scaletools
                         Balance_Info.b_static = 0;
                         Balance_Info.b_Nweight = 0;
                         Balance_Info.b_overcap = 0;
-                        j = 0; TMP2 = 3; i = SICS_res.Length;
-                        Balance_Info.s_gross_net = GetGrossOrNet(ref j, ref TMP2, ref i);
-                        j = 0;
-                        TMP2++;
-                        Balance_Info.s_unit = GetUnit(ref j, ref TMP2, ref i);
+                        len = 0; offset = 3; n = SICS_res.Length;
+                        Balance_Info.s_gross_net = GetGrossOrNet(ref len, ref offset, ref n);
+                        len = 0;
+                        offset++;
+                        Balance_Info.s_unit = GetUnit(ref len, ref offset, ref n);
                         SICS_MUTEX_Unlock();
                         break;
                     case 'I': // Instable
@@ -640,9 +637,9 @@ namespace IOServers.Scaletools
         /// </summary>
         private bool func_GetWeight()
         {
-            int i = 0;
-            int j = 0;
-            int TMP2 = 0;
+            int n = 0;
+            int len = 0;
+            int offset = 0;
 
             if (!SendCommand("SI\r\n", 50, 'S'))
             {
@@ -659,11 +656,11 @@ namespace IOServers.Scaletools
                         Balance_Info.b_static = 1;
                         Balance_Info.b_Nweight = 0;
                         Balance_Info.b_overcap = 0;
-                        j = 0; TMP2 = 3; i = SICS_res.Length;
-                        Balance_Info.s_gross_net = GetGrossOrNet(ref j, ref TMP2, ref i);
-                        j = 0;
-                        TMP2++;
-                        Balance_Info.s_unit = GetUnit(ref j, ref TMP2, ref i);
+                        len = 0; offset = 3; n = SICS_res.Length;
+                        Balance_Info.s_gross_net = GetGrossOrNet(ref len, ref offset, ref n);
+                        len = 0;
+                        offset++;
+                        Balance_Info.s_unit = GetUnit(ref len, ref offset, ref n);
                         SICS_MUTEX_Unlock();
                         break;
                     case 'D': //  Dynamic
@@ -672,11 +669,11 @@ namespace IOServers.Scaletools
                         Balance_Info.b_static = 0;
                         Balance_Info.b_Nweight = 0;
                         Balance_Info.b_overcap = 0;
-                        j = 0; TMP2 = 3; i = SICS_res.Length;
-                        Balance_Info.s_gross_net = GetGrossOrNet(ref j, ref TMP2, ref i);
-                        j = 0;
-                        TMP2++;
-                        Balance_Info.s_unit = GetUnit(ref j, ref TMP2, ref i);
+                        len = 0; offset = 3; n = SICS_res.Length;
+                        Balance_Info.s_gross_net = GetGrossOrNet(ref len, ref offset, ref n);
+                        len = 0;
+                        offset++;
+                        Balance_Info.s_unit = GetUnit(ref len, ref offset, ref n);
                         SICS_MUTEX_Unlock();
                         break;
                     case 'I': // Instable
@@ -706,9 +703,9 @@ namespace IOServers.Scaletools
         /// </summary>
         private bool func_GetTare()
         {
-            int i = 0;
-            int j = 0;
-            int TMP2 = 0;
+            int n = 0;
+            int len = 0;
+            int offset = 0;
 
             if (!SendCommand("TA\r\n", 20, 'T'))
             {
@@ -718,8 +715,8 @@ namespace IOServers.Scaletools
             if (SICS_res[0] == 'T' && SICS_res[1] == 'A' && SICS_res[3] == 'A')
             {
                 SICS_MUTEX_Lock();
-                j = 0; TMP2 = 4; i = SICS_res.Length;
-                Balance_Info.s_tare = GetGrossOrNet(ref j, ref TMP2, ref i);
+                len = 0; offset = 4; n = SICS_res.Length;
+                Balance_Info.s_tare = GetGrossOrNet(ref len, ref offset, ref n);
                 SICS_MUTEX_Unlock();
                 return true;
             }
@@ -781,9 +778,9 @@ namespace IOServers.Scaletools
         /// </summary>
         private bool func_digital(string tare, string unit)
         {
-            int i = 0;
-            int j = 0;
-            int TMP2 = 0;
+            int n = 0;
+            int len = 0;
+            int offset = 0;
 
             string cmd_str = "TA " + tare + " " + unit + "\r\n";
 
@@ -795,8 +792,8 @@ namespace IOServers.Scaletools
             if (SICS_res[0] == 'T' && SICS_res[1] == 'A' && SICS_res[3] == 'A')
             {
                 SICS_MUTEX_Lock();
-                j = 0; TMP2 = 4; i = SICS_res.Length;
-                Balance_Info.s_tare = GetGrossOrNet(ref j, ref TMP2, ref i);
+                len = 0; offset = 4; n = SICS_res.Length;
+                Balance_Info.s_tare = GetGrossOrNet(ref len, ref offset, ref n);
                 Balance_Info.b_connect = 1;
                 Balance_Info.b_static = 1;
                 Balance_Info.b_overcap = 0;

@@ -13,7 +13,6 @@ namespace IOServers.Scaletools
         private IND880.Advance.APIClient.Scale _Scale;
         public bool DoScaleClearTare(int scalno, bool errorPromptFlag)
         {
-            bool ret = false;
             // Any result other than Success gives false. errorPromptFlag is not consulted here or
             // in the other commands.
             enumTareResult v_res = m_Client.Terminal.Scale(scalno).ClearTare();
@@ -22,7 +21,7 @@ namespace IOServers.Scaletools
                 return true;
             }
             else
-                return ret;
+                return false;
 
 
         }
@@ -34,7 +33,6 @@ namespace IOServers.Scaletools
 
         public bool DoScaleKeyboardTare(int scalno, string tare, bool errorPromptFlag)
         {
-            bool ret = false;
             //获取空的有效的重量数据
             Weight v_Wt = m_Client.Terminal.Scale(scalno).TareWeight;
             // double.Parse follows the current culture and throws on an empty or non-numeric
@@ -46,12 +44,11 @@ namespace IOServers.Scaletools
                 return true;
             }
             else
-                return ret;
+                return false;
         }
 
         public bool DoScalePushButtonTare(int scalno, bool errorPromptFlag)
         {
-            bool ret = false;
             //获取按键查询结果，是否完成执行称台去皮
             enumTareResult v_res = m_Client.Terminal.Scale(scalno).TareScale(2000);
             if (v_res == enumTareResult.Success)
@@ -59,13 +56,12 @@ namespace IOServers.Scaletools
                 return true;
             }
             else
-                return ret;
+                return false;
         }
 
         public bool DoScaleZeroCmd(int scalno, bool errorPromptFlag)
         {
             //获取司台清零返回支持
-            bool ret = false;
             enumZeroResult v_res = m_Client.Terminal.Scale(scalno).ZeroScale(2000);
 
             //如果执行结果为true，则返回 true
@@ -74,7 +70,7 @@ namespace IOServers.Scaletools
                 return true;
             }
             else
-                return ret;
+                return false;
         }
 
         public string GetScaleAll(int scalno)
@@ -110,13 +106,10 @@ namespace IOServers.Scaletools
             else
                 v_unit = "custom";
 
-            string v_bais = "";
             // Nine fields: gross;tare;net;unit;stable;over;under;resolution;digits, e.g.
             // "12.5;0.5;12;kg;1;0;0;0.01;2". Numbers use current-culture formatting.
-            v_bais = v_Swd.GrossWeight.WeightValue.ToString() + ";" + v_Swd.TareWeight.WeightValue.ToString() + ";" + v_Swd.NetWeight.WeightValue.ToString() + ";" + v_unit + ";" + (v_Swd.WeightStable ? "1" : "0") + ";" + (v_Swd.ScaleStatus == enumScaleStaus.Overcapacity ? "1" : "0") + ";" + (v_Swd.ScaleStatus == enumScaleStaus.Undercapacity ? "1" : "0") + ";" + _Scale.Setting.Range1.Resolution.ToString() + ";" + v_Swd.GrossWeight.Digitals.ToString();
+            return v_Swd.GrossWeight.WeightValue.ToString() + ";" + v_Swd.TareWeight.WeightValue.ToString() + ";" + v_Swd.NetWeight.WeightValue.ToString() + ";" + v_unit + ";" + (v_Swd.WeightStable ? "1" : "0") + ";" + (v_Swd.ScaleStatus == enumScaleStaus.Overcapacity ? "1" : "0") + ";" + (v_Swd.ScaleStatus == enumScaleStaus.Undercapacity ? "1" : "0") + ";" + _Scale.Setting.Range1.Resolution.ToString() + ";" + v_Swd.GrossWeight.Digitals.ToString();
             //返回带;分格的数据格式
-
-            return v_bais;
         }
 
         public string[] GetScaleDisplayGNTUTSinfo(int scalno)
@@ -158,7 +151,7 @@ namespace IOServers.Scaletools
             // ignored, and GetScaleAll reconnects later if needed.
             m_Client = new APIClient(cfg.server, 19002);
             //连接到880
-            bool connected = m_Client.ConnectToServer("This is the fromal testing software provided by MTCT.");
+            m_Client.ConnectToServer("This is the fromal testing software provided by MTCT.");
         }
 
         public bool IsScaleMotion(int scalno)

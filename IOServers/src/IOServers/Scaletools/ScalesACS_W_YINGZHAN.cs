@@ -141,15 +141,15 @@ namespace IOServers.Scaletools
         /// </summary>
         public double GetScaleIncrement(int scalno)
         {
-            double orgData = 0.0;
+            double increment = 0.0;
             try
             {
-                orgData = double.Parse(_cfg.lists[0].increament);
+                increment = double.Parse(_cfg.lists[0].increament);
             }
             catch
             {
             }
-            return orgData;
+            return increment;
         }
 
         /// <summary>

@@ -41,7 +41,6 @@ namespace IOServers.Scaletools
         public string GetScaleAll(int scalno)
         {
            
-            string s = "";
             // One poll fills the shared BalanceInfo so all fields below come from the same
             // reading.
             ss_client.SICS_GetWeight(ref BalanceInfo);
@@ -50,7 +49,7 @@ namespace IOServers.Scaletools
             // Fields are gross;tare;net;unit;stable;overcap;negative;increment;digits. With cfg1
             // "Y", net "1500" and tare "250" give "1.75;0.25;1.5;kg". Otherwise tare and net pass
             // through as received and the scale's own unit is kept.
-            s = (cfg1 =="Y"?(double.Parse(BalanceInfo.s_gross_net) + double.Parse(BalanceInfo.s_tare))/1000:double.Parse(BalanceInfo.s_gross_net) + double.Parse(BalanceInfo.s_tare)) + ";"
+            return (cfg1 =="Y"?(double.Parse(BalanceInfo.s_gross_net) + double.Parse(BalanceInfo.s_tare))/1000:double.Parse(BalanceInfo.s_gross_net) + double.Parse(BalanceInfo.s_tare)) + ";"
                 + (cfg1 == "Y" ? (double.Parse(BalanceInfo.s_tare) / 1000).ToString() : BalanceInfo.s_tare) + ";"
                 + (cfg1 == "Y" ? (double.Parse(BalanceInfo.s_gross_net) / 1000).ToString() : BalanceInfo.s_gross_net) + ";"
                 + (cfg1 == "Y" ? "kg" : BalanceInfo.s_unit) + ";"
@@ -59,7 +58,6 @@ namespace IOServers.Scaletools
                 + BalanceInfo.b_Nweight.ToString() + ";"
                 + _cfg.lists[0].increament + ";"
                 + _cfg.lists[0].digital;
-            return s;
         }
 
         public bool DoScaleDisplayBlankSwitch(int scalno, bool blankDisplayFlag)
@@ -77,9 +75,9 @@ namespace IOServers.Scaletools
         {
             // A missing tare_log key becomes empty, so logging happens only when the value is
             // exactly "Y".
-            string log = System.Configuration.ConfigurationManager.AppSettings["tare_log"] == null ? "" : System.Configuration.ConfigurationManager.AppSettings["tare_log"].ToString(); ;
+            string tare_log = System.Configuration.ConfigurationManager.AppSettings["tare_log"] == null ? "" : System.Configuration.ConfigurationManager.AppSettings["tare_log"].ToString(); ;
 
-            if (log == "Y")
+            if (tare_log == "Y")
             {
                 IxteTix.Logs.WriteLog("当前去皮:", DateTime.Now.ToString());
             }

@@ -39,14 +39,13 @@ namespace IOServers.Scaletools
         }
         public string GetScaleAll(int scalno)
         {
-            string s = "";
             // One poll fills the shared BalanceInfo so all fields below come from the same
             // reading.
             ss_client.SICS_GetWeight(ref BalanceInfo);
             // Fields are gross;tare;net;unit;stable;overcap;negative;increment;digits. With cfg1
             // "Y", net "2000" and tare "500" give "2.5;0.5;2;kg". Otherwise tare and net pass
             // through as received.
-            s = (cfg1 == "Y" ? (double.Parse(BalanceInfo.s_gross_net) + double.Parse(BalanceInfo.s_tare)) / 1000 : double.Parse(BalanceInfo.s_gross_net) + double.Parse(BalanceInfo.s_tare)) + ";"
+            return (cfg1 == "Y" ? (double.Parse(BalanceInfo.s_gross_net) + double.Parse(BalanceInfo.s_tare)) / 1000 : double.Parse(BalanceInfo.s_gross_net) + double.Parse(BalanceInfo.s_tare)) + ";"
                 + (cfg1 == "Y" ? (double.Parse(BalanceInfo.s_tare) / 1000).ToString() : BalanceInfo.s_tare) + ";"
                 + (cfg1 == "Y" ? (double.Parse(BalanceInfo.s_gross_net) / 1000).ToString() : BalanceInfo.s_gross_net) + ";"
                 + (cfg1 == "Y" ? "kg" : BalanceInfo.s_unit) + ";"
@@ -55,7 +54,6 @@ namespace IOServers.Scaletools
                 + BalanceInfo.b_Nweight.ToString() + ";"
                 + _cfg.lists[0].increament + ";"
                 + _cfg.lists[0].digital;
-            return s;
         }
 
         public bool DoScaleDisplayBlankSwitch(int scalno, bool blankDisplayFlag)
@@ -73,9 +71,9 @@ namespace IOServers.Scaletools
         {
             // A missing tare_log key becomes empty, so logging happens only when the value is
             // exactly "Y".
-            string log = System.Configuration.ConfigurationManager.AppSettings["tare_log"] == null ? "" : System.Configuration.ConfigurationManager.AppSettings["tare_log"].ToString(); ;
+            string tare_log = System.Configuration.ConfigurationManager.AppSettings["tare_log"] == null ? "" : System.Configuration.ConfigurationManager.AppSettings["tare_log"].ToString(); ;
 
-            if (log == "Y")
+            if (tare_log == "Y")
             {
                 Log.WriteLog("当前去皮:", DateTime.Now.ToString());
             }

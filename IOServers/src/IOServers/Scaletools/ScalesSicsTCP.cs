@@ -22,11 +22,10 @@ namespace IOServers.Scaletools
 
         public string GetScaleAll(int scalno)
         {
-            string retStr = "";
             this.ss_client.SICS_GetWeight(ref BalanceInfo);
             // Unlike the serial driver, double.Parse throws here when net or tare cannot be
             // parsed, and on null.
-            retStr = (double.Parse(BalanceInfo.s_gross_net) + double.Parse(BalanceInfo.s_tare)) + ";" +
+            return (double.Parse(BalanceInfo.s_gross_net) + double.Parse(BalanceInfo.s_tare)) + ";" +
                 this.BalanceInfo.s_tare + ";" +
                         this.BalanceInfo.s_gross_net + ";" +
                         this.BalanceInfo.s_unit + ";" +
@@ -35,7 +34,6 @@ namespace IOServers.Scaletools
                         this.BalanceInfo.b_Nweight.ToString() + ";" +
                         _cfg.lists[0].increament + ";" +
                         _cfg.lists[0].digital;
-            return retStr;
         }
 
         public bool DoScaleDisplayBlankSwitch(int scalno, bool blankDisplayFlag)
@@ -101,15 +99,15 @@ namespace IOServers.Scaletools
         /// </summary>
         public double GetScaleIncrement(int scalno)
         {
-            double orgData = 0.0;
+            double increment = 0.0;
             try
             {
-                orgData = double.Parse(_cfg.lists[0].increament);
+                increment = double.Parse(_cfg.lists[0].increament);
             }
             catch
             {
             }
-            return orgData;
+            return increment;
         }
 
         /// <summary>
