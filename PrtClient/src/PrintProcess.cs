@@ -39,7 +39,7 @@ namespace PrtClient
         private static Dictionary<String, List<String>> PrintTemplateDic
             = new Dictionary<string, List<string>>();
         
-        private static String bound = ConfigurationManager.AppSettings["bound"];
+        private static String baudRate = ConfigurationManager.AppSettings["bound"];
         private static String com   = ConfigurationManager.AppSettings["com"];
         /// <summary>
         /// Pause between worker passes in milliseconds; when it is empty the pause is 800.
@@ -168,12 +168,12 @@ namespace PrtClient
                         if (g_LabelDataArray_Pack_Total.Count > 0)
                         {
                             ProcessPrintData_total((outtotal)g_LabelDataArray_Pack_Total[0]);
-                            g_LabelDataArray_Pack_Total.Remove((outtotal)g_LabelDataArray_Pack_Total[0]);
+                            g_LabelDataArray_Pack_Total.Remove(g_LabelDataArray_Pack_Total[0]);
                         }
                         if (g_equipDataArray.Count > 0)
                         {
                             ProcessPrintData_equip((equip)g_equipDataArray[0]);
-                            g_equipDataArray.Remove((equip)g_equipDataArray[0]);
+                            g_equipDataArray.Remove(g_equipDataArray[0]);
                         }
                         if (g_print_str.Count > 0)
                         {
@@ -237,8 +237,7 @@ namespace PrtClient
         private static byte[] Unicode2GB(String Str)
         {
             Encoding GBEncoding = Encoding.GetEncoding("GB2312");
-            byte[] buffer = GBEncoding.GetBytes(Str);
-            return buffer;
+            return GBEncoding.GetBytes(Str);
         }
 
 
@@ -394,7 +393,7 @@ namespace PrtClient
             {
                 SerialPort sp = new SerialPort();
                 sp.PortName = com;
-                sp.BaudRate = int.Parse(bound);
+                sp.BaudRate = int.Parse(baudRate);
                 sp.WriteBufferSize = 1000;
                 sp.Open();
                 Encoding GBEncoding = Encoding.GetEncoding("GB2312");
@@ -447,11 +446,11 @@ namespace PrtClient
             {
                 SerialPort sp = new SerialPort();
                 sp.PortName = com;
-                sp.BaudRate = int.Parse(bound);
+                sp.BaudRate = int.Parse(baudRate);
                 sp.WriteBufferSize = 1000;
                 sp.Open();
-                Encoding GBEncoding = Encoding.GetEncoding("UTF-8");
-                byte[] buffer = GBEncoding.GetBytes(str);
+                Encoding utf8 = Encoding.GetEncoding("UTF-8");
+                byte[] buffer = utf8.GetBytes(str);
 
                 sp.Write(buffer, 0, buffer.Length);
                 sp.Close();
@@ -483,26 +482,25 @@ namespace PrtClient
                     // the caller.
                     string head = serials[0].Substring(0, serials[0].Length - 4);
                     String s = serials[0].Substring(serials[0].Length - 4, 4);
-                    String tempstr = "";
+                    String digits = "";
                     foreach (char c in s)
                     {
                         if (c != '\0')
                         {
-                            tempstr += c.ToString();
+                            digits += c.ToString();
                         }
                     }
 
-                    int seri = int.Parse(tempstr);
-                    String aIn_data_str = Newtonsoft.Json.JsonConvert.SerializeObject(MI);
+                    int firstNumber = int.Parse(digits);
+                    String json = Newtonsoft.Json.JsonConvert.SerializeObject(MI);
                     for (int i = 0; i < int.Parse(serials[1]); i++)
                     {
-                        MaterialInventory MIS = new MaterialInventory();
                         // Each copy is a JSON round trip of the original record. The queued records
                         // are therefore separate objects, and changing one, for example by stripping a
                         // weight sign, does not touch the others.
-                        MIS = Newtonsoft.Json.JsonConvert.DeserializeObject<MaterialInventory>(aIn_data_str);
+                        MaterialInventory MIS = Newtonsoft.Json.JsonConvert.DeserializeObject<MaterialInventory>(json);
                         // PadLeft never shortens, so 9999 + 1 prints as 10000, five digits.
-                        MIS.Material_Serial = head + (seri + i).ToString().PadLeft(4, '0');
+                        MIS.Material_Serial = head + (firstNumber + i).ToString().PadLeft(4, '0');
                         g_StoreDataArray_Row.Add(MIS);
                     }
                 }
@@ -649,9 +647,9 @@ namespace PrtClient
                                     // fraction is cut off at '.', so 69.5 days prints as 69天. Any
                                     // missing or unreadable date leaves the field empty instead of
                                     // ending the label.
-                                    string d = !string.IsNullOrEmpty(info.Produce_Time) && DateTime.Parse(info.Produce_Time).Year >= 2000 ? info.Produce_Time : info.Weight_Time;
-                                    string e = (info.Expire.Length == 8 && info.Expire.IndexOf("-") < 0) ? info.Expire.Substring(0, 4) + "-" + info.Expire.Substring(4, 2) + "-" + info.Expire.Substring(6) : info.Expire;
-                                    Key = (DateTime.Parse(e) - DateTime.Parse(d)).TotalDays.ToString().Split('.')[0] + "天";
+                                    string startDate = !string.IsNullOrEmpty(info.Produce_Time) && DateTime.Parse(info.Produce_Time).Year >= 2000 ? info.Produce_Time : info.Weight_Time;
+                                    string expiryDate = (info.Expire.Length == 8 && info.Expire.IndexOf("-") < 0) ? info.Expire.Substring(0, 4) + "-" + info.Expire.Substring(4, 2) + "-" + info.Expire.Substring(6) : info.Expire;
+                                    Key = (DateTime.Parse(expiryDate) - DateTime.Parse(startDate)).TotalDays.ToString().Split('.')[0] + "天";
                                 }
                                 catch
                                 {
@@ -910,9 +908,9 @@ namespace PrtClient
                                 try
                                 {
                                     // Same day count rule as on material labels.
-                                    string d = !string.IsNullOrEmpty(info.Produce_Time) && DateTime.Parse(info.Produce_Time).Year >= 2000 ? info.Produce_Time : info.Weight_Time;
-                                    string e = (info.Expire.Length == 8 && info.Expire.IndexOf("-") < 0) ? info.Expire.Substring(0, 4) + "-" + info.Expire.Substring(4, 2) + "-" + info.Expire.Substring(6) : info.Expire;
-                                    Key = (DateTime.Parse(e) - DateTime.Parse(d)).TotalDays.ToString().Split('.')[0] + "天";
+                                    string startDate = !string.IsNullOrEmpty(info.Produce_Time) && DateTime.Parse(info.Produce_Time).Year >= 2000 ? info.Produce_Time : info.Weight_Time;
+                                    string expiryDate = (info.Expire.Length == 8 && info.Expire.IndexOf("-") < 0) ? info.Expire.Substring(0, 4) + "-" + info.Expire.Substring(4, 2) + "-" + info.Expire.Substring(6) : info.Expire;
+                                    Key = (DateTime.Parse(expiryDate) - DateTime.Parse(startDate)).TotalDays.ToString().Split('.')[0] + "天";
                                 }
                                 catch
                                 {
@@ -1054,7 +1052,7 @@ namespace PrtClient
             {
                 String cLabType = "产品";
                 MaterialInfo mi = null;
-                if (LoadPrintFile("OUTPUT_PROD.PRN") == 0)
+                if (LoadPrintFile(g_PrintFile_PROD) == 0)
                     return;
 
                 StringBuilder sb = new StringBuilder();
@@ -1111,9 +1109,9 @@ namespace PrtClient
                             try
                             {
                                 // Same day count rule as on material labels.
-                                string d = !string.IsNullOrEmpty(info.Produce_Time) && DateTime.Parse(info.Produce_Time).Year >= 2000 ? info.Produce_Time : info.Weight_Time;
-                                string e = (info.Expire.Length == 8 && info.Expire.IndexOf("-") < 0) ? info.Expire.Substring(0, 4) + "-" + info.Expire.Substring(4, 2) + "-" + info.Expire.Substring(6) : info.Expire;
-                                Key = (DateTime.Parse(e) - DateTime.Parse(d)).TotalDays.ToString().Split('.')[0] + "天";
+                                string startDate = !string.IsNullOrEmpty(info.Produce_Time) && DateTime.Parse(info.Produce_Time).Year >= 2000 ? info.Produce_Time : info.Weight_Time;
+                                string expiryDate = (info.Expire.Length == 8 && info.Expire.IndexOf("-") < 0) ? info.Expire.Substring(0, 4) + "-" + info.Expire.Substring(4, 2) + "-" + info.Expire.Substring(6) : info.Expire;
+                                Key = (DateTime.Parse(expiryDate) - DateTime.Parse(startDate)).TotalDays.ToString().Split('.')[0] + "天";
                             }
                             catch
                             {
@@ -1294,9 +1292,9 @@ namespace PrtClient
                             try
                             {
                                 // Same day count rule as on material labels.
-                                string d = !string.IsNullOrEmpty(info.Produce_Time) && DateTime.Parse(info.Produce_Time).Year >= 2000 ? info.Produce_Time : info.Weight_Time;
-                                string e = (info.Expire.Length == 8 && info.Expire.IndexOf("-") < 0) ? info.Expire.Substring(0, 4) + "-" + info.Expire.Substring(4, 2) + "-" + info.Expire.Substring(6) : info.Expire;
-                                Key = (DateTime.Parse(e) - DateTime.Parse(d)).TotalDays.ToString().Split('.')[0] + "天";
+                                string startDate = !string.IsNullOrEmpty(info.Produce_Time) && DateTime.Parse(info.Produce_Time).Year >= 2000 ? info.Produce_Time : info.Weight_Time;
+                                string expiryDate = (info.Expire.Length == 8 && info.Expire.IndexOf("-") < 0) ? info.Expire.Substring(0, 4) + "-" + info.Expire.Substring(4, 2) + "-" + info.Expire.Substring(6) : info.Expire;
+                                Key = (DateTime.Parse(expiryDate) - DateTime.Parse(startDate)).TotalDays.ToString().Split('.')[0] + "天";
                             }
                             catch
                             {
@@ -1716,26 +1714,26 @@ namespace PrtClient
                     scale = scale.Replace("Scale", "");
                 else
                     scale = "1";
-                double fCal = Double.Parse(in_str);
-                string tstr = InitCommonVars.g_PrintAccuracy[0].ToString();
-                if (tstr == "0")
-                    result_str = String.Format("{0:F0} {1}", fCal, unit_str);
-                else if (tstr == "1")
-                    result_str = String.Format("{0:F1} {1}", fCal, unit_str);
-                else if (tstr == "2")
-                    result_str = String.Format("{0:F2} {1}", fCal, unit_str);
-                else if (tstr == "3")
-                    result_str = String.Format("{0:F3} {1}", fCal, unit_str);
-                else if (tstr == "4")
-                    result_str = String.Format("{0:F4} {1}", fCal, unit_str);
-                else if (tstr == "5")
-                    result_str = String.Format("{0:F5} {1}", fCal, unit_str);
-                else if (tstr == "6")
-                    result_str = String.Format("{0:F6} {1}", fCal, unit_str);
-                else if (tstr == "7")
-                    result_str = String.Format("{0:F7} {1}", fCal, unit_str);
+                double value = Double.Parse(in_str);
+                string accuracy = InitCommonVars.g_PrintAccuracy[0].ToString();
+                if (accuracy == "0")
+                    result_str = String.Format("{0:F0} {1}", value, unit_str);
+                else if (accuracy == "1")
+                    result_str = String.Format("{0:F1} {1}", value, unit_str);
+                else if (accuracy == "2")
+                    result_str = String.Format("{0:F2} {1}", value, unit_str);
+                else if (accuracy == "3")
+                    result_str = String.Format("{0:F3} {1}", value, unit_str);
+                else if (accuracy == "4")
+                    result_str = String.Format("{0:F4} {1}", value, unit_str);
+                else if (accuracy == "5")
+                    result_str = String.Format("{0:F5} {1}", value, unit_str);
+                else if (accuracy == "6")
+                    result_str = String.Format("{0:F6} {1}", value, unit_str);
+                else if (accuracy == "7")
+                    result_str = String.Format("{0:F7} {1}", value, unit_str);
                 else
-                    result_str = String.Format("{0:F2} {1}", fCal, unit_str);
+                    result_str = String.Format("{0:F2} {1}", value, unit_str);
             }
             catch
             {
@@ -1752,25 +1750,25 @@ namespace PrtClient
             String result_str = "";
             try
             {
-                double fCal = Double.Parse(in_str);
+                double value = Double.Parse(in_str);
                 if (InitCommonVars.g_PrintAccuracy2[0] == '0')
-                    result_str = String.Format("{0:F0} {1}", fCal, unit_str);
+                    result_str = String.Format("{0:F0} {1}", value, unit_str);
                 else if (InitCommonVars.g_PrintAccuracy2[0] == '1')
-                    result_str = String.Format("{0:F1} {1}", fCal, unit_str);
+                    result_str = String.Format("{0:F1} {1}", value, unit_str);
                 else if (InitCommonVars.g_PrintAccuracy2[0] == '2')
-                    result_str = String.Format("{0:F2} {1}", fCal, unit_str);
+                    result_str = String.Format("{0:F2} {1}", value, unit_str);
                 else if (InitCommonVars.g_PrintAccuracy2[0] == '3')
-                    result_str = String.Format("{0:F3} {1}", fCal, unit_str);
+                    result_str = String.Format("{0:F3} {1}", value, unit_str);
                 else if (InitCommonVars.g_PrintAccuracy2[0] == '4')
-                    result_str = String.Format("{0:F4} {1}", fCal, unit_str);
+                    result_str = String.Format("{0:F4} {1}", value, unit_str);
                 else if (InitCommonVars.g_PrintAccuracy2[0] == '5')
-                    result_str = String.Format("{0:F5} {1}", fCal, unit_str);
+                    result_str = String.Format("{0:F5} {1}", value, unit_str);
                 else if (InitCommonVars.g_PrintAccuracy2[0] == '6')
-                    result_str = String.Format("{0:F6} {1}", fCal, unit_str);
+                    result_str = String.Format("{0:F6} {1}", value, unit_str);
                 else if (InitCommonVars.g_PrintAccuracy2[0] == '7')
-                    result_str = String.Format("{0:F7} {1}", fCal, unit_str);
+                    result_str = String.Format("{0:F7} {1}", value, unit_str);
                 else
-                    result_str = String.Format("{0:F2} {1}", fCal, unit_str);
+                    result_str = String.Format("{0:F2} {1}", value, unit_str);
             }
             catch (Exception)
             {
@@ -1819,22 +1817,22 @@ namespace PrtClient
             try
             {
                 XElement xml = XElement.Load("printDictionary.xml");
-                List<XElement> row = (from ele in xml.Elements("row") select ele).ToList<XElement>();
-                foreach (XElement e in row)
+                List<XElement> rows = (from ele in xml.Elements("row") select ele).ToList<XElement>();
+                foreach (XElement e in rows)
                 {
-                    List<XElement> ele = (from sn in e.Elements("key") select sn).ToList<XElement>();
-                    foreach (XElement sln in ele)
+                    List<XElement> keys = (from sn in e.Elements("key") select sn).ToList<XElement>();
+                    foreach (XElement key in keys)
                     {
-                        rowStoreDict.Add(sln.Attribute("source").Value, sln.Attribute("obj").Value);
+                        rowStoreDict.Add(key.Attribute("source").Value, key.Attribute("obj").Value);
                     }
                 }
-                List<XElement> row2 = (from ele in xml.Elements("semi") select ele).ToList<XElement>();
-                foreach (XElement e in row2)
+                List<XElement> semis = (from ele in xml.Elements("semi") select ele).ToList<XElement>();
+                foreach (XElement e in semis)
                 {
-                    List<XElement> ele = (from sn in e.Elements("key") select sn).ToList<XElement>();
-                    foreach (XElement sln in ele)
+                    List<XElement> keys = (from sn in e.Elements("key") select sn).ToList<XElement>();
+                    foreach (XElement key in keys)
                     {
-                        semiStoreDict.Add(sln.Attribute("source").Value, sln.Attribute("obj").Value);
+                        semiStoreDict.Add(key.Attribute("source").Value, key.Attribute("obj").Value);
                     }
                 }
             }
