@@ -75,27 +75,26 @@ namespace WelveTo.Scaletools
             {
                 // ReadLine blocks until a newline or the 100 ms ReadTimeout; a timeout lands in
                 // the catch and leaves the previous weight in place.
-                string read = sp.ReadLine();
-                string indata = read;
+                string indata = sp.ReadLine();
 
                 string[] strs;
                  // Sign, unit, backslash and marker letters act as separators, so the numeric
                  // field ends up as a token of its own.
-                 char[] ch = new char[] { 'N', '+', '-', 'k', '\\', 'G' };
+                 char[] separators = new char[] { 'N', '+', '-', 'k', '\\', 'G' };
                  if(_sd.unit=="g")
                  {
                      // With unit "g" the 'k' separator is swapped for 'g', because otherwise the
                      // unit letter would stay stuck to the number.
-                     ch[3] = ("g").ToCharArray()[0];
+                     separators[3] = 'g';
                  }
                  
-                    strs = indata.Split(ch);
-                System.Text.RegularExpressions.Regex isVfd = new System.Text.RegularExpressions.Regex(@"^\d+\.\d+$");
+                    strs = indata.Split(separators);
+                System.Text.RegularExpressions.Regex decimalPattern = new System.Text.RegularExpressions.Regex(@"^\d+\.\d+$");
                 string value = "";
                 // The sign is taken from character 6, or from character 0 if the line starts with
                 // '-'. A line shorter than 7 characters throws and is logged.
-                string sing = indata.Substring(6, 1);
-                if (indata.Substring(0, 1) == "-") sing = "-";
+                string sign = indata.Substring(6, 1);
+                if (indata.Substring(0, 1) == "-") sign = "-";
                 // IndexOf(...) > 0 ignores a marker in the first character; an 'H' anywhere else
                 // in the line sets overload.
                 if (indata.IndexOf("H") > 0)
@@ -118,10 +117,10 @@ namespace WelveTo.Scaletools
                 // several decimals the last one wins; integers without a point are never taken.
                 for (int i = 0; i < strs.Length; i++)
                 {
-                    if (isVfd.IsMatch(strs[i].Trim()))
+                    if (decimalPattern.IsMatch(strs[i].Trim()))
                     {
                         value = strs[i].Trim();
-                        _sd.net =  sing == "-" ? - float.Parse(value):float.Parse(value);
+                        _sd.net =  sign == "-" ? - float.Parse(value):float.Parse(value);
                     }
                 }
             }
@@ -152,9 +151,9 @@ namespace WelveTo.Scaletools
             // Only byte 1 changes between commands; bytes 0, 2 and 3 are reset on every call.
             message[0] = 0x1B;
 
-            message[2] = (byte)0x0D;
+            message[2] = 0x0D;
 
-            message[3] = (byte)0x0A;
+            message[3] = 0x0A;
             switch (cmd)
             {
                 case "T":
@@ -223,10 +222,7 @@ namespace WelveTo.Scaletools
         public string GetScaleAll(int scalno)
         {
             sendMsg("");
-            string ss = "";
-            ss = (_sd.net + _sd.tare).ToString() + ";" + _sd.tare.ToString() + ";"+_sd.net.ToString() +";"+_sd.unit+";1;0;0;"+ _cfg.lists[0].increament +";"+ _cfg.lists[0].digital;
-
-            return ss;
+            return (_sd.net + _sd.tare).ToString() + ";" + _sd.tare.ToString() + ";"+_sd.net.ToString() +";"+_sd.unit+";1;0;0;"+ _cfg.lists[0].increament +";"+ _cfg.lists[0].digital;
         }
 
         public string[] GetScaleDisplayGNTUTSinfo(int scalno)

@@ -18,7 +18,7 @@ namespace WelveTo.Scaletools
         const char CR = '\r';
         const char LF = '\n';
         const int BUFFER_SIZE = 128;
-        int scalenos;
+        int currentScale;
         private SerialPort sp = new SerialPort();
 
         /// <summary>
@@ -120,21 +120,21 @@ namespace WelveTo.Scaletools
                     if (strs.Count() > 2)
                     {
                         // Field 1 selects the mode. "NT" updates net only; "GS" stores the value
-                        // as net and clears tare. The target scale comes from scalenos, set by the
+                        // as net and clears tare. The target scale comes from currentScale, set by the
                         // last sendMsg.
                         if (strs[1] == "NT")
                         {
                             if (float.TryParse(strs[2], out v))
                             {
-                                _sd[scalenos - 1].net = v;
+                                _sd[currentScale - 1].net = v;
                             }
                         }
                         else if (strs[1] == "GS")
                         {
                             if (float.TryParse(strs[2], out v))
                             {
-                                _sd[scalenos - 1].net = v;
-                                _sd[scalenos - 1].tare = 0;
+                                _sd[currentScale - 1].net = v;
+                                _sd[currentScale - 1].tare = 0;
                             }
                         }
                     }
@@ -153,7 +153,7 @@ namespace WelveTo.Scaletools
             // message and cmdx are filled but never written; only the WriteLine below reaches the
             // port.
             message[0] = 0x20;
-            scalenos = scale;
+            currentScale = scale;
            switch (scale)
            {
                case 1:
@@ -238,7 +238,6 @@ namespace WelveTo.Scaletools
 
         public string GetScaleAll(int scalno)
         {
-            string ss = "";
             // Stale input is discarded so that the wait after READ only parses the reply to this
             // request. A port that is not open yet is opened by sendMsg.
             if (sp.IsOpen)
@@ -254,10 +253,8 @@ namespace WelveTo.Scaletools
 
             // Format string like "F2" when Digitals is 2. A non-integer Digitals value such as 2.5
             // makes an invalid format and throws.
-            string p = "F" + _sd[scalno - 1].Digitals.ToString();
-            ss = (_sd[scalno - 1].net + _sd[scalno - 1].tare).ToString(p) + ";" + _sd[scalno - 1].tare.ToString(p) + ";" + _sd[scalno - 1].net.ToString(p) + ";" + _sd[scalno - 1].unit + ";1;0;0;" + _sd[scalno - 1].Increment.ToString() + ";" + _sd[scalno - 1].Digitals.ToString();
-
-            return ss;
+            string format = "F" + _sd[scalno - 1].Digitals.ToString();
+            return (_sd[scalno - 1].net + _sd[scalno - 1].tare).ToString(format) + ";" + _sd[scalno - 1].tare.ToString(format) + ";" + _sd[scalno - 1].net.ToString(format) + ";" + _sd[scalno - 1].unit + ";1;0;0;" + _sd[scalno - 1].Increment.ToString() + ";" + _sd[scalno - 1].Digitals.ToString();
         }
 
 
@@ -355,26 +352,26 @@ namespace WelveTo.Scaletools
         public static Byte[] GetBCCs(Byte[] data)
         {
             Byte[] bcc = new Byte[2];
-            ASCIIEncoding buf = new ASCIIEncoding();
+            ASCIIEncoding ascii = new ASCIIEncoding();
             for (int i = 0; i < data.Length; i++)
             {
-                int high = (int)(data[i] & 0xF0) >> 4;
-                int low = (int)(data[i] & 0x0F);
+                int high = (data[i] & 0xF0) >> 4;
+                int low = data[i] & 0x0F;
 
-                Byte[] a = buf.GetBytes(high.ToString());
+                Byte[] a = ascii.GetBytes(high.ToString());
 
                 bcc[0] = (byte)(a[0] ^ bcc[0]);
 
-                a = buf.GetBytes(low.ToString());
+                a = ascii.GetBytes(low.ToString());
 
                 bcc[1] = (byte)(a[0] ^ bcc[1]);
             }
-            int h = Convert.ToInt32(bcc[0] & 0xFF);
-            int l = Convert.ToInt32(bcc[1] & 0xFF);
+            int h = bcc[0] & 0xFF;
+            int l = bcc[1] & 0xFF;
 
-            Byte[] by = buf.GetBytes(h.ToString());
+            Byte[] by = ascii.GetBytes(h.ToString());
             bcc[0] = by[0];
-            by = buf.GetBytes(l.ToString());
+            by = ascii.GetBytes(l.ToString());
             bcc[1] = by[0];
 
             return bcc;

@@ -94,8 +94,7 @@ namespace WelveTo.Scaletools
                 // Scale 1 skips taring when net is already zero; scale 2 has no such check.
                 // float.Parse throws on text that is not a number.
                 if (float.Parse(_frm.tb_net_1.Text) == 0) return true;
-                string kk=_frm.tb_net_1.Text;
-                setlabel(kk, _frm.tb_tare_1);
+                setlabel(_frm.tb_net_1.Text, _frm.tb_tare_1);
                 setlabel("0.00", _frm.tb_net_1);
                 System.Windows.Forms.Application.DoEvents();
             }
@@ -104,8 +103,7 @@ namespace WelveTo.Scaletools
               
                 // Net is copied into tare as text and net becomes "0.00", so gross is unchanged;
                 // for example net 3.20 gives tare 3.20 and net 0.00.
-                string kk = _frm.tb_net_2.Text;
-                setlabel(kk, _frm.tb_tare_2);
+                setlabel(_frm.tb_net_2.Text, _frm.tb_tare_2);
                 setlabel("0.00", _frm.tb_net_2);
                 System.Windows.Forms.Application.DoEvents();
 
@@ -138,14 +136,14 @@ namespace WelveTo.Scaletools
             string ss = "";
             if (scalno == 1)
             {
-                ss = (double.Parse(_frm.tb_net_1.Text)+double.Parse(_frm.tb_tare_1.Text)).ToString() + ";" + _frm.tb_tare_1.Text + ";" + _frm.tb_net_1.Text + ";" + _frm.cb_unit_1.Text + ";1;0;0;" + _cfg.lists[0].increament + ";" + _cfg.lists[0].digital + ";1;"+1.ToString();
+                ss = (double.Parse(_frm.tb_net_1.Text)+double.Parse(_frm.tb_tare_1.Text)).ToString() + ";" + _frm.tb_tare_1.Text + ";" + _frm.tb_net_1.Text + ";" + _frm.cb_unit_1.Text + ";1;0;0;" + _cfg.lists[0].increament + ";" + _cfg.lists[0].digital + ";1;"+"1";
 
             }
             else
             {
                 // Scale 2 takes increment and digits from the second config entry, so the config
                 // needs at least two entries.
-                ss = (double.Parse(_frm.tb_net_2.Text) + double.Parse(_frm.tb_tare_2.Text)).ToString() + ";" + _frm.tb_tare_2.Text + ";" + _frm.tb_net_2.Text + ";" + _frm.cb_unit_2.Text + ";1;0;0;" + _cfg.lists[1].increament + ";" + _cfg.lists[1].digital + ";2;" + 1.ToString();
+                ss = (double.Parse(_frm.tb_net_2.Text) + double.Parse(_frm.tb_tare_2.Text)).ToString() + ";" + _frm.tb_tare_2.Text + ";" + _frm.tb_net_2.Text + ";" + _frm.cb_unit_2.Text + ";1;0;0;" + _cfg.lists[1].increament + ";" + _cfg.lists[1].digital + ";2;" + "1";
             }
           
 

@@ -70,7 +70,7 @@ namespace WelveTo.Scaletools
         /// </summary>
         public bool DoScalePushButtonTare(int scalno, bool errorPromptFlag)
         {
-            bool ss = false;
+            bool acknowledged = false;
             if (!sp.IsOpen)
             {
                 sp.Open();
@@ -98,17 +98,15 @@ namespace WelveTo.Scaletools
                         continue;
                     }
 
-                    byte[] mmm = new byte[ReadLength];
+                    byte[] reply = new byte[ReadLength];
 
                     for (int nLength = 0; nLength < ReadLength; nLength++)
                     {
-                        int k = sp.ReadByte();
-                        byte j = (byte)k;
-                        mmm[nLength] = j;
+                        reply[nLength] = (byte)sp.ReadByte();
                     }
-                    if (mmm[0] == 0x03)
+                    if (reply[0] == 0x03)
                     {
-                        ss = true;
+                        acknowledged = true;
                     }
                 }
                 catch (Exception ex)
@@ -118,7 +116,7 @@ namespace WelveTo.Scaletools
 
                 }
             }
-            return ss;
+            return acknowledged;
         }
 
         public bool DoScaleWeightStdCmd(int scalno, float weight)
@@ -146,10 +144,7 @@ namespace WelveTo.Scaletools
 
             GetScaleDisplayNet(0);
             GetScaleDisplayTare(0);
-            string ss = "";
-            ss = (_sd.net + _sd.tare).ToString() + ";" + _sd.tare.ToString() + ";" + _sd.net.ToString() + ";" + _sd.unit + ";1;0;0;" + _cfg.lists[0].increament + ";" + _cfg.lists[0].digital;
-
-            return ss;
+            return (_sd.net + _sd.tare).ToString() + ";" + _sd.tare.ToString() + ";" + _sd.net.ToString() + ";" + _sd.unit + ";1;0;0;" + _cfg.lists[0].increament + ";" + _cfg.lists[0].digital;
         }
 
         public string[] GetScaleDisplayGNTUTSinfo(int scalno)
@@ -190,18 +185,16 @@ namespace WelveTo.Scaletools
                         continue;
                     } 
                     
-                    byte[] mmm = new byte[ReadLength];
-                    byte[] kol = new byte[4];
+                    byte[] reply = new byte[ReadLength];
+                    byte[] floatBytes = new byte[4];
                     
                     for (int nLength = 0; nLength < ReadLength; nLength++)
                     {
-                        int k = sp.ReadByte();
-                        byte j = (byte)k;
-                        mmm[nLength] = j;
+                        reply[nLength] = (byte)sp.ReadByte();
                     }
                     // A reply is read once its 7 bytes are in. Replies that do not start with 0x0B
                     // are skipped.
-                    if (mmm[0] != 0x0B)
+                    if (reply[0] != 0x0B)
                     {
                         iCounter++;
                         Thread.Sleep(10);
@@ -210,20 +203,20 @@ namespace WelveTo.Scaletools
 
                     // Bytes 3..6 hold a big-endian float. They are reversed into the little-endian
                     // order that BitConverter expects on Windows.
-                    kol[0] = mmm[3];
-                    kol[1] = mmm[4];
-                    kol[2] = mmm[5];
-                    kol[3] = mmm[6];
-                    Array.Reverse(kol);
+                    floatBytes[0] = reply[3];
+                    floatBytes[1] = reply[4];
+                    floatBytes[2] = reply[5];
+                    floatBytes[3] = reply[6];
+                    Array.Reverse(floatBytes);
 
 
-                    float l = BitConverter.ToSingle(kol, 0);
+                    float weight = BitConverter.ToSingle(floatBytes, 0);
 
                     // NaN readings are ignored so the last good net is kept. The value is rounded
                     // to the configured number of digits, so a non-integer digital setting throws.
-                    if (l.ToString().ToLower()!="nan")
+                    if (weight.ToString().ToLower()!="nan")
                     {
-                        _sd.net = (float)Math.Round(l, int.Parse( _cfg.lists[0].digital));
+                        _sd.net = (float)Math.Round(weight, int.Parse( _cfg.lists[0].digital));
                     }
                     read = true;
 
@@ -271,32 +264,30 @@ namespace WelveTo.Scaletools
                         continue;
                     }
 
-                    byte[] mmm = new byte[ReadLength];
-                    byte[] kol = new byte[4];
+                    byte[] reply = new byte[ReadLength];
+                    byte[] floatBytes = new byte[4];
 
                     for (int nLength = 0; nLength < ReadLength; nLength++)
                     {
-                        int k = sp.ReadByte();
-                        byte j = (byte)k;
-                        mmm[nLength] = j;
+                        reply[nLength] = (byte)sp.ReadByte();
                     }
-                    if (mmm[0] != 0x0B)
+                    if (reply[0] != 0x0B)
                     {
                         iCounter++;
                         Thread.Sleep(10);
                         continue;
                     }
 
-                    kol[0] = mmm[3];
-                    kol[1] = mmm[4];
-                    kol[2] = mmm[5];
-                    kol[3] = mmm[6];
-                    Array.Reverse(kol);
+                    floatBytes[0] = reply[3];
+                    floatBytes[1] = reply[4];
+                    floatBytes[2] = reply[5];
+                    floatBytes[3] = reply[6];
+                    Array.Reverse(floatBytes);
 
 
-                    float l = BitConverter.ToSingle(kol, 0);
+                    float weight = BitConverter.ToSingle(floatBytes, 0);
                     // Unlike net, tare is stored even when the reading is NaN.
-                    _sd.tare = (float)Math.Round(l, int.Parse(_cfg.lists[0].digital));
+                    _sd.tare = (float)Math.Round(weight, int.Parse(_cfg.lists[0].digital));
                     read = true;
 
                 }

@@ -86,7 +86,7 @@ namespace WelveTo.Scaletools
         {
             //Receive S I CS-response tring
             //Return number of byte received
-            int i = 0, k = 0, z = 0, res;
+            int i = 0, k = 0, inFrame = 0, res;
             // timeout counter
             while (true)
             {
@@ -103,11 +103,11 @@ namespace WelveTo.Scaletools
                 {
                     res = sp.ReadByte();
                     byte b = (byte)res;
-                    if (z == 0 && b == 0x02)
-                        z = 1;
-                    if (z == 1)
+                    if (inFrame == 0 && b == 0x02)
+                        inFrame = 1;
+                    if (inFrame == 1)
                     {
-                        SICS_res[k++] = (byte)res; //append data
+                        SICS_res[k++] = b; //append data
                         if (b == 0x03)
                         {
                             break;
@@ -212,7 +212,6 @@ namespace WelveTo.Scaletools
 
         public string GetScaleAll(int scalno)
         {
-            string all = "";
             // Stale bytes are cleared first so that getW parses replies to these two requests. A
             // port that is not open yet is opened by sendMsg.
             if (sp.IsOpen)
@@ -231,8 +230,7 @@ namespace WelveTo.Scaletools
             // A Digitals value of 2 gives format "F2", so 12.5 prints as "12.50".
             string disp = "F" + _sd[scalno - 1].Digitals.ToString();
             // Field order is gross;tare;net;unit;1;0;0;increment;digits.
-            all = (_sd[scalno - 1].net + _sd[scalno - 1].tare).ToString(disp) + ";" + _sd[scalno - 1].tare.ToString(disp) + ";" + _sd[scalno - 1].net.ToString(disp) + ";" + _sd[scalno - 1].unit + ";1;0;0;" + _sd[scalno - 1].Increment.ToString() + ";" + _sd[scalno - 1].Digitals.ToString();
-            return all;
+            return (_sd[scalno - 1].net + _sd[scalno - 1].tare).ToString(disp) + ";" + _sd[scalno - 1].tare.ToString(disp) + ";" + _sd[scalno - 1].net.ToString(disp) + ";" + _sd[scalno - 1].unit + ";1;0;0;" + _sd[scalno - 1].Increment.ToString() + ";" + _sd[scalno - 1].Digitals.ToString();
         }
         /// <summary>
         /// Bytes 3 to 12 of the last frame are read as ASCII text. The code at byte 2 decides the
@@ -245,29 +243,29 @@ namespace WelveTo.Scaletools
             {
                 throw new TimeoutException("no reply from scale " + scalno);
             }
-            byte[] bva = new byte[10];
+            byte[] weightBytes = new byte[10];
             for (int i=3;i<13;i++)
             {
-                bva[i - 3] = SICS_res[i];
+                weightBytes[i - 3] = SICS_res[i];
             }
-            string xxx=System.Text.Encoding.ASCII.GetString(bva);
+            string weightText=System.Text.Encoding.ASCII.GetString(weightBytes);
             if (SICS_res[2] == 0x63)
             {
                 try
                 {
-                    _sd[scalno - 1].net =float.Parse(xxx);
+                    _sd[scalno - 1].net =float.Parse(weightText);
                 }
                 catch
-                { _sd[scalno - 1].net = float.Parse(xxx.Substring(0, xxx.Length - 1)); }
+                { _sd[scalno - 1].net = float.Parse(weightText.Substring(0, weightText.Length - 1)); }
             }
             if (SICS_res[2] == 0x64)
             {
                 try
                 {
-                    _sd[scalno - 1].tare = float.Parse(xxx);
+                    _sd[scalno - 1].tare = float.Parse(weightText);
                 }
                 catch
-                { _sd[scalno - 1].tare = float.Parse(xxx.Substring(0, xxx.Length - 1)); }
+                { _sd[scalno - 1].tare = float.Parse(weightText.Substring(0, weightText.Length - 1)); }
             }
         }
 
@@ -359,24 +357,24 @@ namespace WelveTo.Scaletools
         {
             byte[] result = new byte[2];
             System.Text.ASCIIEncoding ascii = new System.Text.ASCIIEncoding();
-            byte[] by89;
+            byte[] digitBytes;
             for (int i = 0; i < data.Length; i++)
             {
                 int sHi = (data[i] >> 4) & 0x0F;
                 int sLo = data[i] & 0x0F;
-                by89 = ascii.GetBytes(sHi.ToString());
-                result[0] = (byte)(result[0]^ by89[0]);
-                by89 = ascii.GetBytes(sLo.ToString());
-                result[1] = (byte)(result[1]^ by89[0]);
+                digitBytes = ascii.GetBytes(sHi.ToString());
+                result[0] = (byte)(result[0]^ digitBytes[0]);
+                digitBytes = ascii.GetBytes(sLo.ToString());
+                result[1] = (byte)(result[1]^ digitBytes[0]);
             }
             int si, sj;
             si = result[0] & 0xFF; //除以256余数
             sj = result[1] & 0xFF; //除以256余数
             // Only the first decimal digit is kept, so a sum of 52 gives '5'.
-            by89 = ascii.GetBytes(si.ToString());
-            result[0] = by89[0];
-            by89 = ascii.GetBytes(sj.ToString());
-            result[1] = by89[0];
+            digitBytes = ascii.GetBytes(si.ToString());
+            result[0] = digitBytes[0];
+            digitBytes = ascii.GetBytes(sj.ToString());
+            result[1] = digitBytes[0];
             return result;
         }
     }

@@ -58,7 +58,6 @@ namespace WelveTo.Scaletools
         private string WaitCmdResponse(int Timeout, char StartChar)
         {
             int i = 0;
-            string rec="";
             // timeout counter
             while (true)
             {
@@ -66,8 +65,7 @@ namespace WelveTo.Scaletools
                     return ""; // timeout, Serial Data not received!!
                 else if (sp.BytesToRead > 0)
                 {
-                     rec = sp.ReadLine();
-                     return rec;
+                     return sp.ReadLine();
                 }
                 else
                 {
@@ -138,7 +136,6 @@ namespace WelveTo.Scaletools
 
         public string GetScaleAll(int scalno)
         {
-            string all = "";
             // A port that is not open yet is opened by sendMsg.
             if (sp.IsOpen)
             {
@@ -153,16 +150,15 @@ namespace WelveTo.Scaletools
             }
             // The first two characters are skipped. The number is the rest minus its last two
             // characters, and the unit starts at index 7 of the rest.
-            string hex_n = net_v .Substring( 2);
-            _sd.net = float.Parse(hex_n.Substring(0, hex_n.Length - 2));
-            _sd.unit = hex_n.Substring(7);
+            string reading = net_v .Substring( 2);
+            _sd.net = float.Parse(reading.Substring(0, reading.Length - 2));
+            _sd.unit = reading.Substring(7);
             _sd.isStable = true;
             _sd.OVERLOAD = false;
             _sd.OVERLOAD = false;
             // Unlike ScalesYUBO, weights are not formatted, and increment and digits are passed on
             // as the configured text.
-            all = (_sd.net + _sd.tare).ToString() + ";" + _sd.tare.ToString() + ";" + _sd.net.ToString() + ";" + _sd.unit + ";1;0;0;" + _cfg.lists[scalno - 1].increament + ";" + _cfg.lists[scalno - 1].digital;
-                return all;
+            return (_sd.net + _sd.tare).ToString() + ";" + _sd.tare.ToString() + ";" + _sd.net.ToString() + ";" + _sd.unit + ";1;0;0;" + _cfg.lists[scalno - 1].increament + ";" + _cfg.lists[scalno - 1].digital;
         }
 
         public string[] GetScaleDisplayGNTUTSinfo(int scalno)
@@ -248,23 +244,23 @@ namespace WelveTo.Scaletools
         {
             byte[] result = new byte[2];
             System.Text.ASCIIEncoding ascii = new System.Text.ASCIIEncoding();
-            byte[] by89;
+            byte[] digitBytes;
             for (int i = 0; i < data.Length; i++)
             {
                 int sHi = (data[i] >> 4) & 0x0F;
                 int sLo = data[i] & 0x0F;
-                by89 = ascii.GetBytes(sHi.ToString());
-                result[0] = (byte)(result[0]^ by89[0]);
-                by89 = ascii.GetBytes(sLo.ToString());
-                result[1] = (byte)(result[1]^ by89[0]);
+                digitBytes = ascii.GetBytes(sHi.ToString());
+                result[0] = (byte)(result[0]^ digitBytes[0]);
+                digitBytes = ascii.GetBytes(sLo.ToString());
+                result[1] = (byte)(result[1]^ digitBytes[0]);
             }
             int si, sj;
             si = result[0] & 0xFF; //除以256余数
             sj = result[1] & 0xFF; //除以256余数
-            by89 = ascii.GetBytes(si.ToString());
-            result[0] = by89[0];
-            by89 = ascii.GetBytes(sj.ToString());
-            result[1] = by89[0];
+            digitBytes = ascii.GetBytes(si.ToString());
+            result[0] = digitBytes[0];
+            digitBytes = ascii.GetBytes(sj.ToString());
+            result[1] = digitBytes[0];
             return result;
         }
     }
