@@ -239,7 +239,6 @@ namespace IxteTix.Scaletools
 
             try
             {
-                string OldGrossNet = Balance_Info.s_gross_net;
                 if (comm.IsOpen) comm.Write("0T\r\n"); else return false;
 
                 NV622_MUTEX_Lock();

@@ -120,7 +120,7 @@ namespace IxteTix.Scaletools
         {
             int cTime = 0;
             int pos = 0;
-            int flag = 0;
+            int lineStarted = 0;
             while (true)
             {
                 if (cTime > Timeout) return 0;
@@ -131,8 +131,8 @@ namespace IxteTix.Scaletools
                     continue;
                 }
                 char achar = (char)comm.ReadChar();
-                if ((flag == 0) && (achar == 'G' || achar=='T' || achar=='N')) flag = 1;
-                if (flag == 1)
+                if ((lineStarted == 0) && (achar == 'G' || achar=='T' || achar=='N')) lineStarted = 1;
+                if (lineStarted == 1)
                 {
                     SXTC_res[pos++] = achar;
                     if (achar == LF || pos >= BUFFER_SIZE)
@@ -192,10 +192,10 @@ namespace IxteTix.Scaletools
         {
             string strCmd = SXTC_res[0].ToString();
             string strSign = SXTC_res[5].ToString().Trim();
-            char[] sch = new char[8] { SXTC_res[6], SXTC_res[7], SXTC_res[8], SXTC_res[9], SXTC_res[10], SXTC_res[11], SXTC_res[12], SXTC_res[13] };
-            string strWeight = new string(sch).Trim();
-            char[] sch2 = new char[2] { SXTC_res[15], SXTC_res[16] };
-            string strUnit = new string(sch2).Trim();
+            char[] weightChars = new char[8] { SXTC_res[6], SXTC_res[7], SXTC_res[8], SXTC_res[9], SXTC_res[10], SXTC_res[11], SXTC_res[12], SXTC_res[13] };
+            string strWeight = new string(weightChars).Trim();
+            char[] unitChars = new char[2] { SXTC_res[15], SXTC_res[16] };
+            string strUnit = new string(unitChars).Trim();
             SXTC_MUTEX_Lock();
             if (strCmd == "T")
             {
@@ -228,13 +228,13 @@ namespace IxteTix.Scaletools
             {
 
                 // A tare already held stays in it: the balance tares its whole load.
-                string net = Balance_Info.s_tare == "0" ? Balance_Info.s_gross_net : (double.Parse(Balance_Info.s_tare) + double.Parse(Balance_Info.s_gross_net)).ToString();
+                string newTare = Balance_Info.s_tare == "0" ? Balance_Info.s_gross_net : (double.Parse(Balance_Info.s_tare) + double.Parse(Balance_Info.s_gross_net)).ToString();
                 if (comm.IsOpen)
                     comm.Write("T");
                 else
                     return false;
                 SXTC_MUTEX_Lock();
-                Balance_Info.s_tare = net;
+                Balance_Info.s_tare = newTare;
                 Balance_Info.s_gross_net = "0";
                 Balance_Info.b_connect = 1;
                 Balance_Info.b_static = 1;

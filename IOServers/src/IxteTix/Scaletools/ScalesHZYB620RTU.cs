@@ -127,7 +127,7 @@ namespace IxteTix.Scaletools
             mb.SendFc3(slaveAddress, startAddress, numberOfPoints, ref rdata);
             // Array items 24 and 25 form a signed 32-bit value, high word first, scaled by 100000.
             // Example: 0x0001 and 0x86A0 give 100000, which is 1.00000 kg.
-            curNet = byte2ushort(rdata[24], rdata[25]) / 100000f;
+            curNet = wordsToInt32(rdata[24], rdata[25]) / 100000f;
             sd.net = curNet;
             sd.tare = curTare;
             // An increment of 0.00001 with 5 digits matches the division by 100000.
@@ -143,7 +143,7 @@ namespace IxteTix.Scaletools
         /// Casting the low word to ushort keeps its sign bit from spreading into the high word. The
         /// high word keeps its sign, so (-1, 0) gives -65536.
         /// </summary>
-        int byte2ushort(short highPart, short lowPart)
+        int wordsToInt32(short highPart, short lowPart)
         {
             return (highPart  << 16) | (ushort)lowPart;
         }
@@ -155,13 +155,10 @@ namespace IxteTix.Scaletools
         /// <returns>总重;皮重;净重;单位;稳定标志;超载标志;溢出标志;分度值;小数点位数</returns>
         public string GetScaleAll(int scalno)
         {
-            string result = "";
             GetScaleWeight(sd, scalno);
 
-            result = (sd.net + sd.tare).ToString() + ";" + sd.tare.ToString() + ";" + sd.net.ToString() + ";" + sd.unit + ";"
+            return (sd.net + sd.tare).ToString() + ";" + sd.tare.ToString() + ";" + sd.net.ToString() + ";" + sd.unit + ";"
                     + (sd.isStable ? "1" : "0") + ";" + "0;0;" + sd.Increment.ToString() + ";" + sd.Digitals.ToString();
-          
-            return result;
         }
 
         /// <summary>
@@ -171,8 +168,6 @@ namespace IxteTix.Scaletools
         /// <returns>单位，精度通过GetScaleAll返回</returns>
         public string GetScaleDisplayUint(int scalno)
         {
-            string result = "";
-
             GetScaleWeight(sd, scalno);
 
             return sd.unit;
@@ -185,12 +180,8 @@ namespace IxteTix.Scaletools
         /// <returns>总重值，秤显示数值，实数</returns>
         public string GetScaleDisplayGross(int scalno)
         {
-            string result = "";
-
             GetScaleWeight(sd, scalno);
-            result = (sd.net + sd.tare).ToString();
-
-            return result;
+            return (sd.net + sd.tare).ToString();
         }
         /// <summary>
         /// 秤在测量模式下，皮重文本框自动获取的值
@@ -199,12 +190,8 @@ namespace IxteTix.Scaletools
         /// <returns>皮重，秤显示数值，实数</returns>
         public string GetScaleDisplayTare(int scalno)
         {
-            string result = "";
-
             GetScaleWeight(sd, scalno);
-            result = sd.tare.ToString();
-
-            return result;
+            return sd.tare.ToString();
         }
         /// <summary>
         /// 秤在测量模式下，净重文本框自动获取的值
@@ -213,12 +200,8 @@ namespace IxteTix.Scaletools
         /// <returns>净重，秤显示数值，实数</returns>
         public string GetScaleDisplayNet(int scalno)
         {
-            string result = "";
-
             GetScaleWeight(sd, scalno);
-            result = sd.net.ToString();
-
-            return result;
+            return sd.net.ToString();
         }
         /// <summary>
         /// 获取天平总量、皮重、净重、单位、稳定、超载、溢出等信息,除总量、皮重、净重、单位，其他是标志位，但信息不太全!，信息不全时提供此函数，如果可以，可以不实现，返回null

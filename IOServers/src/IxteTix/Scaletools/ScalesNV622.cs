@@ -38,7 +38,6 @@ namespace IxteTix.Scaletools
         /// <returns>总重;皮重;净重;单位;稳定标志;超载标志;下溢标志;分度值;小数点位数</returns>
         public string GetScaleAll(int scalno)
         {
-            string result = "";
             // BalanceInfo is one field refilled by every call on this object.
             ss_client.NV622_GetWeight(ref BalanceInfo);
             // s_gross_net holds the net reading text. double.Parse uses the current culture and
@@ -59,11 +58,9 @@ namespace IxteTix.Scaletools
             // Field order is gross, tare, net, unit, stable, overload, negative, increment,
             // digits. The flags are written as their byte values. Increment and digits always come
             // from the first config entry.
-            result = sum.ToString() + ";" + tare.ToString() + ";" + gross.ToString() + ";" + unit + ";"
+            return sum.ToString() + ";" + tare.ToString() + ";" + gross.ToString() + ";" + unit + ";"
                 + (BalanceInfo.b_static == 1 ? "1" : "0") + ";" + BalanceInfo.b_overcap + ";" + BalanceInfo.b_Nweight + ";"
                 + _cfg.lists[0].increament + ";" + _cfg.lists[0].digital;
-
-            return result;
         }
 
         /// <summary>

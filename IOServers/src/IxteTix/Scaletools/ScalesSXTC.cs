@@ -34,16 +34,14 @@ namespace IxteTix.Scaletools
         /// <returns>总重;皮重;净重;单位;稳定标志;超载标志;下溢标志;分度值;小数点位数</returns>
         public string GetScaleAll(int scalno)
         {
-            string result = "";
              ss_client.SXTC_GetWeight(ref BalanceInfo);
             // Tare and net are parsed and printed again, and gross is their sum. Example: "2.50"
             // and "0.50" give "3;0.5;2.5;kg;1;0;0;" followed by the increment and digits of the
             // first config entry. There is no kg conversion here. double.Parse uses the current
             // culture and throws on text that is not a number.
-            result = (double.Parse(BalanceInfo.s_gross_net) + double.Parse(BalanceInfo.s_tare)).ToString() + ";" + double.Parse(BalanceInfo.s_tare).ToString() + ";" + double.Parse(BalanceInfo.s_gross_net).ToString() + ";"
+            return (double.Parse(BalanceInfo.s_gross_net) + double.Parse(BalanceInfo.s_tare)).ToString() + ";" + double.Parse(BalanceInfo.s_tare).ToString() + ";" + double.Parse(BalanceInfo.s_gross_net).ToString() + ";"
                     + BalanceInfo.s_unit + ";" + (BalanceInfo.b_static == 1 ? "1" : "0") + ";" + BalanceInfo.b_overcap + ";" + BalanceInfo.b_Nweight + ";"
                     +_cfg.lists[0].increament+";"+ _cfg.lists[0].digital;
-            return result;
         }
 
         /// <summary>

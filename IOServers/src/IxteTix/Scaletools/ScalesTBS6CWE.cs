@@ -30,14 +30,13 @@ namespace IxteTix.Scaletools
 
         public string GetScaleAll(int scalno)
         {
-            string val = "";
-            int res = ss_client.TBS6CWE_GetWeight(ref BalanceInfo);
+            ss_client.TBS6CWE_GetWeight(ref BalanceInfo);
             // The fields are joined with ';' as
             // gross;tare;net;unit;stable;overcap;negative;increment;digits. Gross is rebuilt as
             // net plus tare: net "1.25" and tare "0.50" give "1.75". double.Parse follows the
             // current culture and throws on text that is not a number. Increment and digits always
             // come from lists[0], whatever scalno is.
-            val = (double.Parse(BalanceInfo.s_gross_net) + double.Parse(BalanceInfo.s_tare)).ToString() + ";"
+            return (double.Parse(BalanceInfo.s_gross_net) + double.Parse(BalanceInfo.s_tare)).ToString() + ";"
                           + BalanceInfo.s_tare + ";"
                           + BalanceInfo.s_gross_net + ";"
                           + BalanceInfo.s_unit + ";"
@@ -46,7 +45,6 @@ namespace IxteTix.Scaletools
                           + BalanceInfo.b_Nweight.ToString() + ";"
                           + _cfg.lists[0].increament + ";"
                           + _cfg.lists[0].digital;
-            return val;
         }
 
         public bool DoScaleDisplayBlankSwitch(int scalno, bool blankDisplayFlag)
@@ -82,26 +80,26 @@ namespace IxteTix.Scaletools
 
         public string GetScaleDisplayGross(int scalno)
         {
-            int res = ss_client.TBS6CWE_GetWeight(ref BalanceInfo);
+            ss_client.TBS6CWE_GetWeight(ref BalanceInfo);
             // Gross is never read from the device. It is the snapshot's net plus its tare.
             return (double.Parse(BalanceInfo.s_gross_net) + double.Parse(BalanceInfo.s_tare)).ToString();
         }
 
         public string GetScaleDisplayNet(int scalno)
         {
-            int res = ss_client.TBS6CWE_GetWeight(ref BalanceInfo);
+            ss_client.TBS6CWE_GetWeight(ref BalanceInfo);
             return BalanceInfo.s_gross_net;
         }
 
         public string GetScaleDisplayTare(int scalno)
         {
-            int res = ss_client.TBS6CWE_GetWeight(ref BalanceInfo);
+            ss_client.TBS6CWE_GetWeight(ref BalanceInfo);
             return BalanceInfo.s_tare;
         }
 
         public string GetScaleDisplayUint(int scalno)
         {
-            int res = ss_client.TBS6CWE_GetWeight(ref BalanceInfo);
+            ss_client.TBS6CWE_GetWeight(ref BalanceInfo);
             return BalanceInfo.s_unit;
         }
 
@@ -128,26 +126,26 @@ namespace IxteTix.Scaletools
 
         public bool IsScaleMotion(int scalno)
         {
-            int res = ss_client.TBS6CWE_GetWeight(ref BalanceInfo);
+            ss_client.TBS6CWE_GetWeight(ref BalanceInfo);
             return BalanceInfo.b_static != 1;
         }
 
         public bool IsScaleNetMode(int scalno)
         {
-            int res = ss_client.TBS6CWE_GetWeight(ref BalanceInfo);
+            ss_client.TBS6CWE_GetWeight(ref BalanceInfo);
             // b_net is 1 whenever the held tare text is anything other than "0".
             return BalanceInfo.b_net == 1;
         }
 
         public bool IsScaleOverCapacity(int scalno)
         {
-            int res = ss_client.TBS6CWE_GetWeight(ref BalanceInfo);
+            ss_client.TBS6CWE_GetWeight(ref BalanceInfo);
             return BalanceInfo.b_overcap == 1;
         }
 
         public bool IsScaleUnderZero(int scalno)
         {
-            int res = ss_client.TBS6CWE_GetWeight(ref BalanceInfo);
+            ss_client.TBS6CWE_GetWeight(ref BalanceInfo);
             return BalanceInfo.b_Nweight == 1;
         }
 
@@ -237,7 +235,7 @@ namespace IxteTix.Scaletools
         public bool DoScaleZeroCmd(int scaleNo, bool b)
         { 
             // Zero is requested by writing the single value 1 to register 12 with function 16.
-            mb.SendFc16(slaveAddress, (ushort)12, (ushort)1, new short[]{ (short)1});
+            mb.SendFc16(slaveAddress, 12, 1, new short[] { 1 });
             return true;
         }
 
@@ -249,7 +247,7 @@ namespace IxteTix.Scaletools
         public bool DoScalePushButtonTare(int scaleNo, bool b)
         {
             // Tare is requested by writing 1 to register 11.
-            mb.SendFc16(slaveAddress, (ushort)11, (ushort)1, new short[] { (short)1 });
+            mb.SendFc16(slaveAddress, 11, 1, new short[] { 1 });
             return true;
         }
 
@@ -370,8 +368,7 @@ namespace IxteTix.Scaletools
         /// </summary>
         public static short ToShort(byte[] numberBytes)
         {
-            short s = BitConverter.ToInt16(numberBytes, 0);
-            return s;
+            return BitConverter.ToInt16(numberBytes, 0);
         }
         #endregion
 
@@ -396,11 +393,10 @@ namespace IxteTix.Scaletools
 
         public string GetScaleAll(int scalno)
         {
-            string val = "";
             GetScaleWeight(sd, scalno);
             // This uses the same ';' layout as the other drivers, with gross computed in float:
             // 1.25 + 0.5 gives "1.75".
-            val = (sd.net + sd.tare).ToString() + ";"
+            return (sd.net + sd.tare).ToString() + ";"
                           + sd.tare.ToString() + ";"
                           + sd.net.ToString() + ";"
                           + sd.unit + ";"
@@ -410,11 +406,9 @@ namespace IxteTix.Scaletools
                           + sd.Increment.ToString() + ";"
                           + sd.Digitals.ToString()
                           ;
-            return val;
         }
         public string GetScaleDisplayUint(int scalno)
         {
-            string val = "";
             GetScaleWeight(sd, scalno);
             return sd.unit;
         }
@@ -425,26 +419,20 @@ namespace IxteTix.Scaletools
         /// </summary>
         string ScalesInf.GetScaleDisplayGross(int scalno)
         {
-            string val = "";
             GetScaleWeight(sd, scalno);
-            val = (sd.net + sd.tare).ToString();
-            return val;
+            return (sd.net + sd.tare).ToString();
         }
 
         public string GetScaleDisplayTare(int scalno)
         {
-            string val = "";
             GetScaleWeight(sd, scalno);
-            val = (sd.tare).ToString();
-            return val;
+            return (sd.tare).ToString();
         }
 
         public string GetScaleDisplayNet(int scalno)
         {
-            string val = "";
             GetScaleWeight(sd, scalno);
-            val = sd.net.ToString();
-            return val;
+            return sd.net.ToString();
         }
 
         public string[] GetScaleDisplayGNTUTSinfo(int scalno)

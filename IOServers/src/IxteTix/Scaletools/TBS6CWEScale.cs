@@ -114,7 +114,7 @@ namespace IxteTix.Scaletools
         {
             int cTime = 0;
             int pos = 0;
-            int flag = 0;
+            int lineStarted = 0;
             while (true)
             {
                 if (cTime > Timeout) return 0;
@@ -126,8 +126,8 @@ namespace IxteTix.Scaletools
                 }
                 char achar = (char)comm.ReadChar();
                 //ES,100,999.9kg\r\n
-                if ((flag == 0) && (achar == 'S' || achar=='U')) flag = 1;
-                if (flag == 1)
+                if ((lineStarted == 0) && (achar == 'S' || achar=='U')) lineStarted = 1;
+                if (lineStarted == 1)
                 {
                     TBS6CWE_res[pos++] = achar;
                     if (achar == LF || pos >= BUFFER_SIZE)
@@ -184,23 +184,23 @@ namespace IxteTix.Scaletools
         //解析数据
         private void format_balance()
         {
-            char[] sch = new char[2] { TBS6CWE_res[0], TBS6CWE_res[1] };
-            string strST = new string(sch);
+            char[] statusChars = new char[2] { TBS6CWE_res[0], TBS6CWE_res[1] };
+            string strST = new string(statusChars);
             string strSign = TBS6CWE_res[6].ToString();
-            char[] sch2 = new char[7] { TBS6CWE_res[7], TBS6CWE_res[8], TBS6CWE_res[9], TBS6CWE_res[10], TBS6CWE_res[11], TBS6CWE_res[12], TBS6CWE_res[13] };
-            string strWeight = new string(sch2);
-            char[] sch3 = new char[2] { TBS6CWE_res[14], TBS6CWE_res[15] };
-            string strUnit = new string(sch3);
-            byte val = 0;
+            char[] weightChars = new char[7] { TBS6CWE_res[7], TBS6CWE_res[8], TBS6CWE_res[9], TBS6CWE_res[10], TBS6CWE_res[11], TBS6CWE_res[12], TBS6CWE_res[13] };
+            string strWeight = new string(weightChars);
+            char[] unitChars = new char[2] { TBS6CWE_res[14], TBS6CWE_res[15] };
+            string strUnit = new string(unitChars);
+            byte stable = 0;
             if (strST == "ST")
-                val = 1;
+                stable = 1;
 
             TBS6CWE_MUTEX_Lock();
             Balance_Info.b_connect = 1;
             // Each reply overwrites the net with the untrimmed seven characters, or with '-' and
             // the trimmed ones when negative. double.Parse accepts the surrounding spaces by default.
             Balance_Info.s_gross_net = strSign == "-" ? strSign + strWeight.Trim() : strWeight;
-            Balance_Info.b_static = val;
+            Balance_Info.b_static = stable;
             Balance_Info.b_Nweight = strSign == "-" ? (byte)1 : (byte)0;
             Balance_Info.b_overcap = 0;
             Balance_Info.b_coz = 0;
@@ -222,13 +222,13 @@ namespace IxteTix.Scaletools
             {
 
                 // A tare already held stays in it: the balance tares its whole load.
-                string net = Balance_Info.s_tare == "0" ? Balance_Info.s_gross_net : (double.Parse(Balance_Info.s_tare) + double.Parse(Balance_Info.s_gross_net)).ToString();
+                string newTare = Balance_Info.s_tare == "0" ? Balance_Info.s_gross_net : (double.Parse(Balance_Info.s_tare) + double.Parse(Balance_Info.s_gross_net)).ToString();
                 if (comm.IsOpen)
                     comm.Write("T");
                 else
                     return false;
                 TBS6CWE_MUTEX_Lock();
-                Balance_Info.s_tare = net;
+                Balance_Info.s_tare = newTare;
                 Balance_Info.s_gross_net = "0";
                 Balance_Info.b_connect = 1;
                 Balance_Info.b_static = 1;
