@@ -54,7 +54,7 @@ namespace IOServers.print
         ArrayList g_EM5820DataArrays = new ArrayList();
         ArrayList g_BoxDataArray = new ArrayList();
 
-        string bound = "9600";//波特率
+        string baudRate = "9600";//波特率
 
         string template = "";//打印模板
         int g_WeightBatchPosition = -1;
@@ -117,20 +117,20 @@ namespace IOServers.print
             }
             else if (msg.template == "weights")
             {
-                List<WeightInfo> info = JsonConvert.DeserializeObject<List<WeightInfo>>(msg.data);
+                List<WeightInfo> weights = JsonConvert.DeserializeObject<List<WeightInfo>>(msg.data);
 
                 var list = new ArrayList();
-                list.AddRange(info);
+                list.AddRange(weights);
                 // When the position is the last index, the list prints at once on the calling
                 // thread, bypassing the queue. Otherwise it replaces the pending batch, which the
                 // thread later prints at that position.
-                if (msg.pos.ToString() == (info.Count - 1).ToString())
+                if (msg.pos.ToString() == (weights.Count - 1).ToString())
                 {
                     while (Interlocked.Exchange(ref enter_timer_flag, 1) == 1)
                         Thread.Sleep(5);
                     try
                     {
-                        this.ProcessPrintData(list, msg.pos, ((msg.replace != null && msg.replace == "Y") ? true : false));
+                        this.ProcessPrintData(list, msg.pos, (msg.replace != null && msg.replace == "Y"));
                     }
                     finally
                     {
@@ -196,11 +196,11 @@ namespace IOServers.print
             template = cfg.template;
             if (string.IsNullOrEmpty(cfg.baudRate))
             {
-                bound = "9600";
+                baudRate = "9600";
             }
             else
             {
-                bound = cfg.baudRate;
+                baudRate = cfg.baudRate;
             }
             // A background thread does not keep the process alive. Lowest priority keeps label
             // building behind the UI and the serial work.
@@ -209,10 +209,10 @@ namespace IOServers.print
             pThread.IsBackground = true;
             //初始化配置
             #region
-            XElement datecomp = XElement.Load("config_print.xml");
+            XElement printConfigXml = XElement.Load("config_print.xml");
 
 
-            var comprintdata = from ele in datecomp.Elements("comprint") select ele;
+            var comprintdata = from ele in printConfigXml.Elements("comprint") select ele;
             var datakey = from ele in comprintdata.Elements("key") select ele;
             // Each of these keys must exist in config_print.xml. A missing key makes
             // FirstOrDefault return null, the constructor throws, and the print thread is never
@@ -232,18 +232,18 @@ namespace IOServers.print
             //公式加载
             try
             {
-                XElement datecomp1 = XElement.Load("printDictionary.xml");
-                var datasource1 = from ele in datecomp1.Elements("formula") select ele;
-                foreach (XElement data1 in datasource1)
+                XElement dictionaryXml = XElement.Load("printDictionary.xml");
+                var formulaElements = from ele in dictionaryXml.Elements("formula") select ele;
+                foreach (XElement formula in formulaElements)
                 {
-                    var datakey1 = from ele in data1.Elements("key") select ele;
-                    foreach (XElement data2 in datakey1)
+                    var formulaKeys = from ele in formula.Elements("key") select ele;
+                    foreach (XElement formulaKey in formulaKeys)
                     {
                         // formulaDictionary is static and shared by every instance. A second
                         // instance adds the same keys again. Add throws on the first duplicate,
                         // and the catch then skips the rest of the file. A missing
                         // printDictionary.xml is also tolerated here.
-                        formulaDictionary.Add(data2.Attribute("source").Value, data2.Attribute("obj").Value);
+                        formulaDictionary.Add(formulaKey.Attribute("source").Value, formulaKey.Attribute("obj").Value);
                     }
                 }
             }
@@ -267,7 +267,7 @@ namespace IOServers.print
             {
                 try
                 {
-                    bool flag = false;
+                    bool needStatus = false;
                     // enter_timer_flag acts as the lock for every queue and for the batch fields.
                     // The AddPrintData methods spin until they can set it. If it is already held,
                     // this pass skips all queues and only sleeps. Each pass takes at most one item
@@ -294,7 +294,7 @@ namespace IOServers.print
                             Tuple<MaterialInventory, bool, bool> store = (Tuple<MaterialInventory, bool, bool>)g_StoreDataArray[0];
                             g_StoreDataArray.Remove(store);
                             ProcessPrintData(store.Item1, store.Item2, store.Item3);
-                            flag = true;
+                            needStatus = true;
                         }
                         if (g_StoreDataArrays.Count > 0)
                         {
@@ -312,7 +312,7 @@ namespace IOServers.print
                         if (g_PackDataArray.Count > 0)
                         {
                             g_PackDataArray.Remove((PackInfo)g_PackDataArray[0]);
-                            flag = true;
+                            needStatus = true;
                         }
 
                         if (g_EM5820DataArrays.Count > 0)
@@ -324,12 +324,12 @@ namespace IOServers.print
                         if (g_BoxDataArray.Count > 0)
                         {
                             g_BoxDataArray.Remove((BoxInfo)g_BoxDataArray[0]);
-                            flag = true;
+                            needStatus = true;
                         }
                         Interlocked.Exchange(ref enter_timer_flag, 0);
                     }
 
-                    if (flag)
+                    if (needStatus)
                         GetStatus();
 
                     Thread.Sleep(400);
@@ -357,11 +357,6 @@ namespace IOServers.print
             if (position >= list.Count)
                 position = list.Count - 1;
 
-            string flag = "1";//1 不补打 0补打			
-            if (replace)
-            {
-                flag = "0";
-            }
             List<string> materialname = new List<string>();
             foreach (WeightInfo wi in list)
             {
@@ -381,8 +376,8 @@ namespace IOServers.print
                     string print_str = g_PrintArray[i];
 
                     string keyname;
-                    int keyposition1 = 0;
-                    while ((keyname = GetPrintKey(print_str, ref keyposition1)) != "")
+                    int keyPosition = 0;
+                    while ((keyname = GetPrintKey(print_str, ref keyPosition)) != "")
                     {
                         if (formulaDictionary.ContainsKey(keyname))
                         {
@@ -391,8 +386,8 @@ namespace IOServers.print
                             // overrides a built-in key of the same name. The mapped text is
                             // inserted verbatim and is not expanded again, because scanning
                             // resumes after it. Only labels 1 and 6 consult the dictionary.
-                            print_str = print_str.Substring(0, keyposition1 - 1) + keyname + print_str.Substring(keyposition1 - 1 + 6);
-                            keyposition1 += ((object)keyname == null ? -1 : keyname.Length - 1);
+                            print_str = print_str.Substring(0, keyPosition - 1) + keyname + print_str.Substring(keyPosition - 1 + 6);
+                            keyPosition += (keyname == null ? -1 : keyname.Length - 1);
                         }
                         else
                         {
@@ -472,8 +467,7 @@ namespace IOServers.print
                             {
                                 // Only the text before the first space is kept, so "AB12 X" prints
                                 // "AB12".
-                                string[] dt = wi.product_batch.Split(' ');
-                                keyname = dt[0];
+                                keyname = wi.product_batch.Split(' ')[0];
                             }
                             else if (keyname == "G_CODE")
                                 keyname = "供应商编码";
@@ -528,8 +522,7 @@ namespace IOServers.print
                                     // Example: task_num "3" and product_qry "2" print "5". If
                                     // either fails to parse, the key text "b_ordr" stays on the
                                     // label.
-                                    int m_p_qry = int.Parse(wi.task_num) + int.Parse(wi.product_qry);
-                                    keyname = m_p_qry.ToString();
+                                    keyname = (int.Parse(wi.task_num) + int.Parse(wi.product_qry)).ToString();
                                 }
                                 catch { }
                             }
@@ -605,8 +598,7 @@ namespace IOServers.print
                             {
                                 // product_qry counts from zero, so "0" prints batch 1. A
                                 // non-numeric value throws and aborts the whole label.
-                                int num = int.Parse(wi.product_qry) + 1;
-                                keyname = num.ToString();
+                                keyname = (int.Parse(wi.product_qry) + 1).ToString();
                             }
                             else if (keyname == "P_NUMB")
                                 keyname = "配制批次:";
@@ -648,8 +640,8 @@ namespace IOServers.print
                             // Underscores inside a value are therefore never scanned again. An
                             // empty value leaves the position at the key start, where the rest of
                             // the line now begins, and a null value does the same through the -1.
-                            print_str = print_str.Substring(0, keyposition1 - 1) + keyname + print_str.Substring(keyposition1 - 1 + 6);
-                            keyposition1 += ((object)keyname == null ? -1 : keyname.Length - 1);
+                            print_str = print_str.Substring(0, keyPosition - 1) + keyname + print_str.Substring(keyPosition - 1 + 6);
+                            keyPosition += (keyname == null ? -1 : keyname.Length - 1);
                         }
                     }
                     sb.AppendLine(print_str);
@@ -660,8 +652,8 @@ namespace IOServers.print
                 WeightInfo wi = (WeightInfo)list[position];
 
                 #region 原人工称配工位
-                float sum1 = 0;
-                foreach (WeightInfo wiArray in list)
+                float totalWeight = 0;
+                foreach (WeightInfo entry in list)
                 {
                     // This totals the net weights of every entry with the same product_qry as the
                     // selected entry, in the selected entry's unit. An entry with unit "0" is
@@ -669,14 +661,14 @@ namespace IOServers.print
                     // unit differs from the selected one. All other units are added unchanged.
                     // Example: selected in "1"; entries 500 in "0" and 1.2 in "1" give 0.5 + 1.2 =
                     // 1.7.
-                    if (wiArray.product_qry == wi.product_qry)
+                    if (entry.product_qry == wi.product_qry)
                     {
-                        if (wiArray.unit == "0" && wiArray.unit != wi.unit)
-                            sum1 += float.Parse(wiArray.material_weight) / 1000;
-                        else if (wiArray.unit == "1" && wiArray.unit != wi.unit)
-                            sum1 += float.Parse(wiArray.material_weight) * 1000;
+                        if (entry.unit == "0" && entry.unit != wi.unit)
+                            totalWeight += float.Parse(entry.material_weight) / 1000;
+                        else if (entry.unit == "1" && entry.unit != wi.unit)
+                            totalWeight += float.Parse(entry.material_weight) * 1000;
                         else
-                            sum1 += float.Parse(wiArray.material_weight);
+                            totalWeight += float.Parse(entry.material_weight);
                     }
                 }
 
@@ -685,8 +677,8 @@ namespace IOServers.print
                     string print_str = g_PrintArray[i];
 
                     string keyname;
-                    int keyposition1 = 0;
-                    while ((keyname = GetPrintKey(print_str, ref keyposition1)) != "")
+                    int keyPosition = 0;
+                    while ((keyname = GetPrintKey(print_str, ref keyPosition)) != "")
                     {
                         if (keyname == "T_LABL")
                             keyname = "标签批次卡";
@@ -726,7 +718,7 @@ namespace IOServers.print
                         else if (keyname == "P_BACH")
                             keyname = "产品批号:";
                         else if (keyname == "w_data")
-                            keyname = PrintAccuracy(sum1.ToString(), wi.used_scale, wi.unit);
+                            keyname = PrintAccuracy(totalWeight.ToString(), wi.used_scale, wi.unit);
                         else if (keyname == "W_DATA")
                             keyname = "物料总重:";
                         else if (keyname == "o_user")
@@ -743,8 +735,7 @@ namespace IOServers.print
                             keyname = "时间日期:";
                         else if (keyname == "p_numb")
                         {
-                            int num = int.Parse(wi.product_qry) + 1;
-                            keyname = num.ToString();
+                            keyname = (int.Parse(wi.product_qry) + 1).ToString();
                         }
                         else if (keyname == "P_NUMB")
                             keyname = "配制批次:";
@@ -772,8 +763,8 @@ namespace IOServers.print
                         }
                         else
                             keyname = " ";
-                        print_str = print_str.Substring(0, keyposition1 - 1) + keyname + print_str.Substring(keyposition1 - 1 + 6);
-                        keyposition1 += ((object)keyname == null ? -1 : keyname.Length - 1); ;
+                        print_str = print_str.Substring(0, keyPosition - 1) + keyname + print_str.Substring(keyPosition - 1 + 6);
+                        keyPosition += (keyname == null ? -1 : keyname.Length - 1); ;
                     }
                     sb.AppendLine(print_str);
                 }
@@ -783,17 +774,17 @@ namespace IOServers.print
             {
                 WeightInfo wi = (WeightInfo)list[position];
 
-                float sum1 = 0;
-                foreach (WeightInfo wiArray in list)
+                float totalWeight = 0;
+                foreach (WeightInfo entry in list)
                 {
-                    if (wiArray.product_qry == wi.product_qry)
+                    if (entry.product_qry == wi.product_qry)
                     {
-                        if (wiArray.unit == "0" && wiArray.unit != wi.unit)
-                            sum1 += float.Parse(wiArray.material_weight) / 1000;
-                        else if (wiArray.unit == "1" && wiArray.unit != wi.unit)
-                            sum1 += float.Parse(wiArray.material_weight) * 1000;
+                        if (entry.unit == "0" && entry.unit != wi.unit)
+                            totalWeight += float.Parse(entry.material_weight) / 1000;
+                        else if (entry.unit == "1" && entry.unit != wi.unit)
+                            totalWeight += float.Parse(entry.material_weight) * 1000;
                         else
-                            sum1 += float.Parse(wiArray.material_weight);
+                            totalWeight += float.Parse(entry.material_weight);
                     }
                 }
                 // For the electrical station, sub-modes are 0 (header plus detail pages), 1 and 2
@@ -805,8 +796,8 @@ namespace IOServers.print
                     {
                         string print_str = g_PrintArray[i];
                         string keyname;
-                        int keyposition1 = 0;
-                        while ((keyname = GetPrintKey(print_str, ref keyposition1)) != "")
+                        int keyPosition = 0;
+                        while ((keyname = GetPrintKey(print_str, ref keyPosition)) != "")
                         {
                             if (keyname == "T_LABL")
                                 keyname = "标签批次卡";
@@ -846,7 +837,7 @@ namespace IOServers.print
                             else if (keyname == "P_BACH")
                                 keyname = "产品批号:";
                             else if (keyname == "w_data")
-                                keyname = PrintAccuracy(sum1.ToString(), wi.used_scale, wi.unit);
+                                keyname = PrintAccuracy(totalWeight.ToString(), wi.used_scale, wi.unit);
                             else if (keyname == "W_DATA")
                                 keyname = "物料总重:";
                             else if (keyname == "o_user")
@@ -863,8 +854,7 @@ namespace IOServers.print
                                 keyname = "时间日期:";
                             else if (keyname == "p_numb")
                             {
-                                int num = int.Parse(wi.product_qry) + 1;
-                                keyname = num.ToString();
+                                keyname = (int.Parse(wi.product_qry) + 1).ToString();
                             }
                             else if (keyname == "P_NUMB")
                                 keyname = "配制批次:";
@@ -885,8 +875,8 @@ namespace IOServers.print
                             }
                             else
                                 keyname = " ";
-                            print_str = print_str.Substring(0, keyposition1 - 1) + keyname + print_str.Substring(keyposition1 - 1 + 6);
-                            keyposition1 += ((object)keyname == null ? -1 : keyname.Length - 1); ;
+                            print_str = print_str.Substring(0, keyPosition - 1) + keyname + print_str.Substring(keyPosition - 1 + 6);
+                            keyPosition += (keyname == null ? -1 : keyname.Length - 1); ;
                         }
                         sb.AppendLine(print_str);
                     }
@@ -906,10 +896,10 @@ namespace IOServers.print
                     }
 
                     ArrayList biArray = new ArrayList();
-                    foreach (WeightInfo wiArray in list)
+                    foreach (WeightInfo entry in list)
                     {
-                        if (wiArray.product_qry == wi.product_qry)
-                            biArray.Add(wiArray);
+                        if (entry.product_qry == wi.product_qry)
+                            biArray.Add(entry);
                     }
                     // Detail pages from output30.prn. A key whose first character is a hex digit
                     // is a row offset within the page. The page then advances by the highest
@@ -919,14 +909,14 @@ namespace IOServers.print
                     // page. All pages go into the same text and are sent together at the end.
                     for (int i = 0; i < biArray.Count; )
                     {
-                        int multiplePrint = 0;
+                        int maxRowOffset = 0;
                         for (int j = 0; j < printTemplate.Count; j++)
                         {
                             string print_str = printTemplate[j];
 
                             string keyname;
-                            int keyposition1 = 0;
-                            while ((keyname = GetPrintKey(print_str, ref keyposition1)) != "")
+                            int keyPosition = 0;
+                            while ((keyname = GetPrintKey(print_str, ref keyPosition)) != "")
                             {
                                 if (keyname == "M_NUMB")
                                     keyname = "编号";
@@ -957,8 +947,8 @@ namespace IOServers.print
                                     if (rx.IsMatch(keyname.Substring(0, 1)))
                                     {
                                         int index = Convert.ToInt32(keyname.Substring(0, 1), 16);
-                                        if (index > multiplePrint)
-                                            multiplePrint = index;
+                                        if (index > maxRowOffset)
+                                            maxRowOffset = index;
                                         if (i + index < biArray.Count)
                                         {
                                             WeightInfo twi = (WeightInfo)biArray[i + index];
@@ -988,12 +978,12 @@ namespace IOServers.print
                                     else
                                         keyname = " ";
                                 }
-                                print_str = print_str.Substring(0, keyposition1 - 1) + keyname + print_str.Substring(keyposition1 - 1 + 6);
-                                keyposition1 += ((object)keyname == null ? -1 : keyname.Length - 1); ;
+                                print_str = print_str.Substring(0, keyPosition - 1) + keyname + print_str.Substring(keyPosition - 1 + 6);
+                                keyPosition += (keyname == null ? -1 : keyname.Length - 1); ;
                             }
                             sb.AppendLine(print_str);
                         }
-                        i += (multiplePrint + 1);
+                        i += (maxRowOffset + 1);
                     }
                 }
                 else if (InitCommonVars.g_PrintBatchLabel == "1" || InitCommonVars.g_PrintBatchLabel == "2")//InitCommonVars.g_PrintBatchLabel == 1同种物料分批打印 2同种物料合并打印
@@ -1001,37 +991,37 @@ namespace IOServers.print
                     ArrayList biArray = new ArrayList();
                     if (InitCommonVars.g_PrintBatchLabel == "1")
                     {
-                        foreach (WeightInfo wiArray in list)
+                        foreach (WeightInfo entry in list)
                         {
-                            if (wiArray.product_qry == wi.product_qry)
-                                biArray.Add(wiArray);
+                            if (entry.product_qry == wi.product_qry)
+                                biArray.Add(entry);
                         }
                     }
                     else if (InitCommonVars.g_PrintBatchLabel == "2")
                     {
-                        foreach (WeightInfo wiArray in list)
+                        foreach (WeightInfo entry in list)
                         {
-                            if (wiArray.product_qry == wi.product_qry)
+                            if (entry.product_qry == wi.product_qry)
                             {
                                 bool flagMergePrint = false;
                                 foreach (WeightInfo twi in biArray)
                                 {
-                                    if (twi.material_code == wiArray.material_code)
+                                    if (twi.material_code == entry.material_code)
                                     {
                                         // The merge writes the sums into the first entry of each
                                         // material code, and that entry is an object in the
                                         // caller's list. Those objects keep the merged weight,
                                         // error and tare after this call. Merging the same list
                                         // again would add the values a second time.
-                                        twi.material_weight = (float.Parse(twi.material_weight) + float.Parse(wiArray.material_weight)).ToString();
-                                        twi.material_error = (float.Parse(twi.material_error) + float.Parse(wiArray.material_error)).ToString();
-                                        twi.material_tare = (float.Parse(twi.material_tare) + float.Parse(wiArray.material_tare)).ToString();
+                                        twi.material_weight = (float.Parse(twi.material_weight) + float.Parse(entry.material_weight)).ToString();
+                                        twi.material_error = (float.Parse(twi.material_error) + float.Parse(entry.material_error)).ToString();
+                                        twi.material_tare = (float.Parse(twi.material_tare) + float.Parse(entry.material_tare)).ToString();
                                         flagMergePrint = true;
                                         break;
                                     }
                                 }
                                 if (!flagMergePrint)
-                                    biArray.Add(wiArray);
+                                    biArray.Add(entry);
                             }
                         }
                     }
@@ -1041,8 +1031,8 @@ namespace IOServers.print
                         string print_str = g_PrintArray[i];
 
                         string keyname;
-                        int keyposition1 = 0;
-                        while ((keyname = GetPrintKey(print_str, ref keyposition1)) != "")
+                        int keyPosition = 0;
+                        while ((keyname = GetPrintKey(print_str, ref keyPosition)) != "")
                         {
                             if (keyname == "T_LABL")
                                 keyname = "标签批次卡";
@@ -1082,7 +1072,7 @@ namespace IOServers.print
                             else if (keyname == "P_BACH")
                                 keyname = "产品批号:";
                             else if (keyname == "w_data")
-                                keyname = PrintAccuracy(sum1.ToString(), wi.used_scale, wi.unit);
+                                keyname = PrintAccuracy(totalWeight.ToString(), wi.used_scale, wi.unit);
                             else if (keyname == "W_DATA")
                                 keyname = "物料总重:";
                             else if (keyname == "o_user")
@@ -1099,8 +1089,7 @@ namespace IOServers.print
                                 keyname = "时间日期:";
                             else if (keyname == "p_numb")
                             {
-                                int num = int.Parse(wi.product_qry) + 1;
-                                keyname = num.ToString();
+                                keyname = (int.Parse(wi.product_qry) + 1).ToString();
                             }
                             else if (keyname == "P_NUMB")
                                 keyname = "配制批次:";
@@ -1179,8 +1168,8 @@ namespace IOServers.print
                                         keyname = " ";
                                 }
                             }
-                            print_str = print_str.Substring(0, keyposition1 - 1) + keyname + print_str.Substring(keyposition1 - 1 + 6);
-                            keyposition1 += ((object)keyname == null ? -1 : keyname.Length - 1); ;
+                            print_str = print_str.Substring(0, keyPosition - 1) + keyname + print_str.Substring(keyPosition - 1 + 6);
+                            keyPosition += (keyname == null ? -1 : keyname.Length - 1); ;
                         }
                         sb.AppendLine(print_str);
                     }
@@ -1190,34 +1179,34 @@ namespace IOServers.print
                     ArrayList biArray = new ArrayList();
                     if (InitCommonVars.g_PrintBatchLabel == "3")
                     {
-                        foreach (WeightInfo wiArray in list)
+                        foreach (WeightInfo entry in list)
                         {
-                            if (wiArray.product_qry == wi.product_qry)
-                                biArray.Add(wiArray);
+                            if (entry.product_qry == wi.product_qry)
+                                biArray.Add(entry);
                         }
                     }
                     else if (InitCommonVars.g_PrintBatchLabel == "4")
                     {
-                        foreach (WeightInfo wiArray in list)
+                        foreach (WeightInfo entry in list)
                         {
-                            if (wiArray.product_qry == wi.product_qry)
+                            if (entry.product_qry == wi.product_qry)
                             {
                                 bool flagMergePrint = false;
                                 foreach (WeightInfo twi in biArray)
                                 {
-                                    if (twi.material_code == wiArray.material_code)
+                                    if (twi.material_code == entry.material_code)
                                     {
                                         // As above, the sums are written back into the caller's
                                         // first entry for that material code.
-                                        twi.material_weight = (float.Parse(twi.material_weight) + float.Parse(wiArray.material_weight)).ToString();
-                                        twi.material_error = (float.Parse(twi.material_error) + float.Parse(wiArray.material_error)).ToString();
-                                        twi.material_tare = (float.Parse(twi.material_tare) + float.Parse(wiArray.material_tare)).ToString();
+                                        twi.material_weight = (float.Parse(twi.material_weight) + float.Parse(entry.material_weight)).ToString();
+                                        twi.material_error = (float.Parse(twi.material_error) + float.Parse(entry.material_error)).ToString();
+                                        twi.material_tare = (float.Parse(twi.material_tare) + float.Parse(entry.material_tare)).ToString();
                                         flagMergePrint = true;
                                         break;
                                     }
                                 }
                                 if (!flagMergePrint)
-                                    biArray.Add(wiArray);
+                                    biArray.Add(entry);
                             }
                         }
                     }
@@ -1227,14 +1216,14 @@ namespace IOServers.print
                     // loop. The last page stays in sb for the common send and backup below.
                     for (int i = 0; i < biArray.Count; )
                     {
-                        int multiplePrint = 0;
+                        int maxRowOffset = 0;
                         for (int j = 0; j < g_PrintArray.Count; j++)
                         {
                             string print_str = g_PrintArray[j];
 
                             string keyname;
-                            int keyposition1 = 0;
-                            while ((keyname = GetPrintKey(print_str, ref keyposition1)) != "")
+                            int keyPosition = 0;
+                            while ((keyname = GetPrintKey(print_str, ref keyPosition)) != "")
                             {
                                 if (keyname == "T_LABL")
                                     keyname = "标签批次卡";
@@ -1274,7 +1263,7 @@ namespace IOServers.print
                                 else if (keyname == "P_BACH")
                                     keyname = "产品批号:";
                                 else if (keyname == "w_data")
-                                    keyname = PrintAccuracy(sum1.ToString(), wi.used_scale, wi.unit);
+                                    keyname = PrintAccuracy(totalWeight.ToString(), wi.used_scale, wi.unit);
                                 else if (keyname == "W_DATA")
                                     keyname = "物料总重:";
                                 else if (keyname == "o_user")
@@ -1291,8 +1280,7 @@ namespace IOServers.print
                                     keyname = "时间日期:";
                                 else if (keyname == "p_numb")
                                 {
-                                    int num = int.Parse(wi.product_qry) + 1;
-                                    keyname = num.ToString();
+                                    keyname = (int.Parse(wi.product_qry) + 1).ToString();
                                 }
                                 else if (keyname == "P_NUMB")
                                     keyname = "配制批次:";
@@ -1337,8 +1325,8 @@ namespace IOServers.print
                                         if (rx.IsMatch(keyname.Substring(0, 1)))
                                         {
                                             int index = Convert.ToInt32(keyname.Substring(0, 1), 16);
-                                            if (index > multiplePrint)
-                                                multiplePrint = index;
+                                            if (index > maxRowOffset)
+                                                maxRowOffset = index;
                                             if (i + index < biArray.Count)
                                             {
                                                 WeightInfo twi = (WeightInfo)biArray[i + index];
@@ -1369,12 +1357,12 @@ namespace IOServers.print
                                             keyname = " ";
                                     }
                                 }
-                                print_str = print_str.Substring(0, keyposition1 - 1) + keyname + print_str.Substring(keyposition1 - 1 + 6);
-                                keyposition1 += ((object)keyname == null ? -1 : keyname.Length - 1); ;
+                                print_str = print_str.Substring(0, keyPosition - 1) + keyname + print_str.Substring(keyPosition - 1 + 6);
+                                keyPosition += (keyname == null ? -1 : keyname.Length - 1); ;
                             }
                             sb.AppendLine(print_str);
                         }
-                        i += (multiplePrint + 1);
+                        i += (maxRowOffset + 1);
                         if (i < biArray.Count)
                         {
                             if (PrintCom == "Y")
@@ -1401,106 +1389,105 @@ namespace IOServers.print
                 float min = float.MaxValue;
                 float gross = 0;
 
-                List<List<WeightInfo>> listarr = new List<List<WeightInfo>>();
-                List<WeightInfo> tmplistarr = new List<WeightInfo>();
+                List<List<WeightInfo>> chunks = new List<List<WeightInfo>>();
+                List<WeightInfo> chunk = new List<WeightInfo>();
                 // print_single_max splits the list into chunks of that many entries, and 0 means
                 // one chunk holding the whole list. Example: 7 entries with a maximum of 3 give
                 // chunks of 3, 3 and 1. Each chunk is printed and saved separately.
                 int print_size = print_single_max == 0 ? list.Count : print_single_max;
                 for (int i = 0; i < list.Count; i++)
                 {
-                    WeightInfo tmp = (WeightInfo)list[i];
-                    tmplistarr.Add(tmp);
+                    chunk.Add((WeightInfo)list[i]);
                     if ((i + 1) % print_size == 0 || i + 1 == list.Count)
                     {
-                        listarr.Add(tmplistarr);
-                        tmplistarr = new List<WeightInfo>();
+                        chunks.Add(chunk);
+                        chunk = new List<WeightInfo>();
                     }
                 }
 
-                for (int count = 0; count < listarr.Count; count++)
+                for (int chunkIndex = 0; chunkIndex < chunks.Count; chunkIndex++)
                 {
                     sum = 0;
                     min = float.MaxValue;
                     gross = 0;
                     ArrayList biArray = new ArrayList();
-                    foreach (WeightInfo wiArray in listarr[count])
+                    foreach (WeightInfo entry in chunks[chunkIndex])
                     {
                         // In normal use an entry belongs to the bucket when both its batch number
                         // and its container match the selected entry. When Cur_pro is "garsavan",
                         // matching is by BagType alone. The two conditions exclude each other, so
                         // no entry is added twice.
-                        if (wiArray.product_qry == wi.product_qry && wiArray.container == wi.container && Cur_pro != "garsavan")
+                        if (entry.product_qry == wi.product_qry && entry.container == wi.container && Cur_pro != "garsavan")
                         {
-                            // tare_sum is reset for every entry, so min ends up as the smallest
+                            // entryTare is reset for every entry, so min ends up as the smallest
                             // single tare. gross is the running net total plus the tare of the
                             // last matched entry. Example: nets 10 and 20 with tares 1 and 2 give
                             // sum 30, min 1 and gross 32. If no entry matches, min keeps
                             // float.MaxValue, and w_tare prints that value.
-                            float tare_sum = 0;
-                            if (wiArray.unit == "0" && wiArray.unit != wi.unit)
+                            float entryTare = 0;
+                            if (entry.unit == "0" && entry.unit != wi.unit)
                             {
-                                sum += float.Parse(wiArray.material_weight) / 1000;
-                                tare_sum += float.Parse(wiArray.material_tare) / 1000;
-                                gross = sum + tare_sum;
+                                sum += float.Parse(entry.material_weight) / 1000;
+                                entryTare += float.Parse(entry.material_tare) / 1000;
+                                gross = sum + entryTare;
                             }
-                            else if (wiArray.unit == "1" && wiArray.unit != wi.unit)
+                            else if (entry.unit == "1" && entry.unit != wi.unit)
                             {
-                                sum += float.Parse(wiArray.material_weight) * 1000;
-                                tare_sum += float.Parse(wiArray.material_tare) * 1000;
-                                gross = sum + tare_sum;
+                                sum += float.Parse(entry.material_weight) * 1000;
+                                entryTare += float.Parse(entry.material_tare) * 1000;
+                                gross = sum + entryTare;
                             }
                             else
                             {
-                                sum += float.Parse(wiArray.material_weight);
-                                tare_sum += float.Parse(wiArray.material_tare);
-                                gross = sum + tare_sum;
+                                sum += float.Parse(entry.material_weight);
+                                entryTare += float.Parse(entry.material_tare);
+                                gross = sum + entryTare;
                             }
                             // The value kept is the smallest tare of a single entry, not a sum of
                             // tares.
-                            if (min > tare_sum)
-                                min = tare_sum;
-                            biArray.Add(wiArray);
+                            if (min > entryTare)
+                                min = entryTare;
+                            biArray.Add(entry);
                         }
-                        if (wiArray.BagType == wi.BagType && Cur_pro == "garsavan")
+                        if (entry.BagType == wi.BagType && Cur_pro == "garsavan")
                         {
-                            float tare_sum = 0;
-                            if (wiArray.unit == "0" && wiArray.unit != wi.unit)
+                            float entryTare = 0;
+                            if (entry.unit == "0" && entry.unit != wi.unit)
                             {
-                                sum += float.Parse(wiArray.material_weight) / 1000;
-                                tare_sum += float.Parse(wiArray.material_tare) / 1000;
-                                gross = sum + tare_sum;
+                                sum += float.Parse(entry.material_weight) / 1000;
+                                entryTare += float.Parse(entry.material_tare) / 1000;
+                                gross = sum + entryTare;
                             }
-                            else if (wiArray.unit == "1" && wiArray.unit != wi.unit)
+                            else if (entry.unit == "1" && entry.unit != wi.unit)
                             {
-                                sum += float.Parse(wiArray.material_weight) * 1000;
-                                tare_sum += float.Parse(wiArray.material_tare) * 1000;
-                                gross = sum + tare_sum;
+                                sum += float.Parse(entry.material_weight) * 1000;
+                                entryTare += float.Parse(entry.material_tare) * 1000;
+                                gross = sum + entryTare;
                             }
                             else
                             {
-                                sum += float.Parse(wiArray.material_weight);
-                                tare_sum += float.Parse(wiArray.material_tare);
-                                gross = sum + tare_sum;
+                                sum += float.Parse(entry.material_weight);
+                                entryTare += float.Parse(entry.material_tare);
+                                gross = sum + entryTare;
                             }
-                            if (min > tare_sum)
-                                min = tare_sum;
-                            biArray.Add(wiArray);
+                            if (min > entryTare)
+                                min = entryTare;
+                            biArray.Add(entry);
                         }
 
                     }
 
                     for (int i = 0; i < biArray.Count; )
                     {
-                        int multiplePrint = 0;
+                        int maxRowOffset = 0;
                         for (int j = 0; j < g_PrintArray.Count; j++)
                         {
                             string print_str = g_PrintArray[j];
 
 
                             string keyname;
-                            int keyposition1 = 0;
-                            while ((keyname = GetPrintKey(print_str, ref keyposition1)) != "")
+                            int keyPosition = 0;
+                            while ((keyname = GetPrintKey(print_str, ref keyPosition)) != "")
                             {
                                 if (keyname == "T_LABL")
                                     keyname = "配料单桶卡";
@@ -1570,8 +1557,7 @@ namespace IOServers.print
                                     keyname = "时间日期:";
                                 else if (keyname == "p_numb")
                                 {
-                                    int num = int.Parse(wi.product_qry) + 1;
-                                    keyname = num.ToString();
+                                    keyname = (int.Parse(wi.product_qry) + 1).ToString();
                                 }
                                 else if (keyname == "P_NUMB")
                                     keyname = "配制批次:";
@@ -1675,8 +1661,8 @@ namespace IOServers.print
                                         if (rx.IsMatch(keyname.Substring(0, 1)))
                                         {
                                             int index = Convert.ToInt32(keyname.Substring(0, 1), 16);
-                                            if (index > multiplePrint)
-                                                multiplePrint = index;
+                                            if (index > maxRowOffset)
+                                                maxRowOffset = index;
                                             if (i + index < biArray.Count)
                                             {
                                                 WeightInfo twi = (WeightInfo)biArray[i + index];
@@ -1732,8 +1718,8 @@ namespace IOServers.print
 
                                     }
                                 }
-                                print_str = print_str.Substring(0, keyposition1 - 1) + keyname + print_str.Substring(keyposition1 - 1 + 6);
-                                keyposition1 += ((object)keyname == null ? -1 : keyname.Length - 1); ;
+                                print_str = print_str.Substring(0, keyPosition - 1) + keyname + print_str.Substring(keyPosition - 1 + 6);
+                                keyPosition += (keyname == null ? -1 : keyname.Length - 1); ;
                             }
 
                             sb.AppendLine(print_str);
@@ -1742,7 +1728,7 @@ namespace IOServers.print
                         // the first entries, and the loop ends after one pass.
                         if (InitCommonVars.g_PrintBatchLabel == "0")
                             i = biArray.Count;
-                        i += (multiplePrint + 1);
+                        i += (maxRowOffset + 1);
                         // This fires only while entries remain. It sends the finished page with a
                         // 100 ms pause and starts a new one. The last page is sent after the loop.
                         if (i < biArray.Count)
@@ -1805,8 +1791,7 @@ namespace IOServers.print
         byte[] Unicode2GB(string str)
         {
             System.Text.Encoding GB = System.Text.Encoding.GetEncoding("GB2312");
-            byte[] bytesGB = GB.GetBytes(str);
-            return bytesGB;
+            return GB.GetBytes(str);
         }
 
         public int LoadPrintFile()
@@ -1987,7 +1972,7 @@ namespace IOServers.print
                 // A new port is opened and closed for every label, so the port is free between
                 // prints. The 100 ms pause comes before each open.
                 sp.PortName = com;
-                sp.BaudRate = int.Parse(bound);
+                sp.BaudRate = int.Parse(baudRate);
                 sp.WriteBufferSize = 1000;
                 sp.Open();
 
@@ -2026,7 +2011,7 @@ namespace IOServers.print
             {
                 Thread.Sleep(100);
                 sp.PortName = com;
-                sp.BaudRate = int.Parse(bound);
+                sp.BaudRate = int.Parse(baudRate);
                 sp.WriteBufferSize = 1000;
                 sp.Open();
 
@@ -2122,7 +2107,7 @@ namespace IOServers.print
             try
             {
                 sp.PortName = com;
-                sp.BaudRate = int.Parse(bound);
+                sp.BaudRate = int.Parse(baudRate);
                 sp.WriteBufferSize = 1000;
                 sp.Open();
 
@@ -2159,7 +2144,7 @@ namespace IOServers.print
             try
             {
                 sp.PortName = com;
-                sp.BaudRate = int.Parse(bound);
+                sp.BaudRate = int.Parse(baudRate);
                 sp.WriteBufferSize = 1000;
                 sp.Open();
 
@@ -2328,8 +2313,8 @@ namespace IOServers.print
                 string print_str = g_PrintArray[i];
 
                 string keyname;
-                int keyposition1 = 0;
-                while ((keyname = GetPrintKey(print_str, ref keyposition1)) != "")
+                int keyPosition = 0;
+                while ((keyname = GetPrintKey(print_str, ref keyPosition)) != "")
                 {
                     if (keyname == "T_LABL")
                         keyname = strMark + "标签卡";
@@ -2385,8 +2370,8 @@ namespace IOServers.print
                     }
                     else
                         keyname = " ";
-                    print_str = print_str.Substring(0, keyposition1 - 1) + keyname + print_str.Substring(keyposition1 - 1 + 6);
-                    keyposition1 += ((object)keyname == null ? -1 : keyname.Length - 1); ;
+                    print_str = print_str.Substring(0, keyPosition - 1) + keyname + print_str.Substring(keyPosition - 1 + 6);
+                    keyPosition += (keyname == null ? -1 : keyname.Length - 1); ;
                 }
                 sb.AppendLine(print_str);
             }
@@ -2418,8 +2403,8 @@ namespace IOServers.print
                     string print_str = g_PrintArray[i];
 
                     string keyname;
-                    int keyposition1 = 0;
-                    while ((keyname = GetPrintKey(print_str, ref keyposition1)) != "")
+                    int keyPosition = 0;
+                    while ((keyname = GetPrintKey(print_str, ref keyPosition)) != "")
                     {
                         if (keyname == "c_code")
                             keyname = info.var_license;
@@ -2435,8 +2420,8 @@ namespace IOServers.print
                             keyname = info.dec_tare + info.id_unit;
                         else
                             keyname = " ";
-                        print_str = print_str.Substring(0, keyposition1 - 1) + keyname + print_str.Substring(keyposition1 - 1 + 6);
-                        keyposition1 += ((object)keyname == null ? -1 : keyname.Length - 1); ;
+                        print_str = print_str.Substring(0, keyPosition - 1) + keyname + print_str.Substring(keyPosition - 1 + 6);
+                        keyPosition += (keyname == null ? -1 : keyname.Length - 1); ;
                     }
                     sb.AppendLine(print_str);
                 }
@@ -2475,8 +2460,8 @@ namespace IOServers.print
                 string print_str = g_PrintArray[i];
 
                 string keyname;
-                int keyposition1 = 0;
-                while ((keyname = GetPrintKey(print_str, ref keyposition1)) != "")
+                int keyPosition = 0;
+                while ((keyname = GetPrintKey(print_str, ref keyPosition)) != "")
                 {
                     if (keyname == "T_LABL")
                         keyname = strMark + "存储卡";
@@ -2728,8 +2713,8 @@ namespace IOServers.print
                         keyname = info.Container_Code;
                     else
                         keyname = " ";
-                    print_str = print_str.Substring(0, keyposition1 - 1) + keyname + print_str.Substring(keyposition1 - 1 + 6);
-                    keyposition1 += ((object)keyname == null ? -1 : keyname.Length - 1); ;
+                    print_str = print_str.Substring(0, keyPosition - 1) + keyname + print_str.Substring(keyPosition - 1 + 6);
+                    keyPosition += (keyname == null ? -1 : keyname.Length - 1); ;
                 }
                 sb.AppendLine(print_str);
             }
@@ -2750,7 +2735,7 @@ namespace IOServers.print
             MaterialInfo mi = null;
             // Product labels always use OUTPUT_PROD.PRN. If it is missing, the lookup falls back
             // to OUTPUT.PRN.
-            if (LoadPrintFile("OUTPUT_PROD.PRN") == 0) return;
+            if (LoadPrintFile(g_PrintFile_PROD) == 0) return;
 
             StringBuilder sb = new StringBuilder();
             for (int i = 0; i < g_PrintArray.Count; i++)
@@ -2758,8 +2743,8 @@ namespace IOServers.print
                 string print_str = g_PrintArray[i];
 
                 string keyname;
-                int keyposition1 = 0;
-                while ((keyname = GetPrintKey(print_str, ref keyposition1)) != "")
+                int keyPosition = 0;
+                while ((keyname = GetPrintKey(print_str, ref keyPosition)) != "")
                 {
                     if (keyname == "T_LABL")
                         keyname = strMark + "存储卡";
@@ -2978,8 +2963,8 @@ namespace IOServers.print
                         keyname = info.Container_Code;
                     else
                         keyname = " ";
-                    print_str = print_str.Substring(0, keyposition1 - 1) + keyname + print_str.Substring(keyposition1 - 1 + 6);
-                    keyposition1 += ((object)keyname == null ? -1 : keyname.Length - 1); ;
+                    print_str = print_str.Substring(0, keyPosition - 1) + keyname + print_str.Substring(keyPosition - 1 + 6);
+                    keyPosition += (keyname == null ? -1 : keyname.Length - 1); ;
                 }
                 sb.AppendLine(print_str);
             }
