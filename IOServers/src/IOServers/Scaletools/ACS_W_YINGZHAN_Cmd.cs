@@ -348,8 +348,6 @@ namespace IOServers.Scaletools
         {
             try
             {
-                string responseHex = BitConverter.ToString(response, 0, length).Replace("-", " ");
-                
                 // 9 bytes is the smallest valid reply: address, function, byte count, 4 data bytes
                 // and 2 CRC bytes.
                 if (length < 9 || response[0] != slaveAddress)
@@ -385,7 +383,7 @@ namespace IOServers.Scaletools
                 ushort regHigh = (ushort)((response[5] << 8) | response[6]);
 
                 // 合并为32位有符号整数（重量低16位 + 重量高16位）
-                int grossWeight = (int)((regHigh << 16) | regLow);
+                int grossWeight = (regHigh << 16) | regLow;
 
                 // 检查重量是否在合法范围内（量程 ±3kg = ±300000）
                 if (grossWeight < -300000 || grossWeight > 300000)

@@ -48,9 +48,8 @@ namespace IOServers.Scaletools
 
         public string GetScaleAll(int scalno)
         {
-            string retStr = "";
             this.ss_client.ACS_W_YINGZHAN_GetWeight(ref this.BalanceInfo);
-            double netNum = 0d;
+            double grossValue = 0d;
             double netValue = 0d;
             double tareValue = 0d;
             // A value that fails to parse counts as 0, so an unreadable net or tare gives a gross
@@ -59,8 +58,8 @@ namespace IOServers.Scaletools
             Double.TryParse(BalanceInfo.s_tare, out tareValue);
             // The balance reports net and tare, so gross is rebuilt as net plus tare, e.g. 1.5 net
             // and 0.2 tare give 1.7.
-            netNum = netValue + tareValue;
-            retStr = netNum.ToString() + ";" +
+            grossValue = netValue + tareValue;
+            return grossValue.ToString() + ";" +
                 this.BalanceInfo.s_tare + ";" +
                         this.BalanceInfo.s_gross_net + ";" +
                         this.BalanceInfo.s_unit + ";" +
@@ -69,7 +68,6 @@ namespace IOServers.Scaletools
                         this.BalanceInfo.b_Nweight.ToString() + ";" +
                         _cfg.lists[0].increament + ";" +
                         _cfg.lists[0].digital;
-            return retStr;
         }
 
         public bool DoScaleDisplayBlankSwitch(int scalno, bool blankDisplayFlag)
@@ -109,13 +107,13 @@ namespace IOServers.Scaletools
         public string GetScaleDisplayGross(int scalno)
         {
             this.ss_client.ACS_W_YINGZHAN_GetWeight(ref this.BalanceInfo);
-            double netValue = 0d;
             double grossValue = 0d;
+            double netValue = 0d;
             double tareValue = 0d;
-            Double.TryParse(BalanceInfo.s_gross_net, out grossValue);
+            Double.TryParse(BalanceInfo.s_gross_net, out netValue);
             Double.TryParse(BalanceInfo.s_tare, out tareValue);
-            netValue = grossValue + tareValue;
-            return netValue.ToString();
+            grossValue = netValue + tareValue;
+            return grossValue.ToString();
         }
 
         public string GetScaleDisplayNet(int scalno)

@@ -98,8 +98,7 @@ namespace IOServers.Scaletools
         /// </summary>
         public void GetScaleWeight(scaleData sd, int scale)
         {
-            int[] values = new int[28];
-            values = mb.Modbus_Read_Holding_Register(3, 40101, 28);
+            int[] values = mb.Modbus_Read_Holding_Register(3, 40101, 28);
             if (sd == null)
             {
                 sd = new scaleData();
@@ -123,24 +122,24 @@ namespace IOServers.Scaletools
             // The register at pos holds the high word. Swapping puts the low word first, which
             // BlockCopy lays out as a little-endian float: 0x41C8 at pos and 0x0000 at pos+1 give
             // 25.0f.
-            ushort [] heart = new ushort[2] { (ushort)values[pos+1],(ushort)values[pos]};
-            float[] logs = new float[1];
-            Buffer.BlockCopy(heart, 0, logs, 0, 4);
-            return logs[0];
+            ushort [] words = new ushort[2] { (ushort)values[pos+1],(ushort)values[pos]};
+            float[] result = new float[1];
+            Buffer.BlockCopy(words, 0, result, 0, 4);
+            return result[0];
         }
         private int convertInt(int[] values, int pos)
         {
-            int[] heart = new int[2] { values[pos], values[pos + 1] };
-            int[] logs = new int[1];
-            Buffer.BlockCopy(heart, 0, logs, 0, 4);
-            return logs[0];
+            int[] words = new int[2] { values[pos], values[pos + 1] };
+            int[] result = new int[1];
+            Buffer.BlockCopy(words, 0, result, 0, 4);
+            return result[0];
         }
         private short[] float2short(float f)
         {
-            short[] heart = new short[2];
-            float[] logs = new float[1] { f };
-            Buffer.BlockCopy(logs, 0, heart, 0, 4);
-            return heart;
+            short[] words = new short[2];
+            float[] source = new float[1] { f };
+            Buffer.BlockCopy(source, 0, words, 0, 4);
+            return words;
         }
         public bool IsScaleMotion()
         {
@@ -158,21 +157,20 @@ namespace IOServers.Scaletools
         }
 
         /// <summary>
-        /// Only sets bits, since value_move | (~value_move &amp; _word) equals value_move | _word.
+        /// Only sets bits, since shiftedValue | (~shiftedValue &amp; _word) equals shiftedValue | _word.
         /// With _word 0x01, value 1 and offset 2 the result is 0x05. A 0 in value never clears a
         /// bit.
         /// </summary>
         public static byte SetBits( byte _word,byte value, int offset)
         {
-          byte value_move = (byte)(value << offset);
-          byte xore_value = (byte)(~value_move & _word);
-          return (byte)(value_move | xore_value);
+          byte shiftedValue = (byte)(value << offset);
+          byte keptBits = (byte)(~shiftedValue & _word);
+          return (byte)(shiftedValue | keptBits);
         }
         public static short ToShort(byte[] numberBytes)
         {
             // Reads the first two bytes in platform byte order. Fewer than two bytes throws.
-            short returnValue = BitConverter.ToInt16(numberBytes, 0);
-            return returnValue;
+            return BitConverter.ToInt16(numberBytes, 0);
         }
 
         #region 方法重构调整
@@ -197,51 +195,38 @@ namespace IOServers.Scaletools
 
         public string GetScaleAll(int scalno)
         {
-            string bdata = "";
             GetScaleWeight(sd, scalno);
 
             // Same layout as the terminal reading plus a tenth field with the raw counts. Over-
             // and under-range are always "0".
-            bdata = (sd.net + sd.tare).ToString() + ";" + sd.tare.ToString() + ";" + sd.net.ToString() + ";" + sd.unit + ";" + (sd.isStable ? "1" : "0") + ";0;0;" + sd.Increment.ToString()+";"+sd.Digitals.ToString() + ";"+sd.counts.ToString() ;
-
-            return bdata;
+            return (sd.net + sd.tare).ToString() + ";" + sd.tare.ToString() + ";" + sd.net.ToString() + ";" + sd.unit + ";" + (sd.isStable ? "1" : "0") + ";0;0;" + sd.Increment.ToString()+";"+sd.Digitals.ToString() + ";"+sd.counts.ToString() ;
         }
 
         public string GetScaleDisplayUint(int scalno)
         {
-            string bdata = "";
             GetScaleWeight(sd, scalno);
               return sd.unit ;
         }
 
         string ScalesInf.GetScaleDisplayGross(int scalno)
         {
-            string bdata = "";
             GetScaleWeight(sd, scalno);
 
-            bdata = (sd.net + sd.tare).ToString();
-
-            return bdata;
+            return (sd.net + sd.tare).ToString();
         }
 
         public string GetScaleDisplayTare(int scalno)
         {
-            string bdata = "";
             GetScaleWeight(sd, scalno);
 
-            bdata = sd.tare.ToString();
-
-            return bdata;
+            return sd.tare.ToString();
         }
 
         public string GetScaleDisplayNet(int scalno)
         {
-        string bdata = "";
             GetScaleWeight(sd, scalno);
 
-            bdata = sd.net.ToString();
-
-            return bdata;
+            return sd.net.ToString();
         }
 
         public string[] GetScaleDisplayGNTUTSinfo(int scalno)

@@ -117,13 +117,13 @@ namespace IOServers.Scaletools
         /// <returns></returns>
         public bool DoScaleZeroCmd(int scaleNo, bool b)
         {
-            ushort data = (ushort)_scalePos[scaleNo].zero;
+            ushort registerAddress = (ushort)_scalePos[scaleNo].zero;
 
             // Writes one register at the channel's zero offset with the first half of
             // float2short(65535). Channel 3 has no zero register, so nothing is sent for it.
             if (_scalePos[scaleNo].num != 3)
             {
-                mb.SendFc16(slaveAddress, data, 1, float2short(65535));
+                mb.SendFc16(slaveAddress, registerAddress, 1, float2short(65535));
             }
             return true;
         }
@@ -136,11 +136,11 @@ namespace IOServers.Scaletools
         /// <returns></returns>
         public bool DoScaleClearTare(int scaleNo, bool b)
         {
-            ushort data = (ushort)_scalePos[scaleNo].doCmd;
+            ushort registerAddress = (ushort)_scalePos[scaleNo].doCmd;
             short[] outbuf = new short[1];
             // Writes a single zero word to the channel's doCmd register. DoScalePushButtonTare
             // writes 1 to the same register.
-            mb.SendFc16(slaveAddress, data, 1, outbuf);
+            mb.SendFc16(slaveAddress, registerAddress, 1, outbuf);
 
             return true;
         }
@@ -153,8 +153,8 @@ namespace IOServers.Scaletools
         /// <returns></returns>
         public bool DoScalePushButtonTare(int scaleNo, bool b)
         {
-            ushort data = (ushort)_scalePos[scaleNo].doCmd;
-            mb.SendFc16(slaveAddress, data, 1, new short[1]{1});
+            ushort registerAddress = (ushort)_scalePos[scaleNo].doCmd;
+            mb.SendFc16(slaveAddress, registerAddress, 1, new short[1]{1});
 
             return true;
 
@@ -167,11 +167,11 @@ namespace IOServers.Scaletools
         public bool DoScaleZeroStdCmd(int scaleNo)
         {
 
-            ushort data = (ushort)16;
+            ushort registerAddress = 16;
 
             // Writes two registers starting at address 16 regardless of channel, using the float
             // pattern of int.MaxValue.
-            mb.SendFc16(slaveAddress, data, 2, float2short(2147483647));
+            mb.SendFc16(slaveAddress, registerAddress, 2, float2short(2147483647));
             return true;
         }
         /// <summary>
@@ -204,13 +204,13 @@ namespace IOServers.Scaletools
             // Two-step write: the marker value goes to the channel's std register, then after a
             // 200 ms pause the weight float goes to fixed register 20. The order and the delay are
             // kept as shown.
-            ushort data = (ushort)_scalePos[scaleNo].std;
-            mb.SendFc16(slaveAddress, data, 2, float2short(2147483647));
+            ushort registerAddress = (ushort)_scalePos[scaleNo].std;
+            mb.SendFc16(slaveAddress, registerAddress, 2, float2short(2147483647));
             Thread.Sleep(200);
 
-            data = (ushort)20;
+            registerAddress = 20;
 
-            mb.SendFc16(slaveAddress, data, 2, float2short(weight));
+            mb.SendFc16(slaveAddress, registerAddress, 2, float2short(weight));
             return true;
         }
 
@@ -228,8 +228,7 @@ namespace IOServers.Scaletools
             // value.
             mb.SendFc3(slaveAddress, startAddress,1, ref shorts);
 
-            int divisions = shorts[0];
-            return divisions;
+            return shorts[0];
         }
 
 
@@ -292,13 +291,12 @@ namespace IOServers.Scaletools
             mb.SendFc3(slaveAddress, startAddress, numberOfPoints, ref shorts1);
             stdD.max = convertFloat(shorts1, (ushort)_scalePos[scale].max);
 
-            int Increment = (ushort)_scalePos[scale].Increment;
-            int digital = shorts1[Increment];
-            stdD.digital = digital;
+            int incrementPos = (ushort)_scalePos[scale].Increment;
+            stdD.digital = shorts1[incrementPos];
 
-            int unit = (ushort)_scalePos[scale].unit;
+            int unitPos = (ushort)_scalePos[scale].unit;
             // A register value of 0 maps to kg, 2 maps to g, and any other value maps to lb.
-            stdD.unit = shorts1[unit] == 0 ? "kg" : shorts1[unit] == 2 ? "g" : "lb";
+            stdD.unit = shorts1[unitPos] == 0 ? "kg" : shorts1[unitPos] == 2 ? "g" : "lb";
 
             return stdD;
         }
@@ -311,8 +309,8 @@ namespace IOServers.Scaletools
         /// <returns></returns>
         public bool DoScaleTareCmd(int scaleNo, float tare)
         {
-            ushort data = (ushort)_scalePos[scaleNo].doTare;
-            mb.SendFc16(slaveAddress, data, 2, float2short(tare));
+            ushort registerAddress = (ushort)_scalePos[scaleNo].doTare;
+            mb.SendFc16(slaveAddress, registerAddress, 2, float2short(tare));
 
             return true;
         }
@@ -380,8 +378,7 @@ namespace IOServers.Scaletools
 
         public static BitArray byte2bit(byte[] myBytes)
         {
-            BitArray ba = new BitArray(myBytes);
-            return ba;
+            return new BitArray(myBytes);
         }
 
 
@@ -391,14 +388,14 @@ namespace IOServers.Scaletools
         /// </summary>
         private byte[] int2byte(int f)
         {
-            byte[] shorts = new byte[2];
+            byte[] bytes = new byte[2];
             int[] dd = new[] { f };
 
-            Buffer.BlockCopy(dd, 0, shorts, 0, 2);
-            byte i1 = shorts[0];
-            shorts[0] = shorts[1];
-            shorts[1] = i1;
-            return shorts;
+            Buffer.BlockCopy(dd, 0, bytes, 0, 2);
+            byte i1 = bytes[0];
+            bytes[0] = bytes[1];
+            bytes[1] = i1;
+            return bytes;
         }
         /// <summary>
         /// 读取信息
@@ -414,7 +411,7 @@ namespace IOServers.Scaletools
 
             // This is big-endian: the value is built from bytes pos*2+3 and pos*2+4, so the first
             // three bytes of the frame are skipped.
-            return ((((int)dd[0]) << 8) + ((int)dd[1]));
+            return (dd[0] << 8) + dd[1];
 
         }
         /// <summary>
@@ -429,10 +426,10 @@ namespace IOServers.Scaletools
             // at pos 0 gives 65536.
             short[] data = { values[pos + 1], values[pos] };
 
-            int[] shorts = new int[1];
+            int[] result = new int[1];
 
-            Buffer.BlockCopy(data, 0, shorts, 0, 4);
-            return shorts[0];
+            Buffer.BlockCopy(data, 0, result, 0, 4);
+            return result[0];
         }
         /// <summary>
         /// 转换浮点数
@@ -444,10 +441,10 @@ namespace IOServers.Scaletools
         {
             short[] data = { values[pos + 1], values[pos] };
 
-            float[] shorts = new float[1];
+            float[] result = new float[1];
 
-            Buffer.BlockCopy(data, 0, shorts, 0, 4);
-            return shorts[0];
+            Buffer.BlockCopy(data, 0, result, 0, 4);
+            return result[0];
         }
 
 
@@ -462,10 +459,10 @@ namespace IOServers.Scaletools
             // Unlike convertFloats, the words are not swapped: word pos becomes the low half of
             // the float.
             short[] data = { values[pos], values[pos + 1] };
-            float[] shorts = new float[1];
+            float[] result = new float[1];
 
-            Buffer.BlockCopy(data, 0, shorts, 0, 4);
-            return shorts[0];
+            Buffer.BlockCopy(data, 0, result, 0, 4);
+            return result[0];
         }
 
         /// <summary>
@@ -510,28 +507,26 @@ namespace IOServers.Scaletools
         {
             // Shifts value to the offset. The result keeps the shifted bits and any _word bits
             // outside them, so bits can be set but never cleared.
-            byte _wordValueBid = (byte)(value << offset);
+            byte shiftedValue = (byte)(value << offset);
 
-            byte tempValueBid = (byte)(~_wordValueBid & _word);
+            byte keptBits = (byte)(~shiftedValue & _word);
 
-            return (byte)(_wordValueBid | tempValueBid);
+            return (byte)(shiftedValue | keptBits);
 
         }
 
         public static short ToShort(byte[] numberBytes)
         {
-            short result = BitConverter.ToInt16(numberBytes, 0);
-
-            return result;
+            return BitConverter.ToInt16(numberBytes, 0);
         }
 
         public bool DoScaleKeyboardTare(int scalno, string tare, bool errorPromptFlag)
         {
-            ushort data = (ushort)_scalePos[scalno].doTare;
+            ushort registerAddress = (ushort)_scalePos[scalno].doTare;
            
             // float.Parse throws on empty or non-numeric tare text, and nothing is written in that
             // case.
-            mb.SendFc16(slaveAddress, data, 2, float2short(float.Parse(tare)));
+            mb.SendFc16(slaveAddress, registerAddress, 2, float2short(float.Parse(tare)));
 
             return true;
         }
@@ -551,14 +546,12 @@ namespace IOServers.Scaletools
         public string GetScaleAll(int scalno)
         {
 
-            string message="";
             GetScaleWeight(sd, scalno);
 
             // Gross, tare, net and stable come from the register reads; unit, Increment and Digitals
             // are the configured ones. The over-capacity and negative fields are always 0.
-            message = (sd.net + sd.tare) + ";" + sd.tare + ";" + (sd.net) + ";" + sd.unit + ";" + (sd.isStable ? "1" : "0") + ";0;0;" + sd.Increment.ToString() + ";"+sd.Digitals.ToString();
+            return (sd.net + sd.tare) + ";" + sd.tare + ";" + (sd.net) + ";" + sd.unit + ";" + (sd.isStable ? "1" : "0") + ";0;0;" + sd.Increment.ToString() + ";"+sd.Digitals.ToString();
             //1078.890;10.110;1068.780;kg;1;0;0;0.020;3
-            return message;
         }
 
         public string GetScaleDisplayUint(int scalno)
@@ -571,36 +564,24 @@ namespace IOServers.Scaletools
         string ScalesInf.GetScaleDisplayGross(int scalno)
         {
 
-            string message = "";
-
             GetScaleWeight(sd, scalno);
 
-            message = (sd.net + sd.tare).ToString();
-
-            return message;
+            return (sd.net + sd.tare).ToString();
         }
 
         public string GetScaleDisplayTare(int scalno)
         {
-            string message = "";
-
             GetScaleWeight(sd, scalno);
 
-            message = sd.tare.ToString();
-
-            return message;
+            return sd.tare.ToString();
         }
 
         public string GetScaleDisplayNet(int scalno)
         {
 
-            string message = "";
-
             GetScaleWeight(sd, scalno);
 
-            message = sd.net.ToString();
-
-            return message;
+            return sd.net.ToString();
         }
 
         public string[] GetScaleDisplayGNTUTSinfo(int scalno)

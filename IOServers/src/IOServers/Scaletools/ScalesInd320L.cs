@@ -19,7 +19,7 @@ namespace IOServers.Scaletools
         modbus mb = new modbus();
         private scalePos[] _scalePos = new scalePos[3];
          private float[] _scale_Max = new float[3];
-        private bool[] arr_dataBits = new bool[16];
+        private bool[] incrementBits = new bool[16];
         private float _Increment = 0f;
         
         private int _digital = 2;  //增量倍率
@@ -65,17 +65,17 @@ namespace IOServers.Scaletools
                 string sflags = "";
                 // Reads the bit flags that hold the division code. Characters 4 to 7 of the bit
                 // string select the increment and the digit count.
-                arr_dataBits = mb.getIncrementByte(slaveAddress, 3, 1);
-                if(arr_dataBits.Length>0)
+                incrementBits = mb.getIncrementByte(slaveAddress, 3, 1);
+                if(incrementBits.Length>0)
                 {
-                    foreach (bool bit_value in arr_dataBits)
+                    foreach (bool bit_value in incrementBits)
                     {
                         sflags +=bit_value ? "1": "0";
                     }
                     // Throws if fewer than 8 bits come back. The code 1111 matches no case and
                     // leaves the previous increment in place.
-                    string s_2 = sflags.Substring(4, 4);
-                    switch(s_2)
+                    string divisionCode = sflags.Substring(4, 4);
+                    switch(divisionCode)
                     {
                         case "0000":
                             _Increment= 0.001f;
@@ -295,8 +295,8 @@ namespace IOServers.Scaletools
         /// <returns></returns>
         public bool DoScaleTareCmd(int scaleNo, float tare)
         {
-            ushort data = (ushort)_scalePos[scaleNo].doTare;
-            mb.SendFc16(slaveAddress, data, 2, float2short(tare));
+            ushort registerAddress = (ushort)_scalePos[scaleNo].doTare;
+            mb.SendFc16(slaveAddress, registerAddress, 2, float2short(tare));
             return true;
 
         }
@@ -341,10 +341,10 @@ namespace IOServers.Scaletools
         private float convertFloat(short[] values, int pos)
         {
             short[] data = { values[pos], values[pos + 1] };
-            float[] shorts = new float[1];
+            float[] result = new float[1];
 
-            Buffer.BlockCopy(data, 0, shorts, 0, 4);
-            return shorts[0];
+            Buffer.BlockCopy(data, 0, result, 0, 4);
+            return result[0];
         }
 
         private short[] float2short(float f)
@@ -387,25 +387,23 @@ namespace IOServers.Scaletools
 
         public static byte SetBits(byte _word, byte value, int offset)
         {
-            byte _wordValueBid = (byte)(value << offset);
+            byte shiftedValue = (byte)(value << offset);
 
-            byte tempValueBid = (byte)(~_wordValueBid & _word);
+            byte keptBits = (byte)(~shiftedValue & _word);
 
-            return (byte)(_wordValueBid | tempValueBid);
+            return (byte)(shiftedValue | keptBits);
 
         }
 
         public static short ToShort(byte[] numberBytes)
         {
-            short result = BitConverter.ToInt16(numberBytes, 0);
-
-            return result;
+            return BitConverter.ToInt16(numberBytes, 0);
         }
 
         public bool DoScaleKeyboardTare(int scalno, string tare, bool errorPromptFlag)
         {
-            ushort data = (ushort)_scalePos[scalno].doTare;
-            mb.SendFc16(slaveAddress, data, 2, float2short(float.Parse(tare)));
+            ushort registerAddress = (ushort)_scalePos[scalno].doTare;
+            mb.SendFc16(slaveAddress, registerAddress, 2, float2short(float.Parse(tare)));
             return true;
         }
 
@@ -423,13 +421,11 @@ namespace IOServers.Scaletools
 
         public string GetScaleAll(int scalno)
         {
-            string message = "";
             GetScaleWeight(sd, scalno);
             // Unlike ScalesIFS, the last two fields come from the increment and digit count
             // decoded in init.
-            message = (sd.net + sd.tare) + ";" + sd.tare + ";" + (sd.net) + ";" + sd.unit + ";" + (sd.isStable ? "1" : "0") + ";0;0;" + _Increment.ToString()+ ";" + _digital.ToString();
+            return (sd.net + sd.tare) + ";" + sd.tare + ";" + (sd.net) + ";" + sd.unit + ";" + (sd.isStable ? "1" : "0") + ";0;0;" + _Increment.ToString()+ ";" + _digital.ToString();
             //1078.890;10.110;1068.780;kg;1;0;0;0.020;3
-            return message;
         }
 
         public string GetScaleDisplayUint(int scalno)
@@ -442,36 +438,24 @@ namespace IOServers.Scaletools
         string ScalesInf.GetScaleDisplayGross(int scalno)
         {
 
-            string message = "";
-
             GetScaleWeight(sd, scalno);
 
-            message = (sd.net + sd.tare).ToString();
-
-            return message;
+            return (sd.net + sd.tare).ToString();
         }
 
         public string GetScaleDisplayTare(int scalno)
         {
-            string message = "";
-
             GetScaleWeight(sd, scalno);
 
-            message = sd.tare.ToString();
-
-            return message;
+            return sd.tare.ToString();
         }
 
         public string GetScaleDisplayNet(int scalno)
         {
 
-            string message = "";
-
             GetScaleWeight(sd, scalno);
 
-            message = sd.net.ToString();
-
-            return message;
+            return sd.net.ToString();
         }
 
         public string[] GetScaleDisplayGNTUTSinfo(int scalno)

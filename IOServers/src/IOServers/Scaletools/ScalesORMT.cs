@@ -31,14 +31,12 @@ namespace IOServers.Scaletools
         /// <returns></returns>
         public string GetScaleAll(int scalno)
         {
-            string s = "";
             ss_client.KeJie_GetWeight(ref BalanceInfo);
             // Nine semicolon-separated fields: gross, tare, net, kg, 1, over-capacity flag,
             // negative flag, increment, digits, then a tenth field with the config group. The
             // first field is the parsed net value, not net plus tare, and the unit and stable
             // fields are fixed text.
-            s = double.Parse(BalanceInfo.s_gross_net) + ";" + BalanceInfo.s_tare + ";" + BalanceInfo.s_gross_net + ";kg;1;" + BalanceInfo.b_overcap.ToString() + ";" + BalanceInfo.b_Nweight.ToString() + ";" + _cfg.lists[0].increament + ";" + _cfg.lists[0].digital + ";"+_cfg.group.ToString();
-            return s;
+            return double.Parse(BalanceInfo.s_gross_net) + ";" + BalanceInfo.s_tare + ";" + BalanceInfo.s_gross_net + ";kg;1;" + BalanceInfo.b_overcap.ToString() + ";" + BalanceInfo.b_Nweight.ToString() + ";" + _cfg.lists[0].increament + ";" + _cfg.lists[0].digital + ";"+_cfg.group.ToString();
         }
 
         /// <summary>
@@ -152,15 +150,15 @@ namespace IOServers.Scaletools
         {
             // If the configured increment is missing or cannot be parsed, 0 is returned instead of
             // an exception.
-            double db = 0;
+            double increment = 0;
             try
             {
-                db = double.Parse(_cfg.lists[0].increament);
+                increment = double.Parse(_cfg.lists[0].increament);
             }catch
             {
 
             }
-            return db;
+            return increment;
 
         }
 

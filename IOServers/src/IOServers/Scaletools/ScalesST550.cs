@@ -88,7 +88,7 @@ namespace IOServers.Scaletools
             s2.Increment = 15;
             s3.Increment = 0;
 
-            string digital = "0";
+            string incrementText = "0";
             // Only a config entry with no == 2 (the third register set) supplies a fixed increment
             // and decimal count. The indicator's resolution code is not used for that scale.
             var sca = _cfg.lists.Where(m => m.no == 2).FirstOrDefault();
@@ -98,13 +98,13 @@ namespace IOServers.Scaletools
                 // words. Reading 40 points covers all of it, while the default 30 stops at offset
                 // 29. The 60-word buffer in the read methods leaves room for this.
                 this.numberOfPoints = 40;
-                digital = sca.increament;
-                if (!string.IsNullOrEmpty(digital))
+                incrementText = sca.increament;
+                if (!string.IsNullOrEmpty(incrementText))
                 {
                     // float.Parse and int.Parse follow the current culture and throw on text they
                     // cannot read, so a bad config value stops init before the port opens. An
                     // empty digital field makes int.Parse throw.
-                    _Increment = float.Parse(digital);
+                    _Increment = float.Parse(incrementText);
                 }
                 _digital = int.Parse(sca.digital);
             }
@@ -145,13 +145,11 @@ namespace IOServers.Scaletools
         /// push-button tare and 4 as clear tare, as the three command methods show.
         /// </summary>
         public bool DoScaleZeroCmd(int scaleNo, bool b) {
-            scaleNo = scaleNo;
-
             byte by = 0;
 
             // scaleNo is the config position set in init and must be below the number of
             // configured scales.
-            ushort pintNo = (ushort)_scalePos[scaleNo].doCmd;
+            ushort registerAddress = (ushort)_scalePos[scaleNo].doCmd;
 
             by = SetBits(by, 1, 7);
 
@@ -159,16 +157,14 @@ namespace IOServers.Scaletools
             byte[] b1 = new byte[] { a1, by };
             short a2 = ToShort(b1);
 
-            mb.SendFc16(slaveAddress, pintNo, 1, new short[] { 1 });
+            mb.SendFc16(slaveAddress, registerAddress, 1, new short[] { 1 });
             return true;
         }
 
         public bool DoScaleClearTare(int scaleNo, bool b) {
-            scaleNo = scaleNo;
-
             byte by = 0;
 
-            ushort pintNo = (ushort)_scalePos[scaleNo].doCmd;
+            ushort registerAddress = (ushort)_scalePos[scaleNo].doCmd;
 
             by = SetBits(by, 1, 2);
 
@@ -176,17 +172,15 @@ namespace IOServers.Scaletools
             byte[] b1 = new byte[] { by, a1 };
             short a2 = ToShort(b1);
 
-            mb.SendFc16(slaveAddress, pintNo, 1, new short[] { 4 });
+            mb.SendFc16(slaveAddress, registerAddress, 1, new short[] { 4 });
 
             return true;
         }
 
         public bool DoScalePushButtonTare(int scaleNo, bool b) {
-            scaleNo = scaleNo;
-
             byte by = 0;
 
-            ushort pintNo = (ushort)_scalePos[scaleNo].doCmd;
+            ushort registerAddress = (ushort)_scalePos[scaleNo].doCmd;
 
             by = SetBits(by, 1, 1);
 
@@ -194,7 +188,7 @@ namespace IOServers.Scaletools
             byte[] b1 = new byte[] { a1, by };
             short a2 = ToShort(b1);
 
-            mb.SendFc16(slaveAddress, pintNo, 1, new short[] { 2 });
+            mb.SendFc16(slaveAddress, registerAddress, 1, new short[] { 2 });
 
             return true;
         }
@@ -205,10 +199,10 @@ namespace IOServers.Scaletools
         /// </summary>
         public bool DoScaleZeroStdCmd(int scaleNo)
         {
-            ushort pintNo = (ushort)_scalePos[scaleNo].zero;
+            ushort registerAddress = (ushort)_scalePos[scaleNo].zero;
             if (_scalePos[scaleNo].num!=3)
             {
-                mb.SendFc16(slaveAddress, pintNo, 1, new short[] { 1 });
+                mb.SendFc16(slaveAddress, registerAddress, 1, new short[] { 1 });
             }
 
             return true;
@@ -216,11 +210,11 @@ namespace IOServers.Scaletools
 
         public bool DoScaleWeightStdCmd(int scaleNo, float weight)
         {
-            ushort pintNo = (ushort)_scalePos[scaleNo].std;
+            ushort registerAddress = (ushort)_scalePos[scaleNo].std;
             if (_scalePos[scaleNo].num != 3)
             {
                 // A float takes two registers. float2short sets the word order.
-                mb.SendFc16(slaveAddress, pintNo, 2, float2short(weight));
+                mb.SendFc16(slaveAddress, registerAddress, 2, float2short(weight));
             }
 
             return true;
@@ -464,13 +458,13 @@ namespace IOServers.Scaletools
         public static byte SetBits(byte _word, byte value, int offset)
         {
             //将对应的bit位设值为value[0]或value[1]
-            byte val1 = (byte)(value << offset);
+            byte shiftedValue = (byte)(value << offset);
             // Clears the target bits before OR-ing, so only the shifted value decides them. For
             // example, word 0x05 with value 1 at offset 1 gives 0x07. A value of 0 leaves the word
             // unchanged, and a value above 1 also sets the bits above offset.
-            byte val = (byte)(~val1 & _word);
+            byte keptBits = (byte)(~shiftedValue & _word);
 
-            return (byte)(val1 | val);
+            return (byte)(shiftedValue | keptBits);
         }
 
         /// <summary>
@@ -481,10 +475,9 @@ namespace IOServers.Scaletools
         public static short ToShort(byte[] numberBytes)
         {
             //获取short类型数据
-            short x = BitConverter.ToInt16(numberBytes, 0);
             // Byte order follows BitConverter, which uses machine order. On little-endian {0x00,
             // 0x80} gives 0x8000, which is -32768.
-            return x;
+            return BitConverter.ToInt16(numberBytes, 0);
         }
         public bool DoScaleKeyboardTare(int scalno, string tare, bool errorPromptFlag)
         {
@@ -510,43 +503,34 @@ namespace IOServers.Scaletools
 
         public string GetScaleAll(int scalno)
         {
-            string val = "";
             GetScaleWeight(sd, scalno);
             // Format is gross;tare;net;unit;stable(1/0);0;0;increment;decimals. Gross is computed
             // as net + tare, not read from the device.
-            val = (sd.net + sd.tare) + ";" + sd.tare + ";" + sd.net + ";" + sd.unit + ";" + (sd.isStable ? "1" : "0") + ";" + "0" + ";0;" + sd.Increment + ";" + sd.Digitals;
-            return val;
+            return (sd.net + sd.tare) + ";" + sd.tare + ";" + sd.net + ";" + sd.unit + ";" + (sd.isStable ? "1" : "0") + ";" + "0" + ";0;" + sd.Increment + ";" + sd.Digitals;
         }
 
         public string GetScaleDisplayUint(int scalno)
         {
-            string val = "";
             GetScaleWeight(sd, scalno);
             return sd.unit;
         }
 
         string ScalesInf.GetScaleDisplayGross(int scalno)
         {
-            string val = "";
             GetScaleWeight(sd, scalno);
-            val = (sd.net + sd.tare).ToString();
-            return val;
+            return (sd.net + sd.tare).ToString();
         }
 
         public string GetScaleDisplayTare(int scalno)
         {
-            string val = "";
             GetScaleWeight(sd, scalno);
-            val = sd.tare.ToString();
-            return val;
+            return sd.tare.ToString();
         }
 
         public string GetScaleDisplayNet(int scalno)
         {
-            string val = "";
             GetScaleWeight(sd, scalno);
-            val = sd.net.ToString();
-            return val;
+            return sd.net.ToString();
         }
 
         public string[] GetScaleDisplayGNTUTSinfo(int scalno)
@@ -824,8 +808,6 @@ namespace IOServers.Scaletools
             s3.Increment = 14;
             s4.Increment = 15;
 
-            string digital = "0";
-
 
             s1.std = 26;
             s2.std = 28;
@@ -856,8 +838,6 @@ namespace IOServers.Scaletools
 
         public bool DoScaleZeroCmd(int scaleNo, bool b)
         {
-            scaleNo = scaleNo;
-
             byte by = 0;
             // Converts the caller index to the slave and local register set, for example 3 becomes
             // slave 2 with set 1. From here on, scaleNo is the local index.
@@ -879,7 +859,7 @@ namespace IOServers.Scaletools
                 slaveAddress = byte.Parse("1");
             }
 
-            ushort pintNo = (ushort)_scalePos[scaleNo].doCmd;
+            ushort registerAddress = (ushort)_scalePos[scaleNo].doCmd;
 
             by = SetBits(by, 1, 7);
 
@@ -887,14 +867,12 @@ namespace IOServers.Scaletools
             byte[] b1 = new byte[] { a1, by };
             short a2 = ToShort(b1);
 
-            mb.SendFc16(slaveAddress, pintNo, 1, new short[] { 1 });
+            mb.SendFc16(slaveAddress, registerAddress, 1, new short[] { 1 });
             return true;
         }
 
         public bool DoScaleClearTare(int scaleNo, bool b)
         {
-            scaleNo = scaleNo;
-
             byte by = 0;
             if (scaleNo > 1)
             {
@@ -913,7 +891,7 @@ namespace IOServers.Scaletools
             {
                 slaveAddress = byte.Parse("1");
             }
-            ushort pintNo = (ushort)_scalePos[scaleNo].doCmd;
+            ushort registerAddress = (ushort)_scalePos[scaleNo].doCmd;
 
             by = SetBits(by, 1, 2);
 
@@ -921,14 +899,13 @@ namespace IOServers.Scaletools
             byte[] b1 = new byte[] { by, a1 };
             short a2 = ToShort(b1);
 
-            mb.SendFc16(slaveAddress, pintNo, 1, new short[] { 4 });
+            mb.SendFc16(slaveAddress, registerAddress, 1, new short[] { 4 });
 
             return true;
         }
 
         public bool DoScalePushButtonTare(int scaleNo, bool b)
         {
-            scaleNo = scaleNo;
             if (scaleNo > 1)
             {
                 slaveAddress = byte.Parse("2");
@@ -948,7 +925,7 @@ namespace IOServers.Scaletools
             }
             byte by = 0;
 
-            ushort pintNo = (ushort)_scalePos[scaleNo].doCmd;
+            ushort registerAddress = (ushort)_scalePos[scaleNo].doCmd;
 
             by = SetBits(by, 1, 1);
 
@@ -956,7 +933,7 @@ namespace IOServers.Scaletools
             byte[] b1 = new byte[] { a1, by };
             short a2 = ToShort(b1);
 
-            mb.SendFc16(slaveAddress, pintNo, 1, new short[] { 2 });
+            mb.SendFc16(slaveAddress, registerAddress, 1, new short[] { 2 });
 
             return true;
         }
@@ -980,10 +957,10 @@ namespace IOServers.Scaletools
             {
                 slaveAddress = byte.Parse("1");
             }
-            ushort pintNo = (ushort)_scalePos[scaleNo].zero;
+            ushort registerAddress = (ushort)_scalePos[scaleNo].zero;
             if (_scalePos[scaleNo].num != 3)
             {
-                mb.SendFc16(slaveAddress, pintNo, 1, new short[] { 1 });
+                mb.SendFc16(slaveAddress, registerAddress, 1, new short[] { 1 });
             }
 
             return true;
@@ -1008,10 +985,10 @@ namespace IOServers.Scaletools
             {
                 slaveAddress = byte.Parse("1");
             }
-            ushort pintNo = (ushort)_scalePos[scaleNo].std;
+            ushort registerAddress = (ushort)_scalePos[scaleNo].std;
             if (_scalePos[scaleNo].num != 3)
             {
-                mb.SendFc16(slaveAddress, pintNo, 2, float2short(weight));
+                mb.SendFc16(slaveAddress, registerAddress, 2, float2short(weight));
             }
 
             return true;
@@ -1291,10 +1268,10 @@ namespace IOServers.Scaletools
         public static byte SetBits(byte _word, byte value, int offset)
         {
             //将对应的bit位设值为value[0]或value[1]
-            byte val1 = (byte)(value << offset);
-            byte val = (byte)(~val1 & _word);
+            byte shiftedValue = (byte)(value << offset);
+            byte keptBits = (byte)(~shiftedValue & _word);
 
-            return (byte)(val1 | val);
+            return (byte)(shiftedValue | keptBits);
         }
 
         /// <summary>
@@ -1305,8 +1282,7 @@ namespace IOServers.Scaletools
         public static short ToShort(byte[] numberBytes)
         {
             //获取short类型数据
-            short x = BitConverter.ToInt16(numberBytes, 0);
-            return x;
+            return BitConverter.ToInt16(numberBytes, 0);
         }
         public bool DoScaleKeyboardTare(int scalno, string tare, bool errorPromptFlag)
         {
@@ -1346,41 +1322,32 @@ namespace IOServers.Scaletools
 
         public string GetScaleAll(int scalno)
         {
-            string val = "";
             GetScaleWeight(sd, scalno);
-            val = (sd.net + sd.tare) + ";" + sd.tare + ";" + sd.net + ";" + sd.unit + ";" + (sd.isStable ? "1" : "0") + ";" + "0" + ";0;" + sd.Increment + ";" + sd.Digitals;
-            return val;
+            return (sd.net + sd.tare) + ";" + sd.tare + ";" + sd.net + ";" + sd.unit + ";" + (sd.isStable ? "1" : "0") + ";" + "0" + ";0;" + sd.Increment + ";" + sd.Digitals;
         }
 
         public string GetScaleDisplayUint(int scalno)
         {
-            string val = "";
             GetScaleWeight(sd, scalno);
             return sd.unit;
         }
 
         string ScalesInf.GetScaleDisplayGross(int scalno)
         {
-            string val = "";
             GetScaleWeight(sd, scalno);
-            val = (sd.net + sd.tare).ToString();
-            return val;
+            return (sd.net + sd.tare).ToString();
         }
 
         public string GetScaleDisplayTare(int scalno)
         {
-            string val = "";
             GetScaleWeight(sd, scalno);
-            val = sd.tare.ToString();
-            return val;
+            return sd.tare.ToString();
         }
 
         public string GetScaleDisplayNet(int scalno)
         {
-            string val = "";
             GetScaleWeight(sd, scalno);
-            val = sd.net.ToString();
-            return val;
+            return sd.net.ToString();
         }
 
         public string[] GetScaleDisplayGNTUTSinfo(int scalno)
