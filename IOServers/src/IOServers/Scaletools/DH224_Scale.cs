@@ -42,7 +42,7 @@ namespace IOServers.Scaletools
         private const int BUFFER_SIZE = 128;
         private DH224_Balance_Info Balance_Info = new DH224_Balance_Info();
 
-        private char[] DH224_res = new char[128];
+        private char[] DH224_res = new char[BUFFER_SIZE];
         
         private int CmdCount = 0;
         private bool b_cmd_zero = false;
@@ -258,43 +258,43 @@ namespace IOServers.Scaletools
         {
             // Fields sit at fixed positions: 0-1 is the status, 2-11 is the ten-character weight
             // field with its spaces and sign, and 12 is the first character of the unit.
-            char[] data = new char[2];
-            data[0] = DH224_res[0];
-            data[1] = DH224_res[1];
-            string s1 = new string(data);
-            char[] a = new char[10];
-            a[0] = DH224_res[2];
-            a[1] = DH224_res[3];
-            a[2] = DH224_res[4];
-            a[3] = DH224_res[5];
-            a[4] = DH224_res[6];
-            a[5] = DH224_res[7];
-            a[6] = DH224_res[8];
-            a[7] = DH224_res[9];
-            a[8] = DH224_res[10];
-            a[9] = DH224_res[11];
-            string s2 = new string(a);
-            char[] b = new char[1];
-            b[0] = DH224_res[12];
-            string s3 = new string(b);
-            byte b1 = 0;
+            char[] status_chars = new char[2];
+            status_chars[0] = DH224_res[0];
+            status_chars[1] = DH224_res[1];
+            string status_code = new string(status_chars);
+            char[] weight_chars = new char[10];
+            weight_chars[0] = DH224_res[2];
+            weight_chars[1] = DH224_res[3];
+            weight_chars[2] = DH224_res[4];
+            weight_chars[3] = DH224_res[5];
+            weight_chars[4] = DH224_res[6];
+            weight_chars[5] = DH224_res[7];
+            weight_chars[6] = DH224_res[8];
+            weight_chars[7] = DH224_res[9];
+            weight_chars[8] = DH224_res[10];
+            weight_chars[9] = DH224_res[11];
+            string w_code = new string(weight_chars);
+            char[] unit_chars = new char[1];
+            unit_chars[0] = DH224_res[12];
+            string unit_code = new string(unit_chars);
+            byte isStatic = 0;
 
             // Stable only for "ST"; "US" reads as unstable.
-            if (s1 == "ST")
-                b1 = 1;
+            if (status_code == "ST")
+                isStatic = 1;
             else
-                b1 = 0;//s1是ST的话 b1=1  其他 b1=0
+                isStatic = 0;//status_code是ST的话 isStatic=1  其他 isStatic=0
 
             DH224_MUTEX_Lock();
 
             Balance_Info.b_connect = 1;
-            Balance_Info.s_gross_net = s2;
-            Balance_Info.b_static = b1;
+            Balance_Info.s_gross_net = w_code;
+            Balance_Info.b_static = isStatic;
             // The overload, zero-centre and net-mode flags are always cleared on each poll.
             Balance_Info.b_Nweight = 0;
             Balance_Info.b_overcap = 0;
             Balance_Info.b_coz = 0;
-            Balance_Info.s_unit = s3;
+            Balance_Info.s_unit = unit_code;
             // Net mode follows the stored tare, where the text "0" means no tare.
             Balance_Info.b_net = (Balance_Info.s_tare == "0") ? (byte)0 : (byte)1;
 

@@ -252,16 +252,16 @@ namespace IOServers.Scaletools
         /// </summary>
         private void format_balance()
         {
-            char[] temp = new char[2] { KHW30_res[0], KHW30_res[1] };
-            string status_code = new string(temp);
-            string nucleus_code = KHW30_res[6].ToString().Trim();
+            char[] status_chars = new char[2] { KHW30_res[0], KHW30_res[1] };
+            string status_code = new string(status_chars);
+            string sign_code = KHW30_res[6].ToString().Trim();
             //subString (7, 13)
-            char[] temp1 = new char[7] { KHW30_res[7], KHW30_res[8], KHW30_res[9], KHW30_res[10], KHW30_res[11], KHW30_res[12],KHW30_res[13]};
-            string w_code = new string(temp1).Trim();
+            char[] weight_chars = new char[7] { KHW30_res[7], KHW30_res[8], KHW30_res[9], KHW30_res[10], KHW30_res[11], KHW30_res[12],KHW30_res[13]};
+            string w_code = new string(weight_chars).Trim();
 
             //substring (14,16)
-            char[] temp2 = new char[3] { KHW30_res[14], KHW30_res[15],KHW30_res[16] };
-            string unit_code = new string(temp2).Trim();
+            char[] unit_chars = new char[3] { KHW30_res[14], KHW30_res[15],KHW30_res[16] };
+            string unit_code = new string(unit_chars).Trim();
             byte isStatic = 0;
             // Only ST marks the reading stable, and OV sets overload. US leaves both flags at 0.
             if (status_code == "ST")
@@ -274,7 +274,7 @@ namespace IOServers.Scaletools
             Balance_Info.b_connect = 1;
             // Unlike the out-of-range handling in other frames, the weight is stored even for OV
             // and US.
-            Balance_Info.s_gross_net = nucleus_code + w_code;
+            Balance_Info.s_gross_net = sign_code + w_code;
             Balance_Info.b_static = isStatic;    // 增加稳定性判断
             Balance_Info.b_Nweight = 0;    // =1,表示零重或欠载
             Balance_Info.b_overcap = isOL;    // =1,表示过载

@@ -13,13 +13,13 @@ namespace IOServers.Scaletools
     {
         public configs _cfg;
         /// <summary>
-        /// A frame starts with SC and ends with LF. WaitCmdResponse tests the literal '=' for the
+        /// A frame starts with SC and ends with END_CHAR. WaitCmdResponse tests END_CHAR for the
         /// end.
         /// </summary>
         private const char SC = '.';
-        private const char LF = '=';
+        private const char END_CHAR = '=';
         private const int BUFFER_SIZE = 8;
-        private char[] SICS_res = new char[8];
+        private char[] SICS_res = new char[BUFFER_SIZE];
         private t_Balance_Info Balance_Info = new t_Balance_Info();
         private int enter_timer_flag = 0;
         private Thread pThread = null;
@@ -131,7 +131,7 @@ namespace IOServers.Scaletools
                 if (bstart == 1)
                 {
                     SICS_res[n++] = tmp;
-                    if (tmp == '=' || n >= BUFFER_SIZE)
+                    if (tmp == END_CHAR || n >= BUFFER_SIZE)
                     {
                         break;
                     }

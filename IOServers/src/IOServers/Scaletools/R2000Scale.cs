@@ -153,25 +153,25 @@ namespace IOServers.Scaletools
                 {
                     // Once bytes are waiting, ReadLine blocks until the port's NewLine arrives,
                     // and Timeout counts only idle waits. The returned text excludes the NewLine.
-                    string number = comm.ReadLine();
+                    string line = comm.ReadLine();
                     //读取串口缓存串计算长度
 
-                    nOffset = number.Length;
+                    nOffset = line.Length;
                     // Shorter lines are skipped and waiting continues. Only a line of at least 23
                     // characters ends the loop.
-                    if (number.Length>=23)
+                    if (line.Length>=23)
                     {
 
                         R2000_MUTEX_Lock();
                         Balance_Info.b_connect = 1;
                         // Characters 0-10 are the weight, kept untrimmed, and characters 11-22 are
                         // the unit, trimmed.
-                        Balance_Info.s_gross_net = number.Substring(0, 11);
+                        Balance_Info.s_gross_net = line.Substring(0, 11);
                         Balance_Info.b_static = 1;    
                         Balance_Info.b_Nweight = 0;    
                         Balance_Info.b_overcap = 0;    
                         Balance_Info.b_coz = 0;    
-                        Balance_Info.s_unit = number.Substring(11, 12).Trim();
+                        Balance_Info.s_unit = line.Substring(11, 12).Trim();
                         // The reading is net only while a tare is held. A clear sets the tare back
                         // to exactly "0".
                         Balance_Info.b_net = (Balance_Info.s_tare=="0") ? (byte)0 : (byte)1;    
@@ -255,7 +255,6 @@ namespace IOServers.Scaletools
         {
             try
             {
-                string wt = Balance_Info.s_gross_net;
                 // A closed port makes the attempt fail, and the polling loop retries it until
                 // CmdCount reaches 3.
                 if (comm.IsOpen)

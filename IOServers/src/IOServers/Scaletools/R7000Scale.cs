@@ -13,8 +13,8 @@ namespace IOServers.Scaletools
     {
         public configs _cfg;
         #region 读取数据相关变量 
-        char[] SICS_cmd = new char[128];
-        char[] SICS_res = new char[128];
+        char[] SICS_cmd = new char[BUFFER_SIZE];
+        char[] SICS_res = new char[BUFFER_SIZE];
         const char CR = (char)13;
         const char LF = (char)10;
         const int BUFFER_SIZE = 128;
@@ -346,7 +346,6 @@ namespace IOServers.Scaletools
             try
             {
                 Array.Clear(SICS_res, 0, SICS_res.Length);
-                string bb = Balance_Info.s_gross_net;
                 if (comm.IsOpen)
                     comm.Write("T\r\n");
 

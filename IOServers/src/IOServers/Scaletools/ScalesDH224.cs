@@ -39,14 +39,13 @@ namespace IOServers.Scaletools
 
         public string GetScaleAll(int scalno)
         {
-            string s = "";
             // One poll fills the shared BalanceInfo; every field below comes from that same
             // reading, unlike separate getter calls, which each poll again.
             ss_client.DH224_GetWeight(ref BalanceInfo);
             // Fields are gross;tare;net;unit;stable;overcap;negative;increment;digits. Gross is
             // net plus tare, e.g. "120.5" and "30" give "150.5". double.Parse uses the current
             // culture and throws if either string is empty or not a number.
-            s = (double.Parse(BalanceInfo.s_gross_net) + double.Parse(BalanceInfo.s_tare)).ToString() + ";"
+            return (double.Parse(BalanceInfo.s_gross_net) + double.Parse(BalanceInfo.s_tare)).ToString() + ";"
                 + double.Parse(BalanceInfo.s_tare).ToString() + ";"
                 + double.Parse(BalanceInfo.s_gross_net).ToString() + ";"
                 + BalanceInfo.s_unit + ";"
@@ -55,7 +54,6 @@ namespace IOServers.Scaletools
                 + BalanceInfo.b_Nweight.ToString() + ";"
                 + _cfg.lists[0].increament + ";"
                 + _cfg.lists[0].digital;
-            return s;
         }
 
         public bool DoScaleDisplayBlankSwitch(int scalno, bool blankDisplayFlag)

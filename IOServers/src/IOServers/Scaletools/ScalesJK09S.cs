@@ -17,12 +17,10 @@ namespace IOServers.Scaletools
 
         public string GetScaleAll(int scalno)
         {
-            string s ="";
             ss_client.SICS_GetWeight(ref BalanceInfo);
             // Nine fields: gross (net plus tare), tare, net, unit, stable as 1 or 0, over-capacity
             // flag, negative flag, then increment and digits from the first config entry.
-            s = (double.Parse(BalanceInfo.s_gross_net)+double.Parse(BalanceInfo.s_tare)) + ";" + BalanceInfo.s_tare + ";" + BalanceInfo.s_gross_net + ";" + BalanceInfo.s_unit + ";" + ((BalanceInfo.b_static==1) ?1 : 0) + ";" + BalanceInfo.b_overcap.ToString() + ";" + BalanceInfo.b_Nweight.ToString() + ";"+_cfg.lists[0].increament+";"+_cfg.lists[0].digital;
-            return s;
+            return (double.Parse(BalanceInfo.s_gross_net)+double.Parse(BalanceInfo.s_tare)) + ";" + BalanceInfo.s_tare + ";" + BalanceInfo.s_gross_net + ";" + BalanceInfo.s_unit + ";" + ((BalanceInfo.b_static==1) ?1 : 0) + ";" + BalanceInfo.b_overcap.ToString() + ";" + BalanceInfo.b_Nweight.ToString() + ";"+_cfg.lists[0].increament+";"+_cfg.lists[0].digital;
         }
 
         public bool DoScaleDisplayBlankSwitch(int scalno,bool blankDisplayFlag)
@@ -79,17 +77,17 @@ namespace IOServers.Scaletools
 
         public double GetScaleIncrement(int scalno)
         {
-            double db = 0;
+            double increment = 0;
             try
             {
                 // If the configured increment is missing or cannot be parsed, 0 is returned.
-                db = double.Parse(_cfg.lists[0].increament);
+                increment = double.Parse(_cfg.lists[0].increament);
             }
             catch
             {
 
             }
-            return db;
+            return increment;
         }
 
         public void init(configs cfg)

@@ -40,7 +40,6 @@ namespace IOServers.Scaletools
 
         public string GetScaleAll(int scalno)
         {
-            string s = "";
             // One poll fills the shared BalanceInfo so all nine fields come from the same reading.
             ss_client.KHW30_GetWeight(ref BalanceInfo);
 
@@ -48,7 +47,7 @@ namespace IOServers.Scaletools
             // Fields are gross;tare;net;unit;stable;overcap;negative;increment;digits, with gross
             // as net plus tare, e.g. 80 + 20 gives "100". No gram-to-kilogram scaling is applied
             // here. double.Parse throws on an empty or non-numeric string.
-            s = (double.Parse(BalanceInfo.s_gross_net) + double.Parse(BalanceInfo.s_tare)).ToString() + ";"
+            return (double.Parse(BalanceInfo.s_gross_net) + double.Parse(BalanceInfo.s_tare)).ToString() + ";"
                 + double.Parse(BalanceInfo.s_tare).ToString() + ";"
                 + double.Parse(BalanceInfo.s_gross_net).ToString() + ";"
                 + BalanceInfo.s_unit + ";"
@@ -57,7 +56,6 @@ namespace IOServers.Scaletools
                 + BalanceInfo.b_Nweight.ToString() + ";"
                 + _cfg.lists[0].increament + ";"
                 + _cfg.lists[0].digital;
-            return s;
         }
 
         public bool DoScaleDisplayBlankSwitch(int scalno, bool blankDisplayFlag)

@@ -21,11 +21,10 @@ namespace IOServers.Scaletools
 
         public string GetScaleAll(int scalno)
         {
-            string s = "";
             ss_client.R2000_GetWeight(ref BalanceInfo);
             // gross;tare;net;unit;stable;overcap;negative;increment;digits. The balance sends the
             // weight padded with spaces, so tare and net go through double.Parse too.
-            s = (double.Parse(BalanceInfo.s_gross_net) + double.Parse(BalanceInfo.s_tare)).ToString() + ";"
+            return (double.Parse(BalanceInfo.s_gross_net) + double.Parse(BalanceInfo.s_tare)).ToString() + ";"
                 + double.Parse(BalanceInfo.s_tare).ToString() + ";"
                 + double.Parse(BalanceInfo.s_gross_net).ToString() + ";"
                 + BalanceInfo.s_unit + ";"
@@ -34,7 +33,6 @@ namespace IOServers.Scaletools
                 + BalanceInfo.b_Nweight.ToString() + ";"
                 + _cfg.lists[0].increament + ";"
                 + _cfg.lists[0].digital;
-            return s;
         }
 
         public bool DoScaleDisplayBlankSwitch(int scalno, bool blankDisplayFlag)

@@ -21,10 +21,9 @@ namespace IOServers.Scaletools
 
         public string GetScaleAll(int scalno)
         {
-            string s = "";
             ss_client.R7000_GetWeight(ref BalanceInfo);
             // gross;tare;net;unit;stable;overcap;negative;increment;digits.
-            s = (double.Parse(BalanceInfo.s_gross_net) + double.Parse(BalanceInfo.s_tare)).ToString() + ";"
+            return (double.Parse(BalanceInfo.s_gross_net) + double.Parse(BalanceInfo.s_tare)).ToString() + ";"
                 + double.Parse(BalanceInfo.s_tare).ToString() + ";"
                 + double.Parse(BalanceInfo.s_gross_net).ToString() + ";"
                 + BalanceInfo.s_unit + ";"
@@ -33,7 +32,6 @@ namespace IOServers.Scaletools
                 + BalanceInfo.b_Nweight.ToString() + ";"
                 + _cfg.lists[0].increament + ";"
                 + _cfg.lists[0].digital;
-            return s;
         }
 
         public bool DoScaleDisplayBlankSwitch(int scalno, bool blankDisplayFlag)

@@ -19,12 +19,10 @@ namespace IOServers.Scaletools
 
         public string GetScaleAll(int scalno)
         {
-            string s ="";
             ss_client.UWM_GetWeight(ref BalanceInfo);
             // Same layout as ScalesJK09S, except that tare and net are passed through double.Parse
             // before formatting. This drops any padding and throws on empty strings.
-            s = (double.Parse(BalanceInfo.s_gross_net)+double.Parse(BalanceInfo.s_tare)) + ";" + double.Parse(BalanceInfo.s_tare) + ";" + double.Parse(BalanceInfo.s_gross_net) + ";" + BalanceInfo.s_unit + ";" + ((BalanceInfo.b_static==1) ?1 : 0) + ";" + BalanceInfo.b_overcap.ToString() + ";" + BalanceInfo.b_Nweight.ToString() + ";"+_cfg.lists[0].increament+";"+_cfg.lists[0].digital;
-            return s;
+            return (double.Parse(BalanceInfo.s_gross_net)+double.Parse(BalanceInfo.s_tare)) + ";" + double.Parse(BalanceInfo.s_tare) + ";" + double.Parse(BalanceInfo.s_gross_net) + ";" + BalanceInfo.s_unit + ";" + ((BalanceInfo.b_static==1) ?1 : 0) + ";" + BalanceInfo.b_overcap.ToString() + ";" + BalanceInfo.b_Nweight.ToString() + ";"+_cfg.lists[0].increament+";"+_cfg.lists[0].digital;
         }
 
         public bool DoScaleDisplayBlankSwitch(int scalno,bool blankDisplayFlag)
@@ -88,16 +86,16 @@ namespace IOServers.Scaletools
 
         public double GetScaleIncrement(int scalno)
         {
-            double db = 0;
+            double increment = 0;
             try
             {
                 // If the configured increment is missing or cannot be parsed, 0 is returned.
-                db = double.Parse(_cfg.lists[0].increament);
+                increment = double.Parse(_cfg.lists[0].increament);
             }catch
             {
 
             }
-            return db;
+            return increment;
 
         }
 

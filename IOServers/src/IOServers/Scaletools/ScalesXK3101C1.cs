@@ -59,7 +59,7 @@ namespace IOServers.Scaletools
             sp2.Increment = 3;
             sp3.Increment = 3;
 
-            string digital = "0";
+            string increment = "0";
             // Only the entry with no == 2 changes the read; without it the read stays at 8
             // registers. float.Parse and int.Parse throw on text that is not a number, and
             // int.Parse also throws when digital is null.
@@ -68,11 +68,11 @@ namespace IOServers.Scaletools
             {
                 // 40 registers still fit the 60-element buffer in GetScaleWeight.
                 numberOfPoints = 40;
-                digital = sc.increament;
+                increment = sc.increament;
 
-                if(!string.IsNullOrEmpty(digital))
+                if(!string.IsNullOrEmpty(increment))
                 {
-                    _Increment = float.Parse(digital);
+                    _Increment = float.Parse(increment);
                 }
 
                 _digital = int.Parse(sc.digital);
@@ -109,22 +109,22 @@ namespace IOServers.Scaletools
         /// same register. scaleNo must be 0..255, or byte.Parse throws OverflowException. Returns
         /// true whatever the indicator replies.
         /// </summary>
-        public bool DoScaleZeroCmd(int scaleNo, bool b)
+        public bool DoScaleZeroCmd(int scaleNo, bool errorPromptFlag)
         {
 
-            mb.SendFc16(byte.Parse(scaleNo.ToString()) ,(short)26, 1, new short[] { (short)1 });
+            mb.SendFc16(byte.Parse(scaleNo.ToString()) ,26, 1, new short[] { 1 });
             return true;
         }
 
-        public bool DoScaleClearTare(int scaleNo, bool b)
+        public bool DoScaleClearTare(int scaleNo, bool errorPromptFlag)
         {
 
-            mb.SendFc16(byte.Parse(scaleNo.ToString()), (short)26, 1, new short[] { (short)4 });
+            mb.SendFc16(byte.Parse(scaleNo.ToString()), 26, 1, new short[] { 4 });
             return true;
         }
-        public bool DoScalePushButtonTare(int scaleNo, bool b)
+        public bool DoScalePushButtonTare(int scaleNo, bool errorPromptFlag)
         {
-            mb.SendFc16(byte.Parse(scaleNo.ToString()), (short)26, 1, new short[] { (short)2 });
+            mb.SendFc16(byte.Parse(scaleNo.ToString()), 26, 1, new short[] { 2 });
             return true;
         }
         public bool DoScaleZeroStdCmd(int scaleNo)
@@ -226,8 +226,7 @@ namespace IOServers.Scaletools
         /// </summary>
         public static short ToShort(byte[] numberBytes)
         {
-            short val = System.BitConverter.ToInt16(numberBytes, 0);
-            return val;
+            return System.BitConverter.ToInt16(numberBytes, 0);
         }
 
         public bool DoScaleKeyboardTare(int scalno, string tare, bool errorPromptFlag)
@@ -260,20 +259,16 @@ namespace IOServers.Scaletools
 
         public string GetScaleAll(int scalno)
         {
-            string ret = "";
             GetScaleWeight(sd, scalno);
             // Format is gross;tare;net;unit;stable;0;0;increment;places, with gross computed as
             // net + tare. Example: net 1.5 and tare 0.5 give "2;0.5;1.5;...".
-            ret = (sd.net + sd.tare)
+            return (sd.net + sd.tare)
                 + ";" + sd.tare + ";" + sd.net + ";" + sd.unit + ";" + (sd.isStable ? "1" : "0") + ";" + "0" + ";" + "0"
                 + ";" + sd.Increment + ";" + sd.Digitals;
-            return ret;
-
         }
 
         public string GetScaleDisplayUint(int scalno)
         {
-            string ret = "";
             GetScaleWeight(sd, scalno);
             return sd.unit;
         }
@@ -283,26 +278,20 @@ namespace IOServers.Scaletools
         /// </summary>
         string ScalesInf.GetScaleDisplayGross(int scalno)
         {
-            string ret = "";
             GetScaleWeight(sd, scalno);
-            ret = (sd.net + sd.tare).ToString();
-            return ret;
+            return (sd.net + sd.tare).ToString();
         }
 
         public string GetScaleDisplayTare(int scalno)
         {
-            string ret = "";
             GetScaleWeight(sd, scalno);
-            ret = sd.tare.ToString();
-            return ret;
+            return sd.tare.ToString();
         }
 
         public string GetScaleDisplayNet(int scalno)
         {
-            string ret = "";
             GetScaleWeight(sd, scalno);
-            ret = sd.net.ToString();
-            return ret;
+            return sd.net.ToString();
         }
 
         public string[] GetScaleDisplayGNTUTSinfo(int scalno)

@@ -234,21 +234,21 @@ namespace IOServers.Scaletools
         /// </summary>
         private void format_balance()
         {
-            char[] temp = new char[2] { UWM_res[0], UWM_res[1] };
-            string status_code = new string(temp);
-            string nucleus_code = UWM_res[6].ToString().Trim();
-            char[] temp1 = new char[9] { UWM_res[8], UWM_res[9], UWM_res[10], UWM_res[11], UWM_res[12], UWM_res[13], UWM_res[14], UWM_res[15], UWM_res[16] };
-            string w_code = new string(temp1).Trim();
+            char[] status_chars = new char[2] { UWM_res[0], UWM_res[1] };
+            string status_code = new string(status_chars);
+            string sign_code = UWM_res[6].ToString().Trim();
+            char[] weight_chars = new char[9] { UWM_res[8], UWM_res[9], UWM_res[10], UWM_res[11], UWM_res[12], UWM_res[13], UWM_res[14], UWM_res[15], UWM_res[16] };
+            string w_code = new string(weight_chars).Trim();
 
-            char[] temp2 = new char[3] { UWM_res[17], UWM_res[18], UWM_res[19] };
-            string unit_code = new string(temp2).Trim();
+            char[] unit_chars = new char[3] { UWM_res[17], UWM_res[18], UWM_res[19] };
+            string unit_code = new string(unit_chars).Trim();
 
             bool bOL_OU = false;
             byte isZero = 0;
             byte isOL = 0;
             // Anything other than a sign in column 6 marks an out-of-range frame. Column 12 then
             // holds L for underload or H for overload.
-            if (nucleus_code !="+" && nucleus_code !="-")
+            if (sign_code !="+" && sign_code !="-")
             {
                 bOL_OU = true;
                 if (UWM_res[12] == 'L')
@@ -262,7 +262,7 @@ namespace IOServers.Scaletools
             // An out-of-range frame keeps the previous weight instead of storing the marker text.
             if (!bOL_OU)
             {
-                Balance_Info.s_gross_net = nucleus_code + w_code;
+                Balance_Info.s_gross_net = sign_code + w_code;
             }
             Balance_Info.b_static = 1;
             Balance_Info.b_Nweight = isZero;    // =1,表示零重或欠载
