@@ -31,8 +31,8 @@ namespace IOServers
             // parity and one stop bit.
             int baudRate = 0x2580;
             int dataBits = 8;
-            Parity none = Parity.None;
-            StopBits one = StopBits.One;
+            Parity parity = Parity.None;
+            StopBits stopBits = StopBits.One;
             XElement element = XElement.Load("config.xml");
             foreach (XElement element2 in from ele in element.Elements("sigalLamp") select ele)
             {
@@ -46,51 +46,51 @@ namespace IOServers
                 {
                     this.slaveId = "1";
                 }
-                string str2 = null;
-                string str3 = null;
-                string str4 = null;
-                string str5 = null;
+                string baudRateText = null;
+                string dataBitsText = null;
+                string parityText = null;
+                string stopBitsText = null;
                 // If any of the four elements is missing, all four are dropped and the defaults
                 // above stay.
                 try
                 {
-                    str2 = element2.Element("baudRate").Value;
-                    str3 = element2.Element("dataBits").Value;
-                    str4 = element2.Element("parity").Value;
-                    str5 = element2.Element("stopBits").Value;
+                    baudRateText = element2.Element("baudRate").Value;
+                    dataBitsText = element2.Element("dataBits").Value;
+                    parityText = element2.Element("parity").Value;
+                    stopBitsText = element2.Element("stopBits").Value;
                 }
                 catch (Exception)
                 {
-                    str2 = null;
-                    str3 = null;
-                    str4 = null;
-                    str5 = null;
+                    baudRateText = null;
+                    dataBitsText = null;
+                    parityText = null;
+                    stopBitsText = null;
                 }
-                if (!string.IsNullOrEmpty(str2))
+                if (!string.IsNullOrEmpty(baudRateText))
                 {
-                    baudRate = int.Parse(str2);
-                    dataBits = int.Parse(str3);
+                    baudRate = int.Parse(baudRateText);
+                    dataBits = int.Parse(dataBitsText);
                     // An unknown parity letter keeps None, and stop bits other than "1" or "2"
                     // keep One.
-                    if (str4.ToLower() == "n")
+                    if (parityText.ToLower() == "n")
                     {
-                        none = Parity.None;
+                        parity = Parity.None;
                     }
-                    else if (str4.ToLower() == "o")
+                    else if (parityText.ToLower() == "o")
                     {
-                        none = Parity.Odd;
+                        parity = Parity.Odd;
                     }
-                    else if (str4.ToLower() == "e")
+                    else if (parityText.ToLower() == "e")
                     {
-                        none = Parity.Even;
+                        parity = Parity.Even;
                     }
-                    if (str5 == "1")
+                    if (stopBitsText == "1")
                     {
-                        one = StopBits.One;
+                        stopBits = StopBits.One;
                     }
-                    else if (str5 == "2")
+                    else if (stopBitsText == "2")
                     {
-                        one = StopBits.Two;
+                        stopBits = StopBits.Two;
                     }
                 }
                 break;
@@ -98,7 +98,7 @@ namespace IOServers
             // Without a server element the port is never opened.
             if (!string.IsNullOrEmpty(name))
             {
-                this._mb.Open(name, baudRate, dataBits, none, one);
+                this._mb.Open(name, baudRate, dataBits, parity, stopBits);
             }
         }
 

@@ -47,8 +47,8 @@ namespace IOServers
                 Parity parity = Parity.None;
                 // Stop bit codes other than 1, 2 or 3 leave StopBits.None.
                 StopBits stopBits = StopBits.None;
-                string str2 = "0";
-                string str3 = "0";
+                string parityCode = "0";
+                string stopBitsCode = "0";
                 // Only the first plc entry is used. A missing child element throws and is logged,
                 // and the port stays closed.
                 foreach (XElement element2 in from ele in element.Elements(tag) select ele)
@@ -56,12 +56,12 @@ namespace IOServers
                     name = element2.Element("server").Value;
                     baudRate = int.Parse(element2.Element("baudrate").Value);
                     dataBits = int.Parse(element2.Element("databits").Value);
-                    str2 = element2.Element("parity").Value;
-                    str3 = element2.Element("stopbits").Value;
+                    parityCode = element2.Element("parity").Value;
+                    stopBitsCode = element2.Element("stopbits").Value;
                     break;
                 }
                 // Parity codes are 1 odd, 2 even, 3 mark and 4 space. Any other code means none.
-                switch (str2)
+                switch (parityCode)
                 {
                     case "1":
                         parity = Parity.Odd;
@@ -79,7 +79,7 @@ namespace IOServers
                         parity = Parity.Space;
                         break;
                 }
-                switch (str3)
+                switch (stopBitsCode)
                 {
                     case "1":
                         stopBits = StopBits.One;
@@ -110,7 +110,6 @@ namespace IOServers
         /// </summary>
         public string getAddress(int start)
         {
-            string str = "-1";
             try
             {
                 short[] values = new short[60];
@@ -120,29 +119,28 @@ namespace IOServers
             catch (Exception exception)
             {
                 Log.WriteLog("getAddressValue", exception.Message);
-                return str;
+                return "-1";
             }
         }
 
         public bool sendMsg(PlcData p)
         {
-            bool flag = false;
-            bool flag2 = false;
+            bool claimed = false;
             try
             {
                 // Polls register 0 every 500 ms until the controller reports 0. It makes at most
                 // 40 more reads, about 20 s.
                 this._mb.SendFc3(this.slaveAddress, this.startAddress, this.numberOfPoints, ref this.values);
                 this.value_0 = this.values[0].ToString();
-                int num = 0;
-                while ((this.value_0 != "0") && (num < 40))
+                int polls = 0;
+                while ((this.value_0 != "0") && (polls < 40))
                 {
                     Thread.Sleep(500);
-                    num++;
+                    polls++;
                     this._mb.SendFc3(this.slaveAddress, this.startAddress, this.numberOfPoints, ref this.values);
                     this.value_0 = this.values[0].ToString();
                 }
-                // Gives up without writing anything. flag is still false, so the finally block
+                // Gives up without writing anything. claimed is still false, so the finally block
                 // leaves register 0 alone.
                 if (this.value_0 != "0")
                 {
@@ -151,7 +149,7 @@ namespace IOServers
                 // Claims the handshake. From here on, the finally block always writes 0 back to
                 // register 0.
                 this._mb.SendFc16(1, 0, 1, new short[] { 2 });
-                flag = true;
+                claimed = true;
                 // Slots 1 to 8 are checked in the snapshot read before the claim. The first slot
                 // holding 0 decides the action, and that branch always returns. If all eight slots
                 // are non-zero, nothing is written.
@@ -169,14 +167,12 @@ namespace IOServers
                         // Type "3" only logs register 9 and writes nothing besides the handshake.
                         if (p.flag_type == "3")
                         {
-                            short num3 = this.values[9];
-                            Log.WriteLog("line119", "(开始任务前)9号位状态:" + num3.ToString());
+                            Log.WriteLog("line119", "(开始任务前)9号位状态:" + this.values[9].ToString());
                             return true;
                         }
                         if (p.flag_type == "2")
                         {
-                            short num4 = this.values[9];
-                            Log.WriteLog("line119", "9号位状态:" + num4.ToString());
+                            Log.WriteLog("line119", "9号位状态:" + this.values[9].ToString());
                         }
                         // For type "2", the marker "type1", or "end" when the next location is not
                         // "type2", writes 45 to register 9 and 0 to register 11. These markers are
@@ -280,24 +276,21 @@ namespace IOServers
             }
             catch (Exception exception)
             {
-                string str = JsonConvert.SerializeObject(p);
-                Log.WriteLog("sendMsg", exception.Message + "||" + str);
-                flag2 = false;
-                return flag2;
+                Log.WriteLog("sendMsg", exception.Message + "||" + JsonConvert.SerializeObject(p));
+                return false;
             }
             finally
             {
-                if (flag)
+                if (claimed)
                 {
                     // new short[1] holds a single 0. Register 0 is released only when this call
                     // claimed it.
                     this._mb.SendFc16(1, 0, 1, new short[1]);
                 }
-                // The catch has already returned false, so apart from the timeout above, sendMsg
-                // returns true here, also when all eight slots are full.
-                flag2 = true;
             }
-            return flag2;
+            // The catch has already returned false, so apart from the timeout above, sendMsg
+            // returns true here, also when all eight slots are full.
+            return true;
         }
 
         public bool sendPosition2Line(string position)

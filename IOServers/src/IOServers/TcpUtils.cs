@@ -18,8 +18,6 @@ namespace IOServers
         /// <returns></returns>
         public Socket Connect()
         {
-            byte[] result = new byte[1024];
-
             newclient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             newclient.ReceiveTimeout = 3000;
             IPEndPoint ie = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 19201);
@@ -49,11 +47,11 @@ namespace IOServers
             {
                 try
                 {
-                    byte[] sendbytes = new byte[4096];
+                    byte[] receiveBuffer = new byte[4096];
                     this.newclient.Blocking = true;
-                    int rs = this.newclient.Receive(sendbytes);
-                    if (rs == 0) break;
-                    str = Encoding.UTF8.GetString(sendbytes, 0, rs);
+                    int received = this.newclient.Receive(receiveBuffer);
+                    if (received == 0) break;
+                    str = Encoding.UTF8.GetString(receiveBuffer, 0, received);
                 }
                 catch
                 {

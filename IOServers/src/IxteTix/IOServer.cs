@@ -286,14 +286,14 @@ namespace IxteTix
             // Relative path, so config.xml is resolved against the current working directory, not
             // the executable folder.
             XElement xe = XElement.Load("config.xml");//根据文件路径装入XML文档 
-            var xeScales = from ele in xe.Elements("sigalLamp") select ele;
+            var xeLamps = from ele in xe.Elements("sigalLamp") select ele;
 
             //读取板灯端口和地址
             string lampServer="";
             string lampSlaveId="1";
             // Only the first sigalLamp element is used; a missing slaveid falls back to address
             // "1".
-            foreach (XElement cs in xeScales)
+            foreach (XElement cs in xeLamps)
             {
                 lampServer = cs.Element("server").Value;
                 try
@@ -419,12 +419,12 @@ namespace IxteTix
                 }
 
                 //加载打印机的配置
-                var xe_cstypes = from ele in xeTerScales.Elements("prints") select ele;//得到根结点cstype 
-                var xe_cstype = from ele in xe_cstypes.Elements("print") select ele;
+                var xePrints = from ele in xeTerScales.Elements("prints") select ele;//得到根结点xePrints 
+                var xePrintList = from ele in xePrints.Elements("print") select ele;
                 int printGrp = 0;
-                foreach (XElement cstype in xe_cstype)
+                foreach (XElement xePrint in xePrintList)
                 {
-                    if (cstype.Attribute("valid").Value != "Y")//排除不生效的称台
+                    if (xePrint.Attribute("valid").Value != "Y")//排除不生效的称台
                     {
                         continue;
                     }
@@ -433,16 +433,16 @@ namespace IxteTix
 
                     // printGrp is counted but never read.
                     printGrp++;
-                    printcfg.types = cstype.Attribute("types").Value;
-                    printcfg.name = cstype.Attribute("name").Value;
-                    printcfg.server = cstype.Attribute("server").Value;
-                    printcfg.eqiupname = cstype.Attribute("eqiupname").Value;
-                    printcfg.template = cstype.Attribute("template").Value;
+                    printcfg.types = xePrint.Attribute("types").Value;
+                    printcfg.name = xePrint.Attribute("name").Value;
+                    printcfg.server = xePrint.Attribute("server").Value;
+                    printcfg.eqiupname = xePrint.Attribute("eqiupname").Value;
+                    printcfg.template = xePrint.Attribute("template").Value;
 
                     //获取校准的串口设置
                     try
                     {
-                        printcfg.baudRate = cstype.Attribute("baudRate").Value;
+                        printcfg.baudRate = xePrint.Attribute("baudRate").Value;
                     }
                     catch (Exception)
                     {
@@ -483,8 +483,7 @@ namespace IxteTix
             switch (cfg.types)
             {
                 case "com":
-                    PrtInf prt = new IOServers.print.PrintProcess(cfg);
-                    return prt;
+                    return new IOServers.print.PrintProcess(cfg);
                 default:
                     return null;
             }
@@ -532,24 +531,22 @@ namespace IxteTix
             string[] allData = cmd.Split(';');
 
             string result = "";
-            string zerorang="";
             string all = "";
-            string nullTip = "";
-            int groupTmp = 0;
-            int scaleTmp = 0;
+            int terminalIndex = 0;
+            int scaleNo = 0;
 
-            int int_sc = int.Parse(allData[1]);
+            int allNo = int.Parse(allData[1]);
 
             //查找需要查询的称台
-            scales scaleTmp1 = _allScales.Where(m => m.allNo == int_sc).FirstOrDefault();
+            scales scale = _allScales.Where(m => m.allNo == allNo).FirstOrDefault();
             // An unknown scale id returns an empty string, not an error result.
-            if (scaleTmp1 == null)
+            if (scale == null)
             {
                 return "";
             }
 
-            groupTmp = scaleTmp1.group - 1;
-            scaleTmp = scaleTmp1.no;
+            terminalIndex = scale.group - 1;
+            scaleNo = scale.no;
 
           
             try
@@ -560,55 +557,55 @@ namespace IxteTix
                 switch (allData[2].ToLower())
                 {
                     case "tare":
-                        _terminals[groupTmp].DoScalePushButtonTare(scaleTmp,true);
+                        _terminals[terminalIndex].DoScalePushButtonTare(scaleNo,true);
                         result = "ret;ok";
                         break;
 
                     case "taredigital":
-                        _terminals[groupTmp].DoScaleKeyboardTare(scaleTmp, allData[3],true);
+                        _terminals[terminalIndex].DoScaleKeyboardTare(scaleNo, allData[3],true);
                         result = "ret;ok";
                         break;
                     case "cleartare":
-                        _terminals[groupTmp].DoScaleClearTare(scaleTmp,true);
+                        _terminals[terminalIndex].DoScaleClearTare(scaleNo,true);
                         result = "ret;ok";
                         break;
                     case "increment":
-                        double increment = _terminals[groupTmp].GetScaleIncrement(scaleTmp);
+                        double increment = _terminals[terminalIndex].GetScaleIncrement(scaleNo);
                         result = "ret;ok;" + increment.ToString();
                         break;
 
                     case "zero":
-                        _terminals[groupTmp].DoScaleZeroCmd(scaleTmp,true);
+                        _terminals[terminalIndex].DoScaleZeroCmd(scaleNo,true);
                         result = "ret;ok";
                         break;
                     case "all":
-                        all = _terminals[groupTmp].GetScaleAll(scaleTmp);
+                        all = _terminals[terminalIndex].GetScaleAll(scaleNo);
                         result = "ret;ok;" + all;
                         break;
                     case "getstd":
                         //读取鼓的检定设置
-                        stdData msg=_terminals[groupTmp].GetScaleStd(scaleTmp);
+                        stdData msg=_terminals[terminalIndex].GetScaleStd(scaleNo);
                         result = "ret;ok;" + JsonConvert.SerializeObject(msg);
                         break;
                     case "setstd":
                         //设置鼓的检定设置
                         stdData stdMsg = JsonConvert.DeserializeObject<stdData>(allData[3]);
-                        bool setResult = _terminals[groupTmp].SetScaleStd(scaleTmp, stdMsg);
+                        bool setResult = _terminals[terminalIndex].SetScaleStd(scaleNo, stdMsg);
                         // Serializes the string, giving a quoted "Y" or "N" in the reply.
                         result = "ret;ok;" + JsonConvert.SerializeObject(setResult == true ? "Y" : "N");
                         break;
                     case "setweistd":
                         //设置标准砝码
-                        _terminals[groupTmp].DoScaleWeightStdCmd(scaleTmp, float.Parse(allData[3]));
+                        _terminals[terminalIndex].DoScaleWeightStdCmd(scaleNo, float.Parse(allData[3]));
                         result = "ret;ok;";
                         break;
                     case "counts":
                         //显示称台总数
                         allData[2] = _allScales.Count().ToString();
                         string scaleName = "";
-                        foreach (scales rs1 in _allScales)
+                        foreach (scales listedScale in _allScales)
                         {
-                            scaleName = scaleName + ";" + rs1.name;
+                            scaleName = scaleName + ";" + listedScale.name;
                         }
                         result = "ret;ok;" + allData[2] + scaleName;
                         break;
@@ -631,7 +628,6 @@ namespace IxteTix
         private string dealBattery(string cmd)
         {
             string resultBuild = "";
-            string resultTmp = "";
             if (_battery == null)
             {
                 _battery = new BatteryUtils();
@@ -639,8 +635,7 @@ namespace IxteTix
 
             try
             {
-                resultTmp = _battery.sendMsg();
-                resultBuild = "ret;ok;" + resultTmp;
+                resultBuild = "ret;ok;" + _battery.sendMsg();
             }
             catch (Exception ex)
             {
@@ -767,7 +762,7 @@ namespace IxteTix
             string result = "";
             if (_shareCom)
             {
-                int ids = 0;
+                int terminalIndex = 0;
                 // The terminal sharing the lamp port is found by its server name; its group gives
                 // the terminal index.
                 configs c = _configs.Where(m => m.server == lampComNo).FirstOrDefault();
@@ -776,10 +771,10 @@ namespace IxteTix
                     result= "ret;error";
                 }
                 
-                ids = c.group - 1;
+                terminalIndex = c.group - 1;
                 try
                 {
-                    _terminals[ids].setWarning(allData[1]);
+                    _terminals[terminalIndex].setWarning(allData[1]);
                     result = "ret;ok";
                 }
                 catch (Exception ex)
@@ -819,7 +814,6 @@ namespace IxteTix
         private string dealPrint(string cmd)
         {
             string result = "ret;ok";
-            byte[] buff = Encoding.ASCII.GetBytes(result);
 
             try
             {

@@ -38,10 +38,8 @@ namespace IxteTix
         /// </summary>
         public int GetScaleCount()
         {
-            int ret = 0;
             if (_scalescount == -1) getScaleCount();
-            ret = _scalescount;
-            return ret;
+            return _scalescount;
         }
 
         /// <summary>
@@ -78,7 +76,6 @@ namespace IxteTix
         /// </summary>
         public int DoScaleSelectNextCmd()
         {
-            bool ret = false;
 			if (_scalescount == -1) getScaleCount();
 			int cnt = 0;
             
@@ -247,7 +244,6 @@ namespace IxteTix
                         _sd.counts = int.Parse(vals[11]);
                     }
                     catch { }
-                    _sd.counts = _sd.counts;
                 }
                 catch (Exception er)
                 {
@@ -321,10 +317,8 @@ namespace IxteTix
 
         public string sendPosition2Line(string position)
         {
-            string result = "";
             String req = "Line;" + position;
-            result = IOServer.Instance.dealMsg(req);
-            return result;
+            return IOServer.Instance.dealMsg(req);
         }
 
         /// <summary>
@@ -417,17 +411,17 @@ namespace IxteTix
         private bool sendRequest(string req)
         {
             int cnt = 0;
-            int itm = 5;
+            int maxWaits = 5;
             if (req.Contains("tare"))
             {
-                itm = 20;
+                maxWaits = 20;
             }
 
             while (Interlocked.Exchange(ref enter_timer_flag_io, 1) != 0)
             {
                 Thread.Sleep(50);
                 cnt++;
-                if (cnt > itm) return false;
+                if (cnt > maxWaits) return false;
             }
 
             try
@@ -568,9 +562,7 @@ namespace IxteTix
         public string DoPrint(string prints)
         {
             int pllen = prints.Length;
-            string response = IOServer.Instance.dealMsg("Print;" + prints);
-            
-            return response;
+            return IOServer.Instance.dealMsg("Print;" + prints);
         }
 
         /// <summary>
@@ -579,8 +571,6 @@ namespace IxteTix
         /// </summary>
         private bool sendRequests(string req)
         {
-            int cnt = 0;
-
             try
             {
                 string response = IOServer.Instance.dealMsg(req);
@@ -601,8 +591,6 @@ namespace IxteTix
 
         private bool sendPrint(string req)
         {
-            int cnt = 0;
-
             try
             {
                 string response = IOServer.Instance.dealMsg(req);

@@ -41,9 +41,9 @@ namespace IOServers.utils
             // After the copy, tmp[0] holds the low word on a little-endian host. The swap puts the
             // high word first, the inverse of convertFloat. Example: 1.0f gives {0x3F80, 0x0000}.
             Buffer.BlockCopy(theFloat, 0, tmp, 0, 4);//把theFloat对象中的值，复制到short里面
-            ushort tt = tmp[1];
+            ushort highWord = tmp[1];
             tmp[1] = tmp[0];
-            tmp[0] = tt;
+            tmp[0] = highWord;
             //设置寄存器的值
             return tmp;
         }
@@ -57,14 +57,14 @@ namespace IOServers.utils
         public static ushort[] int2short(int f)
         {
             ushort[] tmp = new ushort[2];
-            int[] theFloat = { f };
+            int[] theInt = { f };
 
             // Same word order as float2short. Example: 0x00010002 gives {0x0001, 0x0002}, and -1
             // gives {0xFFFF, 0xFFFF}.
-            Buffer.BlockCopy(theFloat, 0, tmp, 0, 4);//把theFloat对象中的值，复制到short里面
-            ushort tt = tmp[1];
+            Buffer.BlockCopy(theInt, 0, tmp, 0, 4);//把theInt对象中的值，复制到short里面
+            ushort highWord = tmp[1];
             tmp[1] = tmp[0];
-            tmp[0] = tt;
+            tmp[0] = highWord;
             //设置寄存器的值
             return tmp;
         }
@@ -110,16 +110,16 @@ namespace IOServers.utils
         {
             // GB2312 encodes a Chinese character as two bytes and ASCII as one, so the byte count,
             // not the character count, decides the padding.
-            Encoding ASC = Encoding.GetEncoding("GB2312");
+            Encoding gb2312 = Encoding.GetEncoding("GB2312");
 
-            byte[] bytes = ASC.GetBytes(m);
+            byte[] bytes = gb2312.GetBytes(m);
             byte[] re = new byte[2];
             if (bytes.Length % 2 != 0)
             {
                 // One NUL byte makes the count even. The string is encoded again rather than the
                 // array extended.
                 m += "\0";
-                bytes = ASC.GetBytes(m);
+                bytes = gb2312.GetBytes(m);
             }
             ushort[] outShort;
             outShort = new ushort[bytes.Length / 2];
@@ -169,18 +169,17 @@ namespace IOServers.utils
         /// </summary>
         public static byte SetBits(byte _word, byte value, int offset)
         {
-            byte t2 = (byte)(value << offset);
-            byte t3 = (byte)~t2;
-            byte t4 = (byte)(t3 & _word);
-            return (byte)(t2 | t4);
+            byte bits = (byte)(value << offset);
+            byte clearMask = (byte)~bits;
+            byte kept = (byte)(clearMask & _word);
+            return (byte)(bits | kept);
         }
 
         public static short ToShort(byte[] numberBytes)
         {
             // Reads only the first two bytes, with bytes[0] as the low byte on a little-endian
             // host. Fewer than two bytes throws.
-            short resultInt32 = BitConverter.ToInt16(numberBytes, 0);
-            return resultInt32;
+            return BitConverter.ToInt16(numberBytes, 0);
         }
 
         /// <summary>
@@ -237,9 +236,8 @@ namespace IOServers.utils
         {
             //'BitArray'来源于已安装的命名空间'System.Collections'
             //也可以用for循环自已制作，假如值是128，那么得到的二进制字符串为"10000000"
-            System.Collections.BitArray myBA1 = new System.Collections.BitArray(myBytes);
             // Index 0 is bit 0 of myBytes[0], so a byte of 128 sets index 7.
-            return myBA1;
+            return new System.Collections.BitArray(myBytes);
         }
 
         /// <summary>
@@ -297,9 +295,7 @@ namespace IOServers.utils
                 second = "0" + second;
             }
 
-            string info = year + "/" + month + "/" + day + " " + hour + ":" + minute + ":" + second;
-
-            return info;
+            return year + "/" + month + "/" + day + " " + hour + ":" + minute + ":" + second;
         }
 
 

@@ -6,22 +6,22 @@ using System.Xml.Linq;
 namespace IxteTix.utils
 {
     /// <summary>
-    /// Reads the first &lt;linetcp&gt; entry of config.xml. With no server configured, mt1 stays
+    /// Reads the first &lt;linetcp&gt; entry of config.xml. With no server configured, modbusTcp stays
     /// null.
     /// </summary>
     public class LineTcp
     {
-        IOServers.Scaletools.Modbus_TCP mt1;
+        IOServers.Scaletools.Modbus_TCP modbusTcp;
         IOServers.Scaletools.modbus _mb = new IOServers.Scaletools.modbus();
         int _lock = 0;
         int _liftingPokerLock = 0;
         public LineTcp()
         {
             XElement xmlTree = XElement.Load("config.xml");
-            List<XElement> xes1 = (from ele in xmlTree.Elements("linetcp") select ele).ToList();
+            List<XElement> lineElements = (from ele in xmlTree.Elements("linetcp") select ele).ToList();
             string ip = "";
             string port = "";
-            foreach (XElement xe in xes1)
+            foreach (XElement xe in lineElements)
             {
                 ip = xe.Element("server").Value;
                 port = xe.Element("port").Value;
@@ -30,10 +30,10 @@ namespace IxteTix.utils
             if (!string.IsNullOrEmpty(ip))
             {
 
-                mt1 = new IOServers.Scaletools.Modbus_TCP(ip, port);
+                modbusTcp = new IOServers.Scaletools.Modbus_TCP(ip, port);
                 try
                 {
-                    mt1.Modbus_TCP_Open();
+                    modbusTcp.Modbus_TCP_Open();
                 }
                 catch
                 {
@@ -53,16 +53,16 @@ namespace IxteTix.utils
             {
                 return "";
             }
-            int sstate;
+            int written;
             try
             {
-                sstate = mt1.Modbus_Write_Single_Holding_Register(1, 10, Int32.Parse(pos));
+                written = modbusTcp.Modbus_Write_Single_Holding_Register(1, 10, Int32.Parse(pos));
             }
             finally
             {
                 System.Threading.Interlocked.Exchange(ref _lock, 0);
             }
-            return sstate.ToString();
+            return written.ToString();
         }
     }
 }
